@@ -1,0 +1,8 @@
+namespace Oblelor.Api.Web
+{
+    public class ApiWebWidgetBoxRequest
+    {
+        public int Id { get; set; }
+    }
+
+}

@@ -1,0 +1,91 @@
+using Newtonsoft.Json;
+using Pos.Shared;
+using System;
+using System.IO;
+using System.Threading;
+
+namespace Oblelor.Modules
+{
+    /// <summary>
+    /// Imports transaction JSON files dropped into the drop folder, at startup and whenever a file
+    /// is created.
+    /// </summary>
+    public class ModuleTransactionDrop : IOblelorModule
+    {
+        private readonly string _folder;
+
+        public void Dispose()
+        {
+        }
+
+        public void Register()
+        {
+            try
+            {
+                // A failure here only logs, leaving the module with the startup import only and no
+                // live watching.
+                var watcher = new FileSystemWatcher(_folder, "*");
+                watcher.EnableRaisingEvents = true;
+                watcher.Created += FileSystemWatcher_Created;
+            }
+            catch (Exception ex)
+            {
+                ExceptionLog.Log(nameof(ModuleTransactionDrop), ex);
+            }
+        }
+
+        public ModuleTransactionDrop(IDatabase db)
+        {
+            _folder = Util.GetFullPathAndCreateDirectory("Transactions\\drop");
+            // Files left from before startup are imported here, before any watcher exists.
+            ProcessFilesInFolder();
+        }
+
+        private void FileSystemWatcher_Created(object sender, FileSystemEventArgs e)
+        {
+            // Gives the writer time to finish the file; a slower write can still be read half-done
+            // and fail to parse.
+            Thread.Sleep(100); //Wait for file to be completed
+            // The whole folder is rescanned, so files missed by earlier events are picked up too.
+            ProcessFilesInFolder();
+        }
+
+        private void ProcessFilesInFolder()
+        {
+            try
+            {
+                foreach (var file in Directory.EnumerateFiles(_folder))
+                {
+                    // An exception from one file ends the scan and leaves the remaining files for
+                    // the next event.
+                    ProcessFile(file);
+                }
+            }
+            catch (Exception ex)
+            {
+                ExceptionLog.Log(nameof(ModuleTransactionDrop), ex);
+            }
+        }
+
+        private void ProcessFile(string file)
+        {
+            var json = File.ReadAllText(file);
+            var transaction = JsonConvert.DeserializeObject<Transaction>(json);
+            // A file that deserializes to null stays in the folder and is read again on every
+            // scan.
+            if (transaction == null) return;
+
+            try
+            {
+                transaction.Save();
+                // Deleted only after a successful save; on failure the file stays and is retried
+                // on the next scan.
+                File.Delete(file);
+            }
+            catch (Exception ex)
+            {
+                ExceptionLog.Log($"Fail to import transaction {transaction.IdCommit} from the drop folder", ex);
+            }
+        }
+    }
+}

@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using WebSite.Models;
+using Pos.Shared;
+
+namespace WebSite.Models.LdJson
+{
+    public class Breadcrumb
+    {
+        [Newtonsoft.Json.JsonProperty(PropertyName = "@context")]
+        public string context = "http://schema.org/";
+
+        [Newtonsoft.Json.JsonProperty(PropertyName = "@type")]
+        public string type = "BreadcrumbList";
+
+        public List<ListItem> itemListElement;
+
+        /// <summary>
+        /// With null links there is no list at all, not even the final page. Entries without a URL
+        /// are skipped and do not consume a position, so positions stay consecutive from 1 and the
+        /// final page is last.
+        /// </summary>
+        public Breadcrumb(List< ListingApi.Link> links, Uri baseUrl, string finaleUrl, string title)
+        {
+            if (links != null)
+            {
+                itemListElement = new List<ListItem>();
+                var position = 1;
+                foreach (var link in links)
+                {
+                    if (!string.IsNullOrWhiteSpace(link.Url))
+                    {
+                        // Relative link URLs are resolved against baseUrl to absolute ones.
+                        itemListElement.Add(new ListItem() { item = new Uri(baseUrl, link.Url).ToString(), name = link.Title, position = position++});
+                    }
+                }
+                itemListElement.Add(new ListItem() { item = new Uri(baseUrl, finaleUrl).ToString(), name = title, position = position });
+            }
+        }
+
+        /// <summary>
+        /// Emits a script element for inline markup; the JSON is not escaped, so a title containing
+        /// a closing script tag would end it early.
+        /// </summary>
+        public string GetJavascript()
+        {
+            StringBuilder sb = new StringBuilder();
+            sb.Append("<script type=\"application/ld+json\">");
+            sb.Append(Newtonsoft.Json.JsonConvert.SerializeObject(this, Util.JsonSettings));
+            sb.Append("</script>");
+            return sb.ToString();
+        }
+    }
+
+    public class ListItem
+    {
+        [Newtonsoft.Json.JsonProperty(PropertyName = "@type")]
+        public string type = "ListItem";
+
+        public int position;
+
+        public string name;
+
+        public string item;
+    }
+
+}
