@@ -1,8 +1,9 @@
 using System.Web;
+using System.Web.Routing;
 
 namespace Oblelor.Api
 {
-    public interface IAjaxHandler
+    public interface IAjaxHandler : IHttpHandler, IRouteHandler
     {
         /// <summary>
         /// Path string that identifies this handler's endpoint.
