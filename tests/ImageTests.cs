@@ -33,5 +33,24 @@ namespace Tests
         Assert.Equal(new Size(200, 200), bitmap.Size);
       Assert.Equal("hello", Decode(png, BarcodeFormat.QR_CODE)?.Text);
     }
+  
+
+    [Theory]
+    [InlineData("Prix 12.99")]
+    [InlineData("0123456789")]
+    public async Task BarcodeIsACode128PngThatDecodesBackToTheText(string text)
+    {
+      var png = await program.Http.GetByteArrayAsync("api/barcode?width=300&height=80&data=" + System.Uri.EscapeDataString(text));
+      using (var bitmap = new Bitmap(new MemoryStream(png)))
+        Assert.Equal(new Size(300, 80), bitmap.Size);
+      Assert.Equal(text, Decode(png, BarcodeFormat.CODE_128)?.Text);
+    }
+
+    [Fact]
+    public async Task BarcodeOfNoDataIsAnEmptyAnswer()
+    {
+      var response = await program.Http.GetAsync("api/barcode?data=");
+      Assert.Empty(await response.Content.ReadAsByteArrayAsync());
+    }
   }
 }

@@ -55,7 +55,7 @@ namespace WebSite {
           SubmitForSettlement = true
         }
       };
-      Result<Transaction> result = gateway.Transaction.Sale(request);
+      Result<Braintree.Transaction> result = gateway.Transaction.Sale(request);
       if (result.IsSuccess()) {
         System.Console.WriteLine("Transaction ID: " + order.Id.ToString());
         // The order is marked confirmed only after the gateway reports success.
