@@ -32,9 +32,8 @@ stop
 
 [ -f "$ROOT/web/bin/WebSite.dll" ] || dotnet build "$ROOT/Web.csproj" -nologo -v:q
 if [ -f "$ROOT/stubs/SqlServer/SqlServer.csproj" ]; then
-  "$ROOT/stubs/SqlServer/start.sh" "$SQL_PORT" "$RUN_DIR/data" > "$RUN_DIR/sqlserver.log" 2>&1 &
-  echo $! > "$RUN_DIR/sqlserver.pid"
-  wait_port 127.0.0.1 "$SQL_PORT" 120
+  "$ROOT/stubs/SqlServer/start.sh" "$SQL_PORT" "$RUN_DIR/data"
+  cp "$RUN_DIR/data/sqlserver.pid" "$RUN_DIR/sqlserver.pid"
 fi
 
 # the application's copy, with the ports of this run

@@ -192,7 +192,8 @@ namespace WebSite {
 
 
         public static SqlConnection GetConnectionAsync() {
-            var cn = new SqlConnection(SqlConnectionString+";Async=true");
+            // Mono's SqlClient refuses the Async keyword at Open; BeginExecuteNonQuery works without it.
+            var cn = new SqlConnection(SqlConnectionString);
             cn.Open();
             return cn;
         }
