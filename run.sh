@@ -3,11 +3,12 @@
 # Mono's fastcgi-mono-server4) and nginx in front of it. Prints the address when the site answers.
 #   ./run.sh [start]   build if needed, start everything in the background
 #   ./run.sh stop      stop what `start` started
-# Settings (environment): PORT (site, default 8080), SQL_PORT (default 14330), FCGI_PORT (default 9000),
+# Settings (environment): PORT (site, default 8080), SQL_PORT (default 14330), FCGI_PORT (default 9000), WS_PORT (the
+#   tills' websocket server, default 8181),
 #   RUN_DIR (default ./run: the application's copy, its App_Data and logs, and the database files in RUN_DIR/data).
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")" && pwd)"
-PORT="${PORT:-8080}"; SQL_PORT="${SQL_PORT:-14330}"; FCGI_PORT="${FCGI_PORT:-9000}"
+PORT="${PORT:-8080}"; SQL_PORT="${SQL_PORT:-14330}"; FCGI_PORT="${FCGI_PORT:-9000}"; WS_PORT="${WS_PORT:-8181}"
 RUN_DIR="$(mkdir -p "${RUN_DIR:-$ROOT/run}" && cd "${RUN_DIR:-$ROOT/run}" && pwd)"
 export MONO_IOMAP=all
 
@@ -39,7 +40,8 @@ fi
 # the application's copy, with the ports of this run
 mkdir -p "$RUN_DIR/app" "$RUN_DIR/nginx"
 cp -r "$ROOT/web/." "$RUN_DIR/app/"
-sed -i "s/127\.0\.0\.1,14330/127.0.0.1,$SQL_PORT/" "$RUN_DIR/app/Web.config"
+sed -i -e "s/127\.0\.0\.1,14330/127.0.0.1,$SQL_PORT/" -e "s|http://127\.0\.0\.1:8080|http://127.0.0.1:$PORT|" \
+  -e "s|\"Setting.NotificationPort\" value=\"8181\"|\"Setting.NotificationPort\" value=\"$WS_PORT\"|" "$RUN_DIR/app/Web.config"
 
 fastcgi-mono-server4 /applications=/:"$RUN_DIR/app" /socket=tcp:127.0.0.1:"$FCGI_PORT" /loglevels=Standard \
   /logfile="$RUN_DIR/fastcgi.log" > "$RUN_DIR/fastcgi.out" 2>&1 &
@@ -77,5 +79,5 @@ echo $! > "$RUN_DIR/nginx.pid"
 wait_port 127.0.0.1 "$PORT" 30
 
 # the first request runs Application_Start
-curl -s -o /dev/null --max-time 300 "http://127.0.0.1:$PORT/" || true
+curl -s -o "$RUN_DIR/first-request.html" --max-time 300 "http://127.0.0.1:$PORT/" || true
 echo "The program runs at http://127.0.0.1:$PORT/ (stop it with: $0 stop)"

@@ -5,7 +5,7 @@ namespace Oblelor
 {
     public static class AttributExt
     {
-        public static bool CanBeAssignedToProduct(this Pos.Shared.Attribut att, Pos.Shared.Product product)
+        public static bool CanBeAssignedToProduct(this Attribut att, Pos.Shared.Product product)
         {
             // A null category list lets any product take the attribute, as does already holding
             // values for it.

@@ -1,4 +1,3 @@
-using Intuit.Ipp.LinqExtender;
 
 namespace Oblelor
 {

@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Web;
 
-using Oddity;
 
 using Pos.Shared;
 using WebSocketSharp.Server;

@@ -11,8 +11,6 @@ using System.Net.Mime;
 using Pos;
 using Pos.Shared;
 
-using Ipp.Imports;
-using Oddity;
 
 
 namespace WebSite

@@ -130,7 +130,7 @@ namespace WebSite {
                 cmd.ExecuteNonQuery();
                 // Besides the row delete, the card number is also recorded as a deleted object of
                 // type Gift.
-                Deleted<GiftTransaction>.DeleteObject(0, ObjectType.Gift, number, Oblelor.GlobalDb.DefaultNotNull);
+                Deleted<GiftTransaction>.DeleteObject(0, ObjectType.Gift, number, Oblelor.GlobalDb.DefaultNotNull, null);
             } catch (Exception ex) {
                 ExceptionLog.Log("Error in " + SqlTable + " transaction save for number " + number + ".", ex);
                 throw;

@@ -1,4 +1,4 @@
-using ExceptionLog;
+using Oblelor.Api;
 using Newtonsoft.Json;
 using Pos.Shared;
 using System.Web;

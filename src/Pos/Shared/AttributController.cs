@@ -2,7 +2,6 @@ using System;
 using System.Data.SqlClient;
 using Oblelor;
 using Oblelor.Database;
-using Oblelor.Extensions;
 using WebSite;
 using Pos;
 

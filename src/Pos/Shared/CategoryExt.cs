@@ -1,7 +1,6 @@
 using System;
 using Oblelor;
 using Oblelor.Database;
-using Oblelor.Extensions;
 using System.Collections.Generic;
 using System.Web;
 using System.Linq;
@@ -18,7 +17,7 @@ namespace Pos.Shared
         /// Lookup order: explicit image id, first of the image list, cached placeholder, then a
         /// random product picture if auto assignment is on.
         /// </summary>
-        public static string GetImageUrl(this Category cat, IEnumerable<Product> products)
+        public static string GetImageUrl(this Category cat, IEnumerable<Product> products = null)
         {
             if (cat == null)
                 return "/images/pos/photoNA.png";

@@ -61,7 +61,7 @@ namespace Pos.Shared
 		/// An absent or blank setting gives a fresh empty instance. The flags are set after
 		/// loading, so saving writes back to the same setting.
 		/// </summary>
-		public static CustomTexts LoadFromSetting(bool onlineOnly, bool isPrivate)
+		public static CustomTexts LoadFromSetting(bool onlineOnly = false, bool isPrivate = false)
 		{
 			var str = Settings.Current.Get(GetSettingName(onlineOnly, isPrivate), (string)null);
 			CustomTexts m = null;

@@ -25,6 +25,6 @@ namespace Pos.Shared
         [DataMember(Order = 3)]
         public string Employee;
 
-        public override ObjectType ObjType => Oblelor.ObjectType.EmployeeAssignation;
+        public override ObjectType ObjType => ObjectType.EmployeeAssignation;
     }
 }

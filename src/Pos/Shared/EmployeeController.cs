@@ -1,7 +1,6 @@
 using System.Data.SqlClient;
 using Oblelor;
 using Oblelor.Database;
-using Oblelor.Extensions;
 using WebSite;
 using Pos;
 

@@ -80,7 +80,7 @@ namespace Pos.Shared
                 {
                     stockStatus = "discontinued";
                 }
-                else if (!product.IsInStock())
+                else if (!product.IsInStock(null))
                 {
                     if (product.CanBeAddToCartIfOutOfStock)
                     {

@@ -53,7 +53,7 @@ namespace Pos.Shared
         /// Crops the largest centred or edge-aligned square, then scales it to newSize; e.g.
         /// 300×200 centred takes x=50 and a 200-pixel side.
         /// </summary>
-        public static Image GetSquareThumbnail(Image img, int newSize, CropPosition crop)
+        public static Image GetSquareThumbnail(Image img, int newSize, CropPosition crop = CropPosition.Center)
         {
             int x = 0, y = 0, outsize;
             // A square image takes the else branch with y=0, so every crop position gives the same

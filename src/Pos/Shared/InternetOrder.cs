@@ -15,24 +15,19 @@ using Bambora;
 using Oblelor;
 using Oblelor.Email;
 using Oblelor.Models;
-using Oblelor.Platform;
 using Oblelor.Products;
 using Oblelor.Security;
 using Newtonsoft.Json.Linq;
-using WebSite.Command;
-using Util = WebSite.Util;
+using Util = Pos.Shared.Util;
 using System.Diagnostics;
 using System.Web.UI.WebControls;
 using Oblelor.Database;
 using System.Threading.Tasks;
-using Oblelor.Shipping;
-using Oblelor.Promotions;
 using Pos.Shared;
 using WebSite;
 using Formatting = Newtonsoft.Json.Formatting;
 using Newtonsoft.Json;
 using ProtoBuf;
-using Oblelor.Database.WebOrder;
 
 namespace Pos.Shared
 {
@@ -1713,7 +1708,7 @@ namespace Pos.Shared
                             {
                                 re.Ext.Promotions = new Dictionary<int, string>();
                             }
-                            re.Ext.Promotions[lineT.IdPromotion] = WebSite.Util.HtmlToString(line.PromotionActive.DescriptionPrint, int.MaxValue);
+                            re.Ext.Promotions[lineT.IdPromotion] = Pos.Shared.Util.HtmlToString(line.PromotionActive.DescriptionPrint, int.MaxValue);
                         }
                     }
 
@@ -2429,7 +2424,7 @@ namespace Pos.Shared
                                 discountStr = $"{Util.SafeDivision(priceAdjusted, line.UnitPrice):p0}";
                             }
 
-                            sb.Append($" <i class=\"fa fa-info-circle\" data-toggle=\"popover\" data-original-title=\"{line.PromotionActive.DescriptionShort}\" data-content=\"{discountStr} - {WebSite.Util.HtmlToText(line.PromotionActive.Description, int.MaxValue)?.Replace('"', '\'')}\"></i>");
+                            sb.Append($" <i class=\"fa fa-info-circle\" data-toggle=\"popover\" data-original-title=\"{line.PromotionActive.DescriptionShort}\" data-content=\"{discountStr} - {Pos.Shared.Util.HtmlToText(line.PromotionActive.Description, int.MaxValue)?.Replace('"', '\'')}\"></i>");
                         }
 
                         sb.Append($"<br><span class=discount>{unitPriceWithDiscount:c}</span>");
@@ -3075,7 +3070,7 @@ namespace Pos.Shared
                 var msgNoExtension = Util.GetFullPathAndCreateDirectory(string.Format("Reservation\\{0}\\{1}\\", Id - (Id % 1000), Id));
                 var msgWithExtension = DateTime.Now.ToString("yyyy-MM-dd HHmmss") + "_" + Util.StripInvalideCaracter(reason, 50) + ".txt";
 
-                WebSite.UtilWeb.SerializedToJsonFile(this, msgNoExtension + msgWithExtension);
+                Pos.Shared.UtilWeb.SerializedToJsonFile(this, msgNoExtension + msgWithExtension);
             }
             catch (Exception ex)
             {
@@ -3346,7 +3341,7 @@ where status = @pStatus " + where, cn))
             return re;
         }
 
-        public void SetAsConfirmed(PaymentMethod method, decimal paiementMade, long authorizationCode = 0, OnlineCardValidation onlineCardValidation = null)
+        public void SetAsConfirmed(PaymentMethod method, decimal paiementMade = 0, long authorizationCode = 0, OnlineCardValidation onlineCardValidation = null)
         {
             // MAJ magasin...
             if (!Enum.IsDefined(typeof(PaymentMethod), method))

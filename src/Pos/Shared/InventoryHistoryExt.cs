@@ -1,6 +1,5 @@
 using Oblelor;
 using Oblelor.Database;
-using Oblelor.Extensions;
 using WebSite;
 using Pos;
 using System;

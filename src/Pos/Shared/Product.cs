@@ -1,5 +1,6 @@
 using Oblelor;
 using Oblelor.Models;
+using Pos.Shared.Rpc;
 using Newtonsoft.Json;
 using System;
 using System.Collections;

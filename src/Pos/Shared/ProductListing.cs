@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 using System.Web.UI;
 using Oblelor.Database;
 using WebSite;
-using WebSite.Models.ListingApi;
+using static WebSite.Models.ListingApi;
 
 namespace Pos.Shared
 {
@@ -154,7 +154,7 @@ namespace Pos.Shared
 
 			if (IsNew)
 			{
-				products = products.Where(p => p.IsNewProduct() && (p.CanBeAddToCartIfOutOfStock || p.IsInStock()));
+				products = products.Where(p => p.IsNewProduct() && (p.CanBeAddToCartIfOutOfStock || p.IsInStock(null)));
 			}
 			var order = SessionVariable.CurrentOrder;
 			if (IsDiscount)

@@ -47,7 +47,7 @@ namespace Pos.Shared
 
             // The template is the cheapest in-stock variant, or the cheapest overall when none is
             // in stock (true sorts before false when descending).
-            Product pFirst = multipleProducts.OrderByDescending(p => p.IsInStock()).ThenBy(p => p.Price).First();
+            Product pFirst = multipleProducts.OrderByDescending(p => p.IsInStock(null)).ThenBy(p => p.Price).First();
             Product productEffective = pFirst.Clone<Product>();
 
             productEffective.SuspendEvents();

@@ -112,7 +112,7 @@ namespace Pos.Shared
         /// </summary>
         public static SaleStats ComputeForDate(DateTime date)
         {
-            var transactions = Transaction.FindByDate(date);
+            var transactions = Transaction.FindByDate(date, TransactionType.Sales);
 
             Dictionary<string, SalePerStoreAndProduct> stats = new Dictionary<string, SalePerStoreAndProduct>();
 

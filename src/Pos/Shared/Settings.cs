@@ -8,7 +8,7 @@ using System.Text;
 using Oblelor;
 using Oblelor.Database.SqlServer;
 using Oblelor.Email;
-using Oblelor.Modules.ShipDayModule;
+using static Oblelor.Modules.ShipDayModule;
 using HtmlAgilityPack;
 using Microsoft.SqlServer.Server;
 using Pos.Shared;
@@ -27,6 +27,7 @@ namespace Pos.Shared
 	public class Settings : SettingsBase, ISettings, ISettingsServer
 	{
         public static bool IsAdminTask { get; set; }
+        Settings ISettings.Current => Current;
 
         [DataMember] public bool InvoicePrintProductCategory { get; set; }
         [DataMember] public bool DisplayPopupIfQuantityInsufficientForSales { get; set; }
@@ -1232,7 +1233,7 @@ namespace Pos.Shared
 			Smtp = SmtpConfiguration.Parse(Get(SmtpConfigurationTag));
 
             DropLocations = Get("DropLocations")?.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-            Modules.Transport.TransportSchedule.Find();
+            TransportSchedule.Find();
 
             PickStoreEnable = Util.StrToBool(Get("_PickStoreEnable", "False"));
             PickStoreCanViewAllStore = Util.StrToBool(Get("_PickStoreCanViewAllStore", "True"));

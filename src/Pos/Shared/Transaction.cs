@@ -932,7 +932,7 @@ namespace Pos.Shared
 			foreach (TransactionLine l in Lines)
 			{
 				var p = Product.Cache(l.IdProduct);
-				if (p?.IdCustomerNotifyReStock != null && p.IsInStock())
+				if (p?.IdCustomerNotifyReStock != null && p.IsInStock(null))
 				{
 					// un produit qui était négatif par exemple, on reçoit des produits.
 					ProductCustomerNotification.NotifyCustomers(p);
@@ -948,7 +948,7 @@ namespace Pos.Shared
 							// notifier des produits du même format.
 							// exemple: c'est ce passé pour des fleurs qui était en agreage mais date avant epuisement
 							// modifier. ce n'était pas le 'root product' qui était en attente d'être notifié.
-							if (pp?.IdCustomerNotifyReStock != null && pp.IsInStock())
+							if (pp?.IdCustomerNotifyReStock != null && pp.IsInStock(null))
 							{
 								ProductCustomerNotification.NotifyCustomers(pp);
 							}

@@ -1,3 +1,4 @@
+using Oblelor;
 using Oblelor.Admin.Models;
 using Pos.Shared;
 using System;

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using Oblelor;
 using Oblelor.Api;
-using Oblelor.Templates;
-using Financial;
 using Newtonsoft.Json;
 using Pos.Shared;
 

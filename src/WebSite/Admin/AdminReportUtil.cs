@@ -4,7 +4,7 @@ using System.Globalization;
 using Oblelor.Admin.Api;
 using Oblelor.Admin.Api.Reports;
 using Pos.Shared;
-using UtilUrl = RestSharp.UrlExtensions;
+using UtilUrl = WebSite.UtilUrl;
 
 namespace WebSite.Admin
 {
@@ -96,7 +96,7 @@ namespace WebSite.Admin
             GetDateFromTo(queryString[QueryStringFrom], queryString[QueryStringTo], out from, out to, defaultTimeframe, addExtraDayToConverTime);
         }
 
-        public static void GetDateFromTo(string strDateFrom, string strDateTo, out DateTime from, out DateTime to, AdminReportDefaultTimeFrame defaultTimeframe, bool addExtraDayToConverTime = true)
+        public static void GetDateFromTo(string strDateFrom, string strDateTo, out DateTime from, out DateTime to, AdminReportDefaultTimeFrame defaultTimeframe = AdminReportDefaultTimeFrame.None, bool addExtraDayToConverTime = true)
         {
             from = ParseDate(strDateFrom);
 

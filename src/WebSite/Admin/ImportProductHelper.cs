@@ -6,7 +6,6 @@ using Oblelor;
 using Oblelor.Database;
 using HtmlAgilityPack;
 using Pos.Shared;
-using Sql = Pos.Shared.Sql;
 using Util = Pos.Shared.Util;
 
 namespace WebSite.Admin
@@ -294,7 +293,7 @@ namespace WebSite.Admin
 			return new Tuple<Attribut, AttributValue>(attr, attrValue);
 		}
 
-		public static void AddAttrib(Product product, string attribName, string attribValue, bool isMatrix)
+		public static void AddAttrib(Product product, string attribName, string attribValue, bool isMatrix = false)
 		{
 			var tuple = GetAttrib(attribName, attribValue, isMatrix);
 			if (tuple == null) return;

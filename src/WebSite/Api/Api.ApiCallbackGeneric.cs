@@ -5,7 +5,6 @@ using System.Web;
 using System.Web.Routing;
 using Oblelor;
 using Oblelor.Api;
-using Oblelor.Json;
 using Pos;
 using Pos.Shared;
 

@@ -10,7 +10,7 @@ namespace WebSite.Api {
 
         public override CompanyPublicInfo Process(Nothing input) {
             var result = new CompanyPublicInfo();
-            var settings = Settings.Current;
+            var settings = Pos.Shared.Settings.Current;
             result.Name = settings.Name;
             if(settings.IsEmailVisible) {
                 result.Email = settings.Email;

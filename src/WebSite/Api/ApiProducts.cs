@@ -4,7 +4,6 @@ using System.Linq;
 using System.Web;
 using Oblelor;
 using Pos.Shared;
-using ExceptionLog;
 using WebSite.Models;
 using Oblelor.Api;
 

@@ -70,7 +70,7 @@ namespace WebSite.Api {
 						order.Save("ReservationMessageAdd");
 
 						// Envoyer un email pour confirmer le message
-						SendEmail.Send(order.GetUrlEmail(cancel: false, view: false), messageOrNote.Tag, new[] { new MailAddress(Pos.Shared.Settings.Current.Email, Pos.Shared.Settings.Current.Name) }, order.IdStr + " Msg: " + Util.StringTrimMaxLength(message, 30), out var error);
+						SendEmail.Send(order.GetUrlEmail(false), messageOrNote.Tag, new[] { new MailAddress(Pos.Shared.Settings.Current.Email, Pos.Shared.Settings.Current.Name) }, order.IdStr + " Msg: " + Util.StringTrimMaxLength(message, 30), out var error);
 						if (!string.IsNullOrWhiteSpace(error)) {
 							messageOrNote.EmailError = error;
 							order.Save("error sending email");
@@ -219,7 +219,7 @@ namespace WebSite.Api {
 
 				if (showMsgLink) {
 					context.Response.Write("" +
-					                       $"<a style=\"font-weight:bold; margin:10px\" href=\"{order.GetUrlEmail(view: false, cancel: false)}&msg=true\">{HttpUtility.HtmlEncode(Translation.GetText("LeaveMessage"))}</a>" +
+					                       $"<a style=\"font-weight:bold; margin:10px\" href=\"{order.GetUrlEmail(false)}&msg=true\">{HttpUtility.HtmlEncode(Translation.GetText("LeaveMessage"))}</a>" +
 					                       "");
 				} else if (showMsgForm) {
 					context.Response.Write(

@@ -1,7 +1,6 @@
 using Oblelor;
 using Oblelor.Api;
 using Oblelor.Email;
-using Oblelor.PointsOfSale;
 using Pos.Shared;
 using System;
 using System.Diagnostics;

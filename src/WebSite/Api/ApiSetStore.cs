@@ -1,6 +1,5 @@
 using Oblelor;
 using Oblelor.Api;
-using Oblelor.PointsOfSale;
 using System.Net.Mail;
 using System.Security.Cryptography;
 using System.Web;

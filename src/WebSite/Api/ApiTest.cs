@@ -1,9 +1,6 @@
 using System.Web;
 using Oblelor;
 using Oblelor.Api;
-using Oblelor.PointsOfSale;
-using Intuit.Ipp.Exception;
-using Pos.Shared.Service;
 
 namespace WebSite.Api {
 	public class ApiTest : ApiBaseJson {

@@ -1,6 +1,7 @@
 using System.Web;
 using System.Web.Routing;
 using Oblelor;
+using Oblelor.Api;
 using Newtonsoft.Json;
 using WebSite.Pages;
 

@@ -14,7 +14,7 @@ namespace WebSite.Api
       {
         if (product != null)
         {
-          output.Add(new ProductApi(product, Culture.Lang, SessionVariable.CurrentOrder, skipUrlMapping: true));
+          output.Add(new ProductApi(product, Culture.Lang, SessionVariable.CurrentOrder));
         }
       }
 

@@ -66,7 +66,7 @@ namespace WebSite.Api
       }
       catch (Exception exception)
       {
-        ExceptionLog.ExceptionLog.Log("error while sending email for deleted transaction", exception);
+        ExceptionLog.Log("error while sending email for deleted transaction", exception);
       }
 
       try
@@ -83,7 +83,7 @@ namespace WebSite.Api
       catch (Exception e)
       {
         // log not blocking
-        ExceptionLog.ExceptionLog.Log("error while doing a backup before deleting a transaction", e);
+        ExceptionLog.Log("error while doing a backup before deleting a transaction", e);
       }
 
 

@@ -3,7 +3,6 @@ using System.Linq;
 using Oblelor;
 using Pos.Shared;
 using Util = Pos.Shared.Util;
-using Sql = Pos.Shared.Sql;
 
 namespace WebSite.Counter {
     public class CounterNbBulkItem : CounterBase {

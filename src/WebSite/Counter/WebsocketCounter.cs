@@ -3,7 +3,6 @@ using System.Linq;
 using WebSocketSharp.Server;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Oblelor.DataStructures.JsonBrainCell;
 
 namespace WebSite.Counter {
     public class WebsocketCounter : WebSocketBehavior {

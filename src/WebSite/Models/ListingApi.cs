@@ -21,6 +21,6 @@ namespace WebSite.Models
         public string UrlCategoryImage;
         public string UrlBrandImg; // Pour les pages Brand
 
-        public List<ProductListing.AttributFilters> FilterByAttribs { get; set; }
+        public List<Oblelor.Models.ProductListing.AttributFilters> FilterByAttribs { get; set; }
     }
 }

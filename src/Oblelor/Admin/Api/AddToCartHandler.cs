@@ -67,7 +67,7 @@ namespace Oblelor.Admin.Api
 
             var info = new CartInformation(product, null, false);
 
-            order.Save("Add to card " + product, true, true, (string)null, (object)null);
+            order.Save("Add to card " + product, true, true, null, null);
 
             if (!string.IsNullOrWhiteSpace(order.Customer?.Email))
             {

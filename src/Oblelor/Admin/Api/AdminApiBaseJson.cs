@@ -1,5 +1,8 @@
 using System.Collections.Generic;
 using System.Web.SessionState;
+using Oblelor.Api;
+using Pos.Shared;
+using WebSite;
 
 namespace Oblelor.Admin.Api
 {

@@ -3,6 +3,7 @@ using System.Security.Principal;
 using System.Web;
 using System.Web.Security;
 using System.Web.SessionState;
+using Pos.Shared;
 using WebSite;
 
 namespace Oblelor.Admin.Api

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
+using Oblelor.Api;
+using Pos.Shared;
 using WebSite.Models;
 
 namespace Oblelor.Admin.Api

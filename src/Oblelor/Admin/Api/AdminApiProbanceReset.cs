@@ -1,4 +1,6 @@
 using System;
+using Oblelor.Api;
+using Pos.Shared;
 using Oblelor.Modules.Probance;
 
 namespace Oblelor.Admin.Api

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using Oblelor.Api;
+using Pos.Shared;
 
 namespace Oblelor.Admin.Api
 {

@@ -32,7 +32,7 @@ namespace Oblelor.Admin.Import
 
             // Mutates the shared options object, so after the first row its Matching stays
             // ByBarcode.
-            if (ImportOptions.Matching == MatchingOption.Default)
+            if (ImportOptions.Matching == MatchingOption.NotDefined)
             {
                 ImportOptions.Matching = MatchingOption.ByBarcode;
             }

@@ -3,7 +3,7 @@ namespace Oblelor.Admin.Patch;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using Api;
+using Oblelor.Api;
 using Pos.Shared;
 using Security;
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using Api;
+using Oblelor.Api;
 using Pos.Shared;
 
 /// <summary>

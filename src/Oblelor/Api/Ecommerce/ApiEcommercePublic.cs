@@ -4,7 +4,8 @@ using System.Linq;
 using Oblelor.Api.Ecommerce;
 using Pos.Shared;
 using WebSite;
-using static Oblelor.Api.ApiCategories;
+using WebSite.Api;
+using static WebSite.Api.ApiCategories;
 using Oblelor.Api.Web;
 using System.IO.Compression;
 using System.Diagnostics;
@@ -22,8 +23,22 @@ namespace Oblelor.Api.Ecommerce
         readonly HashSet<int> _brandUsed;
         readonly EcommercePublic result;
 
+        public ApiEcommercePublic() : base("api/ecommerce/public")
+        {
+            _settings = Pos.Shared.Settings.Current;
+            _attribExport = new List<Oblelor.Attribut>();
+            _attribMatrix = new List<Oblelor.Attribut>();
+            _idCategoriesUsed = new HashSet<int>();
+            _articleExported = new HashSet<int>();
+            _priceContext = InternetOrder.AnonymousInternetOrder;
+            _brandUsed = new HashSet<int>();
+            result = new EcommercePublic();
+        }
+
         public override EcommercePublic Process(Nothing input)
         {
+            _attribExport.AddRange(Db.Attributs.Find().Where(a => a.ExportOnline));
+            _attribMatrix.AddRange(Db.Attributs.Find().Where(a => a.IsMatrix));
             ExportStores();
             ExportProducts();
             ExportCategories();

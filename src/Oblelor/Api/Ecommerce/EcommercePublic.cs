@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Pos.Shared;
+using WebSite.Api;
 
 namespace Oblelor.Api.Ecommerce
 {

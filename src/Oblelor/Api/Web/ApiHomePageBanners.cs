@@ -18,7 +18,7 @@ namespace Oblelor.Api.Web
             var banners = Banner.Load();
             var lang = Culture.IsFrench;
             var list = new List<BannerApi>();
-            var uri = new Uri(Settings.Current.WebSite);
+            var uri = new Uri(Pos.Shared.Settings.Current.WebSite);
             foreach (var banner in banners)
             {
                 var uriLocal = new Uri(uri, banner.ImageUrl);

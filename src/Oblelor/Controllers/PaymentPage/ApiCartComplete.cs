@@ -1,7 +1,5 @@
 using Oblelor.Api;
-using Oblelor.com;
 using Oblelor.Controllers;
-using Oblelor.Migration;
 using CsvHelper.TypeConversion;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -57,7 +55,7 @@ namespace Oblelor.Controllers.PaymentPage {
         public override object _ProcessRequest(System.Web.HttpContext context) {
             // Reloads the current order from the session before building the view, while payment
             // completion below uses the session order as it stands.
-            var paymentController = new PaymentPageController(SessionVariable.CurrentOrderReload, GlobalDb.DefaultNotNull, Settings.Current);
+            var paymentController = new PaymentPageController(SessionVariable.CurrentOrderReload, GlobalDb.DefaultNotNull, Pos.Shared.Settings.Current);
 
             return paymentController.GetView(true);
         }
@@ -69,7 +67,7 @@ namespace Oblelor.Controllers.PaymentPage {
         }
 
         public override PaymentPageView Process(PaymentMethodAndCard input) {
-            var paymentController = new PaymentPageController(SessionVariable.CurrentOrder, GlobalDb.DefaultNotNull, Settings.Current);
+            var paymentController = new PaymentPageController(SessionVariable.CurrentOrder, GlobalDb.DefaultNotNull, Pos.Shared.Settings.Current);
             return paymentController.Complete(input, IpAddress);
         }
     }
@@ -105,7 +103,7 @@ namespace Oblelor.Controllers.PaymentPage {
         /// along with it.
         /// </summary>
         public override object _ProcessRequest(System.Web.HttpContext context) {
-            var paymentController = new PaymentPageController(SessionVariable.CurrentOrderReload, GlobalDb.DefaultNotNull, Settings.Current);
+            var paymentController = new PaymentPageController(SessionVariable.CurrentOrderReload, GlobalDb.DefaultNotNull, Pos.Shared.Settings.Current);
 
             var number = context.Request.QueryString[QueryStringNumber];
             if (string.IsNullOrWhiteSpace(number)) {
@@ -125,7 +123,7 @@ namespace Oblelor.Controllers.PaymentPage {
         }
 
         public override object _ProcessRequest(System.Web.HttpContext context) {
-            var paymentController = new PaymentPageController(SessionVariable.CurrentOrderReload, GlobalDb.DefaultNotNull, Settings.Current);
+            var paymentController = new PaymentPageController(SessionVariable.CurrentOrderReload, GlobalDb.DefaultNotNull, Pos.Shared.Settings.Current);
 
             var number = context.Request.QueryString[QueryStringNumber];
             // Removal requires the same query-string number as adding, but passes no client

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using Oblelor.Com;
-using Oblelor.UnitTest;
 using Microsoft.Extensions.Caching.Memory;
 using Oblelor.Server;
 using Oblelor.Database;

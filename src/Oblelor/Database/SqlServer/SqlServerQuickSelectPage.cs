@@ -1,7 +1,6 @@
 using Pos.Shared;
 using System.Data.SqlClient;
 using Oblelor.Com;
-using Oblelor.UnitTest;
 using Microsoft.Extensions.Caching.Memory;
 using ProtoBuf;
 

@@ -1,7 +1,6 @@
 using System.Data;
 using System.Data.SqlClient;
 using Oblelor.Com;
-using Oblelor.UnitTest;
 using Microsoft.Extensions.Caching.Memory;
 using Pos.Shared;
 using Oblelor.Server;

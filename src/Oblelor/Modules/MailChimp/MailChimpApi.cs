@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json;
+using Pos;
 using Pos.Shared;
 
 namespace Oblelor.Modules.MailChimp {

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using Oblelor.Database;
+using Oblelor.Models;
 using Oblelor.Security;
 using Newtonsoft.Json;
+using Pos;
 using Pos.Shared;
 
 namespace Oblelor.Modules.MailChimp {

@@ -1,5 +1,4 @@
 using Oblelor.Database.SqlServer;
-using Oblelor.Models.Api;
 using Pos.Shared;
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,7 @@ using Oblelor;
 using Oblelor.Api;
 using Oblelor.Database;
 using Pos.Shared;
-using Pos.Shared.Images;
+using static Pos.Shared.Images;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -94,7 +94,7 @@ namespace WebSite.Admin.Api
                     HttpContext.Current.Cache.Remove((String)i.Key);
                 }
 
-                return new w<int>(importCount);
+                return new Tuple<int>(importCount);
             }
             catch (Exception e)
             {

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Routing;
+using WebSite.Api;
 
 namespace WebSite.Admin.Api
 {

@@ -1,5 +1,5 @@
 using Oblelor.Api;
-using Oblelor.GlobalDb;
+using static Oblelor.GlobalDb;
 using Db = Pos.Shared.Db;
 using GlobalDb = Oblelor.GlobalDb;
 using Pos.Shared;

@@ -4,7 +4,7 @@ using System.Web;
 using Oblelor.Api;
 using Newtonsoft.Json;
 using Pos;
-using SendEmail;
+using static WebSite.SendEmail;
 
 namespace WebSite.Admin.Api
 {

@@ -1,6 +1,6 @@
 using Oblelor;
 using Oblelor.Api;
-using Pos.Shared.Images;
+using static Pos.Shared.Images;
 using System;
 using System.Linq;
 using System.Web;

@@ -24,7 +24,7 @@ namespace WebSite.Admin.Api
             var result = new InventoryReportResult();
             result.Presentations = new List<Presentation>();
 
-            var g = AdminReportUtil.GetGroupByFromQueryString(context.Request.QueryString);
+            var g = AdminReportUtil.GetGroupByFromQueryString(context.Request.QueryString, "group1");
 
             var stores = Db.Stores.ActiveStores;
             result.Stores = stores.Select(s => s.ToString()).ToList();

@@ -1,7 +1,7 @@
 using Oblelor.Admin.Api;
 using Oblelor.Admin.Api.Reports;
 using Oblelor.Api;
-using Oblelor.Report.Generator;
+using ReportBuyInvSell = Oblelor.Admin.Api.ReportBuyInvSell;
 using Pos.Shared;
 using System;
 using System.Linq;
@@ -26,7 +26,7 @@ namespace WebSite.Admin.Api
         public override object _ProcessRequest(System.Web.HttpContext context)
         {
             //Get Date from and Date to
-            AdminReportUtil.GetDateFromTo(context, out DateTime dateFrom, out DateTime dateTo, defaultTimeFrame: AdminReportDefaultTimeFrame.SevenDays);    
+            AdminReportUtil.GetDateFromTo(context, out DateTime dateFrom, out DateTime dateTo, defaultTimeframe: AdminReportDefaultTimeFrame.SevenDays);    
             GroupedByInfo group1 = AdminReportUtil.GetGroupByFromQueryString(context.Request.QueryString, "group1");
             GroupedByInfo group2 = AdminReportUtil.GetGroupByFromQueryString(context.Request.QueryString, "group2");
             GroupedByInfo group3 = AdminReportUtil.GetGroupByFromQueryString(context.Request.QueryString, "group3");

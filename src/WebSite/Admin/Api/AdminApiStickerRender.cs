@@ -1,6 +1,6 @@
 using Oblelor;
 using Oblelor.Api;
-using Oblelor.GlobalDb;
+using static Oblelor.GlobalDb;
 using Oblelor.Models;
 using GlobalDb = Oblelor.GlobalDb;
 using Pos.Shared;

@@ -1,5 +1,5 @@
 using Oblelor.Api;
-using Oblelor.GlobalDb;
+using static Oblelor.GlobalDb;
 using GlobalDb = Oblelor.GlobalDb;
 using Pos.Shared;
 using System.Web;

@@ -1,7 +1,6 @@
 using Oblelor;
 using Oblelor.Api;
-using Oblelor.Defines;
-using Oblelor.GlobalDb;
+using static Oblelor.GlobalDb;
 using POS=Oblelor.GlobalDb.POS;
 using Db=Pos.Shared.Db;
 using System;
@@ -49,7 +48,7 @@ namespace WebSite.Admin.Api
             }
             else
             {
-                AdminReportUtil.GetDateFromTo(context, out DateTime dateFrom, out DateTime dateTo, defaultTimeFrame: AdminReportDefaultTimeFrame.Month);
+                AdminReportUtil.GetDateFromTo(context, out DateTime dateFrom, out DateTime dateTo, defaultTimeframe: AdminReportDefaultTimeFrame.Month);
                 credits = Credit.FindByDate(dateFrom, dateTo);
             }
 

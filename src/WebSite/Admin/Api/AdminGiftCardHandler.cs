@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Web;
 using Oblelor;
 using Oblelor.Api;
-using Oblelor.GlobalDb;
+using static Oblelor.GlobalDb;
 using Pos.Shared;
 using Db = Pos.Shared.Db;
 using POS = Oblelor.GlobalDb.POS;

@@ -33,7 +33,7 @@ namespace WebSite.Admin.Api
             int filterMonth = Util.StrToInt(context.Request.QueryString["filter"], 0);
 
             List<CustomerReport> customers = new List<CustomerReport>();
-            List<Customer> customerList = Db.Customers.Find();
+            List<Customer> customerList = Db.Customers.Find().ToList();
             foreach (Customer customer in customerList)
             {
                 if (customer.BirthDay == DateTime.MinValue) continue;
@@ -46,13 +46,13 @@ namespace WebSite.Admin.Api
                 customers.Add(new CustomerReport(customer));
             }
 
-            if (Settings.Current.EnableRegion)
+            if (Pos.Shared.Settings.Current.EnableRegion)
             {
                 var regionMapping = AdminRegion.All.ToDictionary(a => a.Id, a => a.Name);
 
                 foreach (var cust in customers)
                 {
-                    int regionId = Settings.Current.GetRegionFromCity(cust.City);
+                    int regionId = Pos.Shared.Settings.Current.GetRegionFromCity(cust.City);
                     if (regionId != 0 && regionMapping.TryGetValue(regionId, out string name))
                     {
                         cust.Region = name;

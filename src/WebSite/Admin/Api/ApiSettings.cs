@@ -1,5 +1,4 @@
 using Oblelor.Api;
-using Oblelor.Defines;
 using Pos.Shared;
 using System;
 using System.Linq;

@@ -1,7 +1,7 @@
 using Oblelor.Database;
 using Pos.Shared;
 using static Pos.Shared.Settings;
-using Sql = Pos.Shared.Sql;
+using Oblelor;
 using Util = Pos.Shared.Util;
 using Newtonsoft.Json;
 using System;

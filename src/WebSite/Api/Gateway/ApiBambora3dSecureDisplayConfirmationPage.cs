@@ -1,7 +1,6 @@
 using Oblelor;
 using Oblelor.Api;
 using Pos.Shared;
-using Pos.Shared.Service;
 using WebSite.Gateway.Bambora;
 
 namespace WebSite.Api.Gateway {

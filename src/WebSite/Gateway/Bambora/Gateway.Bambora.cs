@@ -8,8 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using Oblelor;
-using Oblelor.DataStructures.JsonBrainCell;
-using Oblelor.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Pos;

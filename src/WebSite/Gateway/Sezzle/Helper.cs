@@ -1,4 +1,5 @@
 using Oblelor;
+using Pos;
 using Pos.Shared;
 using System.Collections.Specialized;
 using System.Net.Http;

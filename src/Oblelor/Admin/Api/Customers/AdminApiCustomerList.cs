@@ -4,7 +4,6 @@ using eSELECTplus_dotNet_API;
 using Pos.Shared;
 using WebSite;
 using WebSite.Api;
-using WebSite.Db;
 
 namespace Oblelor.Admin.Api.Customers
 {

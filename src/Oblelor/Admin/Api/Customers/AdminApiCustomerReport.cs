@@ -6,9 +6,7 @@ using Pos.Shared;
 using WebSite;
 using WebSite.Admin;
 using WebSite.Api;
-using WebSite.Db;
 using Oblelor.Admin.Api.Reports;
-using WebSite.Validator;
 using Newtonsoft.Json;
 
 namespace Oblelor.Admin.Api.Customers
@@ -234,14 +232,14 @@ namespace Oblelor.Admin.Api.Customers
 
         private static void AddRegionInformation(List<CustomerReport> result)
         {
-            if (Settings.Current.EnableRegion)
+            if (Pos.Shared.Settings.Current.EnableRegion)
             {
                 var allRegions = AdminRegion.All.ToDictionary(a => a.Id, a => a.Name);
                 foreach (var customer in result)
                 {
                     // Regions come from the billing city; an id of 0 or an unknown id leaves
                     // Region null.
-                    var regionId = Settings.Current.GetRegionFromCity(customer.City);
+                    var regionId = Pos.Shared.Settings.Current.GetRegionFromCity(customer.City);
                     if (regionId != 0 && allRegions.TryGetValue(regionId, out string name))
                     {
                         customer.Region = name;

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Pos.Shared;
 using WebSite;
 using WebSite.Api;
-using WebSite.Db;
 
 namespace Oblelor.Admin.Api.Customers
 {

@@ -3,7 +3,6 @@ using Oblelor.Api;
 using Pos.Shared;
 using WebSite;
 using WebSite.Api;
-using WebSite.Db;
 
 namespace Oblelor.Admin.Api.Customers
 {

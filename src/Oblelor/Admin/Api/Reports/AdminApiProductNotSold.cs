@@ -1,4 +1,3 @@
-using Oblelor.Web.Catalog.Import.Products;
 using Pos.Shared;
 using System;
 using System.Collections.Generic;

@@ -35,7 +35,7 @@ namespace Oblelor.Admin.Import.SMS
             // detection.
             var csvConfig = new CsvConfiguration(System.Globalization.CultureInfo.CurrentCulture);
             csvConfig.DetectDelimiter = true;
-            using (var csv = new CsvReader(streamReader, csvConfig, false))
+            using (var csv = new CsvReader(streamReader, csvConfig))
             {
                 string currentSection = null;
 

@@ -34,7 +34,7 @@ namespace WebSite.Api.Gateway.Bambora
                 if (post.IsCanceled)
                     throw new OblelorErrorException("ErrorTransactionCanceled", "The order was canceled by the user - La transaction a été annulé par l'utilisateur.");
 
-                var bamboraClient = new Bambora3dSecure(Settings.Current.Bambora);
+                var bamboraClient = new Bambora3dSecure(Pos.Shared.Settings.Current.Bambora);
                 var saleResponse = bamboraClient.ValidatePayment(_order.PaymentContinueLink, post.PaRes);
                 // Redirect ends the request by throwing ThreadAbortException, so an approved
                 // payment never reaches the rejection throw below.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Oblelor.Admin.Api.Reports.Adjustment;
 using Oblelor.Admin.Api.Reports.BuyInvSell;
-using Oblelor.Admin.Api.Reports.ProductSold;
 using Oblelor.Api;
 using Pos.Shared;
 using WebSite.Admin;
@@ -31,7 +30,7 @@ public class ApiCustomersSummary : AdminApiBaseJson<ApiCustomersSummaryRequest, 
     public ApiCustomersSummary() : base(Permission.Report, "/admin/api/customers/summary")
     {
         _response = new ApiCustomersSummaryResponse();
-        _settingsRegion = Settings.Current;
+        _settingsRegion = Pos.Shared.Settings.Current;
         _storeSubDb = Db.Stores;
     }
 

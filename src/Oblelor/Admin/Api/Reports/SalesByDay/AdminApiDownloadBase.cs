@@ -5,12 +5,13 @@ using Pos.Shared;
 
 namespace Oblelor.Admin.Api.Reports.SalesByDay;
 
-public abstract class AdminApiDownloadBase : ApiBase
+public abstract class AdminApiDownloadBase : ApiBase, System.Web.SessionState.IReadOnlySessionState
 {
 	private readonly string _downloadFileName;
 
-	public AdminApiDownloadBase(Permission permission, string apiPath, string downloadFileName) : base(requiredAuthentication: true)
+	public AdminApiDownloadBase(Permission permission, string apiPath, string downloadFileName) : base()
 	{
+		OnPreValidation += () => { if (!WebSite.SessionVariable.HasPermission(permission)) throw new OblelorErrorException("PermissionDenied", "The current employee connected"); };
 		_downloadFileName = downloadFileName;
 		HandlerPath = apiPath;
 	}
