@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 using Oblelor.Admin.Import;
 using Oblelor.Models;
 using Pos.Shared;
@@ -31,6 +32,7 @@ namespace Oblelor
 
         public ObjectType ObjType => ObjectType.Attribut;
 
+        [JsonIgnore]
         public IDatabase Db => _db ?? GlobalDb.DefaultNotNull;
 
         [ProtoMember(2)] public string NameFr { get; set; }
@@ -98,13 +100,14 @@ namespace Oblelor
         /// Values in display order: by title when the sorting is automatic, otherwise in the order
         /// they were entered.
         /// </summary>
+        [JsonIgnore]
         public List<AttributValue> ValuesSorted
         {
             get
             {
                 if (Values == null) return new List<AttributValue>();
                 if (SortingAutomatic)
-                    return Values.OrderBy(v => v.Title, StringComparer.CurrentCultureIgnoreCase).ToList();
+                    return Values.OrderBy(v => v.Title, TitleComparer.Instance).ToList();
                 return Values.ToList();
             }
         }
@@ -191,6 +194,23 @@ namespace Oblelor
         }
 
         public override string ToString() => Name;
+
+        /// <summary>
+        /// Numbers by value (8 before 10), before and apart from texts, which are alphabetical.
+        /// </summary>
+        sealed class TitleComparer : IComparer<string>
+        {
+            public static readonly TitleComparer Instance = new TitleComparer();
+
+            public int Compare(string a, string b)
+            {
+                var isNumberA = decimal.TryParse(a, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var na);
+                var isNumberB = decimal.TryParse(b, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var nb);
+                if (isNumberA && isNumberB) return na.CompareTo(nb);
+                if (isNumberA != isNumberB) return isNumberA ? -1 : 1;
+                return StringComparer.CurrentCultureIgnoreCase.Compare(a, b);
+            }
+        }
     }
 
     /// <summary>

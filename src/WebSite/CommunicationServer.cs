@@ -186,6 +186,9 @@ namespace WebSite
                 // Ajouter le statut de la copie des images.
                 _server.AddWebSocketService<WebsocketCopyImagesStatus>("/admin/ws/sync-images");
 
+                _server.AddWebSocketService<Websockets.WebSocketLiveNotification>(Websockets.WebSocketLiveNotification.Path);
+                _server.AddWebSocketService<Oblelor.Admin.Websockets.WebSocketImportDalsaRel>("/a");
+
                 try
                 {
                     _server.Start();

@@ -71,7 +71,7 @@ namespace Oblelor.Api
     }
   }
 
-  public abstract class ApiObjectWithSession<TRequest, TResponse> : ApiObject<TRequest, TResponse>, IRequiresSessionState, IReadOnlySessionState
+  public abstract class ApiObjectWithSession<TRequest, TResponse> : ApiObject<TRequest, TResponse>, IRequiresSessionState
   {
     protected ApiObjectWithSession(string path) : base(path)
     {

@@ -91,7 +91,7 @@ namespace Oblelor.Rpc
         }
 
         /// <summary>
-        /// A till's header must name a known store and, when the settings accept only authorized
+        /// A till's header must name a known store (or none) and, when the settings accept only authorized
         /// installations, come from an authorized computer. Calls without a header (back office)
         /// are not a till's.
         /// </summary>
@@ -99,7 +99,7 @@ namespace Oblelor.Rpc
         {
             if (!IsValidateStore || RequestHeader == null) return;
 
-            if (Db.Stores.Get(RequestHeader.IdStore) == null)
+            if (RequestHeader.IdStore != 0 && Db.Stores.Get(RequestHeader.IdStore) == null)
             {
                 throw new OblelorErrorException("StoreInvalid", "The request header does not name a known store", "IdStore", RequestHeader.IdStore.ToString());
             }

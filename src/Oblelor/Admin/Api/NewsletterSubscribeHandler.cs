@@ -35,7 +35,7 @@ namespace Oblelor.Admin.Api
                 if (result.Added)
                 {
                     result.Msg = string.Format(Translation.GetText("NewsletterSubscribeSuccess"), email);
-                    File.AppendAllText(MapPath("/app_data/newsletterinscriptions.csv"), System.DateTime.UtcNow.ToShortDateString() + ", " + c.Email + "\n");
+                    File.AppendAllText(MapPath("/App_Data/newsletterinscriptions.csv"), System.DateTime.UtcNow.ToShortDateString() + ", " + c.Email + "\n");
                     Communication communication = Communication.Select(CommunicationType.NewCustomerSubscribeNewsletter);
                     if (communication.Enable)
                         communication.SendAsyc(c,null);

@@ -14,7 +14,7 @@ public class TranslationDictionnary
     /// Resolved once when the type loads; outside a request there is no HttpContext, so the
     /// fallback applies and FilePath is just the bare file name.
     /// </summary>
-    private static readonly string DefaultFolder = System.Web.HttpContext.Current?.Server.MapPath("/app_data/") ?? "";
+    private static readonly string DefaultFolder = System.Web.HttpContext.Current?.Server.MapPath("/App_Data/") ?? "";
 
     public static string FilePath => DefaultFolder + Filename;
 
