@@ -14,6 +14,9 @@ namespace Tests
     public readonly string Root;
     public readonly string RunDir;
     public readonly int Port;
+    public readonly int SqlPort;
+    public readonly int WebSocketPort;
+    public readonly int FastCgiPort;
     public readonly HttpClient Http;
     public readonly CookieContainer Cookies = new CookieContainer();
 
@@ -22,21 +25,46 @@ namespace Tests
       Root = FindRoot();
       RunDir = Path.Combine(Path.GetTempPath(), "oblelor-tests-" + Guid.NewGuid().ToString("N"));
       Port = FreePort();
+      SqlPort = FreePort();
+      WebSocketPort = FreePort();
+      FastCgiPort = FreePort();
       var output = Run("start");
       Assert.Contains("The program runs at", output);
-      Http = new HttpClient(new HttpClientHandler { CookieContainer = Cookies, AllowAutoRedirect = false }) {
+      Http = NewClient(Cookies);
+    }
+
+    /// <summary>Stops the program and starts it again on the same ports and data.</summary>
+    public void Restart()
+    {
+      Run("stop");
+      Assert.Contains("The program runs at", Run("start"));
+    }
+
+    /// <summary>A client with its own cookies (its own session), on the started program.</summary>
+    public HttpClient NewClient(CookieContainer cookies = null)
+    {
+      return new HttpClient(new HttpClientHandler { CookieContainer = cookies ?? new CookieContainer(), AllowAutoRedirect = false }) {
         BaseAddress = new Uri($"http://127.0.0.1:{Port}/"), Timeout = TimeSpan.FromMinutes(5)
       };
     }
 
-    string Run(string verb)
+    /// <summary>Makes an employee as the README says (tools/create-employee.sh); permissions as Permission names.</summary>
+    public string CreateEmployee(string username, string password, string permissions = null)
     {
-      var info = new ProcessStartInfo("bash", $"\"{Path.Combine(Root, "run.sh")}\" {verb}") {
+      return Run("tools/create-employee.sh", $"\"{username}\" \"{password}\"" + (permissions == null ? "" : $" \"{permissions}\""));
+    }
+
+    string Run(string verb) => Run("run.sh", verb);
+
+    string Run(string script, string arguments)
+    {
+      var info = new ProcessStartInfo("bash", $"\"{Path.Combine(Root, script)}\" {arguments}") {
         UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
       };
       info.EnvironmentVariables["PORT"] = Port.ToString();
-      info.EnvironmentVariables["SQL_PORT"] = FreePort().ToString();
-      info.EnvironmentVariables["FCGI_PORT"] = FreePort().ToString();
+      info.EnvironmentVariables["SQL_PORT"] = SqlPort.ToString();
+      info.EnvironmentVariables["WS_PORT"] = WebSocketPort.ToString();
+      info.EnvironmentVariables["FCGI_PORT"] = FastCgiPort.ToString();
       info.EnvironmentVariables["RUN_DIR"] = RunDir;
       using (var process = Process.Start(info))
       {
