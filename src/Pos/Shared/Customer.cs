@@ -94,9 +94,11 @@ namespace Pos.Shared
         [ProtoMember(26)] public int LastCompletedOrderOnline { get; set; }
 
         /// <summary>
-        /// Salted hash of the account password; empty for a customer without account.
+        /// Salted hash of the account password; empty for a customer without account. Kept in a
+        /// field: protobuf-net would take SetPassword as the property's setter and hash the hash.
         /// </summary>
-        [ProtoMember(27), JsonIgnore] public string Password { get; private set; }
+        [JsonIgnore] public string Password => _password;
+        [ProtoMember(27)] string _password;
 
         IDatabase _db;
 
@@ -224,7 +226,7 @@ namespace Pos.Shared
             var salt = new byte[SaltSize];
             using (var rng = RandomNumberGenerator.Create())
                 rng.GetBytes(salt);
-            Password = HashPrefix + "$" + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(Hash(password, salt));
+            _password = HashPrefix + "$" + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(Hash(password, salt));
         }
 
         /// <summary>
