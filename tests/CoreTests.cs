@@ -276,6 +276,30 @@ namespace Tests
 
     // ---- Restart
 
+    /// <summary>Saves a product with nothing set but its id (as another process than the program may: Mono's csharp on
+    /// the program's classes, as tools/create-employee.sh does).</summary>
+    void SaveBareProduct()
+    {
+      var config = File.ReadAllText(Path.Combine(program.RunDir, "app", "Web.config"));
+      var connection = System.Text.RegularExpressions.Regex.Match(config, "connectionString=\"([^\"]*)\"").Groups[1].Value;
+      var script = Path.Combine(Path.GetTempPath(), Unique("core") + ".cs");
+      File.WriteAllText(script, $"Oblelor.GlobalDb.Default = new Oblelor.Database.SqlServer.SqlServerDatabase(@\"{connection}\");\n" +
+        "var p = new Pos.Shared.Product();\np.Save();\nConsole.WriteLine(\"product=\" + p.Id);\n");
+      try
+      {
+        var info = new System.Diagnostics.ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"") {
+          WorkingDirectory = Path.Combine(program.RunDir, "app", "bin"), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+        };
+        using (var process = System.Diagnostics.Process.Start(info))
+        {
+          var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+          process.WaitForExit();
+          Assert.Contains("product=", output);
+        }
+      }
+      finally { File.Delete(script); }
+    }
+
     [Fact]
     public async Task DataWrittenThroughTheHandlersIsThereAfterRestart()
     {
@@ -291,6 +315,7 @@ namespace Tests
       var idPortfolio = (int)(await Call(program.Http, "api/portfolio/save", new { Title = new { Fr = title } })).Json["Id"];
       var shopName = Unique("Shop");
       await Call(client, "admin/api/setting?key=name&value=" + shopName);
+      SaveBareProduct(); // a product without a friendly address does not stop the next start
 
       program.Restart();
 
