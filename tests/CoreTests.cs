@@ -74,7 +74,9 @@ namespace Tests
       Assert.False(string.IsNullOrEmpty((string)json["Message"]));
 
       var log = File.ReadAllText(Path.Combine(program.RunDir, "app", "App_Data", "logs", "log.txt"));
-      var entry = log.Substring(log.IndexOf("RawUrl: /api/reverse-dns?ip=" + badIp, StringComparison.Ordinal));
+      var at = log.IndexOf("RawUrl: /api/reverse-dns?ip=" + badIp, StringComparison.Ordinal);
+      Assert.True(at >= 0, "the request is not in log.txt");
+      var entry = log.Substring(at);
       Assert.Contains("[System.FormatException]", entry);
       Assert.Contains("ApiReverseDns._ProcessRequest", entry);
     }
