@@ -78,7 +78,6 @@ namespace Oblelor.Admin.Api
             if (order.Status == InternetOrderStatus.CurrentCart)
             {
                 var cookie = new HttpCookie("ido", order.Id.ToString());
-                cookie.SameSite = SameSiteMode.Strict;
                 cookie.Expires = System.DateTime.Now.AddYears(1);
                 context.Response.Cookies.Add(cookie);
             }
