@@ -2693,7 +2693,7 @@ namespace Pos.Shared {
         [DataMember(Order = 103)]
         public Bilingual SeoDescription;
         [DataMember(Order = 147)]
-        public Bilingual SeoUrl;
+        public Bilingual SeoUrl = new Bilingual();
         [DataMember(Order = 104)]
         public decimal ReOrderGroupQty;
         [DataMember(Order = 108)]
