@@ -286,7 +286,7 @@ namespace WebSite
             var update = new global::Pos.Shared.Update
             {
                 ObjectType = obj.ObjType,
-                ObjectId = ((IStandardObject)obj).Id
+                ObjectId = obj.Id
             };
 
             _databaseUpdate.UpdateInsert(update);
