@@ -54,6 +54,7 @@ namespace WebSite
       new ProbanceScheduling(db.Scheduler, db.Settings);
       new SendMessageScheduled(db.Scheduler);
       new AbandonCartEmail(db.Scheduler);
+      Pos.Shared.Tax.AutoCreateTaxes();
       db.Scheduler.Start();
     }
 
