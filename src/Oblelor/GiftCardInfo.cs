@@ -37,9 +37,9 @@ namespace Oblelor
         public bool IsActive => !ValidFrom.HasValue || ValidFrom.Value <= DateTime.Now;
 
         /// <summary>
-        /// Expired after the whole ValidTo day.
+        /// Expired after the whole ValidTo day (not set: null, or DateTime.MinValue as the Gift rows read it).
         /// </summary>
-        public bool IsExpired => ValidTo.HasValue && ValidTo.Value.Date < DateTime.Today;
+        public bool IsExpired => ValidTo.HasValue && ValidTo.Value != DateTime.MinValue && ValidTo.Value.Date < DateTime.Today;
 
         public override string ToString() => Number;
     }
