@@ -128,11 +128,11 @@ namespace Tests
 
     /// <summary>A customer logged in (api/login) with a cart of <paramref name="qty"/> products at 20 $ (api/add-to-cart);
     /// returns his client, his e-mail and the payment page.</summary>
-    async Task<(HttpClient client, string email, JObject page)> CustomerWithCart(int qty = 2)
+    async Task<(HttpClient client, string email, JObject page)> CustomerWithCart(int qty = 2, CookieContainer cookies = null)
     {
       var shop = await TheShop();
       var email = shop.NextCustomer();
-      var client = program.NewClient();
+      var client = program.NewClient(cookies);
       Assert.True((bool)(await Post(client, "api/login", new { Email = email, Password = "pw" }))["IsLogged"]);
       Assert.Equal(qty, (int)(await Get(client, $"api/add-to-cart?idProduct={shop.IdProduct}&qty={qty}"))["NbItems"]);
       var page = await Get(client, "api/payment/get");
@@ -195,29 +195,40 @@ namespace Tests
       Assert.Equal("NumberNotSpecified", (string)(await Get(client, "api/payment/add-gift-card?number="))["ErrorMessageCode"]);
     }
 
-    /// <summary>api/payment/add-gift-card called from another loopback address (the rate limit counts per address).</summary>
-    async Task<string> AddGiftCardFrom(string address, string number)
+    /// <summary>A call from another loopback address (the rate limits count per address), over HTTP/1.0, with the cookies
+    /// of a client; returns the JSON answer.</summary>
+    async Task<JObject> CallFrom(string address, string path, object body = null, CookieContainer cookies = null)
     {
       using (var tcp = new TcpClient(new IPEndPoint(IPAddress.Parse(address), 0)))
       {
         await tcp.ConnectAsync(IPAddress.Loopback, program.Port);
         var stream = tcp.GetStream();
-        var head = Encoding.ASCII.GetBytes($"GET /api/payment/add-gift-card?number={number} HTTP/1.0\r\nHost: 127.0.0.1\r\n\r\n");
+        var content = body == null ? new byte[0] : Encoding.UTF8.GetBytes(JToken.FromObject(body).ToString());
+        var cookie = cookies?.GetCookieHeader(new Uri($"http://127.0.0.1:{program.Port}/"));
+        var head = Encoding.ASCII.GetBytes($"{(body == null ? "GET" : "POST")} /{path} HTTP/1.0\r\nHost: 127.0.0.1\r\n" +
+          (string.IsNullOrEmpty(cookie) ? "" : $"Cookie: {cookie}\r\n") +
+          (body == null ? "" : $"Content-Type: application/json\r\nContent-Length: {content.Length}\r\n") + "\r\n");
         await stream.WriteAsync(head, 0, head.Length);
+        await stream.WriteAsync(content, 0, content.Length);
         var answer = await new StreamReader(stream).ReadToEndAsync();
-        return (string)JObject.Parse(answer.Substring(answer.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4))["ErrorMessageCode"];
+        return JObject.Parse(answer.Substring(answer.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4));
       }
+    }
+
+    static string OtherAddress()
+    {
+      var random = new Random();
+      return $"127.{random.Next(1, 255)}.{random.Next(0, 255)}.{random.Next(2, 255)}";
     }
 
     [Fact]
     public async Task FiveRefusedGiftCardNumbersBlockTheAddressForAnHourEvenForARealCard()
     {
       var shop = await TheShop();
-      var random = new Random();
-      var address = $"127.{random.Next(1, 255)}.{random.Next(0, 255)}.{random.Next(2, 255)}";
+      var address = OtherAddress();
       for (int i = 0; i < 5; i++)
-        Assert.Equal("GiftCardDoNotExist", await AddGiftCardFrom(address, "2089999000" + i));
-      Assert.Equal("Blocked", await AddGiftCardFrom(address, shop.GiftCards[0]));
+        Assert.Equal("GiftCardDoNotExist", (string)(await CallFrom(address, "api/payment/add-gift-card?number=2089999000" + i))["ErrorMessageCode"]);
+      Assert.Equal("Blocked", (string)(await CallFrom(address, "api/payment/add-gift-card?number=" + shop.GiftCards[0]))["ErrorMessageCode"]);
     }
 
     [Theory]
@@ -257,6 +268,29 @@ namespace Tests
       Assert.False((bool)answer["Success"], answer.ToString());
       Assert.Equal(code, (string)answer["ErrorMessageCode"]);
       Assert.Matches("(?i)declin|not available", (string)answer["Message"]);
+      await AssertStillToPay(client, page);
+    }
+
+    [Fact]
+    public async Task ACardThatIsNotValidIsRefusedBeforeTheGateway()
+    {
+      var (client, _, page) = await CustomerWithCart();
+      var answer = await Post(client, "api/payment/complete", new { PaymentMethod = "MonerisOnline", Card = new { Name = "Client Paiement", Number = "4111 1111 1111 1112", Month = "12", Year = "2031", Cvd = "123" } });
+      Assert.Equal("CreditCardNumberInvalid", (string)answer["ErrorMessageCode"]);
+      await AssertStillToPay(client, page);
+    }
+
+    [Fact]
+    public async Task FiveDeclinedPaymentsBlockTheAddressTheOrderAndTheCustomer()
+    {
+      var cookies = new CookieContainer();
+      var (client, _, page) = await CustomerWithCart(cookies: cookies);
+      var address = OtherAddress();
+      for (int i = 0; i < 5; i++)
+        Assert.Equal("PaymentError : DECLINED", (string)(await CallFrom(address, "api/payment/complete", new { PaymentMethod = "MonerisOnline", Card = CreditCard }, cookies))["Message"]);
+      Assert.Equal("Blocked", (string)(await CallFrom(address, "api/payment/complete", new { PaymentMethod = "InteracTransfer" }, cookies))["ErrorMessageCode"]);
+      // the order and the customer are blocked from any address
+      Assert.Equal("Blocked", (string)(await Post(client, "api/payment/complete", new { PaymentMethod = "InteracTransfer" }))["ErrorMessageCode"]);
       await AssertStillToPay(client, page);
     }
 
