@@ -1,0 +1,273 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+  /// <summary>A local SMTP server for the tests: accepts every message on a free loopback port and keeps it.</summary>
+  public sealed class SmtpCatcher
+  {
+    public class Message
+    {
+      public string From;
+      public List<string> To = new List<string>();
+      public string Data;
+      public string Header(string name) => Regex.Match(Data, "^" + name + @": (.*)$", RegexOptions.Multiline | RegexOptions.IgnoreCase).Groups[1].Value.Trim();
+      public string Subject => Header("Subject");
+      /// <summary>The text of a single-part message (base64 decoded).</summary>
+      public string Body
+      {
+        get
+        {
+          var split = Data.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+          var body = split < 0 ? "" : Data.Substring(split + 4);
+          return Header("Content-Transfer-Encoding").Equals("base64", StringComparison.OrdinalIgnoreCase)
+            ? Encoding.UTF8.GetString(Convert.FromBase64String(body.Replace("\r\n", "").Trim())) : body;
+        }
+      }
+    }
+
+    readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+    readonly List<Message> messages = new List<Message>();
+    public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+    public SmtpCatcher()
+    {
+      listener.Start();
+      Task.Run(async () =>
+      {
+        while (true)
+        {
+          var client = await listener.AcceptTcpClientAsync();
+          _ = Task.Run(() => Serve(client));
+        }
+      });
+    }
+
+    void Serve(TcpClient client)
+    {
+      using (client)
+      using (var stream = client.GetStream())
+      using (var reader = new StreamReader(stream, Encoding.ASCII))
+      using (var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true })
+      {
+        writer.WriteLine("220 catcher");
+        var message = new Message();
+        string line;
+        while ((line = reader.ReadLine()) != null)
+        {
+          var verb = line.Split(' ')[0].ToUpperInvariant();
+          if (verb == "QUIT") { writer.WriteLine("221 bye"); return; }
+          if (verb == "MAIL") message.From = Regex.Match(line, "<(.*)>").Groups[1].Value;
+          if (verb == "RCPT") message.To.Add(Regex.Match(line, "<(.*)>").Groups[1].Value);
+          if (verb != "DATA") { writer.WriteLine("250 ok"); continue; }
+          writer.WriteLine("354 go on");
+          var data = new StringBuilder();
+          while ((line = reader.ReadLine()) != null && line != ".")
+            data.Append(line.StartsWith("..") ? line.Substring(1) : line).Append("\r\n");
+          message.Data = data.ToString();
+          lock (messages) messages.Add(message);
+          message = new Message();
+          writer.WriteLine("250 kept");
+        }
+      }
+    }
+
+    /// <summary>The first message sent to the address that matches, waited for a while (some e-mails leave in the
+    /// background).</summary>
+    public async Task<Message> WaitFor(string to, Func<Message, bool> match = null, int seconds = 20)
+    {
+      var until = DateTime.UtcNow.AddSeconds(seconds);
+      while (DateTime.UtcNow < until)
+      {
+        lock (messages)
+        {
+          var found = messages.FirstOrDefault(m => m.To.Contains(to, StringComparer.OrdinalIgnoreCase) && (match == null || match(m)));
+          if (found != null) return found;
+        }
+        await Task.Delay(100);
+      }
+      return null;
+    }
+
+    public int Count(string to)
+    {
+      lock (messages) return messages.Count(m => m.To.Contains(to, StringComparer.OrdinalIgnoreCase));
+    }
+  }
+
+  /// <summary>The e-mails of the site (WebSite.SendEmail) sent to a local SMTP catcher set in the settings (_SMTP).</summary>
+  [Collection("program")]
+  public class EmailTests
+  {
+    static readonly SmtpCatcher Catcher = new SmtpCatcher();
+    const string Shop = "boutique@example.test";
+    readonly ProgramFixture program;
+    public EmailTests(ProgramFixture program) { this.program = program; }
+
+    static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+
+    static StringContent Json(object o) => new StringContent(JsonConvert.SerializeObject(o), Encoding.UTF8, "application/json");
+
+    /// <summary>An admin's client, with the SMTP setting on the catcher (port given) and the shop's address set.</summary>
+    async Task<HttpClient> Admin(int? smtpPort = null)
+    {
+      var username = Unique("mail");
+      program.CreateEmployee(username, "mail-pw");
+      var client = program.NewClient();
+      Assert.Equal("true", await (await client.PostAsync("admin-login", Json(new { Username = username, Password = "mail-pw" }))).Content.ReadAsStringAsync());
+      await SetSmtp(client, smtpPort ?? Catcher.Port);
+      Assert.Equal("{\"Error\":null}", await client.GetStringAsync("admin/api/setting?key=Email&value=" + Shop));
+      return client;
+    }
+
+    static async Task SetSmtp(HttpClient admin, int port)
+    {
+      var smtp = JsonConvert.SerializeObject(new { Server = "127.0.0.1", Port = port });
+      Assert.Equal("{\"Error\":null}", await admin.GetStringAsync("admin/api/setting?key=_SMTP&value=" + Uri.EscapeDataString(smtp)));
+    }
+
+    /// <summary>A customer made as a visitor makes one: by subscribing to the newsletter.</summary>
+    async Task<string> Customer(string name)
+    {
+      var email = Unique("client") + "@example.test";
+      var answer = JObject.Parse(await (await program.Http.PostAsync("api/newsletter", Json(new { Email = email, Name = name }))).Content.ReadAsStringAsync());
+      Assert.True((bool)answer["Added"], answer.ToString());
+      return email;
+    }
+
+    [Fact]
+    public async Task LostPasswordMailsAKnownCustomerTheLinkToANewPassword()
+    {
+      await Admin();
+      var email = await Customer("Rose Dubé");
+
+      var answer = JObject.Parse(await program.Http.GetStringAsync("Api/LostPassword?email=" + email));
+      Assert.True((bool)answer["EmailSent"], answer.ToString());
+      var mail = await Catcher.WaitFor(email, m => m.Subject == "Mot de passe");
+      Assert.NotNull(mail);
+      Assert.Equal(Shop, mail.From);
+      // the body is the site's e-mail page for that customer, its links made absolute
+      Assert.Contains($"<a href=\"http://127.0.0.1:{program.Port}/fr/Account.aspx\">", mail.Body);
+      Assert.DoesNotContain("<title>", mail.Body.Substring(mail.Body.IndexOf("<body>", StringComparison.Ordinal)));
+
+      var unknown = Unique("nobody") + "@example.test";
+      answer = JObject.Parse(await program.Http.GetStringAsync("Api/LostPassword?email=" + unknown));
+      Assert.False((bool?)answer["EmailSent"] ?? false);
+      Assert.Contains(unknown, (string)answer["EmailError"]);
+    }
+
+    [Fact]
+    public async Task NewsletterAddsTheSubscriberOnceAndSendsTheWelcomeEmail()
+    {
+      var admin = await Admin();
+      var welcome = new { Id = 3, Enable = true, TitleFr = "Bienvenue {0}", HtmlFr = "Merci {2}, voici <a href=\"/fr/\">la boutique</a>." };
+      Assert.Equal("true", await (await admin.PostAsync("admin/api/communication/save", Json(welcome))).Content.ReadAsStringAsync());
+
+      var email = await Customer("Paul Gagnon");
+      var mail = await Catcher.WaitFor(email, m => m.Subject == "Bienvenue Paul Gagnon");
+      Assert.NotNull(mail);
+      Assert.Contains($"Merci Paul, voici <a href=\"http://127.0.0.1:{program.Port}/fr/\">la boutique</a>.", mail.Body);
+
+      var again = JObject.Parse(await (await program.Http.PostAsync("api/newsletter", Json(new { Email = email }))).Content.ReadAsStringAsync());
+      Assert.False((bool?)again["Added"] ?? false);
+      var invalid = JObject.Parse(await (await program.Http.PostAsync("api/newsletter", Json(new { Email = "pas-une-adresse" }))).Content.ReadAsStringAsync());
+      Assert.True((bool)invalid["Error"]);
+      await Task.Delay(1000);
+      Assert.Equal(1, Catcher.Count(email));
+    }
+
+    [Fact]
+    public async Task ContactFormSendsTheUploadedFileToTheShopAndRefusesOneOutsideTheUploads()
+    {
+      await Admin();
+      var fileName = Unique("plan-") + ".txt";
+      var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("Plan de la cuisine")), "file", fileName } };
+      var uploaded = JObject.Parse(await (await program.Http.PostAsync("api/upload-image?context=contact", form)).Content.ReadAsStringAsync());
+      var url = (string)Assert.Single(uploaded["FilesUrl"]);
+      Assert.Equal("/upload/files/contact/" + fileName, url);
+      Assert.True(File.Exists(Path.Combine(program.RunDir, "app", "upload", "files", "contact", fileName)));
+
+      var visitor = Unique("visiteur") + "@example.test";
+      var subject = Unique("Soumission ");
+      var sent = await program.Http.PostAsync("api/send-email", Json(new {
+        firstname = "Anne", lastname = "Roy", email = visitor, subject, message = "Pouvez-vous regarder ce plan?", filenames = new[] { url } }));
+      Assert.Equal("true", await sent.Content.ReadAsStringAsync());
+      var mail = await Catcher.WaitFor(Shop, m => m.Subject == subject);
+      Assert.NotNull(mail);
+      Assert.Equal(visitor, mail.From);
+      Assert.Equal(visitor, mail.Header("Reply-To"));
+      Assert.Contains("Anne Roy (" + visitor + ") Pouvez-vous regarder ce plan?", mail.Data);
+      Assert.Contains("filename=" + fileName, mail.Data);
+      Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("Plan de la cuisine")), mail.Data);
+
+      foreach (var outside in new[] { "/Web.config", "/upload/files/../Web.config" })
+      {
+        var refused = await program.Http.PostAsync("api/send-email", Json(new { email = visitor, subject = "Config", message = "-", filenames = new[] { outside } }));
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Equal("File invalid " + outside, (string)JObject.Parse(await refused.Content.ReadAsStringAsync())["Error"]);
+      }
+    }
+
+    [Fact]
+    public async Task TestEmailReportsTheSmtpResultAndAWrongPortItsError()
+    {
+      var admin = await Admin();
+      var to = Unique("test") + "@example.test";
+      var result = JObject.Parse(await admin.GetStringAsync("admin/api/send-test-email-to?email=" + to));
+      Assert.Equal(1, (int)result["Status"]);
+      Assert.Null(result["Error"]);
+      Assert.Equal("127.0.0.1", (string)result["SmtpServer"]);
+      var mail = await Catcher.WaitFor(to);
+      Assert.NotNull(mail);
+      Assert.Equal((string)result["Title"], mail.Subject);
+
+      var closed = new TcpListener(IPAddress.Loopback, 0);
+      closed.Start();
+      var closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
+      closed.Stop();
+      await SetSmtp(admin, closedPort);
+      try
+      {
+        result = JObject.Parse(await admin.GetStringAsync("admin/api/send-test-email-to?email=" + to));
+        Assert.Equal(-14, (int)result["Status"]); // ErrorCannotConnectToServer
+        Assert.Contains("refused", (string)result["Error"], StringComparison.OrdinalIgnoreCase);
+      }
+      finally { await SetSmtp(admin, Catcher.Port); }
+    }
+
+    [Fact]
+    public async Task EmailLogsListTheEmailsSentAndTheirErrors()
+    {
+      var admin = await Admin();
+      var email = await Customer("Luc Martel");
+      Assert.True((bool)JObject.Parse(await program.Http.GetStringAsync("Api/LostPassword?email=" + email))["EmailSent"]);
+      await SetSmtp(admin, 1);
+      var failed = Unique("failed") + "@example.test";
+      try { await admin.GetStringAsync("admin/api/send-test-email-to?email=" + failed); }
+      finally { await SetSmtp(admin, Catcher.Port); }
+
+      var logs = JArray.Parse(await admin.GetStringAsync("admin/api/email/logs"));
+      // (the welcome e-mail may be there too, when another test enabled it)
+      var sent = Assert.Single(logs, l => ((string)l["SendTo"]).Contains(email) && (string)l["Title"] == "Mot de passe");
+      Assert.Equal(1, (int)sent["Status"]);
+      Assert.Equal("127.0.0.1", (string)sent["SmtpServer"]);
+      Assert.Contains(Shop, (string)sent["SendFrom"]);
+      var error = Assert.Single(logs, l => (string)l["SendTo"] == failed);
+      Assert.NotEqual(1, (int)error["Status"]);
+      Assert.False(string.IsNullOrEmpty((string)error["Error"]));
+      // newest first
+      Assert.True(logs.IndexOf(error) < logs.IndexOf(sent));
+    }
+  }
+}
