@@ -23,7 +23,11 @@ namespace Tests
       public List<string> To = new List<string>();
       public string Data;
       public string Header(string name) => Regex.Match(Data, "^" + name + @": (.*)$", RegexOptions.Multiline | RegexOptions.IgnoreCase).Groups[1].Value.Trim();
-      public string Subject => Header("Subject");
+      /// <summary>The subject, its encoded words (=?utf-8?Q?...?= or B) decoded.</summary>
+      public string Subject => Regex.Replace(Header("Subject"), @"=\?utf-8\?([QB])\?(.*?)\?=", w => w.Groups[1].Value.ToUpperInvariant() == "B"
+        ? Encoding.UTF8.GetString(Convert.FromBase64String(w.Groups[2].Value))
+        : Encoding.UTF8.GetString(Regex.Matches(w.Groups[2].Value.Replace('_', ' '), "=([0-9A-F]{2})|.").Cast<Match>()
+            .Select(m => m.Groups[1].Success ? Convert.ToByte(m.Groups[1].Value, 16) : (byte)m.Value[0]).ToArray()), RegexOptions.IgnoreCase);
       /// <summary>The text of a single-part message (base64 decoded).</summary>
       public string Body
       {
@@ -185,6 +189,33 @@ namespace Tests
       Assert.True((bool)invalid["Error"]);
       await Task.Delay(1000);
       Assert.Equal(1, Catcher.Count(email));
+    }
+
+    [Fact]
+    public async Task TheAbandonedCartItemMailsTheCustomerBackToHisCartOnceItsHoursHavePassed()
+    {
+      var admin = await Admin();
+      Assert.Equal("true", await (await admin.PostAsync("admin/api/communication/save", Json(new { Id = 12, Enable = true }))).Content.ReadAsStringAsync());
+      var email = Unique("panier") + "@example.test";
+      var output = SchedulerTests.RunOnProgramClasses(program,
+        $"var c = new Pos.Shared.Customer {{ Email = \"{email}\", Name = \"Noé Panier\" }};\nc.SetPassword(\"panier-pw\");\nc.Save();\n" +
+        "var p = new Pos.Shared.Product();\np.Save();\nConsole.WriteLine(\"product=\" + p.Id);\n");
+      var idProduct = Regex.Match(output, @"product=(\d+)").Groups[1].Value;
+      Assert.True(idProduct.Length > 0, output);
+      var client = program.NewClient();
+      Assert.Contains("\"IsLogged\":true", await (await client.PostAsync("api/login", Json(new { Email = email, Password = "panier-pw" }))).Content.ReadAsStringAsync());
+
+      // the cart is abandoned at once (0 hours), so the item is due at the scheduler's next look at the queue
+      Assert.Equal("{\"Error\":null}", await admin.GetStringAsync("admin/api/setting?key=_AbandonCartNbHours&value=0"));
+      try
+      {
+        await client.GetStringAsync("api/add-to-cart?idProduct=" + idProduct);
+        var mail = await Catcher.WaitFor(email, seconds: 30);
+        Assert.NotNull(mail);
+        Assert.Equal("Avez-vous oublié quelque chose? Noé Panier", mail.Subject);
+        Assert.Contains($"<a href='http://127.0.0.1:{program.Port}/fr/POS_Sommaire.aspx'>votre panier d&rsquo;achat</a>", mail.Body);
+      }
+      finally { await admin.GetStringAsync("admin/api/setting?key=_AbandonCartNbHours&value=24"); }
     }
 
     [Fact]
