@@ -30,10 +30,16 @@ namespace WebSite
     protected void Application_Start(object sender, EventArgs e)
     {
       var connectionString = ConfigurationManager.ConnectionStrings["SqlServer"].ConnectionString;
-      CreateDatabaseIfMissing(connectionString, HostingEnvironment.MapPath("~/App_Data/schema.sql"));
+      var created = CreateDatabaseIfMissing(connectionString, HostingEnvironment.MapPath("~/App_Data/schema.sql"));
 
       var db = new SqlServerDatabase(connectionString);
       GlobalDb.Default = db;
+      if (created)
+      {
+        // The first rows of a new database: the root of the category tree (Category.RootId) and the default group (Group.IdDefault).
+        new Pos.Shared.Category { Active = true, TitleFr = "Racine", TitleEn = "Root" }.Save();
+        db.Groups.Upsert(new Pos.Shared.Group { Name = "Défaut" });
+      }
       var settings = Pos.Shared.Settings.Current;
 
       var routes = RouteTable.Routes;
@@ -70,7 +76,7 @@ namespace WebSite
     /// A login to a missing database fails, so the database is looked for and made through master; a new database gets
     /// the first settings of Web.config (appSettings "Setting.&lt;key&gt;": the site's address, the websocket port).
     /// </summary>
-    public static void CreateDatabaseIfMissing(string connectionString, string schemaFile)
+    public static bool CreateDatabaseIfMissing(string connectionString, string schemaFile)
     {
       var databaseName = new SqlConnectionStringBuilder(connectionString).InitialCatalog;
       Sql.SqlConnectionString = new SqlConnectionStringBuilder(connectionString) { InitialCatalog = "master" }.ConnectionString;
@@ -82,7 +88,9 @@ namespace WebSite
           Sql.ExecuteFile(schemaFile, databaseName);
           foreach (var key in ConfigurationManager.AppSettings.AllKeys.Where(k => k.StartsWith("Setting.")))
             SqlServerSettings.SetSettings(key.Substring("Setting.".Length), ConfigurationManager.AppSettings[key], databaseName);
+          return true;
         }
+        return false;
       }
       finally
       {
