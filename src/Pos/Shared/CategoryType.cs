@@ -15,7 +15,7 @@ namespace Pos.Shared
         Brand = 2,
         Supplier = 4,
         Customer = 8,
-        Store = 16,
+        Store = General,
         Department = 32,
     }
 }

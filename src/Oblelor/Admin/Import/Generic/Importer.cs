@@ -84,6 +84,7 @@ namespace Oblelor.Admin.Import.Generic
                     newCat.Save();
                     reference.IdOblelor = newCat.Id;
                     nbCountCreated.NbCreated++;
+                    nbCountCreated += ImportCategories(cat.Children, newCat);
                 }
                 else
                 {
@@ -103,6 +104,7 @@ namespace Oblelor.Admin.Import.Generic
                 {
                     var newCat = new Pos.Shared.Category();
                     newCat.Type = Pos.Shared.CategoryType.Brand;
+                    newCat.Active = true;
                     newCat.TitleFr = brand.Name;
                     newCat.Save();
 
