@@ -18,6 +18,6 @@ namespace Pos.Shared
         IdCategory = 10,
         MainBarcode = 11,
         TaxDescription = 12,
-        TitleFormat = 13,
+        TitleFormat = NoBrandNoCode,
     }
 }
