@@ -58,5 +58,6 @@ namespace Pos.Shared
         RpcMessage_TransactionChangeStore = 49,
         RpcMessage_TransactionCustomer = 50,
         RpcMessage_TransactionEmployee = 51,
+        TransferRequest = 52,
     }
 }

@@ -16,10 +16,7 @@ namespace Pos.Shared
     {
         [ProtoMember(1)] public int Id { get; set; }
 
-        /// <summary>
-        /// ObjectType has no value of its own for transfer requests.
-        /// </summary>
-        public ObjectType ObjType => ObjectType.Other;
+        public ObjectType ObjType => ObjectType.TransferRequest;
 
         [ProtoMember(2)] public int IdProduct { get; set; }
         [ProtoMember(3)] public int IdStoreFrom { get; set; }
