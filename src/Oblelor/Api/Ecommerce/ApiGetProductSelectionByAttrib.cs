@@ -10,7 +10,7 @@ using WebSite.Models;
 
 namespace Oblelor.Api.Ecommerce
 {
-    public class ApiProductSelectionByAttrib : ApiObject<ApiProductSelectionByAttribRequest,
+    public class ApiProductSelectionByAttrib : ApiObjectWithSession<ApiProductSelectionByAttribRequest,
         ApiProductSelectionByAttribResponse>
     {
         readonly ApiProductSelectionByAttribResponse _response = new ApiProductSelectionByAttribResponse();
