@@ -303,14 +303,14 @@ namespace Oblelor.Database.SqlServer
             var previous = db.CacheOnly(id);
             if (previous != null)
                 return previous;
-            var element = Serializer.Deserialize<T>(new MemoryStream(Sql.DbNullToBytes(dr["data"])));
+            var element = SqlServerUtility.Deserialize<T>(Sql.DbNullToBytes(dr["data"]));
             db.AddToCache(element);
             return element;
         }
 
         public static T Deserialize(byte[] data)
         {
-            return Serializer.Deserialize<T>(new MemoryStream(data));
+            return SqlServerUtility.Deserialize<T>(data);
         }
 
         public static byte[] Serialized(T data)

@@ -33,8 +33,10 @@ namespace Oblelor.Database.SqlServer
                 }
             }
         }
-        private static T Deserialize<T> (byte[] data)
+        internal static T Deserialize<T> (byte[] data)
         {
+            // The products' store is typed IProduct, which protobuf-net cannot make: their rows hold a Product.
+            if (typeof(T) == typeof(IProduct)) return (T)(object)Product.Deserialize(data);
             return Serializer.Deserialize<T>(new MemoryStream(data));
         }
 
