@@ -71,7 +71,11 @@ namespace Tests
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
         process.WaitForExit();
-        return stdout.Result + stderr.Result;
+        var output = stdout.Result + stderr.Result;
+        if (process.ExitCode != 0)
+          output += $"[{script} {arguments}: exit {process.ExitCode}]";
+        File.AppendAllText(Path.Combine(Path.GetTempPath(), "oblelor-tests-run.log"), $"== {script} {arguments}\n{output}\n");
+        return output;
       }
     }
 
