@@ -18,7 +18,7 @@ namespace Oblelor.Admin.Import.Generic
         public ImportPreviewManager(IDatabase database)
         {
             _database = database;
-            _productLookup = new ProductLookup();
+            _productLookup = new ProductLookup(new DatabaseProduct(_database.Products, _database.Settings));
             _brandLookup = new BrandLookup(_database.Categories);
         }
 
