@@ -1,0 +1,296 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+  /// <summary>The imports and the product tools get a program of their own: the tools work on every product of the database
+  /// (they pad barcodes, delete the products without inventory) and the category copy switches the process's connection
+  /// string while it runs, so they run once the other collections are done, not beside them.</summary>
+  [CollectionDefinition("imports", DisableParallelization = true)]
+  public class ImportsCollection : ICollectionFixture<ImportsProgram> { }
+
+  /// <summary>The started program with an admin employee logged in and a store.</summary>
+  public sealed class ImportsProgram : IAsyncLifetime
+  {
+    public ProgramFixture Program;
+    public HttpClient Admin;
+    public int IdStore;
+
+    public async Task InitializeAsync()
+    {
+      Program = new ProgramFixture();
+      var username = "import" + Guid.NewGuid().ToString("N").Substring(0, 8);
+      Program.CreateEmployee(username, "pw-" + username);
+      Admin = Program.NewClient();
+      var login = await Admin.PostAsync("admin-login", new StringContent(new JObject { ["Username"] = username, ["Password"] = "pw-" + username }.ToString(), Encoding.UTF8, "application/json"));
+      Assert.Equal("true", await login.Content.ReadAsStringAsync());
+      var store = await Admin.PostAsync("admin/api/store/save", new StringContent("{\"Name\":\"Entrepôt\",\"IsDefault\":true}", Encoding.UTF8, "application/json"));
+      IdStore = (int)JObject.Parse(await store.Content.ReadAsStringAsync())["Id"];
+    }
+
+    public Task DisposeAsync()
+    {
+      Program?.Dispose();
+      return Task.CompletedTask;
+    }
+  }
+
+  /// <summary>The imports (LightSpeed products, SMS price list, Selletro customers and credit, inventory recount) and the
+  /// product and image tools of the back office, on data made through the program.</summary>
+  [Collection("imports")]
+  public class ImportTests
+  {
+    const string LightSpeedPath = "admin/import/lightspeed/product/upload";
+    const string SmsPath = "admin/api/import/sms/product-list-per-store";
+    const string LightSpeedHeader = "Internal_ID;Internal_Variant_ID;Visible;Brand;FC_Title_Long;US_Title_Long;US_Variant;FC_Variant;Price;Price_Cost;" +
+                                    "Stock_Track;Stock_Level;EAN;SKU;FC_Category_1;US_Category_1;FC_Category_2;US_Category_2;Images";
+
+    readonly ImportsProgram shop;
+    public ImportTests(ImportsProgram shop) { this.shop = shop; }
+
+    HttpClient Admin => shop.Admin;
+    string Picture => $"http://127.0.0.1:{shop.Program.Port}/images/pos/photoNA.png";
+
+    static readonly Random Rnd = new Random();
+    static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+    static string Digits(int n)
+    {
+      lock (Rnd) return Rnd.Next(1, 10) + string.Concat(Enumerable.Range(1, n - 1).Select(_ => Rnd.Next(10)));
+    }
+
+    async Task<JToken> Get(string path) => JToken.Parse(await (await Admin.GetAsync(path)).Content.ReadAsStringAsync());
+
+    async Task<JToken> Post(string path, object body)
+    {
+      var response = await Admin.PostAsync(path, new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json"));
+      return JToken.Parse(await response.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>A file posted as a form (multipart/form-data), with the options as JSON in the field inputparam.</summary>
+    async Task<JToken> Upload(string path, string fileName, byte[] file, object inputparam = null)
+    {
+      var form = new MultipartFormDataContent();
+      form.Add(new ByteArrayContent(file), "file", fileName);
+      if (inputparam != null)
+        form.Add(new StringContent(JToken.FromObject(inputparam).ToString(Newtonsoft.Json.Formatting.None)), "inputparam");
+      var response = await Admin.PostAsync(path, form);
+      return JToken.Parse(await response.Content.ReadAsStringAsync());
+    }
+
+    Task<JToken> Upload(string path, string fileName, string text, object inputparam = null) => Upload(path, fileName, Encoding.UTF8.GetBytes(text), inputparam);
+
+    /// <summary>One line of a LightSpeed product export (semicolon CSV, header LightSpeedHeader).</summary>
+    static string Ls(string title, string ean, string price, string stock, string category, string image = null, string sku = "",
+      string brand = "", string variantEn = "Default", string variantFr = "Default", string subCategory = "", bool track = true)
+    {
+      return string.Join(";", Digits(6), "!ID:" + Digits(6), "Y", brand, title, title + " (en)", variantEn, variantFr, price, "1.00",
+        track ? "Y" : "N", stock, ean, sku, category, category + " (en)", subCategory, subCategory == "" ? "" : subCategory + " (en)", image ?? "");
+    }
+
+    static string LsFile(params string[] lines) => LightSpeedHeader + "\n" + string.Join("\n", lines) + "\n";
+
+    /// <summary>The products shown in a category of the first level (admin/api/category/list/, then Api/Products?cat=).</summary>
+    async Task<(int idCategory, JArray products)> ProductsOfCategory(string title, string database = "Oblelor")
+    {
+      var category = (await Get("admin/api/category/list/?database=" + database)).Last(c => (string)c["Title"] == title);
+      return ((int)category["Id"], (JArray)await Get($"Api/Products?Nb=100&cat={(int)category["Id"]}"));
+    }
+
+    static int Count(JToken stats, string type, string count) => (int?)stats["Objs"]?[type]?[count] ?? 0;
+    static int Count(JToken summary, string element) => (int?)summary[element]?["NbCreated"] ?? 0;
+    static int Updated(JToken summary, string element) => (int?)summary[element]?["NbUpdated"] ?? 0;
+
+    /// <summary>Product.FindAll keeps its list 20 seconds: a tool that goes through every product sees new ones once it has
+    /// expired. Calls the tool until <paramref name="done"/> holds for its answer.</summary>
+    static async Task<T> Until<T>(Func<Task<T>> call, Func<T, bool> done)
+    {
+      var watch = Stopwatch.StartNew();
+      while (true)
+      {
+        var answer = await call();
+        if (done(answer) || watch.Elapsed > TimeSpan.FromSeconds(45)) return answer;
+        await Task.Delay(1000);
+      }
+    }
+
+    /// <summary>Runs C# with Mono's csharp on the program's classes and its database, as tools/create-employee.sh does.</summary>
+    string RunOnProgramClasses(string code)
+    {
+      var app = Path.Combine(shop.Program.RunDir, "app");
+      var connection = Regex.Match(File.ReadAllText(Path.Combine(app, "Web.config")), "connectionString=\"([^\"]*)\"").Groups[1].Value;
+      var script = Path.Combine(Path.GetTempPath(), Unique("import-") + ".cs");
+      File.WriteAllText(script, $"var connection = @\"{connection}\";\nvar db = new Oblelor.Database.SqlServer.SqlServerDatabase(connection);\n" +
+                                "Oblelor.GlobalDb.Default = db;\nWebSite.Sql.SqlConnectionString = connection;\n" + code);
+      try
+      {
+        var info = new ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"") {
+          WorkingDirectory = Path.Combine(app, "bin"), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+        };
+        using (var process = Process.Start(info))
+        {
+          var stderr = process.StandardError.ReadToEndAsync();
+          var output = process.StandardOutput.ReadToEnd() + stderr.Result;
+          process.WaitForExit();
+          return output;
+        }
+      }
+      finally { File.Delete(script); }
+    }
+
+    // ---------------------------------------------------------------- LightSpeed
+
+    [Fact]
+    public async Task LightSpeedImportCreatesTheProductsTheirCategoriesBrandVariantsAndStockThenUpdatesThem()
+    {
+      var category = Unique("Chandails");
+      var (size, small, large) = (Unique("Size"), Unique("S"), Unique("L"));
+      var (barcode1, barcode2) = (Digits(12), Digits(13));
+      var line1 = Ls("Chandail rouge", barcode1, "19.99", "5", category, Picture, "", Unique("Marque"), $"{size}:{small}", $"Taille:{small}", "Laine");
+      var brand = line1.Split(';')[3];
+      var line2 = Ls("Chandail rouge", barcode2, "21.99", "3", category, Picture, "", brand, $"{size}:{large}", $"Taille:{large}", "Laine");
+
+      var first = await Upload(LightSpeedPath, "produits.csv", LsFile(line1, line2));
+      Assert.True(Count(first, "Products") == 2, first.ToString());
+      Assert.Equal(2, Count(first, "Categories")); // the category and its sub-category
+      Assert.Equal(1, Count(first, "Brands"));
+      Assert.Equal(1, Count(first, "Variants"));
+      Assert.Equal(1, Count(first, "Images"));
+      Assert.Equal(2, Count(first, "Inventory"));
+      var (_, products) = await ProductsOfCategory(category);
+      Assert.Equal(new[] { 19.99m, 21.99m }, products.Select(p => (decimal)p["Price"]).OrderBy(p => p));
+      Assert.All(products, p => Assert.Equal(brand, (string)p["Brand"]));
+      Assert.All(products, p => Assert.Equal("Laine", (string)p["Category"]));
+
+      // the same file again, with a new price on one line and a new stock level on the other: the products are found by barcode
+      var again = await Upload(LightSpeedPath, "produits.csv", LsFile(line1.Replace(";19.99;", ";17.50;"), line2.Replace(";3;", ";7;")));
+      Assert.True(Count(again, "Products") == 0 && Updated(again, "Products") == 1, again.ToString());
+      Assert.Equal(0, Count(again, "Categories") + Count(again, "Brands") + Count(again, "Variants"));
+      Assert.Equal(1, Updated(again, "Inventory"));
+      (_, products) = await ProductsOfCategory(category);
+      Assert.Equal(new[] { 17.50m, 21.99m }, products.Select(p => (decimal)p["Price"]).OrderBy(p => p));
+    }
+
+    [Fact]
+    public async Task LightSpeedFileWithoutItsHeaderLineIsRefusedByTheCsvReader()
+    {
+      var answer = await Upload(LightSpeedPath, "vide.csv", "");
+      Assert.False((bool)answer["Success"]);
+      Assert.StartsWith("No header record was found", (string)answer["Message"]);
+    }
+
+    // ---------------------------------------------------------------- SMS price list
+
+    [Fact]
+    public async Task SmsPriceListPreviewsThenCreatesAndUpdatesProductsByBarcode()
+    {
+      // a product already on the web site (with its picture), whose price the list changes
+      var category = Unique("Fruits");
+      var known = Digits(12);
+      await Upload(LightSpeedPath, "produits.csv", LsFile(Ls("Pommes", known, "3.00", "10", category, Picture)));
+      var department = Unique("Sous-departement");
+      var list = string.Join("\n",
+        "Rapport SMS;;;;;;;;;;;;;;",
+        "Liste des produits en prix magasin;;;;;;;;;;;;;;",
+        "Date effective : ;;2026-12-01;;;;;;;;;;;;",
+        "UPC;;Description;;;;;;;;;;;;Prix",
+        $"Sous-Dept :;;{department};;;;;;;;;;;;",
+        $"{known};;Pommes Gala;;;;;;;;;;;;3,49",
+        $"{Digits(12)};;Poires Bosc;;;;;;;;;;;;4,29",
+        $"{Digits(12)};;Pain blanc;;;;;;;;;;;;abc",
+        "CODE-12!;;Sans code;;;;;;;;;;;;1,00") + "\n";
+
+      var preview = await Upload(SmsPath, "prix.csv", list, new { IsPreview = true });
+      Assert.True(Count(preview, "Product", "NbCreated") == 1 && Count(preview, "Product", "NbUpdated") == 1, preview.ToString());
+      Assert.Equal(3.00m, (decimal)(await ProductsOfCategory(category)).products.Single()["Price"]);
+
+      var import = await Upload(SmsPath, "prix.csv", list);
+      Assert.True(Count(import, "Product", "NbCreated") == 1 && Count(import, "Product", "NbUpdated") == 1, import.ToString());
+      Assert.Equal(new[] { "Prix invalide", "Code à barres invalide" }, import["Objs"]["Product"]["Errors"].Select(e => (string)e["Error"]));
+      var product = (await ProductsOfCategory(category)).products.Single();
+      Assert.Equal(3.49m, (decimal)product["Price"]);
+      Assert.Equal("Pommes Gala", (string)product["Title"]);
+    }
+
+    [Fact]
+    public async Task SmsPriceListWithoutItsTitleLineImportsNothing()
+    {
+      var answer = await Upload(SmsPath, "prix.csv", $"UPC;;Description;;;;;;;;;;;;Prix\n{Digits(12)};;Poires;;;;;;;;;;;;4,29\n");
+      Assert.Empty((JObject)answer["Objs"]);
+    }
+
+    // ---------------------------------------------------------------- Selletro
+
+    [Fact]
+    public async Task SelletroCustomersAreCreatedThenFoundByPhoneForTheirCreditBalance()
+    {
+      var (phone1, phone2) = ("514" + Digits(7), "438" + Digits(7));
+      var email = Unique("selletro") + "@example.test";
+      var customers = $"Liste des clients\n2026-12-01 123 {phone1} Jean Tremblay\n      Courriel : {email}\n" +
+                      $"2026-12-02 {phone2} Marie Roy\n      Courriel :\n";
+      var created = await Upload("admin/api/import/selletro/customer", "clients.txt", customers);
+      Assert.True(Count(created, "Client", "NbCreated") == 2, created.ToString());
+      var again = await Upload("admin/api/import/selletro/customer", "clients.txt", customers);
+      Assert.True(Count(again, "Client", "NbCreated") == 0 && Count(again, "Client", "NbUpdated") == 2, again.ToString());
+
+      // the balances: each customer found by phone; a new balance adds a credit entry, the same balance none
+      string Balances(string first, string second) =>
+        $"2026-12-01 123 {phone1} Jean Tremblay\n   T1:     T2: FE:    Limite: 0,00 Solde: {first}\n" +
+        $"2026-12-02 {phone2} Marie Roy\n   Limite: 0,00 Solde: {second}\n";
+      var credit = await Upload("admin/api/import/selletro/customer-credit", "soldes.txt", Balances("40,50", "12,00"));
+      Assert.True(Count(credit, "Client", "NbUpdated") == 2 && Count(credit, "Client", "NbCreated") == 0, credit.ToString());
+      Assert.Equal(2, Count(credit, "CreditAccount", "NbCreated"));
+      credit = await Upload("admin/api/import/selletro/customer-credit", "soldes.txt", Balances("40,50", "20,00"));
+      Assert.True(Count(credit, "CreditAccount", "NbSkipped") == 1 && Count(credit, "CreditAccount", "NbUpdated") == 1, credit.ToString());
+    }
+
+    [Theory]
+    [InlineData("admin/api/import/selletro/customer", "2026-12-01 123 5145550000 Jean Tremblay\n   Téléphone seulement\n", "Email not found")]
+    [InlineData("admin/api/import/selletro/customer", "Clients\n2026-12-01 123 5145550000 Jean Tremblay\n", "Expecting lines in pairs")]
+    [InlineData("admin/api/import/selletro/customer-credit", "2026-12-01 123 5145550000 Jean Tremblay\n   Limite: 0,00\n", "Credit not found")]
+    public async Task SelletroFileOutOfItsLinePairsIsRefused(string path, string file, string error)
+    {
+      var answer = await Upload(path, "selletro.txt", file);
+      Assert.False((bool)answer["Success"]);
+      Assert.Equal(error, (string)answer["Message"]);
+    }
+
+    // ---------------------------------------------------------------- Inventory recount
+
+    [Fact]
+    public async Task InventoryRecountFileAddsTheCountedQuantitiesOfTheBarcodesItKnows()
+    {
+      var category = Unique("Recompte");
+      var barcode = Digits(12);
+      var line = Ls("Bol", barcode, "5.00", "4", category, Picture);
+      await Upload(LightSpeedPath, "produits.csv", LsFile(line));
+
+      async Task<int> Recount(string file) =>
+        int.Parse(await (await Admin.PostAsync($"admin/api/inventory-recount/upload?idStore={shop.IdStore}", new StringContent(file))).Content.ReadAsStringAsync());
+      var matched = await Until(() => Recount($"{barcode};2\n{Digits(12)};3\nligne sans point-virgule\n"), n => n > 0);
+      Assert.Equal(1, matched);
+
+      // the stock is now 6: the same LightSpeed line at 6 changes nothing, at 4 it would
+      var again = await Upload(LightSpeedPath, "produits.csv", LsFile(line.Replace(";4;", ";6;")));
+      Assert.True(again["Inventory"] == null, again.ToString());
+    }
+
+    [Fact]
+    public async Task InventoryRecountNeedsItsStore()
+    {
+      var response = await Admin.PostAsync("admin/api/inventory-recount/upload", new StringContent("123456789012;1\n"));
+      Assert.Equal("idStore not specify", (string)JToken.Parse(await response.Content.ReadAsStringAsync())["Message"]);
+    }
+  }
+}
