@@ -286,6 +286,220 @@ namespace Tests
       Assert.True(again["Inventory"] == null, again.ToString());
     }
 
+    // ---------------------------------------------------------------- Product tools
+
+    /// <summary>The products the tools work on, imported once (LightSpeed, with stock unless said otherwise, in one category)
+    /// and one with a minimum quantity saved through the program's classes.</summary>
+    class Tools
+    {
+      public string Category, Pad11, Pad12, Code11, FiveZero, FiveZeroTitle, QtyMinCode;
+      public JToken Pad11Answer;
+      public int IdGone, IdKept, IdBroken, BrokenImage;
+      public byte[] BrokenImageBytes;
+    }
+
+    static Tools _tools;
+    static readonly SemaphoreSlim ToolsLock = new SemaphoreSlim(1, 1);
+
+    async Task<Tools> TheTools()
+    {
+      await ToolsLock.WaitAsync();
+      try
+      {
+        if (_tools != null) return _tools;
+        var tools = new Tools { Category = Unique("Outils"), Pad11 = Digits(10), Pad12 = Digits(11), Code11 = Digits(11),
+          FiveZero = Digits(8) + "00000", FiveZeroTitle = Unique("Bananes au poids "), QtyMinCode = Unique("SEUIL") };
+        // a picture that does not decode (for the img-invalid patch), which a product takes from its address
+        tools.BrokenImageBytes = Encoding.ASCII.GetBytes(Convert.ToBase64String(Guid.NewGuid().ToByteArray()) + new string('x', 200));
+        tools.BrokenImage = (int)(await Upload("admin/api/image/upload?type=Product", "casse.jpg", tools.BrokenImageBytes))["IdImage"];
+        var output = RunOnProgramClasses(
+          $"var product = new Pos.Shared.Product {{ Code = \"{tools.QtyMinCode}\", TitleFr = \"Seuil\", Type = Pos.Shared.ProductType.InventoryProduct, Price = 2m }};\n" +
+          $"var inventory = product.GetInventoryForStore({shop.IdStore});\ninventory.Qty = 1;\ninventory.QtyMin = 3;\nproduct.Save();\n" +
+          "Console.WriteLine(\"product=\" + product.Id);\n");
+        Assert.True(Regex.IsMatch(output, @"product=[1-9]"), output);
+        var summary = await Upload(LightSpeedPath, "outils.csv", LsFile(
+          Ls("Onze", tools.Pad11, "1.00", "2", tools.Category, Picture),
+          Ls("Douze", tools.Pad12, "1.00", "2", tools.Category, Picture),
+          Ls("Code", "", "1.00", "2", tools.Category, Picture, sku: tools.Code11),
+          Ls(tools.FiveZeroTitle, tools.FiveZero, "1.00", "2", tools.Category, Picture),
+          Ls("Sans stock", Digits(12), "1.00", "0", tools.Category, Picture, track: false),
+          Ls("En stock", Digits(12), "1.00", "2", tools.Category, Picture),
+          Ls("Vase", Digits(12), "1.00", "2", tools.Category, $"http://127.0.0.1:{shop.Program.Port}/i/{tools.BrokenImage}.jpg")));
+        Assert.True(Count(summary, "Products") == 7, summary.ToString());
+        var products = (await ProductsOfCategory(tools.Category)).products;
+        tools.IdGone = (int)products.Single(p => (string)p["Title"] == "Sans stock")["Id"];
+        tools.IdKept = (int)products.Single(p => (string)p["Title"] == "En stock")["Id"];
+        tools.IdBroken = (int)products.Single(p => (string)p["Title"] == "Vase")["Id"];
+        // Product.FindAll keeps its list 20 seconds: the tools see these products once barcode11 pads the 10-digit one
+        tools.Pad11Answer = await Until(() => Get("api/pad/barcode11"), answer => answer.Values<string>().Contains("0" + tools.Pad11));
+        return _tools = tools;
+      }
+      finally { ToolsLock.Release(); }
+    }
+
+    [Fact]
+    public async Task PadBarcode11AddsTheLeadingZeroToTenDigitBarcodesOnce()
+    {
+      var tools = await TheTools();
+      Assert.Contains("0" + tools.Pad11, tools.Pad11Answer.Values<string>());
+      Assert.DoesNotContain("0" + tools.Pad12, tools.Pad11Answer.Values<string>());
+      var product = (await ProductsOfCategory(tools.Category)).products.Single(p => (string)p["Title"] == "Onze");
+      Assert.Equal("0" + tools.Pad11, (string)product["Code"]); // the longest barcode is the main one
+      Assert.DoesNotContain("0" + tools.Pad11, (await Get("api/pad/barcode11")).Values<string>());
+    }
+
+    [Fact]
+    public async Task PadBarcode12MovesANumericCodeToTheBarcodesAndPadsElevenDigitOnes()
+    {
+      var tools = await TheTools();
+      var padded = (await Get("api/pad/barcode12")).Values<string>().ToList();
+      Assert.Contains("0" + tools.Pad12, padded);
+      Assert.Contains("0" + tools.Code11, padded);
+      var code = (await ProductsOfCategory(tools.Category)).products.Single(p => (string)p["Title"] == "Code");
+      Assert.Equal("0" + tools.Code11, (string)code["Code"]);
+    }
+
+    [Fact]
+    public async Task FiveZeroBarcodesBecomeVariablePriceBarcodes()
+    {
+      var tools = await TheTools();
+      var changed = await Get("admin/api/product/barcode/5zero-to-variable-price");
+      var product = changed.Single(p => (string)p["Title"] == tools.FiveZeroTitle);
+      var shown = (await Get("Api/Products?ids=" + (int)product["IdProduct"])).Single();
+      Assert.Equal(tools.FiveZero.Substring(0, 8) + "*", (string)shown["Code"]);
+      Assert.DoesNotContain((await Get("admin/api/product/barcode/5zero-to-variable-price")), p => (string)p["Title"] == tools.FiveZeroTitle);
+    }
+
+    [Fact]
+    public async Task RemoveQtyMinClearsTheMinimumQuantities()
+    {
+      await TheTools();
+      Assert.Equal(1, (int)await Get("admin/api/product/remove-qty-min"));
+      Assert.Equal(0, (int)await Get("admin/api/product/remove-qty-min"));
+    }
+
+    [Fact]
+    public async Task DeleteProductNoInventoryDeletesOnlyTheProductsWithoutStock()
+    {
+      var tools = await TheTools();
+      var answer = (string)await Get("admin/api/delete-product-no-inventory");
+      Assert.True(int.Parse(Regex.Match(answer, @"^Produits effacé: (\d+)$").Groups[1].Value) >= 1, answer);
+      Assert.Empty(await Get("Api/Products?ids=" + tools.IdGone));
+      Assert.Single(await Get("Api/Products?ids=" + tools.IdKept));
+    }
+
+    // ---------------------------------------------------------------- Category copy from another database
+
+    [Fact]
+    public async Task CategoryCopyBringsTheProductsOfACategoryFromAnotherDatabaseOnce()
+    {
+      var category = Unique("Copie");
+      await Upload(LightSpeedPath, "produits.csv", LsFile(Ls("Tasse", Digits(12), "9.00", "1", category, Picture),
+                                                          Ls("Soucoupe", Digits(12), "4.00", "1", category, Picture)));
+      // the second database: a copy of this one (WebSite.Sql.CloneDb: backup and restore), with its folder in the admin
+      // database OblelorAdmin (companies), which the copy reads to find the pictures
+      var clone = Unique("Magasin");
+      var schema = Path.Combine(shop.Program.RunDir, "app", "App_Data", "schema-admin.sql");
+      var output = RunOnProgramClasses(
+        $"WebSite.Sql.CloneDb(\"Oblelor\", \"{clone}\");\n" +
+        $"if (!WebSite.Sql.IsDatabaseExist(\"OblelorAdmin\")) {{ WebSite.Sql.CreateDatabase(\"OblelorAdmin\"); WebSite.Sql.ExecuteFile(@\"{schema}\", \"OblelorAdmin\"); }}\n" +
+        "using (var cn = WebSite.Sql.GetConnection(\"OblelorAdmin\")) {\n" +
+        "  var cmd = new System.Data.SqlClient.SqlCommand(\"insert into companies ([database], folder) values (@database, @folder)\", cn);\n" +
+        $"  cmd.Parameters.AddWithValue(\"@database\", \"{clone}\");\n" +
+        $"  cmd.Parameters.AddWithValue(\"@folder\", @\"{Path.Combine(shop.Program.RunDir, "app")}\");\n" +
+        "  cmd.ExecuteNonQuery();\n}\nConsole.WriteLine(\"cloned\");\n");
+      Assert.True(output.Contains("cloned"), output);
+      Assert.Contains(clone, (await Get("admin/api/database/list")).Values<string>());
+
+      var (idSource, _) = await ProductsOfCategory(category, clone);
+      var copy = await Get($"admin/api/category/copy?database={clone}&idCat={idSource}");
+      Assert.True((int?)copy["Item1"] == 2, copy.ToString());
+      var (idCopy, copied) = await ProductsOfCategory(category);
+      Assert.NotEqual(idSource, idCopy);
+      Assert.Equal(new[] { "Soucoupe 4", "Tasse 9" }, copied.Select(p => $"{p["Title"]} {(decimal)p["Price"]:0}").OrderBy(t => t));
+      Assert.All(copied, p => Assert.StartsWith("/i/", (string)p["UrlImage"]));
+      copy = await Get($"admin/api/category/copy?database={clone}&idCat={idSource}");
+      Assert.True(copy.Type == JTokenType.Object && copy["Item1"] == null, copy.ToString()); // 0, left out as a default value
+    }
+
+    [Fact]
+    public async Task CategoryListOfADatabaseStartsWithAllCategories()
+    {
+      var category = Unique("Liste");
+      await Upload(LightSpeedPath, "produits.csv", LsFile(Ls("Crayon", Digits(12), "1.00", "1", category, null, subCategory: "Bois")));
+      var list = await Get("admin/api/category/list/?database=Oblelor");
+      Assert.Equal("Tout les catégories", (string)list.First()["Title"]);
+      Assert.Contains(list, c => (string)c["Title"] == category);
+      Assert.DoesNotContain(list, c => (string)c["Title"] == "Bois"); // the first level only
+    }
+
+    // ---------------------------------------------------------------- Images
+
+    /// <summary>A small picture of one random colour, so that each is a new image (the uploads keep one per MD5).</summary>
+    static byte[] Colour(ImageFormat format)
+    {
+      using (var bitmap = new Bitmap(40, 30))
+      using (var stream = new MemoryStream())
+      {
+        Color color;
+        lock (Rnd) color = Color.FromArgb(Rnd.Next(256), Rnd.Next(256), Rnd.Next(256));
+        using (var g = Graphics.FromImage(bitmap)) g.Clear(color);
+        bitmap.Save(stream, format);
+        return stream.ToArray();
+      }
+    }
+
+    [Fact]
+    public async Task AdminImageUploadStoresThePictureOncePerContent()
+    {
+      var png = Colour(ImageFormat.Png);
+      var answer = await Upload("admin/api/image/upload?type=Product", "photo.png", png);
+      var id = (int)answer["IdImage"];
+      Assert.Equal($"/i/{id}.jpg", (string)answer["UrlImage"]);
+      Assert.Equal(png, await Admin.GetByteArrayAsync($"i/{id}.jpg"));
+      Assert.Equal(id, (int)(await Upload("admin/api/image/upload", "copie.png", png))["IdImage"]);
+    }
+
+    [Fact]
+    public async Task TrumbowygImageUploadAnswersTheEditorsFields()
+    {
+      var png = Colour(ImageFormat.Png);
+      var answer = await Upload("api/image/upload/Trumbowyg", "photo.png", png);
+      Assert.True((bool)answer["success"]);
+      Assert.Matches(@"^/i/\d+\.jpg$", (string)answer["file"]);
+      Assert.Equal(png, await Admin.GetByteArrayAsync(((string)answer["file"]).TrimStart('/')));
+    }
+
+    [Fact]
+    public async Task GifPatchListsTheGifImagesAndRewritesThemAsJpegOrPng()
+    {
+      var id = (int)(await Upload("admin/api/image/upload?type=Product", "anime.gif", Colour(ImageFormat.Gif)))["IdImage"];
+      Assert.Contains(id, (await Post("admin/api/patch/img-gif", new { ConvertToJpg = false })).Values<int>());
+      Assert.Equal("GIF", Encoding.ASCII.GetString(await Admin.GetByteArrayAsync($"i/{id}.jpg"), 0, 3));
+
+      Assert.Contains(id, (await Post("admin/api/patch/img-gif", new { ConvertToJpg = true })).Values<int>());
+      // Images.CompressToJpg keeps the smaller of JPEG and PNG (PNG for a picture of one colour)
+      using (var bitmap = new Bitmap(new MemoryStream(await Admin.GetByteArrayAsync($"i/{id}.jpg"))))
+      {
+        Assert.Contains(bitmap.RawFormat.Guid, new[] { ImageFormat.Jpeg.Guid, ImageFormat.Png.Guid });
+        Assert.Equal(new Size(40, 30), bitmap.Size);
+      }
+      Assert.DoesNotContain(id, (await Post("admin/api/patch/img-gif", new { ConvertToJpg = false })).Values<int>());
+    }
+
+    [Fact]
+    public async Task InvalidImagePatchListsThenDeletesTheImagesThatDoNotDecodeAndFreesTheirProducts()
+    {
+      var tools = await TheTools();
+      Assert.Contains($"-{tools.BrokenImage}.jpg", (string)(await Get("Api/Products?ids=" + tools.IdBroken)).Single()["UrlImage"]);
+
+      Assert.Contains(tools.BrokenImage, (await Post("admin/api/patch/img-invalid", new { PerformDelete = false })).Values<int>());
+      Assert.Equal(tools.BrokenImageBytes, await Admin.GetByteArrayAsync($"i/{tools.BrokenImage}.jpg"));
+      Assert.Contains(tools.BrokenImage, (await Post("admin/api/patch/img-invalid", new { PerformDelete = true })).Values<int>());
+      Assert.DoesNotContain(tools.BrokenImage, (await Post("admin/api/patch/img-invalid", new { PerformDelete = false })).Values<int>());
+      Assert.Equal("/images/pos/photoNA.png", (string)(await Get("Api/Products?ids=" + tools.IdBroken)).Single()["UrlImage"]);
+    }
+
     [Fact]
     public async Task InventoryRecountNeedsItsStore()
     {
