@@ -73,6 +73,17 @@ namespace WebSite
     }
 
     /// <summary>
+    /// The language of the request, read by the routes (RoutingOblelor picks /fr/ or /en/ pages and links with it): the
+    /// one of the address (/fr/..., /en/...), else the site's default language.
+    /// </summary>
+    protected void Application_BeginRequest(object sender, EventArgs e)
+    {
+      var segments = Request.Url.Segments;
+      var lang = segments.Length > 1 ? segments[1].TrimEnd('/') : null;
+      Culture.Lang = Pos.Shared.Translation.IsLangSupport(lang) ? lang : Pos.Shared.Settings.Current.LangDefault;
+    }
+
+    /// <summary>
     /// A login to a missing database fails, so the database is looked for and made through master; a new database gets
     /// the first settings of Web.config (appSettings "Setting.&lt;key&gt;": the site's address, the websocket port).
     /// </summary>
