@@ -36,14 +36,14 @@ namespace Oblelor.Models
         public int NbStickersPerPrint => (RepeatHorizontal ? 2 : 1) * (RepeatVertical ? 2 : 1);
 
         /// <summary>
-        /// Width of the print: the sticker, its margin from the left and its repetition.
+        /// Width of the print: the sticker and its repetition (the elements are placed relative to the bound).
         /// </summary>
         public int Width
         {
             get
             {
                 if (Bound == null) return 0;
-                var width = Bound.X + Bound.Width;
+                var width = Bound.Width;
                 if (RepeatHorizontal) width += (int)RepeatHorizontalMargin + Bound.Width;
                 return width;
             }
@@ -54,7 +54,7 @@ namespace Oblelor.Models
             get
             {
                 if (Bound == null) return 0;
-                var height = Bound.Y + Bound.Height;
+                var height = Bound.Height;
                 if (RepeatVertical) height += (int)RepeatVerticalMargin + Bound.Height;
                 return height;
             }
