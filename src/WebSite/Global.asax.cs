@@ -61,6 +61,7 @@ namespace WebSite
       new SendMessageScheduled(db.Scheduler);
       new AbandonCartEmail(db.Scheduler);
       Pos.Shared.Tax.AutoCreateTaxes();
+      Pos.Shared.Promotion.AutoCreateLiquidationPromotion();
       db.Scheduler.Start();
     }
 
