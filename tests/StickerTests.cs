@@ -23,11 +23,12 @@ namespace Tests
     readonly ProgramFixture program;
     public StickerTests(ProgramFixture program) { this.program = program; }
 
-    /// <summary>The products every test draws: a plain one with a barcode at 12,99 $, and 500 g of nuts at 5 $ of the
-    /// exempt tax with a long text field; made once per run through the program's classes.</summary>
+    /// <summary>The products every test draws: a plain one with a barcode at 12,99 $, one at 12,99 $ sold off at 9,99 $,
+    /// and 500 g of nuts at 5 $ of the zero-rated tax with a long text field; made once per run through the program's
+    /// classes.</summary>
     class Products
     {
-      public string Coffee, CoffeeBarcode, Nuts, NutsBarcode;
+      public string Coffee, CoffeeBarcode, Tea, Nuts, NutsBarcode;
     }
 
     static Products _products;
@@ -45,11 +46,12 @@ namespace Tests
       try
       {
         if (_products != null) return _products;
-        var products = new Products { Coffee = Unique("CAFE"), CoffeeBarcode = UniqueDigits(), Nuts = Unique("NOIX"), NutsBarcode = UniqueDigits() };
+        var products = new Products { Coffee = Unique("CAFE"), CoffeeBarcode = UniqueDigits(), Tea = Unique("THE"), Nuts = Unique("NOIX"), NutsBarcode = UniqueDigits() };
         var output = RunOnProgramClasses(
           $"var coffee = new Pos.Shared.Product {{ Code = \"{products.Coffee}\", TitleFr = \"Café moulu\", TitleEn = \"Ground coffee\", Type = Pos.Shared.ProductType.NonInventoryProduct, Price = 12.99m }};\n" +
           $"coffee.BarcodeAdd(\"{products.CoffeeBarcode}\");\ncoffee.Save();\n" +
-          $"var nuts = new Pos.Shared.Product {{ Code = \"{products.Nuts}\", TitleFr = \"Noix\", Type = Pos.Shared.ProductType.NonInventoryProduct, Price = 5m, Volume = 500m, Unit = Pos.Shared.BulkUnit.G, TaxCode = 'E', TextField2Fr = \"{LongText}\" }};\n" +
+          $"new Pos.Shared.Product {{ Code = \"{products.Tea}\", TitleFr = \"Thé\", Type = Pos.Shared.ProductType.NonInventoryProduct, Price = 12.99m, PriceLiquidation = 9.99m }}.Save();\n" +
+          $"var nuts = new Pos.Shared.Product {{ Code = \"{products.Nuts}\", TitleFr = \"Noix\", Type = Pos.Shared.ProductType.NonInventoryProduct, Price = 5m, Volume = 500m, Unit = Pos.Shared.BulkUnit.G, TaxCode = 'Z', TextField2Fr = \"{LongText}\" }};\n" +
           $"nuts.BarcodeAdd(\"{products.NutsBarcode}\");\nnuts.Save();\n" +
           "Console.WriteLine(\"saved \" + coffee.Id + \" \" + nuts.Id);\n");
         Assert.True(Regex.IsMatch(output, @"saved [1-9]\d* [1-9]\d*"), output);
@@ -106,7 +108,7 @@ namespace Tests
 
     /// <summary>The text as StickerRender draws a text element: default font Helvetica, its quality settings; top left or
     /// centred.</summary>
-    static Bitmap Drawn(Size size, params (string text, float fontSize, bool bold, RectangleF bound, bool centre)[] texts)
+    static Bitmap Drawn(Size size, params (string text, float fontSize, FontStyle style, RectangleF bound, bool centre)[] texts)
     {
       var bitmap = new Bitmap(size.Width, size.Height);
       using (var g = Graphics.FromImage(bitmap))
@@ -117,7 +119,7 @@ namespace Tests
         g.PixelOffsetMode = PixelOffsetMode.HighQuality;
         g.CompositingQuality = CompositingQuality.HighQuality;
         foreach (var t in texts)
-          g.DrawString(t.text, new Font("Helvetica", t.fontSize, t.bold ? FontStyle.Bold : FontStyle.Regular), Brushes.Black, t.bound,
+          g.DrawString(t.text, new Font("Helvetica", t.fontSize, t.style), Brushes.Black, t.bound,
             t.centre ? new StringFormat { Alignment = StringAlignment.Center } : null);
       }
       return bitmap;
@@ -175,7 +177,7 @@ namespace Tests
       var id = await SaveSticker(Label(Unique("Tablette")));
 
       using (var png = await Render(id, products.Coffee))
-      using (var expected = Drawn(png.Size, ("Café moulu", 14, true, NameBound, true), ("12,99 $", 20, true, PriceBound, true)))
+      using (var expected = Drawn(png.Size, ("Café moulu", 14, FontStyle.Bold, NameBound, true), ("12,99 $", 20, FontStyle.Bold, PriceBound, true)))
       {
         Assert.Equal(new Size(300, 150), png.Size);
         Assert.Equal(products.CoffeeBarcode, DecodeCode128(png, new Rectangle(0, 0, 300, 150)));
@@ -223,7 +225,7 @@ namespace Tests
         Assert.Equal(new Size(420, 210), png.Size);
         foreach (var corner in new[] { new Point(0, 0), new Point(220, 0), new Point(0, 110), new Point(220, 110) })
         {
-          using (var expected = Drawn(png.Size, ("12,99 $", 16, false, new RectangleF(corner.X, corner.Y, 200, 30), false)))
+          using (var expected = Drawn(png.Size, ("12,99 $", 16, FontStyle.Regular, new RectangleF(corner.X, corner.Y, 200, 30), false)))
             Assert.Equal(0, Differences(png, expected, new Rectangle(corner.X, corner.Y, 200, 30)));
           Assert.Equal(products.CoffeeBarcode, DecodeCode128(png, new Rectangle(corner.X, corner.Y + 30, 200, 70)));
         }
@@ -236,15 +238,41 @@ namespace Tests
       var products = await TheProducts();
       var id = await SaveSticker(new {
         Name = Unique("Taxe"), Bound = new { X = 0, Y = 0, Width = 200, Height = 40 },
-        Elements = new[] { Element("FixedText", 0, 0, 200, 40, 12, new { Content = "Exempt", Condition = "SpecificTax", ConditionTaxCode = "E" }) }
+        Elements = new[] { Element("FixedText", 0, 0, 200, 40, 12, new { Content = "Exempt", Condition = "SpecificTax", ConditionTaxCode = "Z" }) }
       });
       var region = new Rectangle(0, 0, 200, 40);
 
       using (var exempt = await Render(id, products.Nuts))
-      using (var expected = Drawn(exempt.Size, ("Exempt", 12, false, region, false)))
+      using (var expected = Drawn(exempt.Size, ("Exempt", 12, FontStyle.Regular, region, false)))
         Assert.Equal(0, Differences(exempt, expected, region));
       using (var taxed = await Render(id, products.Coffee))
         Assert.Equal(0, Ink(taxed, region));
+    }
+
+    [Fact]
+    public async Task StickerOfAProductSoldOffStrikesItsPriceAndShowsTheLowerOne()
+    {
+      var products = await TheProducts();
+      // the price, the price of the day, a text shown on products on sale, the price with its rebate
+      var id = await SaveSticker(new {
+        Name = Unique("Rabais"), Bound = new { X = 0, Y = 0, Width = 240, Height = 100 },
+        Elements = new[] {
+          Element("Price", 0, 0, 240, 25, 12), Element("PriceInternet", 0, 25, 240, 25, 12),
+          Element("FixedText", 0, 50, 240, 25, 12, new { Content = "Liquidation", Condition = "InPromotion" }),
+          Element("Price", 0, 75, 240, 25, 12, new { DisplayRebate = true }),
+        }
+      });
+      var all = new Rectangle(0, 0, 240, 100);
+
+      using (var png = await Render(id, products.Tea))
+      using (var expected = Drawn(png.Size, ("12,99 $", 12, FontStyle.Strikeout, new RectangleF(0, 0, 240, 25), false),
+               ("9,99 $", 12, FontStyle.Regular, new RectangleF(0, 25, 240, 25), false), ("Liquidation", 12, FontStyle.Regular, new RectangleF(0, 50, 240, 25), false),
+               ("12,99 $", 12, FontStyle.Strikeout, new RectangleF(0, 75, 96, 25), false), ("9,99 $", 12, FontStyle.Regular, new RectangleF(96, 75, 144, 25), false)))
+        Assert.Equal(0, Differences(png, expected, all));
+      using (var png = await Render(id, products.Coffee))
+      using (var expected = Drawn(png.Size, ("12,99 $", 12, FontStyle.Regular, new RectangleF(0, 0, 240, 25), false),
+               ("12,99 $", 12, FontStyle.Regular, new RectangleF(0, 75, 240, 25), false)))
+        Assert.Equal(0, Differences(png, expected, all));
     }
 
     [Theory]
@@ -261,7 +289,7 @@ namespace Tests
       var region = new Rectangle(0, 0, 240, 30);
 
       using (var png = await Render(id, products.Nuts))
-      using (var expected = Drawn(png.Size, (text, 12, false, region, false)))
+      using (var expected = Drawn(png.Size, (text, 12, FontStyle.Regular, region, false)))
         Assert.Equal(0, Differences(png, expected, region));
       // a product without a volume has no price per unit to show
       if (unit != "None")
