@@ -38,7 +38,7 @@ namespace Tests
 
     static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
 
-    static string UniqueDigits() => (Math.Abs(Guid.NewGuid().GetHashCode()) % 1000000000L + 1000000000L).ToString() + "12";
+    static string UniqueDigits() => ((uint)Guid.NewGuid().GetHashCode() % 1000000000u + 1000000000u).ToString() + "12";
 
     async Task<Products> TheProducts()
     {
