@@ -321,7 +321,7 @@ namespace Pos.Shared
       var converter = System.ComponentModel.TypeDescriptor.GetConverter(typeof(T));
       foreach (var token in value.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries))
       {
-        var t = token.Trim();
+        var t = token.Trim().Trim('[', ']').Trim(); // also a JSON array, as Settings.SetInventoryMode saves it
         if (t.Length == 0) continue;
         try
         {
