@@ -69,8 +69,10 @@ namespace WebSite
         [DataMember(Order = 30)]
         public decimal Tax2;
         [DataMember(Order = 44)]
+        [ProtoBuf.ProtoMap(DisableMap = true)] // protobuf-net 2.4 cannot compile a map of structs
         public Dictionary<char, Taxes> TaxesPerCustomer;
         [DataMember(Order = 45)]
+        [ProtoBuf.ProtoMap(DisableMap = true)]
         public Dictionary<char, Taxes> TaxesPerProduct;
         [DataMember(Order = 6)]
         public Dictionary<int, decimal> SalesPerProduct;
