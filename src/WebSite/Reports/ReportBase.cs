@@ -41,7 +41,8 @@ namespace WebSite.Reports
 
         public string LocalFolder
         {
-            get { return HostingEnvironment.MapPath(Path); }
+            // Mono maps a path only during a request; a report made elsewhere (a websocket) goes under the application's folder.
+            get { return HostingEnvironment.MapPath(Path) ?? System.IO.Path.Combine(HttpRuntime.AppDomainAppPath, Path.TrimStart('/')); }
         }
 
         public string Url
