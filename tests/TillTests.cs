@@ -467,6 +467,12 @@ namespace Tests
         ws.Send(new { Type = "EndInventory", ResetZeroQuantity = false });
         Assert.NotNull(ws.NextJson(m => (string)m["Type"] == "InventoryMode" && !(bool)m["Enable"]));
       }
+      // and its recount report
+      var reports = Path.Combine(program.RunDir, "app", "reports", "inventory");
+      var deadline = DateTime.UtcNow.AddSeconds(20);
+      while (!(Directory.Exists(reports) && Directory.GetFiles(reports, (string)store["Name"] + " - *.xlsx").Any()) && DateTime.UtcNow < deadline)
+        Thread.Sleep(200);
+      Assert.Single(Directory.GetFiles(reports, (string)store["Name"] + " - *.xlsx"));
     }
 
     // ---- /rpc/ over HTTP ----
