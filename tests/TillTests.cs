@@ -246,6 +246,13 @@ namespace Tests
         Assert.NotNull(till.Request(ObjectType.UpdateTableRequest, new SyncRequest { RequestFrom = 2 }).Error);
         Assert.NotNull(till.Request(ObjectType.PosAuthentication, new Authentication { Password = Unique("wrong") }).Error);
         Assert.NotNull(till.Request(ObjectType.PosAuthentication, new Authentication { Password = password }).Error);
+        // a point-of-sale employee who was disabled
+        var disabledPassword = Unique("pin");
+        var idDisabled = await NewEmployee(Unique("former"), disabledPassword, Permission.PointOfSale);
+        var disable = await (await Admin()).PostAsync("admin/employe/enable",
+          new StringContent(JsonConvert.SerializeObject(new { IdEmployee = idDisabled, IsEnable = false }), Encoding.UTF8, "application/json"));
+        Assert.True(disable.IsSuccessStatusCode, await disable.Content.ReadAsStringAsync());
+        Assert.NotNull(till.Request(ObjectType.PosAuthentication, new Authentication { Password = disabledPassword }).Error);
         // not logged in: no broadcast reaches it
         await ImportProducts(Unique("Mitaine"));
         Assert.Null(till.WaitFor(u => u.IdRequest == 0, 2));
@@ -532,8 +539,9 @@ namespace Tests
       Assert.True((bool)(await Rpc("rpc/punch-out", Header(password, "TILL-B"), punchOut)).json);
       Assert.False((bool)(await Rpc("rpc/punch-out", Header(password, "TILL-B"), punchOut)).json);
 
-      // no employee: refused
+      // no employee, or a store that does not exist: refused
       Assert.Equal(HttpStatusCode.InternalServerError, (await Rpc("rpc/punch-in", Header(Unique("nobody"), "TILL-A"), "true")).status);
+      Assert.Equal("StoreInvalid", (string)(await Rpc("rpc/punch-in", Header(password, "TILL-A", idStore: 99999999), "true")).json["ErrorMessageCode"]);
     }
 
     [Fact]
@@ -566,6 +574,10 @@ namespace Tests
 
       (status, json) = await Rpc("rpc/GiftCardListing", Header(await EmployeeWith(Permission.PointOfSale)), "{}");
       Assert.Equal("PermissionDenied", (string)json["ErrorMessageCode"]);
+
+      // without a till's header, the employee logged in to the back office
+      var fromBackOffice = await (await Admin()).PostAsync("rpc/GiftCardListing", new StringContent("{}"));
+      Assert.Contains(number, await fromBackOffice.Content.ReadAsStringAsync());
     }
 
     [Fact]
