@@ -68,9 +68,9 @@ namespace WebSite
         public decimal Tax1;
         [DataMember(Order = 30)]
         public decimal Tax2;
-        [DataMember(Order = 44)]
+        [DataMember(Order = 44), ProtoBuf.ProtoMap(DisableMap = true)]
         public Dictionary<char, Taxes> TaxesPerCustomer;
-        [DataMember(Order = 45)]
+        [DataMember(Order = 45), ProtoBuf.ProtoMap(DisableMap = true)]
         public Dictionary<char, Taxes> TaxesPerProduct;
         [DataMember(Order = 6)]
         public Dictionary<int, decimal> SalesPerProduct;

@@ -210,7 +210,7 @@ namespace Pos.Shared
     /// <summary>
     /// The page that shows a transaction (isTransaction) or an order of the web shop (reservation), relative to the site.
     /// </summary>
-    public static string GetWebUrl(int id, bool isTransaction = false)
+    public static string GetWebUrl(int id, bool isTransaction = true)
     {
       if (isTransaction) return $"/transaction?id={id}";
       return $"/reservation?idOrder={id}"; // InternetOrder.QueryStringId

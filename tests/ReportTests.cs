@@ -1,0 +1,382 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using ClosedXML.Excel;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+  /// <summary>
+  /// The data the reports read, made once through the program: two stores (admin/api/store/add, store/save), a product
+  /// picture (admin/api/image/upload), products, customers, a cashier count and a reservation saved by the program's
+  /// classes in another process (as tools/create-employee.sh does; no handler creates them), the customers' newsletter
+  /// subscription (api/newsletter), a wishlist (api/login, api/wishlist-add), and the restocks, adjustment and sales as
+  /// the tills leave them: Transaction JSON files dropped in App_Data/Transactions/drop (ModuleTransactionDrop).
+  /// </summary>
+  public sealed class ReportData
+  {
+    public readonly ProgramFixture Program;
+    public readonly HttpClient Admin;
+    public readonly string U = Guid.NewGuid().ToString("N").Substring(0, 8);
+    public int Store1, Store2, Brand, Chair, Table, Lamp, Alice, Bob, Order;
+    public string Store1Name, Store2Name;
+    public DateTime Day1 = DateTime.Today.AddDays(-6), Day2 = DateTime.Today.AddDays(-5);
+
+    public string Range => $"from={Day1.AddDays(-1):yyyy-MM-dd}&to={Day2:yyyy-MM-dd}";
+    public static string EmptyRange => "from=2001-01-01&to=2001-01-31";
+
+    public ReportData(ProgramFixture program)
+    {
+      Program = program;
+      var username = "rep" + U;
+      program.CreateEmployee(username, "pw-" + username);
+      Admin = program.NewClient();
+      Assert.Equal("true", Call(Admin.PostAsync("admin-login", Json(new { Username = username, Password = "pw-" + username }))));
+      (Store1, Store1Name) = NewStore("Nord " + U);
+      (Store2, Store2Name) = NewStore("Sud " + U);
+      var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
+      var upload = new MultipartFormDataContent { { new ByteArrayContent(png), "file", "chaise.png" } };
+      var picture = (int)JObject.Parse(Call(Admin.PostAsync("admin/api/image/upload?type=Product", upload)))["IdImage"];
+
+      var made = RunOnProgramClasses($@"
+if (Pos.Shared.Tax.Select('S') == null) try {{ new Pos.Shared.Tax {{ TaxCode = 'S', TaxName = ""Exempt"" }}.Save(); }} catch (Exception) {{ }}
+var brand = new Pos.Shared.Category {{ Type = Pos.Shared.CategoryType.Brand, TitleFr = ""Marque {U}"", TitleEn = ""Brand {U}"", Active = true }};
+brand.Save();
+if (brand.Id == 1) {{ brand.Id = 0; brand.Save(); }}
+var furniture = new Pos.Shared.Category {{ TitleFr = ""Meubles {U}"", TitleEn = ""Furniture {U}"", Active = true, IdParent = 1 }};
+furniture.Save();
+Func<string, decimal, decimal, int, Pos.Shared.Product> newProduct = (title, price, cost, idBrand) => {{
+  var p = new Pos.Shared.Product(true); p.TitleFr = title; p.TitleEn = title; p.Price = price; p.CostMaterial = cost;
+  p.Code = title.Replace(' ', '-'); p.IdCategoryBrand = idBrand; p.Save(); return p; }};
+var chair = newProduct(""Chaise {U}"", 10m, 4m, brand.Id);
+chair.DescriptionFr = ""Chaise de bois""; chair.ToBeExported = true; chair.PictureId = {picture};
+chair.IdCategories.Add(furniture.Id); chair.IdCategoryDefault = furniture.Id; chair.Save();
+var table = newProduct(""Table {U}"", 25m, 10m, brand.Id);
+var lamp = newProduct(""Lampe {U}"", 7m, 3m, 0);
+var alice = new Pos.Shared.Customer {{ Email = ""alice{U}@example.test"", Name = ""Alice {U}"", Phone = ""5145550101"", BirthDay = new DateTime(1980, 2, 29) }};
+alice.SetPassword(""pw-alice""); alice.Save();
+var bob = new Pos.Shared.Customer {{ Email = ""bob{U}@example.test"", Name = ""Bob {U}"", Phone = ""5145550102"" }};
+bob.Save();
+new Pos.Shared.CashierCounts {{ IdStore = {Store2}, IdPos = 1, Name = ""Caisse {U}"", Employe = ""{username}"", Depot = 123.45m }}.Save();
+var order = new Pos.Shared.InternetOrder {{ IdCustomer = alice.Id, IdStore = {Store1}, Status = Pos.Shared.InternetOrderStatus.Completed, SecurityDepositMade = 20m }};
+order.Lines.Add(new Pos.Shared.OrderLine {{ IdProduct = table.Id, Quantity = 2, Reserved = true }});
+order.Save(""Reservation"");
+Console.WriteLine($""made {{brand.Id}} {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{bob.Id}} {{order.Id}}"");
+");
+      var ids = Regex.Match(made, @"made ([\d ]+)");
+      Assert.True(ids.Success, made);
+      var n = ids.Groups[1].Value.Trim().Split(' ').Select(int.Parse).ToArray();
+      (Brand, Chair, Table, Lamp, Alice, Bob, Order) = (n[0], n[1], n[2], n[3], n[4], n[5], n[6]);
+
+      // the customers subscribe to the newsletter (the program saves them and refreshes its customer list)
+      foreach (var email in new[] { $"alice{U}@example.test", $"bob{U}@example.test" })
+        Assert.Contains("\"Added\":true", Call(Admin.PostAsync("api/newsletter", Json(new { Email = email }))));
+      var shopper = program.NewClient();
+      Assert.Contains("true", Call(shopper.PostAsync("api/login", Json(new { Email = $"alice{U}@example.test", Password = "pw-alice" }))));
+      Assert.Contains(Chair.ToString(), Call(shopper.GetAsync("api/wishlist-add?idProduct=" + Chair)));
+
+      // what the tills leave in the drop folder: restocks (negative quantities bring stock in), a loss, three sales
+      var restock = Day1.AddDays(-1).AddHours(9);
+      Drop(new { IdStore = Store1, TypeInt = 2, DateCreated = restock, Employee = username,
+        Lines = new[] { Line(Chair, -20, 0), Line(Table, -10, 0), Line(Lamp, -5, 0) } });
+      Drop(new { IdStore = Store2, TypeInt = 2, DateCreated = restock, Employee = username, Lines = new[] { Line(Chair, -8, 0) } });
+      Drop(new { IdStore = Store1, TypeInt = 8, DateCreated = Day1.AddHours(10), Employee = username, AdjustementCategory = "Casse " + U,
+        Lines = new[] { Line(Chair, 2, 10) } });
+      Drop(new { IdStore = Store1, IdCustomer = Alice, TypeInt = 1, DateCreated = Day1.AddHours(11), Employee = username, CashierName = username,
+        Total = 30m, Lines = new[] { Line(Chair, 3, 10) }, Payment = new { Amounts = new Dictionary<string, decimal> { ["Cash"] = 30m } } });
+      Drop(new { IdStore = Store1, IdCustomer = Bob, TypeInt = 1, DateCreated = Day2.AddHours(14), Employee = username, CashierName = username,
+        Total = 45m, Lines = new[] { new { IdProduct = Table, Qty = 2m, UnitPrice = 25m, Discount = 5m, TaxCode = "S", PromotionalCodeUsed = "PROMO" + U } },
+        Payment = new { Amounts = new Dictionary<string, decimal> { ["Cash"] = 110m, ["StoreCredit"] = -15m },
+          GiftToActivate = new[] { new { Number = "GC" + U, Amount = 50m } } } });
+      Drop(new { IdStore = Store2, IdCustomer = Alice, TypeInt = 1, DateCreated = Day2.AddHours(15), Employee = username, CashierName = username,
+        Total = 10m, Lines = new[] { Line(Chair, 1, 10) }, Payment = new { Amounts = new Dictionary<string, decimal> { ["Cash"] = 10m } } });
+      var drop = Path.Combine(program.RunDir, "app", "App_Data", "Transactions", "drop");
+      for (int i = 0; i < 300 && Directory.EnumerateFiles(drop).Any(); i++)
+        Thread.Sleep(100);
+      Assert.Empty(Directory.EnumerateFiles(drop));
+      // the program keeps its list of every product 20 seconds
+      for (int i = 0; i < 60 && !Call(Admin.GetAsync("admin/api/report/product-not-sold")).Contains(U); i++)
+        Thread.Sleep(500);
+    }
+
+    static object Line(int idProduct, decimal qty, decimal price) => new { IdProduct = idProduct, Qty = qty, UnitPrice = price, TaxCode = "S" };
+
+    int dropped;
+    void Drop(object transaction)
+    {
+      var folder = Path.Combine(Program.RunDir, "app", "App_Data", "Transactions", "drop");
+      var temp = Path.Combine(Program.RunDir, $"till-{U}-{++dropped}.json");
+      File.WriteAllText(temp, JToken.FromObject(transaction).ToString());
+      File.Move(temp, Path.Combine(folder, Path.GetFileName(temp)));
+      // one at a time, in the order the tills made them
+      for (int i = 0; i < 300 && File.Exists(Path.Combine(folder, Path.GetFileName(temp))); i++)
+        Thread.Sleep(100);
+    }
+
+    (int, string) NewStore(string name)
+    {
+      var store = JObject.Parse(Call(Admin.GetAsync("admin/api/store/add")));
+      store["Name"] = name;
+      var saved = JObject.Parse(Call(Admin.PostAsync("admin/api/store/save", new StringContent(store.ToString(), Encoding.UTF8, "application/json"))));
+      return ((int)saved["Id"], (string)saved["Name"]);
+    }
+
+    public static StringContent Json(object body) => new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+
+    public static string Call(Task<HttpResponseMessage> request) => request.Result.Content.ReadAsStringAsync().Result;
+
+    string RunOnProgramClasses(string code)
+    {
+      var bin = Path.Combine(Program.RunDir, "app", "bin");
+      var config = File.ReadAllText(Path.Combine(Program.RunDir, "app", "Web.config"));
+      var connection = Regex.Match(config, "connectionString=\"([^\"]*)\"").Groups[1].Value;
+      var script = Path.Combine(Path.GetTempPath(), "reports-" + U + ".cs");
+      File.WriteAllText(script, $"var db = new Oblelor.Database.SqlServer.SqlServerDatabase(@\"{connection}\");\nOblelor.GlobalDb.Default = db;\n" + code);
+      try
+      {
+        var info = new ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"") {
+          WorkingDirectory = bin, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+        };
+        using (var process = Process.Start(info))
+        {
+          var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+          process.WaitForExit();
+          return output;
+        }
+      }
+      finally { File.Delete(script); }
+    }
+  }
+
+  /// <summary>Reports and downloads of the back office, on the data of <see cref="ReportData"/>.</summary>
+  [Collection("program")]
+  public class ReportTests : IClassFixture<ReportTests.Data>
+  {
+    /// <summary>Made once for the class, on the program the collection starts.</summary>
+    public sealed class Data
+    {
+      ReportData made;
+      public ReportData Get(ProgramFixture program) { lock (this) return made ??= new ReportData(program); }
+    }
+
+    readonly ReportData data;
+    public ReportTests(ProgramFixture program, Data fixture) { data = fixture.Get(program); }
+
+
+    [Fact]
+    public void SalesByDayGivesEachStoreItsDailySalesAndTheDownloadOneSheetPerStore()
+    {
+      var stores = JArray.Parse(Get("admin/api/sales-by-day"));
+      var north = stores.Single(s => (int)s["IdStore"] == data.Store1)["Sales"];
+      Assert.Equal(new[] { (data.Day1, 1, 30m), (data.Day2, 1, 45m) },
+        north.Select(d => ((DateTime)d["Date"], (int)d["NbSales"], (decimal)d["TotalSales"])).OrderBy(d => d.Item1));
+      var south = stores.Single(s => (int)s["IdStore"] == data.Store2)["Sales"];
+      Assert.Equal(new[] { (data.Day2, 1, 10m) }, south.Select(d => ((DateTime)d["Date"], (int)d["NbSales"], (decimal)d["TotalSales"])));
+
+      using (var book = new XLWorkbook(new MemoryStream(Download("admin/api/download-report-sales-by-day", out _))))
+      {
+        var sheet = book.Worksheet(data.Store1Name);
+        var rows = sheet.RowsUsed().Skip(1).Select(r => (r.Cell(1).GetDateTime(), r.Cell(2).GetValue<int>(), r.Cell(3).GetValue<decimal>()));
+        Assert.Equal(new[] { (data.Day1, 1, 30m), (data.Day2, 1, 45m) }, rows.OrderBy(r => r.Item1));
+        Assert.Equal(10m, book.Worksheet(data.Store2Name).Cell(2, 3).GetValue<decimal>());
+      }
+    }
+
+    [Fact]
+    public void SalesByPromotionListsEachSoldLineWithItsDiscountAndPromotionAndNothingInAnEmptyRange()
+    {
+      using (var book = new XLWorkbook(new MemoryStream(Download("Api/SalesByPromotion?" + data.Range, out _))))
+      {
+        var rows = book.Worksheet(1).RowsUsed().Where(r => r.Cells().Any(c => c.GetString().Contains(data.U))).ToList();
+        Assert.Equal(3, rows.Count);
+        var promo = rows.Single(r => r.Cells().Any(c => c.GetString() == "PROMO" + data.U));
+        Assert.Equal("Bob " + data.U, promo.Cell(3).GetString());
+        Assert.Equal(2m, promo.Cell(6).GetValue<decimal>());
+        Assert.Equal(25m, promo.Cell(8).GetValue<decimal>());
+        Assert.Equal(5m, promo.Cell(10).GetValue<decimal>());
+      }
+      using (var book = new XLWorkbook(new MemoryStream(Download("Api/SalesByPromotion?" + ReportData.EmptyRange, out _))))
+        Assert.Single(book.Worksheet(1).RowsUsed());
+    }
+
+    [Fact]
+    public void SalesDetailsListsTheSoldLinesOfTheChosenStoresAndNothingInAnEmptyRange()
+    {
+      var lines = JArray.Parse(Get($"Admin/SalesDetails?{data.Range}&stores={data.Store1}"));
+      Assert.Equal(new[] { ("Alice " + data.U, 3m, 30m, 12m), ("Bob " + data.U, 2m, 45m, 20m) },
+        lines.Select(l => ((string)l["Name"], (decimal)l["Qty"], (decimal)l["Price"], (decimal)l["Cost"])).OrderBy(l => l.Item1));
+      Assert.All(lines, l => Assert.Equal(data.Store1Name, (string)l["Store"]));
+      Assert.Equal(3, JArray.Parse(Get("Admin/SalesDetails?" + data.Range)).Count(l => ((string)l["Name"]).EndsWith(data.U)));
+      Assert.Empty(JArray.Parse(Get("Admin/SalesDetails?" + ReportData.EmptyRange)));
+    }
+
+    [Fact]
+    public void BuyInventorySellGroupsByBrandThenProductWithWhatWasBoughtAndSoldInTheRange()
+    {
+      var groups = JObject.Parse(Get($"admin/api/report/buy-inv-sell?{data.Range}&group1=Brand&group2=Product"))["Groups"]
+        .Where(g => ((string)g["SubGroup"]).EndsWith(data.U)).ToDictionary(g => (string)g["SubGroup"]);
+      var chair = groups["Chaise " + data.U];
+      Assert.Equal("Marque " + data.U, (string)chair["Group"]);
+      Assert.Equal((28m, 112m, 22m, 4m, 40m), ((decimal)chair["BuyQty"], (decimal)chair["BuyTotalCost"], (decimal)chair["InvQty"], (decimal)chair["SellQty"], (decimal)chair["SellSold"]));
+      var table = groups["Table " + data.U];
+      Assert.Equal("Marque " + data.U, (string)table["Group"]);
+      Assert.Equal((10m, 8m, 2m, 50m, 5m), ((decimal)table["BuyQty"], (decimal)table["InvQty"], (decimal)table["SellQty"], (decimal)table["SellSold"], (decimal)table["SellRebate"]));
+      Assert.Equal(5m, (decimal)groups["Lampe " + data.U]["InvQty"]);
+
+      // another range: the stock is still there, nothing bought nor sold
+      var empty = JObject.Parse(Get($"admin/api/report/buy-inv-sell?{ReportData.EmptyRange}&group1=Brand&group2=Product"))["Groups"]
+        .Where(g => ((string)g["SubGroup"]).EndsWith(data.U)).ToList();
+      Assert.Equal(3, empty.Count);
+      Assert.All(empty, g => { Assert.Null(g["BuyQty"]); Assert.Null(g["SellQty"]); });
+    }
+
+    [Fact]
+    public void AdjustmentReportGroupsTheLossesByReasonAndNothingInAnEmptyRange()
+    {
+      var item = JObject.Parse(Get($"admin/api/report/adjustment?{data.Range}&Stores={data.Store1}"))["Items"].Single(i => (string)i["Group"] == "Casse " + data.U);
+      Assert.Equal((1, 2m, 8m, 20m), ((int)item["Nb"], (decimal)item["Qty"], (decimal)item["Cost"], (decimal)item["Price"]));
+      Assert.Empty(JObject.Parse(Get("admin/api/report/adjustment?" + ReportData.EmptyRange))["Items"]);
+    }
+
+    [Fact]
+    public void ProductNotSoldListsOnlyTheStockThatDidNotSell()
+    {
+      var mine = JArray.Parse(Get("admin/api/report/product-not-sold")).Where(p => ((string)p["Title"]).EndsWith(data.U)).ToList();
+      Assert.Equal(("Lampe " + data.U, 5m, 3m), ((string)mine.Single()["Title"], (decimal)mine.Single()["Inv"], (decimal)mine.Single()["Cost"]));
+      Assert.DoesNotContain(JArray.Parse(Get("admin/api/report/product-not-sold?IdStore=" + data.Store2)), p => ((string)p["Title"]).EndsWith(data.U));
+    }
+
+    [Fact]
+    public void InventoryReportValuesTheStockOfEachStoreByBrand()
+    {
+      var report = JObject.Parse(Get("admin/api/inventory/report?group1=Brand"));
+      var stores = report["Stores"].Values<string>().ToList();
+      var brand = report["Presentations"].Single(p => (string)p["Title"] == "Marque " + data.U)["Stores"];
+      var north = brand[stores.IndexOf(data.Store1Name)];
+      Assert.Equal((23m, 140m, 350m), ((decimal)north["NbItems"], (decimal)north["Cost"], (decimal)north["Sale"]));
+      var south = brand[stores.IndexOf(data.Store2Name)];
+      Assert.Equal((7m, 28m, 70m), ((decimal)south["NbItems"], (decimal)south["Cost"], (decimal)south["Sale"]));
+    }
+
+    [Fact]
+    public void CustomerReportAndItsCsvGiveWhatEachCustomerBoughtAndNothingInAnEmptyRange()
+    {
+      var customers = JArray.Parse(Get("Api/Customers?" + data.Range)).Where(c => ((string)c["Name"]).EndsWith(data.U))
+        .Select(c => ((string)c["Name"], (decimal)c["AmountPurchase"], (int)c["NumberInvoices"])).OrderBy(c => c.Item1);
+      Assert.Equal(new[] { ("Alice " + data.U, 40m, 2), ("Bob " + data.U, 45m, 1) }, customers);
+      // every customer is listed, without purchases in an empty range; a minimum amount leaves them out
+      Assert.All(JArray.Parse(Get("Api/Customers?" + ReportData.EmptyRange)).Where(c => ((string)c["Name"]).EndsWith(data.U)),
+        c => Assert.Null(c["AmountPurchase"]));
+      Assert.DoesNotContain(JArray.Parse(Get("Api/Customers?minAmount=1&" + ReportData.EmptyRange)), c => ((string)c["Name"]).EndsWith(data.U));
+      Assert.Equal(new[] { "Bob " + data.U },
+        JArray.Parse(Get($"Api/Customers?minAmount=41&{data.Range}")).Select(c => (string)c["Name"]).Where(n => n.EndsWith(data.U)));
+
+      var csv = Encoding.Unicode.GetString(Download("admin/api/customers/download?" + data.Range, out var type)).Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+      Assert.Equal("text/csv", type);
+      var alice = csv.IndexOf($"Alice {data.U},,,,,40,0000");
+      Assert.True(alice > 0, string.Join("\n", csv));
+      Assert.Equal($",4,0000,Marque {data.U} - Chaise {data.U},10,00,40,00", csv[alice + 1]);
+      var empty = Encoding.Unicode.GetString(Download("admin/api/customers/download?" + ReportData.EmptyRange, out _));
+      Assert.Contains($"Alice {data.U},,,,,0", empty);
+      Assert.DoesNotContain("Chaise " + data.U, empty);
+      Assert.DoesNotContain(data.U, Encoding.Unicode.GetString(Download("admin/api/customers/download?minAmount=1&" + ReportData.EmptyRange, out _)));
+    }
+
+    [Fact]
+    public void CustomersSummaryCountsCustomersAndSalesPerStoreAndNothingInAnEmptyRange()
+    {
+      var perStore = JObject.Parse(Get("admin/api/customers/summary?" + data.Range))["PerStores"].ToDictionary(s => (int)s["IdStore"]);
+      Assert.Equal((1, 2, 75m), ((int)perStore[data.Store1]["NbCustomers"], (int)perStore[data.Store1]["NbSales"], (decimal)perStore[data.Store1]["TotalSales"]));
+      Assert.Equal((1, 1, 10m), ((int)perStore[data.Store2]["NbCustomers"], (int)perStore[data.Store2]["NbSales"], (decimal)perStore[data.Store2]["TotalSales"]));
+      Assert.Empty(JObject.Parse(Get("admin/api/customers/summary?" + ReportData.EmptyRange))["PerStores"]);
+    }
+
+    [Fact]
+    public void BirthdayListsTheCustomersBornInTheMonth()
+    {
+      Assert.Contains(JArray.Parse(Get("admin/api/birthday?filter=2")), c => (string)c["Name"] == "Alice " + data.U && (string)c["Birthday"] == "02-29");
+      Assert.DoesNotContain(JArray.Parse(Get("admin/api/birthday?filter=3")), c => ((string)c["Name"]).EndsWith(data.U));
+      Assert.DoesNotContain(JArray.Parse(Get("admin/api/birthday")), c => (string)c["Name"] == "Bob " + data.U);
+    }
+
+    [Fact]
+    public void CreditNotesGiveTheBalanceOfEachCustomerAndTheHistoryItsEntries()
+    {
+      var bob = JArray.Parse(Get("api/creditnotes")).Single(c => (int)c["IdCustomer"] == data.Bob);
+      Assert.Equal((15m, "Bob " + data.U), ((decimal)bob["Balance"], (string)bob["CustomerName"]));
+      Assert.DoesNotContain(JArray.Parse(Get("api/creditnotes")), c => (int)c["IdCustomer"] == data.Alice);
+      var entry = JArray.Parse(Get("api/CreditNotesHistory?idCustomer=" + data.Bob)).Single();
+      Assert.Equal((15m, "/transaction?id=" + (int)bob["LastTransaction"]), ((decimal)entry["Amount"], (string)entry["WebUrl"]));
+      Assert.Contains(JArray.Parse(Get($"api/CreditNotesHistory?from={DateTime.Today:yyyy-MM-dd}")), c => (int)c["IdCustomer"] == data.Bob);
+      Assert.DoesNotContain(JArray.Parse(Get("api/CreditNotesHistory?" + ReportData.EmptyRange)), c => (int)c["IdCustomer"] == data.Bob);
+    }
+
+    [Fact]
+    public void GiftCardsListTheCardSoldWithItsBalance()
+    {
+      var card = JArray.Parse(Get("admin/api/giftcards")).Single(c => (string)c["Number"] == "GC" + data.U);
+      Assert.Equal((50m, "Bob " + data.U), ((decimal)card["Balance"], (string)card["CustomerName"]));
+    }
+
+    [Fact]
+    public void SecurityDepositsAndReservationDetailsShowTheReservation()
+    {
+      var deposit = JArray.Parse(Get("api/securitydeposits")).Single(d => (int)d["IdCustomer"] == data.Alice);
+      Assert.Equal((20m, 50m), ((decimal)deposit["SecurityDepositAmount"], (decimal)deposit["ReservationAmount"]));
+      var row = JObject.Parse(Get("admin/api/reservations/details?idProduct=" + data.Table))["aaData"].Single();
+      Assert.Equal((data.Order, "Alice " + data.U, 2m, 8m), ((int)row[0], (string)row[3], (decimal)row[4], (decimal)row[5]));
+      Assert.Contains(JObject.Parse(Get("admin/api/reservations/details"))["aaData"], r => (int)r[0] == data.Order);
+      Assert.Empty(JObject.Parse(Get("admin/api/reservations/details?idProduct=" + data.Lamp))["aaData"]);
+    }
+
+    [Fact]
+    public void WishlistListShowsWhatTheCustomerAdded()
+    {
+      Assert.Equal(new[] { data.Chair }, JArray.Parse(Get("admin/api/wishlist/list")).Where(w => (int)w["IdCustomer"] == data.Alice).Select(w => (int)w["IdProduct"]));
+    }
+
+    [Fact]
+    public void CashierCountListGivesTheCountsOfThePeriodAndNothingInAnEmptyRange()
+    {
+      var count = JArray.Parse(Get($"admin/api/cashier-count-list?from={DateTime.Today:yyyy-MM-dd}")).Single(c => (string)c["Name"] == "Caisse " + data.U);
+      Assert.Equal((data.Store2, 123.45m), ((int)count["IdStore"], (decimal)count["Depot"]));
+      Assert.DoesNotContain(JArray.Parse(Get("admin/api/cashier-count-list?" + ReportData.EmptyRange)), c => (string)c["Name"] == "Caisse " + data.U);
+    }
+
+    [Theory]
+    [InlineData("flux", "Chaise", "Marque")]
+    [InlineData("api/facebook-commerce?lang=en", "Chaise", "Brand")]
+    public void ProductFeedHasTheExportedProductWithItsPriceStockAndBrand(string path, string title, string brand)
+    {
+      var feed = System.Xml.Linq.XDocument.Parse(Get(path));
+      System.Xml.Linq.XNamespace g = "http://base.google.com/ns/1.0";
+      var items = feed.Descendants("item").ToList();
+      var chair = items.Single(i => (string)i.Element(g + "id") == data.Chair.ToString());
+      Assert.Equal(title + " " + data.U, (string)chair.Element(g + "title"));
+      Assert.Equal("10.00  CAD", (string)chair.Element(g + "price"));
+      Assert.Equal("22", (string)chair.Element(g + "inventory"));
+      Assert.Equal("in stock", (string)chair.Element(g + "availability"));
+      Assert.Equal(brand + " " + data.U, (string)chair.Element(g + "brand"));
+      // the table is not to be exported
+      Assert.DoesNotContain(items, i => (string)i.Element(g + "id") == data.Table.ToString());
+    }
+
+    string Get(string path) => ReportData.Call(data.Admin.GetAsync(path));
+
+    byte[] Download(string path, out string contentType)
+    {
+      var response = data.Admin.GetAsync(path).Result;
+      Assert.Equal(200, (int)response.StatusCode);
+      contentType = response.Content.Headers.ContentType?.MediaType;
+      return response.Content.ReadAsByteArrayAsync().Result;
+    }
+  }
+}
