@@ -46,6 +46,8 @@ namespace Tests
       var upload = new MultipartFormDataContent { { new ByteArrayContent(png), "file", "chaise.png" } };
       var picture = (int)JObject.Parse(Call(Admin.PostAsync("admin/api/image/upload?type=Product", upload)))["IdImage"];
 
+      // A new database has no tax (the reservation's save computes its taxes; the tax's own broadcast fails outside the
+      // program) and no root category: the code takes category 1 for the root and a brand 1 for none.
       var made = RunOnProgramClasses($@"
 if (Pos.Shared.Tax.Select('S') == null) try {{ new Pos.Shared.Tax {{ TaxCode = 'S', TaxName = ""Exempt"" }}.Save(); }} catch (Exception) {{ }}
 var brand = new Pos.Shared.Category {{ Type = Pos.Shared.CategoryType.Brand, TitleFr = ""Marque {U}"", TitleEn = ""Brand {U}"", Active = true }};
@@ -110,7 +112,7 @@ Console.WriteLine($""made {{brand.Id}} {{chair.Id}} {{table.Id}} {{lamp.Id}} {{a
     static object Line(int idProduct, decimal qty, decimal price) => new { IdProduct = idProduct, Qty = qty, UnitPrice = price, TaxCode = "S" };
 
     int dropped;
-    void Drop(object transaction)
+    public void Drop(object transaction)
     {
       var folder = Path.Combine(Program.RunDir, "app", "App_Data", "Transactions", "drop");
       var temp = Path.Combine(Program.RunDir, $"till-{U}-{++dropped}.json");
@@ -121,7 +123,7 @@ Console.WriteLine($""made {{brand.Id}} {{chair.Id}} {{table.Id}} {{lamp.Id}} {{a
         Thread.Sleep(100);
     }
 
-    (int, string) NewStore(string name)
+    public (int, string) NewStore(string name)
     {
       var store = JObject.Parse(Call(Admin.GetAsync("admin/api/store/add")));
       store["Name"] = name;
@@ -175,6 +177,10 @@ Console.WriteLine($""made {{brand.Id}} {{chair.Id}} {{table.Id}} {{lamp.Id}} {{a
     public void SalesByDayGivesEachStoreItsDailySalesAndTheDownloadOneSheetPerStore()
     {
       var stores = JArray.Parse(Get("admin/api/sales-by-day"));
+      // the days reported start at the day of the first sale saved and end yesterday
+      var first = FirstSaleDay();
+      Assert.DoesNotContain(stores.SelectMany(s => s["Sales"]), d => (DateTime)d["Date"] < first || (DateTime)d["Date"] >= DateTime.Today);
+      if (first > data.Day1) return; // another test's sale of today was saved before these
       var north = stores.Single(s => (int)s["IdStore"] == data.Store1)["Sales"];
       Assert.Equal(new[] { (data.Day1, 1, 30m), (data.Day2, 1, 45m) },
         north.Select(d => ((DateTime)d["Date"], (int)d["NbSales"], (decimal)d["TotalSales"])).OrderBy(d => d.Item1));
@@ -367,6 +373,43 @@ Console.WriteLine($""made {{brand.Id}} {{chair.Id}} {{table.Id}} {{lamp.Id}} {{a
       Assert.Equal(brand + " " + data.U, (string)chair.Element(g + "brand"));
       // the table is not to be exported
       Assert.DoesNotContain(items, i => (string)i.Element(g + "id") == data.Table.ToString());
+    }
+
+    [Fact]
+    public void ASaleSavedLaterForADayAlreadyReportedShowsInTheDailySales()
+    {
+      var (store, _) = data.NewStore("Est " + data.U);
+      var day = DateTime.Today.AddDays(-3);
+      if (FirstSaleDay() > day) return; // another test's sale of today came first: no day is reported (see above)
+      Assert.DoesNotContain(JArray.Parse(Get("admin/api/sales-by-day")), s => (int)s["IdStore"] == store);
+      // a fee line: no product, no stock moved
+      data.Drop(new { IdStore = store, TypeInt = 1, DateCreated = day.AddHours(16), Total = 12m,
+        Lines = new[] { new { IdProduct = 0, Desc = "Frais", Qty = 1m, UnitPrice = 12m, TaxCode = "S" } },
+        Payment = new { Amounts = new Dictionary<string, decimal> { ["Cash"] = 12m } } });
+      var sales = JArray.Parse(Get("admin/api/sales-by-day")).Single(s => (int)s["IdStore"] == store)["Sales"].Single();
+      Assert.Equal((day, 1, 12m), ((DateTime)sales["Date"], (int)sales["NbSales"], (decimal)sales["TotalSales"]));
+    }
+
+    /// <summary>The day of the first sale saved (lowest number), where the daily sales start; none before it.</summary>
+    DateTime FirstSaleDay() =>
+      ((DateTime)JArray.Parse(Get($"Admin/SalesDetails?from=2000-01-01&to={DateTime.Today:yyyy-MM-dd}")).OrderBy(l => (int)l["Invoice"]).First()["Date"]).Date;
+
+    [Fact]
+    public void ReportsNeedAnEmployeeWithTheirPermission()
+    {
+      var anonymous = data.Program.NewClient();
+      foreach (var path in new[] { "admin/api/sales-by-day", "admin/api/report/adjustment", "admin/api/customers/summary", "admin/api/giftcards" })
+        Assert.Equal("EmployeeNotConnected", (string)JObject.Parse(ReportData.Call(anonymous.GetAsync(path)))["ErrorMessageCode"]);
+      var clerk = "clerk" + data.U;
+      data.Program.CreateEmployee(clerk, "pw-" + clerk, "PointOfSale");
+      var client = data.Program.NewClient();
+      Assert.Equal("true", ReportData.Call(client.PostAsync("admin-login", ReportData.Json(new { Username = clerk, Password = "pw-" + clerk }))));
+      foreach (var path in new[] { "admin/api/sales-by-day", "admin/api/download-report-sales-by-day", "admin/api/giftcards" })
+      {
+        var response = client.GetAsync(path).Result;
+        Assert.NotEqual(200, (int)response.StatusCode);
+        Assert.Equal("PermissionDenied", (string)JObject.Parse(response.Content.ReadAsStringAsync().Result)["ErrorMessageCode"]);
+      }
     }
 
     string Get(string path) => ReportData.Call(data.Admin.GetAsync(path));
