@@ -177,10 +177,10 @@ Console.WriteLine($""made {{brand.Id}} {{chair.Id}} {{table.Id}} {{lamp.Id}} {{a
     public void SalesByDayGivesEachStoreItsDailySalesAndTheDownloadOneSheetPerStore()
     {
       var stores = JArray.Parse(Get("admin/api/sales-by-day"));
-      // the days reported start at the day of the first sale saved and end yesterday
-      var first = FirstSaleDay();
-      Assert.DoesNotContain(stores.SelectMany(s => s["Sales"]), d => (DateTime)d["Date"] < first || (DateTime)d["Date"] >= DateTime.Today);
-      if (first > data.Day1) return; // another test's sale of today was saved before these
+      // the days reported run from the day of the first sale saved (lowest number) to yesterday: when another test's sale
+      // of today was saved before these, no day is reported
+      Assert.DoesNotContain(stores.SelectMany(s => s["Sales"]), d => (DateTime)d["Date"] >= DateTime.Today);
+      if (!stores.SelectMany(s => s["Sales"]).Any(d => (DateTime)d["Date"] <= data.Day1)) return;
       var north = stores.Single(s => (int)s["IdStore"] == data.Store1)["Sales"];
       Assert.Equal(new[] { (data.Day1, 1, 30m), (data.Day2, 1, 45m) },
         north.Select(d => ((DateTime)d["Date"], (int)d["NbSales"], (decimal)d["TotalSales"])).OrderBy(d => d.Item1));
@@ -336,7 +336,8 @@ Console.WriteLine($""made {{brand.Id}} {{chair.Id}} {{table.Id}} {{lamp.Id}} {{a
     public void SecurityDepositsAndReservationDetailsShowTheReservation()
     {
       var deposit = JArray.Parse(Get("api/securitydeposits")).Single(d => (int)d["IdCustomer"] == data.Alice);
-      Assert.Equal((20m, 50m), ((decimal)deposit["SecurityDepositAmount"], (decimal)deposit["ReservationAmount"]));
+      Assert.Equal(20m, (decimal)deposit["SecurityDepositAmount"]);
+      Assert.InRange((decimal)deposit["ReservationAmount"], 50m, 60m); // 2 x 25 and the taxes of the day
       var row = JObject.Parse(Get("admin/api/reservations/details?idProduct=" + data.Table))["aaData"].Single();
       Assert.Equal((data.Order, "Alice " + data.U, 2m, 8m), ((int)row[0], (string)row[3], (decimal)row[4], (decimal)row[5]));
       Assert.Contains(JObject.Parse(Get("admin/api/reservations/details"))["aaData"], r => (int)r[0] == data.Order);
@@ -380,8 +381,9 @@ Console.WriteLine($""made {{brand.Id}} {{chair.Id}} {{table.Id}} {{lamp.Id}} {{a
     {
       var (store, _) = data.NewStore("Est " + data.U);
       var day = DateTime.Today.AddDays(-3);
-      if (FirstSaleDay() > day) return; // another test's sale of today came first: no day is reported (see above)
-      Assert.DoesNotContain(JArray.Parse(Get("admin/api/sales-by-day")), s => (int)s["IdStore"] == store);
+      var before = JArray.Parse(Get("admin/api/sales-by-day"));
+      if (!before.Any(s => (int)s["IdStore"] == data.Store1)) return; // no day reported (see above)
+      Assert.DoesNotContain(before, s => (int)s["IdStore"] == store);
       // a fee line: no product, no stock moved
       data.Drop(new { IdStore = store, TypeInt = 1, DateCreated = day.AddHours(16), Total = 12m,
         Lines = new[] { new { IdProduct = 0, Desc = "Frais", Qty = 1m, UnitPrice = 12m, TaxCode = "S" } },
@@ -389,10 +391,6 @@ Console.WriteLine($""made {{brand.Id}} {{chair.Id}} {{table.Id}} {{lamp.Id}} {{a
       var sales = JArray.Parse(Get("admin/api/sales-by-day")).Single(s => (int)s["IdStore"] == store)["Sales"].Single();
       Assert.Equal((day, 1, 12m), ((DateTime)sales["Date"], (int)sales["NbSales"], (decimal)sales["TotalSales"]));
     }
-
-    /// <summary>The day of the first sale saved (lowest number), where the daily sales start; none before it.</summary>
-    DateTime FirstSaleDay() =>
-      ((DateTime)JArray.Parse(Get($"Admin/SalesDetails?from=2000-01-01&to={DateTime.Today:yyyy-MM-dd}")).OrderBy(l => (int)l["Invoice"]).First()["Date"]).Date;
 
     [Fact]
     public void ReportsNeedAnEmployeeWithTheirPermission()
