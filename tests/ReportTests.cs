@@ -15,9 +15,9 @@ using Xunit;
 namespace Tests
 {
   /// <summary>
-  /// The data the reports read, made once through the program: two stores (admin/api/store/add, store/save), a product
-  /// picture (admin/api/image/upload), products, customers, a cashier count and a reservation saved by the program's
-  /// classes in another process (as tools/create-employee.sh does; no handler creates them), the customers' newsletter
+  /// The data the reports read, made once through the program: two stores (admin/api/store/add, store/save), products with
+  /// their category and brand (the LightSpeed import), customers, a cashier count and a reservation saved by the program's
+  /// classes in another process (as tools/create-employee.sh does; no handler makes them), the customers' newsletter
   /// subscription (api/newsletter), a wishlist (api/login, api/wishlist-add), and the restocks, adjustment and sales as
   /// the tills leave them: Transaction JSON files dropped in App_Data/Transactions/drop (ModuleTransactionDrop).
   /// </summary>
@@ -26,7 +26,7 @@ namespace Tests
     public readonly ProgramFixture Program;
     public readonly HttpClient Admin;
     public readonly string U = Guid.NewGuid().ToString("N").Substring(0, 8);
-    public int Store1, Store2, Brand, Chair, Table, Lamp, Alice, Bob, Order;
+    public int Store1, Store2, Chair, Table, Lamp, Alice, Bob, Order;
     public string Store1Name, Store2Name;
     public DateTime Day1 = DateTime.Today.AddDays(-6), Day2 = DateTime.Today.AddDays(-5);
 
@@ -42,27 +42,25 @@ namespace Tests
       Assert.Equal("true", Call(Admin.PostAsync("admin-login", Json(new { Username = username, Password = "pw-" + username }))));
       (Store1, Store1Name) = NewStore("Nord " + U);
       (Store2, Store2Name) = NewStore("Sud " + U);
-      var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
-      var upload = new MultipartFormDataContent { { new ByteArrayContent(png), "file", "chaise.png" } };
-      var picture = (int)JObject.Parse(Call(Admin.PostAsync("admin/api/image/upload?type=Product", upload)))["IdImage"];
+      // the products, their category and brand through the LightSpeed import (the chair's picture downloaded from the
+      // program itself); stock comes with the restocks below
+      var csv = "Internal_ID;Internal_Variant_ID;Visible;Brand;FC_Title_Long;US_Title_Long;FC_Description_Long;FC_Category_1;US_Category_1;" +
+        "Price;Price_Cost;Stock_Track;SKU;Images\n" +
+        $"C{U};1;Y;Marque {U};Chaise {U};Chair {U};Chaise de bois;Meubles {U};Furniture {U};10;4;Y;CH{U};" +
+        $"http://127.0.0.1:{program.Port}/api/qrcode?size=60&data=chair{U}\n" +
+        $"T{U};2;Y;Marque {U};Table {U};Table {U};;;;25;10;Y;TA{U};\n" +
+        $"L{U};3;Y;;Lampe {U};Lampe {U};;;;7;3;Y;LA{U};\n";
+      var import = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes(csv)), "file", "products.csv" } };
+      var summary = Call(Admin.PostAsync("admin/import/lightspeed/product/upload", import));
+      Assert.True(3 == (int?)JObject.Parse(summary)["Products"]?["NbCreated"], summary);
+      // the feed lists the products that can be exported (no handler marks a product to be exported)
+      Assert.Contains("\"Error\":null", Call(Admin.GetAsync("admin/api/setting?key=ExportAll&value=true")));
 
-      // A new database has no tax (the reservation's save computes its taxes; the tax's own broadcast fails outside the
-      // program) and no root category: the code takes category 1 for the root and a brand 1 for none.
+      // What no handler makes, through the program's classes. A new database has no tax: the reservation's save
+      // computes its taxes (the tax's own broadcast fails outside the program).
       var made = RunOnProgramClasses($@"
 if (Pos.Shared.Tax.Select('S') == null) try {{ new Pos.Shared.Tax {{ TaxCode = 'S', TaxName = ""Exempt"" }}.Save(); }} catch (Exception) {{ }}
-var brand = new Pos.Shared.Category {{ Type = Pos.Shared.CategoryType.Brand, TitleFr = ""Marque {U}"", TitleEn = ""Brand {U}"", Active = true }};
-brand.Save();
-if (brand.Id == 1) {{ brand.Id = 0; brand.Save(); }}
-var furniture = new Pos.Shared.Category {{ TitleFr = ""Meubles {U}"", TitleEn = ""Furniture {U}"", Active = true, IdParent = 1 }};
-furniture.Save();
-Func<string, decimal, decimal, int, Pos.Shared.Product> newProduct = (title, price, cost, idBrand) => {{
-  var p = new Pos.Shared.Product(true); p.TitleFr = title; p.TitleEn = title; p.Price = price; p.CostMaterial = cost;
-  p.Code = title.Replace(' ', '-'); p.IdCategoryBrand = idBrand; p.Save(); return p; }};
-var chair = newProduct(""Chaise {U}"", 10m, 4m, brand.Id);
-chair.DescriptionFr = ""Chaise de bois""; chair.ToBeExported = true; chair.PictureId = {picture};
-chair.IdCategories.Add(furniture.Id); chair.IdCategoryDefault = furniture.Id; chair.Save();
-var table = newProduct(""Table {U}"", 25m, 10m, brand.Id);
-var lamp = newProduct(""Lampe {U}"", 7m, 3m, 0);
+var chair = Pos.Shared.Product.Cache(""CH{U}""); var table = Pos.Shared.Product.Cache(""TA{U}""); var lamp = Pos.Shared.Product.Cache(""LA{U}"");
 var alice = new Pos.Shared.Customer {{ Email = ""alice{U}@example.test"", Name = ""Alice {U}"", Phone = ""5145550101"", BirthDay = new DateTime(1980, 2, 29) }};
 alice.SetPassword(""pw-alice""); alice.Save();
 var bob = new Pos.Shared.Customer {{ Email = ""bob{U}@example.test"", Name = ""Bob {U}"", Phone = ""5145550102"" }};
@@ -71,12 +69,12 @@ new Pos.Shared.CashierCounts {{ IdStore = {Store2}, IdPos = 1, Name = ""Caisse {
 var order = new Pos.Shared.InternetOrder {{ IdCustomer = alice.Id, IdStore = {Store1}, Status = Pos.Shared.InternetOrderStatus.Completed, SecurityDepositMade = 20m }};
 order.Lines.Add(new Pos.Shared.OrderLine {{ IdProduct = table.Id, Quantity = 2, Reserved = true }});
 order.Save(""Reservation"");
-Console.WriteLine($""made {{brand.Id}} {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{bob.Id}} {{order.Id}}"");
+Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{bob.Id}} {{order.Id}}"");
 ");
       var ids = Regex.Match(made, @"made ([\d ]+)");
       Assert.True(ids.Success, made);
       var n = ids.Groups[1].Value.Trim().Split(' ').Select(int.Parse).ToArray();
-      (Brand, Chair, Table, Lamp, Alice, Bob, Order) = (n[0], n[1], n[2], n[3], n[4], n[5], n[6]);
+      (Chair, Table, Lamp, Alice, Bob, Order) = (n[0], n[1], n[2], n[3], n[4], n[5]);
 
       // the customers subscribe to the newsletter (the program saves them and refreshes its customer list)
       foreach (var email in new[] { $"alice{U}@example.test", $"bob{U}@example.test" })
@@ -359,9 +357,9 @@ Console.WriteLine($""made {{brand.Id}} {{chair.Id}} {{table.Id}} {{lamp.Id}} {{a
     }
 
     [Theory]
-    [InlineData("flux", "Chaise", "Marque")]
-    [InlineData("api/facebook-commerce?lang=en", "Chaise", "Brand")]
-    public void ProductFeedHasTheExportedProductWithItsPriceStockAndBrand(string path, string title, string brand)
+    [InlineData("flux", "Chaise")]
+    [InlineData("api/facebook-commerce?lang=en", "Chair")]
+    public void ProductFeedHasTheExportedProductWithItsPriceStockAndBrand(string path, string title)
     {
       var feed = System.Xml.Linq.XDocument.Parse(Get(path));
       System.Xml.Linq.XNamespace g = "http://base.google.com/ns/1.0";
@@ -371,8 +369,8 @@ Console.WriteLine($""made {{brand.Id}} {{chair.Id}} {{table.Id}} {{lamp.Id}} {{a
       Assert.Equal("10.00  CAD", (string)chair.Element(g + "price"));
       Assert.Equal("22", (string)chair.Element(g + "inventory"));
       Assert.Equal("in stock", (string)chair.Element(g + "availability"));
-      Assert.Equal(brand + " " + data.U, (string)chair.Element(g + "brand"));
-      // the table is not to be exported
+      Assert.Equal("Marque " + data.U, (string)chair.Element(g + "brand"));
+      // the table has no picture: not shown online, not in the feed
       Assert.DoesNotContain(items, i => (string)i.Element(g + "id") == data.Table.ToString());
     }
 
