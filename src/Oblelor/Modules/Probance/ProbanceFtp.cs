@@ -8,7 +8,7 @@ using System.IO;
 namespace Oblelor.Modules.Probance
 {
     /// <summary>
-    /// SFTP upload to the Probance server on port 22 into the "upload/" folder.
+    /// SFTP upload to the Probance server (port 22 unless set) into the "upload/" folder.
     /// </summary>
     public class ProbanceFtp : IUploadStream
     {
@@ -66,7 +66,7 @@ namespace Oblelor.Modules.Probance
             LogFile.Log("Probance-ftp", msg);
         }
 
-        private const int Port = 22;
+        private int Port => _settings.Port;
         private const string Dir = "upload/"; // Upload directory in SFTP
         private readonly ProbanceSettings _settings;
     }

@@ -5,8 +5,8 @@ using Renci.SshNet;
 
 namespace Oblelor.Modules.Probance {
     /// <summary>
-    /// Settings stored under the "_Probance" key. The separator and the port are constants and are
-    /// never saved.
+    /// Settings stored under the "_Probance" key. The separator is a constant and is never saved;
+    /// the SFTP port is 22 unless set.
     /// </summary>
     public class ProbanceSettings : SettingsWithUpdatesAndSave<ProbanceSettings> {
         public const char Separator = ';';
@@ -14,7 +14,7 @@ namespace Oblelor.Modules.Probance {
         public ProbanceSettings() : this(null) {
         }
         public string SftpHost { get; set; } = "data.probance.ca";
-        public const int Port = 22;
+        public int Port { get; set; } = 22;
 
         public int TimeoutConnect = 1;
         /// <summary>
