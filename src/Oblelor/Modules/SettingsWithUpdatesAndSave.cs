@@ -15,9 +15,11 @@ namespace Oblelor.Modules
         private static readonly List<WeakReference<SettingsWithUpdatesAndSave<T>>> Instances = new List<WeakReference<SettingsWithUpdatesAndSave<T>>>();
         private static bool _isSubscribed;
 
+        // Nested objects are filled in place, so a part that holds one (the Menotte uploader holds
+        // its FTP parameters) sees the values read again.
         private static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings
         {
-            ObjectCreationHandling = ObjectCreationHandling.Replace
+            ObjectCreationHandling = ObjectCreationHandling.Reuse
         };
 
         private readonly ISettings _settings;
