@@ -156,8 +156,13 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
     }
   }
 
+  /// <summary>The reports get a program of their own: the daily sales run from the day of the first sale saved (lowest
+  /// number) to yesterday, so another test's sale of today saved before these would leave no day to report.</summary>
+  [CollectionDefinition("reports", DisableParallelization = true)]
+  public class ReportsCollection : ICollectionFixture<ProgramFixture> { }
+
   /// <summary>Reports and downloads of the back office, on the data of <see cref="ReportData"/>.</summary>
-  [Collection("program")]
+  [Collection("reports")]
   public class ReportTests : IClassFixture<ReportTests.Data>
   {
     /// <summary>Made once for the class, on the program the collection starts.</summary>
@@ -175,10 +180,8 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
     public void SalesByDayGivesEachStoreItsDailySalesAndTheDownloadOneSheetPerStore()
     {
       var stores = JArray.Parse(Get("admin/api/sales-by-day"));
-      // the days reported run from the day of the first sale saved (lowest number) to yesterday: when another test's sale
-      // of today was saved before these, no day is reported
+      // the days reported run from the day of the first sale saved (lowest number) to yesterday
       Assert.DoesNotContain(stores.SelectMany(s => s["Sales"]), d => (DateTime)d["Date"] >= DateTime.Today);
-      if (!stores.SelectMany(s => s["Sales"]).Any(d => (DateTime)d["Date"] <= data.Day1)) return;
       var north = stores.Single(s => (int)s["IdStore"] == data.Store1)["Sales"];
       Assert.Equal(new[] { (data.Day1, 1, 30m), (data.Day2, 1, 45m) },
         north.Select(d => ((DateTime)d["Date"], (int)d["NbSales"], (decimal)d["TotalSales"])).OrderBy(d => d.Item1));
@@ -380,7 +383,7 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
       var (store, _) = data.NewStore("Est " + data.U);
       var day = DateTime.Today.AddDays(-3);
       var before = JArray.Parse(Get("admin/api/sales-by-day"));
-      if (!before.Any(s => (int)s["IdStore"] == data.Store1)) return; // no day reported (see above)
+      Assert.Contains(before, s => (int)s["IdStore"] == data.Store1);
       Assert.DoesNotContain(before, s => (int)s["IdStore"] == store);
       // a fee line: no product, no stock moved
       data.Drop(new { IdStore = store, TypeInt = 1, DateCreated = day.AddHours(16), Total = 12m,
