@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -9,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.TestHelpers;
 
 namespace Tests
 {
@@ -32,11 +31,6 @@ namespace Tests
     static Catalogue catalogue;
     static readonly SemaphoreSlim catalogueLock = new SemaphoreSlim(1, 1);
 
-    static async Task<string> Get(HttpClient client, string path) => await (await client.GetAsync(path)).Content.ReadAsStringAsync();
-
-    static async Task<string> Post(HttpClient client, string path, JToken body) =>
-      await (await client.PostAsync(path, new StringContent(body.ToString(), Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync();
-
     static async Task<string> Upload(HttpClient client, string path, byte[] file, string name)
     {
       var form = new MultipartFormDataContent { { new ByteArrayContent(file), "file", name } };
@@ -56,10 +50,7 @@ namespace Tests
       c.Category = "Vetements " + c.Tag; c.SubCategory = "Chandails " + c.Tag; c.Brand = "Acme " + c.Tag;
       c.BrandWithoutLogo = "Zeta " + c.Tag; c.Attribute = "Taille " + c.Tag; c.Store = "Boutique " + c.Tag;
 
-      var admin = program.NewClient();
-      var username = "catalogue" + c.Tag;
-      program.CreateEmployee(username, "pw" + c.Tag);
-      Assert.Equal("true", await Post(admin, "admin-login", new JObject { ["Username"] = username, ["Password"] = "pw" + c.Tag }));
+      var admin = await program.NewEmployeeClient("catalogue" + c.Tag, "pw" + c.Tag);
 
       // the default store, with its opening hours, and the company's settings
       var store = JObject.Parse(await Get(admin, "admin/api/store/add"));
@@ -69,7 +60,7 @@ namespace Tests
         new JObject { ["Closed"] = d == 0, ["Open"] = "09:00:00", ["Close"] = "17:00:00" })) };
       Assert.Equal(c.Store, (string)JObject.Parse(await Post(admin, "admin/api/store/save", store))["Name"]);
       foreach (var (key, value) in new[] { ("Name", "Chez " + c.Tag), ("Email", c.Tag + "@shop.example"), ("_Phone", "555-0100"), ("_Address", "1 rue " + c.Tag) })
-        Assert.Contains("\"Error\":null", await Get(admin, $"admin/api/setting?key={key}&value={Uri.EscapeDataString(value)}"));
+        await SetSetting(admin, key, value);
 
       // The shop's product list exists before the import, as once a visitor came by: built within 20 s of the start, it
       // would come from the start's cached (empty) product list, and the products saved meanwhile would miss it.
@@ -91,13 +82,14 @@ namespace Tests
       var idLogo = (int)JObject.Parse(await Upload(admin, "admin/api/image/upload?type=Product", logo, "logo.png"))["IdImage"];
 
       // what no handler sets, through the program's classes (the program reads its products once: restarted after)
-      RunWithProgramClasses($@"
+      var output = program.RunOnProgramClasses($@"
 var brand = db.Categories.FindByType(Pos.Shared.CategoryType.Brand).First(b => b.TitleFr == ""{c.Brand}"");
 brand.ImageId = {idLogo}; brand.Save();
 var red = Pos.Shared.Product.Cache(""RED{c.Tag}""); red.DateProductStar = DateTime.Now; red.Save();
 var ev = Pos.Shared.Product.Cache(""EVENT{c.Tag}""); ev.Type = Pos.Shared.ProductType.Event; ev.DateAvailableAt = DateTime.Today.AddDays(7); ev.Save();
 var vip = Pos.Shared.Product.Cache(""VIP{c.Tag}""); vip.VisibilityByGroup = new Pos.Shared.VisibilityByGroup {{ IdGroups = new HashSet<int> {{ 987 }} }}; vip.Save();
-");
+Console.WriteLine(""done"");");
+      Assert.True(output.TrimEnd().EndsWith("done"), output);
       program.Restart();
 
       var tree = JArray.Parse(await Get(program.NewClient(), "Api/Categories?Level=2"));
@@ -109,31 +101,6 @@ var vip = Pos.Shared.Product.Cache(""VIP{c.Tag}""); vip.VisibilityByGroup = new 
       c.IdRed = id("RED"); c.IdBlue = id("BLUE"); c.IdEvent = id("EVENT"); c.IdGroupOnly = id("VIP");
       c.IdAttribute = int.Parse(((JObject)products.Single(p => (int)p["Id"] == c.IdRed)["Attribs"]).Properties().Single().Name);
       return c;
-    }
-
-    /// <summary>Runs C# statements with Mono's csharp against the program's database and classes (as
-    /// tools/create-employee.sh does); `db` is the program's database.</summary>
-    void RunWithProgramClasses(string statements)
-    {
-      var bin = Path.Combine(program.RunDir, "app", "bin");
-      var config = File.ReadAllText(Path.Combine(program.RunDir, "app", "Web.config"));
-      var connection = Regex.Match(config, "connectionString=\"([^\"]*)\"").Groups[1].Value;
-      var script = Path.Combine(Path.GetTempPath(), "catalogue-" + Guid.NewGuid().ToString("N") + ".cs");
-      File.WriteAllText(script, $"var db = new Oblelor.Database.SqlServer.SqlServerDatabase(@\"{connection}\");\nOblelor.GlobalDb.Default = db;\n" +
-                                statements + "\nConsole.WriteLine(\"done\");\n");
-      try
-      {
-        var info = new ProcessStartInfo("csharp", "-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"" + script + "\"") {
-          WorkingDirectory = bin, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        using (var process = Process.Start(info))
-        {
-          var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-          process.WaitForExit();
-          Assert.True(output.TrimEnd().EndsWith("done"), output);
-        }
-      }
-      finally { File.Delete(script); }
     }
 
     static bool IsNull(JToken token) => token == null || token.Type == JTokenType.Null;

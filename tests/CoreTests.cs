@@ -3,11 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.TestHelpers;
 
 namespace Tests
 {
@@ -23,17 +22,11 @@ namespace Tests
 
     static string Unique(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
-    static StringContent Json(object body) => new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-
     /// <summary>A client logged in as a new employee (every right unless permissions are given).</summary>
-    async Task<HttpClient> Login(string permissions = null)
+    Task<HttpClient> Login(string permissions = null)
     {
       var user = Unique("core");
-      program.CreateEmployee(user, "pw-" + user, permissions);
-      var client = program.NewClient();
-      var response = await client.PostAsync("admin-login", Json(new { Username = user, Password = "pw-" + user }));
-      Assert.Equal("true", await response.Content.ReadAsStringAsync());
-      return client;
+      return program.NewEmployeeClient(user, "pw-" + user, permissions);
     }
 
     Task<HttpClient> Admin() => admin ?? (admin = Login());
@@ -210,8 +203,8 @@ namespace Tests
       var client = await Admin();
       await MakeDefaultStore(client);
       var name = Unique("Shop");
-      Assert.Null((string)(await Call(client, "admin/api/setting?key=name&value=" + name)).Json["Error"]);
-      Assert.Null((string)(await Call(client, "admin/api/setting?key=_Phone&value=555-0100")).Json["Error"]);
+      await SetSetting(client, "name", name);
+      await SetSetting(client, "_Phone", "555-0100");
 
       var (_, info) = await Call(program.Http, "api/company/public-info");
       Assert.Equal(name, (string)info["Name"]);
@@ -278,30 +271,6 @@ namespace Tests
 
     // ---- Restart
 
-    /// <summary>Saves a product with nothing set but its id (as another process than the program may: Mono's csharp on
-    /// the program's classes, as tools/create-employee.sh does).</summary>
-    void SaveBareProduct()
-    {
-      var config = File.ReadAllText(Path.Combine(program.RunDir, "app", "Web.config"));
-      var connection = System.Text.RegularExpressions.Regex.Match(config, "connectionString=\"([^\"]*)\"").Groups[1].Value;
-      var script = Path.Combine(Path.GetTempPath(), Unique("core") + ".cs");
-      File.WriteAllText(script, $"Oblelor.GlobalDb.Default = new Oblelor.Database.SqlServer.SqlServerDatabase(@\"{connection}\");\n" +
-        "var p = new Pos.Shared.Product();\np.Save();\nConsole.WriteLine(\"product=\" + p.Id);\n");
-      try
-      {
-        var info = new System.Diagnostics.ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"") {
-          WorkingDirectory = Path.Combine(program.RunDir, "app", "bin"), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        using (var process = System.Diagnostics.Process.Start(info))
-        {
-          var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-          process.WaitForExit();
-          Assert.Contains("product=", output);
-        }
-      }
-      finally { File.Delete(script); }
-    }
-
     [Fact]
     public async Task DataWrittenThroughTheHandlersIsThereAfterRestart()
     {
@@ -317,7 +286,9 @@ namespace Tests
       var idPortfolio = (int)(await Call(program.Http, "api/portfolio/save", new { Title = new { Fr = title } })).Json["Id"];
       var shopName = Unique("Shop");
       await Call(client, "admin/api/setting?key=name&value=" + shopName);
-      SaveBareProduct(); // a product without a friendly address does not stop the next start
+      // a product without a friendly address (nothing set but its id, saved by another process than the program) does not
+      // stop the next start
+      Assert.Contains("product=", program.RunOnProgramClasses("var p = new Pos.Shared.Product();\np.Save();\nConsole.WriteLine(\"product=\" + p.Id);"));
 
       program.Restart();
 

@@ -1,115 +1,17 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.TestHelpers;
 
 namespace Tests
 {
-  /// <summary>A local SMTP server for the tests: accepts every message on a free loopback port and keeps it.</summary>
-  public sealed class SmtpCatcher
-  {
-    public class Message
-    {
-      public string From;
-      public List<string> To = new List<string>();
-      public string Data;
-      public string Header(string name) => Regex.Match(Data, "^" + name + @": (.*)$", RegexOptions.Multiline | RegexOptions.IgnoreCase).Groups[1].Value.Trim();
-      /// <summary>The subject, its encoded words (=?utf-8?Q?...?= or B) decoded.</summary>
-      public string Subject => Regex.Replace(Header("Subject"), @"=\?utf-8\?([QB])\?(.*?)\?=", w => w.Groups[1].Value.ToUpperInvariant() == "B"
-        ? Encoding.UTF8.GetString(Convert.FromBase64String(w.Groups[2].Value))
-        : Encoding.UTF8.GetString(Regex.Matches(w.Groups[2].Value.Replace('_', ' '), "=([0-9A-F]{2})|.").Cast<Match>()
-            .Select(m => m.Groups[1].Success ? Convert.ToByte(m.Groups[1].Value, 16) : (byte)m.Value[0]).ToArray()), RegexOptions.IgnoreCase);
-      /// <summary>The text of a single-part message (base64 decoded).</summary>
-      public string Body
-      {
-        get
-        {
-          var split = Data.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-          var body = split < 0 ? "" : Data.Substring(split + 4);
-          return Header("Content-Transfer-Encoding").Equals("base64", StringComparison.OrdinalIgnoreCase)
-            ? Encoding.UTF8.GetString(Convert.FromBase64String(body.Replace("\r\n", "").Trim())) : body;
-        }
-      }
-    }
-
-    readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-    readonly List<Message> messages = new List<Message>();
-    public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
-
-    public SmtpCatcher()
-    {
-      listener.Start();
-      Task.Run(async () =>
-      {
-        while (true)
-        {
-          var client = await listener.AcceptTcpClientAsync();
-          _ = Task.Run(() => Serve(client));
-        }
-      });
-    }
-
-    void Serve(TcpClient client)
-    {
-      using (client)
-      using (var stream = client.GetStream())
-      using (var reader = new StreamReader(stream, Encoding.ASCII))
-      using (var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true })
-      {
-        writer.WriteLine("220 catcher");
-        var message = new Message();
-        string line;
-        while ((line = reader.ReadLine()) != null)
-        {
-          var verb = line.Split(' ')[0].ToUpperInvariant();
-          if (verb == "QUIT") { writer.WriteLine("221 bye"); return; }
-          if (verb == "MAIL") message.From = Regex.Match(line, "<(.*)>").Groups[1].Value;
-          if (verb == "RCPT") message.To.Add(Regex.Match(line, "<(.*)>").Groups[1].Value);
-          if (verb != "DATA") { writer.WriteLine("250 ok"); continue; }
-          writer.WriteLine("354 go on");
-          var data = new StringBuilder();
-          while ((line = reader.ReadLine()) != null && line != ".")
-            data.Append(line.StartsWith("..") ? line.Substring(1) : line).Append("\r\n");
-          message.Data = data.ToString();
-          lock (messages) messages.Add(message);
-          message = new Message();
-          writer.WriteLine("250 kept");
-        }
-      }
-    }
-
-    /// <summary>The first message sent to the address that matches, waited for a while (some e-mails leave in the
-    /// background).</summary>
-    public async Task<Message> WaitFor(string to, Func<Message, bool> match = null, int seconds = 20)
-    {
-      var until = DateTime.UtcNow.AddSeconds(seconds);
-      while (DateTime.UtcNow < until)
-      {
-        lock (messages)
-        {
-          var found = messages.FirstOrDefault(m => m.To.Contains(to, StringComparer.OrdinalIgnoreCase) && (match == null || match(m)));
-          if (found != null) return found;
-        }
-        await Task.Delay(100);
-      }
-      return null;
-    }
-
-    public int Count(string to)
-    {
-      lock (messages) return messages.Count(m => m.To.Contains(to, StringComparer.OrdinalIgnoreCase));
-    }
-  }
-
   /// <summary>The e-mails of the site (WebSite.SendEmail) sent to a local SMTP catcher set in the settings (_SMTP).</summary>
   [Collection("program")]
   public class EmailTests
@@ -119,27 +21,16 @@ namespace Tests
     readonly ProgramFixture program;
     public EmailTests(ProgramFixture program) { this.program = program; }
 
-    static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
-
-    static StringContent Json(object o) => new StringContent(JsonConvert.SerializeObject(o), Encoding.UTF8, "application/json");
-
     /// <summary>An admin's client, with the SMTP setting on the catcher (port given) and the shop's address set.</summary>
     async Task<HttpClient> Admin(int? smtpPort = null)
     {
-      var username = Unique("mail");
-      program.CreateEmployee(username, "mail-pw");
-      var client = program.NewClient();
-      Assert.Equal("true", await (await client.PostAsync("admin-login", Json(new { Username = username, Password = "mail-pw" }))).Content.ReadAsStringAsync());
+      var client = await program.NewEmployeeClient(Unique("mail"), "mail-pw");
       await SetSmtp(client, smtpPort ?? Catcher.Port);
-      Assert.Equal("{\"Error\":null}", await client.GetStringAsync("admin/api/setting?key=Email&value=" + Shop));
+      await SetSetting(client, "Email", Shop);
       return client;
     }
 
-    static async Task SetSmtp(HttpClient admin, int port)
-    {
-      var smtp = JsonConvert.SerializeObject(new { Server = "127.0.0.1", Port = port });
-      Assert.Equal("{\"Error\":null}", await admin.GetStringAsync("admin/api/setting?key=_SMTP&value=" + Uri.EscapeDataString(smtp)));
-    }
+    static Task SetSmtp(HttpClient admin, int port) => SetSetting(admin, "_SMTP", new { Server = "127.0.0.1", Port = port });
 
     /// <summary>A customer made as a visitor makes one: by subscribing to the newsletter.</summary>
     async Task<string> Customer(string name)
@@ -197,7 +88,7 @@ namespace Tests
       var admin = await Admin();
       Assert.Equal("true", await (await admin.PostAsync("admin/api/communication/save", Json(new { Id = 12, Enable = true }))).Content.ReadAsStringAsync());
       var email = Unique("panier") + "@example.test";
-      var output = SchedulerTests.RunOnProgramClasses(program,
+      var output = program.RunOnProgramClasses(
         $"var c = new Pos.Shared.Customer {{ Email = \"{email}\", Name = \"Noé Panier\" }};\nc.SetPassword(\"panier-pw\");\nc.Save();\n" +
         "var p = new Pos.Shared.Product();\np.Save();\nConsole.WriteLine(\"product=\" + p.Id);\n");
       var idProduct = Regex.Match(output, @"product=(\d+)").Groups[1].Value;
@@ -206,7 +97,7 @@ namespace Tests
       Assert.Contains("\"IsLogged\":true", await (await client.PostAsync("api/login", Json(new { Email = email, Password = "panier-pw" }))).Content.ReadAsStringAsync());
 
       // the cart is abandoned at once (0 hours), so the item is due at the scheduler's next look at the queue
-      Assert.Equal("{\"Error\":null}", await admin.GetStringAsync("admin/api/setting?key=_AbandonCartNbHours&value=0"));
+      await SetSetting(admin, "_AbandonCartNbHours", "0");
       try
       {
         await client.GetStringAsync("api/add-to-cart?idProduct=" + idProduct);

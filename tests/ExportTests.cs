@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.TestHelpers;
 
 namespace Tests
 {
@@ -24,7 +25,7 @@ namespace Tests
   public sealed class ExportServers : IDisposable
   {
     public readonly string Root = Path.Combine(Path.GetTempPath(), "oblelor-export-servers-" + Guid.NewGuid().ToString("N"));
-    public readonly int SftpPort = FreePort(), FtpPort = FreePort();
+    public readonly int SftpPort = ProgramFixture.FreePort(), FtpPort = ProgramFixture.FreePort();
     public readonly string SftpUser = "obl" + Guid.NewGuid().ToString("N").Substring(0, 8), SftpPassword = "sftp-" + Guid.NewGuid().ToString("N");
     public readonly string FtpUser = "menotte", FtpPassword = "ftp-" + Guid.NewGuid().ToString("N");
     public string SftpUploadDir => Path.Combine(Root, "sftp", "upload");
@@ -52,15 +53,6 @@ namespace Tests
       ftpd = Start("bash", $"-c \"exec /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p {FtpPort} -w -d '{FtpDir}' -u {FtpUser} -P {FtpPassword} > '{Root}/ftp.log' 2>&1\"", false);
       WaitForPort(SftpPort);
       WaitForPort(FtpPort);
-    }
-
-    static int FreePort()
-    {
-      var listener = new TcpListener(IPAddress.Loopback, 0);
-      listener.Start();
-      var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-      listener.Stop();
-      return port;
     }
 
     static void WaitForPort(int port)
@@ -117,10 +109,6 @@ namespace Tests
       this.servers = servers;
     }
 
-    static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
-
-    static StringContent Json(object body) => new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-
     string AppData => Path.Combine(program.RunDir, "app", "App_Data");
 
     string Log(string prefix) =>
@@ -139,17 +127,7 @@ namespace Tests
         program.CreateEmployee(AdminUser, AdminPassword);
         adminMade = true;
       }
-      var client = program.NewClient();
-      var response = await client.PostAsync("admin-login", Json(new { Username = AdminUser, Password = AdminPassword }));
-      Assert.Equal("true", await response.Content.ReadAsStringAsync());
-      return client;
-    }
-
-    static async Task SetSetting(HttpClient admin, string key, object value)
-    {
-      var text = value as string ?? JsonConvert.SerializeObject(value);
-      var answer = await admin.GetStringAsync($"admin/api/setting?key={key}&value={Uri.EscapeDataString(text)}");
-      Assert.Null((string)JObject.Parse(answer)["Error"]);
+      return await program.LoggedInClient(AdminUser, AdminPassword);
     }
 
     Task SetProbance(HttpClient admin, bool enable, string password = null, DateTime lastExport = default) =>
@@ -180,21 +158,7 @@ namespace Tests
     async Task<int> CustomerWithCart(HttpClient admin, int idProduct, int qty)
     {
       var email = Unique("panier") + "@example.com";
-      var config = File.ReadAllText(Path.Combine(program.RunDir, "app", "Web.config"));
-      var script = Path.Combine(program.RunDir, Unique("customer") + ".cs");
-      File.WriteAllText(script, $"var db = new Oblelor.Database.SqlServer.SqlServerDatabase(@\"{Regex.Match(config, "connectionString=\"([^\"]*)\"").Groups[1].Value}\");\n" +
-        $"Oblelor.GlobalDb.Default = db;\nvar c = new Pos.Shared.Customer {{ Email = \"{email}\", Name = \"Marc Panier\" }};\nc.SetPassword(\"pw\");\nc.Save();\n");
-      var info = new ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"") {
-        WorkingDirectory = Path.Combine(program.RunDir, "app", "bin"), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-      };
-      using (var process = Process.Start(info))
-      {
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd() + error.Result;
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, output);
-      }
-      File.Delete(script);
+      program.RunOnProgramClasses($"var c = new Pos.Shared.Customer {{ Email = \"{email}\", Name = \"Marc Panier\" }};\nc.SetPassword(\"pw\");\nc.Save();", mustSucceed: true);
       var shop = program.NewClient();
       var login = JObject.Parse(await (await shop.PostAsync("api/login", Json(new { Email = email, Password = "pw" }))).Content.ReadAsStringAsync());
       Assert.True((bool)login["IsLogged"], login.ToString());
@@ -252,8 +216,7 @@ namespace Tests
     /// <summary>The queue and the settings are read and moved where the program keeps them: its database.</summary>
     object Sql(string sql, DateTime? date = null, bool scalar = false)
     {
-      var config = File.ReadAllText(Path.Combine(program.RunDir, "app", "Web.config"));
-      var connectionString = new SqlConnectionStringBuilder(Regex.Match(config, "connectionString=\"([^\"]*)\"").Groups[1].Value) { Pooling = false };
+      var connectionString = new SqlConnectionStringBuilder(program.ConnectionString) { Pooling = false };
       using (var connection = new SqlConnection(connectionString.ConnectionString))
       using (var command = new SqlCommand(sql, connection))
       {

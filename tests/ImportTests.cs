@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -12,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.TestHelpers;
 
 namespace Tests
 {
@@ -32,10 +32,7 @@ namespace Tests
     {
       Program = new ProgramFixture();
       var username = "import" + Guid.NewGuid().ToString("N").Substring(0, 8);
-      Program.CreateEmployee(username, "pw-" + username);
-      Admin = Program.NewClient();
-      var login = await Admin.PostAsync("admin-login", new StringContent(new JObject { ["Username"] = username, ["Password"] = "pw-" + username }.ToString(), Encoding.UTF8, "application/json"));
-      Assert.Equal("true", await login.Content.ReadAsStringAsync());
+      Admin = await Program.NewEmployeeClient(username, "pw-" + username);
       var store = await Admin.PostAsync("admin/api/store/save", new StringContent("{\"Name\":\"Entrepôt\",\"IsDefault\":true}", Encoding.UTF8, "application/json"));
       IdStore = (int)JObject.Parse(await store.Content.ReadAsStringAsync())["Id"];
     }
@@ -70,13 +67,9 @@ namespace Tests
       lock (Rnd) return Rnd.Next(1, 10) + string.Concat(Enumerable.Range(1, n - 1).Select(_ => Rnd.Next(10)));
     }
 
-    async Task<JToken> Get(string path) => JToken.Parse(await (await Admin.GetAsync(path)).Content.ReadAsStringAsync());
+    Task<JToken> Get(string path) => GetJson(Admin, path);
 
-    async Task<JToken> Post(string path, object body)
-    {
-      var response = await Admin.PostAsync(path, new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json"));
-      return JToken.Parse(await response.Content.ReadAsStringAsync());
-    }
+    Task<JToken> Post(string path, object body) => PostJson(Admin, path, body);
 
     /// <summary>A file posted as a form (multipart/form-data), with the options as JSON in the field inputparam.</summary>
     async Task<JToken> Upload(string path, string fileName, byte[] file, object inputparam = null)
@@ -123,30 +116,6 @@ namespace Tests
         if (done(answer) || watch.Elapsed > TimeSpan.FromSeconds(45)) return answer;
         await Task.Delay(1000);
       }
-    }
-
-    /// <summary>Runs C# with Mono's csharp on the program's classes and its database, as tools/create-employee.sh does.</summary>
-    string RunOnProgramClasses(string code)
-    {
-      var app = Path.Combine(shop.Program.RunDir, "app");
-      var connection = Regex.Match(File.ReadAllText(Path.Combine(app, "Web.config")), "connectionString=\"([^\"]*)\"").Groups[1].Value;
-      var script = Path.Combine(Path.GetTempPath(), Unique("import-") + ".cs");
-      File.WriteAllText(script, $"var connection = @\"{connection}\";\nvar db = new Oblelor.Database.SqlServer.SqlServerDatabase(connection);\n" +
-                                "Oblelor.GlobalDb.Default = db;\nWebSite.Sql.SqlConnectionString = connection;\n" + code);
-      try
-      {
-        var info = new ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"") {
-          WorkingDirectory = Path.Combine(app, "bin"), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        using (var process = Process.Start(info))
-        {
-          var stderr = process.StandardError.ReadToEndAsync();
-          var output = process.StandardOutput.ReadToEnd() + stderr.Result;
-          process.WaitForExit();
-          return output;
-        }
-      }
-      finally { File.Delete(script); }
     }
 
     // ---------------------------------------------------------------- LightSpeed
@@ -312,10 +281,10 @@ namespace Tests
         // a picture that does not decode (for the img-invalid patch), which a product takes from its address
         tools.BrokenImageBytes = Encoding.ASCII.GetBytes(Convert.ToBase64String(Guid.NewGuid().ToByteArray()) + new string('x', 200));
         tools.BrokenImage = (int)(await Upload("admin/api/image/upload?type=Product", "casse.jpg", tools.BrokenImageBytes))["IdImage"];
-        var output = RunOnProgramClasses(
+        var output = shop.Program.RunOnProgramClasses(
           $"var product = new Pos.Shared.Product {{ Code = \"{tools.QtyMinCode}\", TitleFr = \"Seuil\", Type = Pos.Shared.ProductType.InventoryProduct, Price = 2m }};\n" +
           $"var inventory = product.GetInventoryForStore({shop.IdStore});\ninventory.Qty = 1;\ninventory.QtyMin = 3;\nproduct.Save();\n" +
-          "Console.WriteLine(\"product=\" + product.Id);\n");
+          "Console.WriteLine(\"product=\" + product.Id);\n", setSqlConnectionString: true);
         Assert.True(Regex.IsMatch(output, @"product=[1-9]"), output);
         var summary = await Upload(LightSpeedPath, "outils.csv", LsFile(
           Ls("Onze", tools.Pad11, "1.00", "2", tools.Category, Picture),
@@ -400,14 +369,14 @@ namespace Tests
       // database OblelorAdmin (companies), which the copy reads to find the pictures
       var clone = Unique("Magasin");
       var schema = Path.Combine(shop.Program.RunDir, "app", "App_Data", "schema-admin.sql");
-      var output = RunOnProgramClasses(
+      var output = shop.Program.RunOnProgramClasses(
         $"WebSite.Sql.CloneDb(\"Oblelor\", \"{clone}\");\n" +
         $"if (!WebSite.Sql.IsDatabaseExist(\"OblelorAdmin\")) {{ WebSite.Sql.CreateDatabase(\"OblelorAdmin\"); WebSite.Sql.ExecuteFile(@\"{schema}\", \"OblelorAdmin\"); }}\n" +
         "using (var cn = WebSite.Sql.GetConnection(\"OblelorAdmin\")) {\n" +
         "  var cmd = new System.Data.SqlClient.SqlCommand(\"insert into companies ([database], folder) values (@database, @folder)\", cn);\n" +
         $"  cmd.Parameters.AddWithValue(\"@database\", \"{clone}\");\n" +
         $"  cmd.Parameters.AddWithValue(\"@folder\", @\"{Path.Combine(shop.Program.RunDir, "app")}\");\n" +
-        "  cmd.ExecuteNonQuery();\n}\nConsole.WriteLine(\"cloned\");\n");
+        "  cmd.ExecuteNonQuery();\n}\nConsole.WriteLine(\"cloned\");\n", setSqlConnectionString: true);
       Assert.True(output.Contains("cloned"), output);
       Assert.Contains(clone, (await Get("admin/api/database/list")).Values<string>());
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -61,7 +60,7 @@ namespace Tests
       Assert.Equal(1, (int?)summary["Products"]?["NbCreated"]);
       Assert.Equal(1, (int?)summary["Images"]?["NbCreated"]);
 
-      var output = RunTillScript($@"
+      var output = program.RunOnProgramClasses($@"
 var boot = Pos.Shared.Product.FindAll(false).First(p => p.Code == ""B-{s.Token}"");
 Console.WriteLine(""boot "" + boot.Id);
 var category = WebSite.Admin.ImportProductHelper.GetCategoryOrCreated(""Gants {s.Token}"");
@@ -78,7 +77,7 @@ var flyer = new Pos.Shared.Promotion {{ Template = Pos.Shared.Promotion.Template
   InfoValidFrom = DateTime.Today.AddDays(-1), InfoValidTo = DateTime.Today.AddDays(6) }};
 flyer.Save();
 Console.WriteLine(""flyer "" + flyer.Id);
-");
+", mustSucceed: true);
       var values = output.Split('\n').Select(l => l.Trim().Split(' ')).Where(p => p.Length >= 2).ToDictionary(p => p[0], p => p);
       s.IdBoot = int.Parse(values["boot"][1]);
       s.IdGloveSmall = int.Parse(values["gloveP"][1]);
@@ -89,26 +88,6 @@ Console.WriteLine(""flyer "" + flyer.Id);
       program.Restart();
       s.BootApi = (JObject)JArray.Parse(await program.NewClient().GetStringAsync("api/listing/by-ids?Ids=" + s.IdBoot))[0];
       return s;
-    }
-
-    /// <summary>Runs C# with the program's classes on its database, as the tills do (like tools/create-employee.sh).</summary>
-    string RunTillScript(string code)
-    {
-      var app = Path.Combine(program.RunDir, "app");
-      var connection = Regex.Match(File.ReadAllText(Path.Combine(app, "Web.config")), "connectionString=\"([^\"]*)\"").Groups[1].Value;
-      var script = Path.Combine(program.RunDir, "till-" + Guid.NewGuid().ToString("N") + ".cs");
-      File.WriteAllText(script, $"var db = new Oblelor.Database.SqlServer.SqlServerDatabase(@\"{connection}\");\nOblelor.GlobalDb.Default = db;\n{code}");
-      var info = new ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"") {
-        WorkingDirectory = Path.Combine(app, "bin"), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-      };
-      using (var process = Process.Start(info))
-      {
-        var stderr = process.StandardError.ReadToEndAsync();
-        var stdout = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, stdout + stderr.Result);
-        return stdout;
-      }
     }
 
     static async Task<(int Id, byte[] Jpeg)> UploadPicture(HttpClient client, string type, int width, int height)
@@ -245,11 +224,7 @@ Console.WriteLine(""flyer "" + flyer.Id);
     async Task<HttpClient> Employee(string permissions)
     {
       var user = "pages-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-      program.CreateEmployee(user, "secret-" + user, permissions);
-      var client = program.NewClient();
-      var login = await client.PostAsync("admin-login", new StringContent($"{{\"Username\":\"{user}\",\"Password\":\"secret-{user}\"}}", Encoding.UTF8, "application/json"));
-      Assert.Equal("true", await login.Content.ReadAsStringAsync());
-      return client;
+      return await program.NewEmployeeClient(user, "secret-" + user, permissions);
     }
 
     static Task<HttpResponseMessage> SavePage(HttpClient client, JObject page)

@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -12,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.TestHelpers;
 
 namespace Tests
 {
@@ -42,16 +41,6 @@ namespace Tests
     static Shop _shop;
     static readonly SemaphoreSlim ShopLock = new SemaphoreSlim(1, 1);
 
-    static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
-
-    static async Task<JObject> Get(HttpClient client, string path) => JObject.Parse(await (await client.GetAsync(path)).Content.ReadAsStringAsync());
-
-    static async Task<JToken> Post(HttpClient client, string path, object body)
-    {
-      var response = await client.PostAsync(path, new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json"));
-      return JToken.Parse(await response.Content.ReadAsStringAsync());
-    }
-
     async Task<Shop> TheShop()
     {
       await ShopLock.WaitAsync();
@@ -60,21 +49,19 @@ namespace Tests
         if (_shop != null) return _shop;
         var shop = new Shop { Mail = new SmtpCatcher() };
         var username = Unique("pay");
-        program.CreateEmployee(username, "pw-" + username);
-        shop.Admin = program.NewClient();
-        Assert.True((bool)await Post(shop.Admin, "admin-login", new { Username = username, Password = "pw-" + username }));
-        Assert.Equal("Boutique", (string)(await Post(shop.Admin, "admin/api/store/save", new { Name = "Boutique", IsDefault = true }))["Name"]);
-        await Setting(shop.Admin, "_RequiredPaymentIfNotShipping", "True");
-        await Setting(shop.Admin, "_PaymentInteractEmail", "paiement@example.test");
-        await Setting(shop.Admin, "_AcceptPaymentNet30Days", "True");
-        await Setting(shop.Admin, "_SezzelEnable", "True");
-        await Setting(shop.Admin, "_MonerisEnable", "True");
-        await Setting(shop.Admin, "PayPal", PayPalMerchant);
-        await Setting(shop.Admin, "_PayPalPro", "{\"IsEnable\":true}");
-        await Setting(shop.Admin, "_SMTP", $"{{\"Server\":\"127.0.0.1\",\"Port\":{shop.Mail.Port},\"From\":\"boutique@example.test\"}}");
+        shop.Admin = await program.NewEmployeeClient(username, "pw-" + username);
+        Assert.Equal("Boutique", (string)(await PostJson(shop.Admin, "admin/api/store/save", new { Name = "Boutique", IsDefault = true }))["Name"]);
+        await SetSetting(shop.Admin, "_RequiredPaymentIfNotShipping", "True");
+        await SetSetting(shop.Admin, "_PaymentInteractEmail", "paiement@example.test");
+        await SetSetting(shop.Admin, "_AcceptPaymentNet30Days", "True");
+        await SetSetting(shop.Admin, "_SezzelEnable", "True");
+        await SetSetting(shop.Admin, "_MonerisEnable", "True");
+        await SetSetting(shop.Admin, "PayPal", PayPalMerchant);
+        await SetSetting(shop.Admin, "_PayPalPro", "{\"IsEnable\":true}");
+        await SetSetting(shop.Admin, "_SMTP", $"{{\"Server\":\"127.0.0.1\",\"Port\":{shop.Mail.Port},\"From\":\"boutique@example.test\"}}");
 
         var emails = Enumerable.Range(0, 20).Select(_ => Unique("payer") + "@example.test").ToArray();
-        var output = RunOnProgramClasses(
+        var output = program.RunOnProgramClasses(
           $"var product = new Pos.Shared.Product {{ Code = \"{Unique("MUG")}\", TitleFr = \"Tasse\", TitleEn = \"Mug\", Type = Pos.Shared.ProductType.NonInventoryProduct, Price = 20m }};\n" +
           "product.Save();\nConsole.WriteLine(\"product=\" + product.Id);\n" +
           "var gift = Pos.Shared.Product.Cache(Pos.Shared.Product.GiftCardCode);\n" +
@@ -97,35 +84,6 @@ namespace Tests
       finally { ShopLock.Release(); }
     }
 
-    static async Task Setting(HttpClient admin, string key, string value)
-    {
-      var answer = await Get(admin, $"admin/api/setting?key={key}&value={Uri.EscapeDataString(value)}");
-      Assert.True(answer["Error"].Type == JTokenType.Null, answer.ToString());
-    }
-
-    /// <summary>Runs C# with Mono's csharp on the program's classes, as tools/create-employee.sh does; returns its output.</summary>
-    string RunOnProgramClasses(string code)
-    {
-      var config = File.ReadAllText(Path.Combine(program.RunDir, "app", "Web.config"));
-      var connection = Regex.Match(config, "connectionString=\"([^\"]*)\"").Groups[1].Value;
-      var script = Path.Combine(Path.GetTempPath(), Unique("payment-") + ".cs");
-      File.WriteAllText(script, $"var db = new Oblelor.Database.SqlServer.SqlServerDatabase(@\"{connection}\");\nOblelor.GlobalDb.Default = db;\n" + code);
-      try
-      {
-        var info = new ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"") {
-          WorkingDirectory = Path.Combine(program.RunDir, "app", "bin"), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        using (var process = Process.Start(info))
-        {
-          var stderr = process.StandardError.ReadToEndAsync();
-          var output = process.StandardOutput.ReadToEnd() + stderr.Result;
-          process.WaitForExit();
-          return output;
-        }
-      }
-      finally { File.Delete(script); }
-    }
-
     /// <summary>A customer logged in (api/login) with a cart of <paramref name="qty"/> products at 20 $ (api/add-to-cart);
     /// returns his client, his e-mail and the payment page.</summary>
     async Task<(HttpClient client, string email, JObject page)> CustomerWithCart(int qty = 2, CookieContainer cookies = null)
@@ -133,9 +91,9 @@ namespace Tests
       var shop = await TheShop();
       var email = shop.NextCustomer();
       var client = program.NewClient(cookies);
-      Assert.True((bool)(await Post(client, "api/login", new { Email = email, Password = "pw" }))["IsLogged"]);
-      Assert.Equal(qty, (int)(await Get(client, $"api/add-to-cart?idProduct={shop.IdProduct}&qty={qty}"))["NbItems"]);
-      var page = await Get(client, "api/payment/get");
+      Assert.True((bool)(await PostJson(client, "api/login", new { Email = email, Password = "pw" }))["IsLogged"]);
+      Assert.Equal(qty, (int)(await GetJson(client, $"api/add-to-cart?idProduct={shop.IdProduct}&qty={qty}"))["NbItems"]);
+      var page = (JObject)await GetJson(client, "api/payment/get");
       Assert.True(page["RedirectUrl"] == null, page.ToString());
       return (client, email, page);
     }
@@ -145,7 +103,7 @@ namespace Tests
     /// <summary>The order is still to pay: the payment page shows it again, with the same amount.</summary>
     static async Task AssertStillToPay(HttpClient client, JObject page)
     {
-      var again = await Get(client, "api/payment/get");
+      var again = await GetJson(client, "api/payment/get");
       Assert.True(again["RedirectUrl"] == null, again.ToString());
       Assert.Equal((int)page["Order"]["Id"], (int)again["Order"]["Id"]);
       Assert.Equal((decimal)page["TotalToPaid"], (decimal)again["TotalToPaid"]);
@@ -154,7 +112,7 @@ namespace Tests
     [Fact]
     public async Task PaymentPageGivesTheMethodsOfTheSettingsTheTotalsAndTheGiftCards()
     {
-      await Setting((await TheShop()).Admin, "_FirstData", "{\"Enable\":true,\"MerchantId\":300200100,\"PaymentsApiKey\":\"0123456789abcdef0123456789abcdef\"}");
+      await SetSetting((await TheShop()).Admin, "_FirstData", "{\"Enable\":true,\"MerchantId\":300200100,\"PaymentsApiKey\":\"0123456789abcdef0123456789abcdef\"}");
       var (client, _, page) = await CustomerWithCart();
       // 2 x 20 $ with the Quebec taxes (5 % and 9.975 %)
       Assert.Equal(45.99m, (decimal)page["Total"]);
@@ -164,8 +122,8 @@ namespace Tests
         page["PaymentMethods"].Select(m => (string)m["PaymentMethod"]));
       Assert.True((bool)page["DisplayGiftCard"]);
 
-      await Setting(_shop.Admin, "_FirstData", "{\"Enable\":false}");
-      page = await Get(client, "api/payment/get");
+      await SetSetting(_shop.Admin, "_FirstData", "{\"Enable\":false}");
+      page = (JObject)await GetJson(client, "api/payment/get");
       Assert.Equal("MonerisOnline", (string)page["PaymentMethods"][0]["PaymentMethod"]);
     }
 
@@ -174,13 +132,13 @@ namespace Tests
     {
       var (client, _, page) = await CustomerWithCart();
       var number = (await TheShop()).GiftCards[0];
-      var added = await Get(client, "api/payment/add-gift-card?number=" + number);
+      var added = await GetJson(client, "api/payment/add-gift-card?number=" + number);
       Assert.Equal(number, (string)added["GiftCards"].Single()["Number"]);
       Assert.Equal(30m, (decimal)added["GiftCards"].Single()["Amount"]);
       Assert.Equal(45.99m - 30m, (decimal)added["TotalToPaid"]);
-      Assert.Equal("GiftCardAlreadyAdded", (string)(await Get(client, "api/payment/add-gift-card?number=" + number))["ErrorMessageCode"]);
+      Assert.Equal("GiftCardAlreadyAdded", (string)(await GetJson(client, "api/payment/add-gift-card?number=" + number))["ErrorMessageCode"]);
 
-      var removed = await Get(client, "api/payment/remove-gift-card?number=" + number);
+      var removed = await GetJson(client, "api/payment/remove-gift-card?number=" + number);
       Assert.Empty(removed["GiftCards"]?.Children() ?? Enumerable.Empty<JToken>());
       Assert.Equal(45.99m, (decimal)removed["TotalToPaid"]);
       await AssertStillToPay(client, page);
@@ -190,9 +148,9 @@ namespace Tests
     public async Task UnknownOrMalformedGiftCardNumberIsRefused()
     {
       var (client, _, _) = await CustomerWithCart();
-      Assert.Equal("GiftCardDoNotExist", (string)(await Get(client, "api/payment/add-gift-card?number=20800000001"))["ErrorMessageCode"]);
-      Assert.Equal("GiftCardNumberInvalid", (string)(await Get(client, "api/payment/add-gift-card?number=12345"))["ErrorMessageCode"]);
-      Assert.Equal("NumberNotSpecified", (string)(await Get(client, "api/payment/add-gift-card?number="))["ErrorMessageCode"]);
+      Assert.Equal("GiftCardDoNotExist", (string)(await GetJson(client, "api/payment/add-gift-card?number=20800000001"))["ErrorMessageCode"]);
+      Assert.Equal("GiftCardNumberInvalid", (string)(await GetJson(client, "api/payment/add-gift-card?number=12345"))["ErrorMessageCode"]);
+      Assert.Equal("NumberNotSpecified", (string)(await GetJson(client, "api/payment/add-gift-card?number="))["ErrorMessageCode"]);
     }
 
     /// <summary>A call from another loopback address (the rate limits count per address), over HTTP/1.0, with the cookies
@@ -237,18 +195,18 @@ namespace Tests
     public async Task InteracAndNet30DaysConfirmTheOrderAndMailTheConfirmation(string method)
     {
       var (client, email, _) = await CustomerWithCart();
-      var done = await Post(client, "api/payment/complete", new { PaymentMethod = method });
+      var done = await PostJson(client, "api/payment/complete", new { PaymentMethod = method });
       Assert.Equal("/fr/Confirmation.aspx", (string)done["RedirectUrl"]);
       // the cart is done: the next payment page is the one of a new, empty cart
-      Assert.Equal("/fr/POS_Sommaire.aspx", (string)(await Get(client, "api/payment/get"))["RedirectUrl"]);
-      Assert.True(_shop.Mail.WaitFor(email, TimeSpan.FromSeconds(60)), "no confirmation mailed to " + email);
+      Assert.Equal("/fr/POS_Sommaire.aspx", (string)(await GetJson(client, "api/payment/get"))["RedirectUrl"]);
+      Assert.True(await _shop.Mail.WaitFor(email, seconds: 60) != null, "no confirmation mailed to " + email);
     }
 
     [Fact]
     public async Task PayPalReturnsTheRedirectToPayPalForTheOrder()
     {
       var (client, _, page) = await CustomerWithCart();
-      var url = (string)(await Post(client, "api/payment/complete", new { PaymentMethod = "PayPal" }))["RedirectUrl"];
+      var url = (string)(await PostJson(client, "api/payment/complete", new { PaymentMethod = "PayPal" }))["RedirectUrl"];
       Assert.StartsWith("https://www.paypal.com/cgi-bin/webscr?cmd=_xclick&business=" + PayPalMerchant + "&amount=", url);
       Assert.Contains("&invoice=" + (int)page["Order"]["Id"] + "&currency_code=CAD", url);
       Assert.EndsWith($"&return=http://127.0.0.1:{program.Port}/fr/Confirmation.aspx", url);
@@ -262,9 +220,9 @@ namespace Tests
     public async Task CardGatewaysReportTheDeclineAndLeaveTheOrderUnpaid(string method, string code)
     {
       await TheShop();
-      await Setting(_shop.Admin, "_FirstData", "{\"Enable\":true,\"MerchantId\":300200100,\"PaymentsApiKey\":\"0123456789abcdef0123456789abcdef\"}");
+      await SetSetting(_shop.Admin, "_FirstData", "{\"Enable\":true,\"MerchantId\":300200100,\"PaymentsApiKey\":\"0123456789abcdef0123456789abcdef\"}");
       var (client, _, page) = await CustomerWithCart();
-      var answer = await Post(client, "api/payment/complete", new { PaymentMethod = method, Card = CreditCard });
+      var answer = await PostJson(client, "api/payment/complete", new { PaymentMethod = method, Card = CreditCard });
       Assert.False((bool)answer["Success"], answer.ToString());
       Assert.Equal(code, (string)answer["ErrorMessageCode"]);
       Assert.Matches("(?i)declin|not available", (string)answer["Message"]);
@@ -275,7 +233,7 @@ namespace Tests
     public async Task ACardThatIsNotValidIsRefusedBeforeTheGateway()
     {
       var (client, _, page) = await CustomerWithCart();
-      var answer = await Post(client, "api/payment/complete", new { PaymentMethod = "MonerisOnline", Card = new { Name = "Client Paiement", Number = "4111 1111 1111 1112", Month = "12", Year = "2031", Cvd = "123" } });
+      var answer = await PostJson(client, "api/payment/complete", new { PaymentMethod = "MonerisOnline", Card = new { Name = "Client Paiement", Number = "4111 1111 1111 1112", Month = "12", Year = "2031", Cvd = "123" } });
       Assert.Equal("CreditCardNumberInvalid", (string)answer["ErrorMessageCode"]);
       await AssertStillToPay(client, page);
     }
@@ -290,7 +248,7 @@ namespace Tests
         Assert.Equal("PaymentError : DECLINED", (string)(await CallFrom(address, "api/payment/complete", new { PaymentMethod = "MonerisOnline", Card = CreditCard }, cookies))["Message"]);
       Assert.Equal("Blocked", (string)(await CallFrom(address, "api/payment/complete", new { PaymentMethod = "InteracTransfer" }, cookies))["ErrorMessageCode"]);
       // the order and the customer are blocked from any address
-      Assert.Equal("Blocked", (string)(await Post(client, "api/payment/complete", new { PaymentMethod = "InteracTransfer" }))["ErrorMessageCode"]);
+      Assert.Equal("Blocked", (string)(await PostJson(client, "api/payment/complete", new { PaymentMethod = "InteracTransfer" }))["ErrorMessageCode"]);
       await AssertStillToPay(client, page);
     }
 
@@ -298,7 +256,7 @@ namespace Tests
     public async Task BraintreeReportsTheDeclineAndLeavesTheOrderUnpaid()
     {
       var (client, _, page) = await CustomerWithCart();
-      var answer = await Get(client, "Api/BrainTreeCallback?clienttoken=" + Unique("nonce"));
+      var answer = await GetJson(client, "Api/BrainTreeCallback?clienttoken=" + Unique("nonce"));
       Assert.Equal("Processor Declined", (string)answer["Error"]);
       await AssertStillToPay(client, page);
     }
@@ -309,9 +267,9 @@ namespace Tests
     public async Task SezzleAnd3DSecureCallTheServiceAndReportThatItCannotBeReached(string method, bool secure3D)
     {
       await TheShop();
-      await Setting(_shop.Admin, "_FirstData", "{\"Enable\":true,\"MerchantId\":300200100,\"PaymentsApiKey\":\"0123456789abcdef0123456789abcdef\",\"Secure3D\":" + (secure3D ? "true" : "false") + "}");
+      await SetSetting(_shop.Admin, "_FirstData", "{\"Enable\":true,\"MerchantId\":300200100,\"PaymentsApiKey\":\"0123456789abcdef0123456789abcdef\",\"Secure3D\":" + (secure3D ? "true" : "false") + "}");
       var (client, _, page) = await CustomerWithCart();
-      var answer = await Post(client, "api/payment/complete", new { PaymentMethod = method, Card = CreditCard });
+      var answer = await PostJson(client, "api/payment/complete", new { PaymentMethod = method, Card = CreditCard });
       Assert.False((bool)answer["Success"], answer.ToString());
       Assert.Matches("(?i)NameResolution|ConnectFailure|resolve|connect|timed? ?out", (string)answer["Message"]);
       await AssertStillToPay(client, page);
@@ -332,74 +290,14 @@ namespace Tests
     {
       var (client, email, _) = await CustomerWithCart();
       var number = (await TheShop()).GiftCards[1];
-      var added = await Get(client, "api/payment/add-gift-card?number=" + number);
+      var added = await GetJson(client, "api/payment/add-gift-card?number=" + number);
       Assert.Equal("/fr/Confirmation.aspx", (string)added["RedirectUrl"]);
-      Assert.True(_shop.Mail.WaitFor(email, TimeSpan.FromSeconds(60)), "no confirmation mailed to " + email);
+      Assert.True(await _shop.Mail.WaitFor(email, seconds: 60) != null, "no confirmation mailed to " + email);
 
       // 50 $ - 45.99 $ are left on the card for the next order
       var (next, _, _) = await CustomerWithCart(1);
-      var rest = await Get(next, "api/payment/add-gift-card?number=" + number);
+      var rest = await GetJson(next, "api/payment/add-gift-card?number=" + number);
       Assert.Equal(50m - 45.99m, (decimal)rest["GiftCards"].Single()["Amount"]);
-    }
-
-    /// <summary>A small SMTP server on a free loopback port that accepts every message and keeps its recipients.</summary>
-    sealed class SmtpCatcher
-    {
-      readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
-      readonly ConcurrentQueue<string> _recipients = new ConcurrentQueue<string>();
-      public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-      public SmtpCatcher()
-      {
-        _listener.Start();
-        Task.Run(async () =>
-        {
-          while (true)
-          {
-            var tcp = await _listener.AcceptTcpClientAsync();
-            _ = Task.Run(() => Serve(tcp));
-          }
-        });
-      }
-
-      void Serve(TcpClient tcp)
-      {
-        using (tcp)
-        using (var reader = new StreamReader(tcp.GetStream(), Encoding.ASCII))
-        using (var writer = new StreamWriter(tcp.GetStream(), Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true })
-        {
-          writer.WriteLine("220 catcher");
-          string line;
-          while ((line = reader.ReadLine()) != null)
-          {
-            var verb = line.Split(' ')[0].ToUpperInvariant();
-            if (verb == "RCPT")
-              _recipients.Enqueue(Regex.Match(line, "<([^>]*)>").Groups[1].Value.ToLowerInvariant());
-            if (verb == "DATA")
-            {
-              writer.WriteLine("354 go on");
-              while ((line = reader.ReadLine()) != null && line != ".") { }
-            }
-            if (verb == "QUIT")
-            {
-              writer.WriteLine("221 bye");
-              return;
-            }
-            writer.WriteLine("250 ok");
-          }
-        }
-      }
-
-      public bool WaitFor(string recipient, TimeSpan timeout)
-      {
-        var watch = Stopwatch.StartNew();
-        while (watch.Elapsed < timeout)
-        {
-          if (_recipients.Contains(recipient.ToLowerInvariant())) return true;
-          Thread.Sleep(200);
-        }
-        return false;
-      }
     }
   }
 }

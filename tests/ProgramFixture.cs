@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -54,6 +58,78 @@ namespace Tests
       return Run("tools/create-employee.sh", $"\"{username}\" \"{password}\"" + (permissions == null ? "" : $" \"{permissions}\""));
     }
 
+    /// <summary>A new client logged in to the back office (admin-login) as the given employee.</summary>
+    public async Task<HttpClient> LoggedInClient(string username, string password)
+    {
+      var client = NewClient();
+      var login = await client.PostAsync("admin-login", TestHelpers.Json(new { Username = username, Password = password })).ConfigureAwait(false);
+      Assert.Equal("true", await login.Content.ReadAsStringAsync().ConfigureAwait(false));
+      return client;
+    }
+
+    /// <summary>A new employee (see CreateEmployee) logged in on a client of its own.</summary>
+    public Task<HttpClient> NewEmployeeClient(string username, string password, string permissions = null)
+    {
+      CreateEmployee(username, password, permissions);
+      return LoggedInClient(username, password);
+    }
+
+    /// <summary>The connection string of the program's database, as its Web.config gives it.</summary>
+    public string ConnectionString =>
+      WebUtility.HtmlDecode(Regex.Match(File.ReadAllText(Path.Combine(RunDir, "app", "Web.config")), "connectionString=\"([^\"]*)\"").Groups[1].Value);
+
+    /// <summary>Rows of a query on the program's database (the SQL Server stand-in), connected to as the program does.</summary>
+    public List<object[]> Query(string sql, params (string name, object value)[] parameters)
+    {
+      using (var connection = new SqlConnection(ConnectionString + ";Pooling=false"))
+      using (var command = new SqlCommand(sql, connection))
+      {
+        connection.Open();
+        foreach (var (name, value) in parameters)
+          command.Parameters.AddWithValue(name, value);
+        var rows = new List<object[]>();
+        using (var reader = command.ExecuteReader())
+          while (reader.Read())
+          {
+            var row = new object[reader.FieldCount];
+            reader.GetValues(row);
+            rows.Add(row);
+          }
+        return rows;
+      }
+    }
+
+    /// <summary>Runs C# with Mono's csharp on the program's classes and its database, as tools/create-employee.sh does
+    /// (what a till's code does, or what has no handler in the program): the code has the database as `db`, also set as
+    /// Oblelor.GlobalDb.Default; with <paramref name="setSqlConnectionString"/>, its connection string as `connection`, also
+    /// set in WebSite.Sql. Returns what the script writes (output, then errors); with <paramref name="mustSucceed"/>, a
+    /// script that ends in error fails the test.</summary>
+    public string RunOnProgramClasses(string code, bool setSqlConnectionString = false, bool mustSucceed = false)
+    {
+      var prelude = setSqlConnectionString
+        ? $"var connection = @\"{ConnectionString}\";\nvar db = new Oblelor.Database.SqlServer.SqlServerDatabase(connection);\n" +
+          "Oblelor.GlobalDb.Default = db;\nWebSite.Sql.SqlConnectionString = connection;\n"
+        : $"var db = new Oblelor.Database.SqlServer.SqlServerDatabase(@\"{ConnectionString}\");\nOblelor.GlobalDb.Default = db;\n";
+      var script = Path.Combine(Path.GetTempPath(), "program-classes-" + Guid.NewGuid().ToString("N") + ".cs");
+      File.WriteAllText(script, prelude + code + "\n");
+      try
+      {
+        var info = new ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"") {
+          WorkingDirectory = Path.Combine(RunDir, "app", "bin"), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+        };
+        using (var process = Process.Start(info))
+        {
+          var stderr = process.StandardError.ReadToEndAsync();
+          var output = process.StandardOutput.ReadToEnd() + stderr.Result;
+          process.WaitForExit();
+          if (mustSucceed)
+            Assert.True(process.ExitCode == 0, output);
+          return output;
+        }
+      }
+      finally { File.Delete(script); }
+    }
+
     string Run(string verb) => Run("run.sh", verb);
 
     string Run(string script, string arguments)
@@ -79,7 +155,8 @@ namespace Tests
       }
     }
 
-    static int FreePort()
+    /// <summary>A loopback port free at the time of the call.</summary>
+    internal static int FreePort()
     {
       var listener = new TcpListener(IPAddress.Loopback, 0);
       listener.Start();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -11,6 +10,7 @@ using System.Threading.Tasks;
 using ClosedXML.Excel;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.TestHelpers;
 
 namespace Tests
 {
@@ -37,9 +37,7 @@ namespace Tests
     {
       Program = program;
       var username = "rep" + U;
-      program.CreateEmployee(username, "pw-" + username);
-      Admin = program.NewClient();
-      Assert.Equal("true", Call(Admin.PostAsync("admin-login", Json(new { Username = username, Password = "pw-" + username }))));
+      Admin = program.NewEmployeeClient(username, "pw-" + username).Result;
       (Store1, Store1Name) = NewStore("Nord " + U);
       (Store2, Store2Name) = NewStore("Sud " + U);
       // the products, their category and brand through the LightSpeed import (the chair's picture downloaded from the
@@ -58,7 +56,7 @@ namespace Tests
 
       // What no handler makes, through the program's classes. A new database has no tax: the reservation's save
       // computes its taxes (the tax's own broadcast fails outside the program).
-      var made = RunOnProgramClasses($@"
+      var made = program.RunOnProgramClasses($@"
 if (Pos.Shared.Tax.Select('S') == null) try {{ new Pos.Shared.Tax {{ TaxCode = 'S', TaxName = ""Exempt"" }}.Save(); }} catch (Exception) {{ }}
 var chair = Pos.Shared.Product.Cache(""CH{U}""); var table = Pos.Shared.Product.Cache(""TA{U}""); var lamp = Pos.Shared.Product.Cache(""LA{U}"");
 var alice = new Pos.Shared.Customer {{ Email = ""alice{U}@example.test"", Name = ""Alice {U}"", Phone = ""5145550101"", BirthDay = new DateTime(1980, 2, 29) }};
@@ -129,31 +127,7 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
       return ((int)saved["Id"], (string)saved["Name"]);
     }
 
-    public static StringContent Json(object body) => new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-
     public static string Call(Task<HttpResponseMessage> request) => request.Result.Content.ReadAsStringAsync().Result;
-
-    string RunOnProgramClasses(string code)
-    {
-      var bin = Path.Combine(Program.RunDir, "app", "bin");
-      var config = File.ReadAllText(Path.Combine(Program.RunDir, "app", "Web.config"));
-      var connection = Regex.Match(config, "connectionString=\"([^\"]*)\"").Groups[1].Value;
-      var script = Path.Combine(Path.GetTempPath(), "reports-" + U + ".cs");
-      File.WriteAllText(script, $"var db = new Oblelor.Database.SqlServer.SqlServerDatabase(@\"{connection}\");\nOblelor.GlobalDb.Default = db;\n" + code);
-      try
-      {
-        var info = new ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"") {
-          WorkingDirectory = bin, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        using (var process = Process.Start(info))
-        {
-          var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-          process.WaitForExit();
-          return output;
-        }
-      }
-      finally { File.Delete(script); }
-    }
   }
 
   /// <summary>The reports get a program of their own: the daily sales run from the day of the first sale saved (lowest
@@ -400,9 +374,7 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
       foreach (var path in new[] { "admin/api/sales-by-day", "admin/api/report/adjustment", "admin/api/customers/summary", "admin/api/giftcards" })
         Assert.Equal("EmployeeNotConnected", (string)JObject.Parse(ReportData.Call(anonymous.GetAsync(path)))["ErrorMessageCode"]);
       var clerk = "clerk" + data.U;
-      data.Program.CreateEmployee(clerk, "pw-" + clerk, "PointOfSale");
-      var client = data.Program.NewClient();
-      Assert.Equal("true", ReportData.Call(client.PostAsync("admin-login", ReportData.Json(new { Username = clerk, Password = "pw-" + clerk }))));
+      var client = data.Program.NewEmployeeClient(clerk, "pw-" + clerk, "PointOfSale").Result;
       foreach (var path in new[] { "admin/api/sales-by-day", "admin/api/download-report-sales-by-day", "admin/api/giftcards" })
       {
         var response = client.GetAsync(path).Result;

@@ -1,7 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Data.SqlClient;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -12,6 +9,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.TestHelpers;
 
 namespace Tests
 {
@@ -24,59 +22,7 @@ namespace Tests
     readonly ProgramFixture program;
     public SchedulerTests(ProgramFixture program) { this.program = program; }
 
-    static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
-
     // ---- helpers on the started program ----
-
-    /// <summary>Runs C# with Mono's csharp on the program's classes, as tools/create-employee.sh does; returns its output.</summary>
-    internal static string RunOnProgramClasses(ProgramFixture program, string code)
-    {
-      var script = Path.Combine(Path.GetTempPath(), Unique("scheduler-") + ".cs");
-      File.WriteAllText(script, $"var db = new Oblelor.Database.SqlServer.SqlServerDatabase(@\"{ConnectionString(program)}\");\n" +
-                                "Oblelor.GlobalDb.Default = db;\n" + code);
-      try
-      {
-        var info = new ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"") {
-          WorkingDirectory = Path.Combine(program.RunDir, "app", "bin"), UseShellExecute = false,
-          RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        using (var process = Process.Start(info))
-        {
-          var stderr = process.StandardError.ReadToEndAsync();
-          var output = process.StandardOutput.ReadToEnd() + stderr.Result;
-          process.WaitForExit();
-          return output;
-        }
-      }
-      finally { File.Delete(script); }
-    }
-
-    static string ConnectionString(ProgramFixture program)
-    {
-      var config = File.ReadAllText(Path.Combine(program.RunDir, "app", "Web.config"));
-      return Regex.Match(config, "connectionString=\"([^\"]*)\"").Groups[1].Value;
-    }
-
-    /// <summary>Rows of a query on the program's database (the SQL Server stand-in).</summary>
-    internal static List<object[]> Query(ProgramFixture program, string sql, params (string name, object value)[] parameters)
-    {
-      using (var connection = new SqlConnection(ConnectionString(program)))
-      using (var command = new SqlCommand(sql, connection))
-      {
-        connection.Open();
-        foreach (var (name, value) in parameters)
-          command.Parameters.AddWithValue(name, value);
-        var rows = new List<object[]>();
-        using (var reader = command.ExecuteReader())
-          while (reader.Read())
-          {
-            var row = new object[reader.FieldCount];
-            reader.GetValues(row);
-            rows.Add(row);
-          }
-        return rows;
-      }
-    }
 
     static async Task<bool> WaitFor(Func<bool> condition, int seconds = 40)
     {
@@ -89,16 +35,12 @@ namespace Tests
       return true;
     }
 
-    bool Queued(long id) => Query(program, "select id from queue where id = @id", ("@id", id)).Count == 1;
+    bool Queued(long id) => program.Query("select id from queue where id = @id", ("@id", id)).Count == 1;
 
     async Task<HttpClient> AdminClient()
     {
       var username = Unique("sched");
-      program.CreateEmployee(username, "sched-pw");
-      var client = program.NewClient();
-      var login = await client.PostAsync("admin-login", new StringContent(JsonConvert.SerializeObject(new { Username = username, Password = "sched-pw" }), Encoding.UTF8, "application/json"));
-      Assert.Equal("true", await login.Content.ReadAsStringAsync());
-      return client;
+      return await program.NewEmployeeClient(username, "sched-pw");
     }
 
     // ---- the queue, run by the scheduler ----
@@ -118,7 +60,7 @@ namespace Tests
           var items = new QueuedItems { Subject = Unique("now-"), LaterSubject = Unique("later-"), QueuedAt = DateTime.Now };
           // from and to an employee (the nightly maintenance deletes the messages of no employee)
           items.Employee = Regex.Match(program.CreateEmployee(Unique("gerant"), "gerant-pw"), @"employee (\d+)").Groups[1].Value;
-          var output = RunOnProgramClasses(program,
+          var output = program.RunOnProgramClasses(
             "Func<DateTime, string, long> Queue = (date, subject) => {\n" +
             $"  var message = new Pos.Shared.MessageEmployee {{ IdEmployeeFrom = {items.Employee}, Subject = subject, Text = \"Inventaire demain 8h\", IdEmployeesTo = new HashSet<int> {{ {items.Employee} }} }};\n" +
             "  var item = new Oblelor.ScheduleItem(date, Oblelor.Modules.SendMessageScheduled.SchedulerItemName, Newtonsoft.Json.JsonConvert.SerializeObject(message));\n" +
@@ -144,16 +86,16 @@ namespace Tests
       var items = QueueItems();
       Assert.True(await WaitFor(() => !Queued(items.Message)), "the message item is still queued");
 
-      var output = RunOnProgramClasses(program,
+      var output = program.RunOnProgramClasses(
         "foreach (var m in Pos.Shared.MessageEmployee.FindAll()) Console.WriteLine(\"subject=\" + m.Subject + \" to=\" + string.Join(\",\", m.IdEmployeesTo) + \" id=\" + m.Id);");
       var saved = Regex.Matches(output, "subject=" + items.Subject + " to=" + items.Employee + @" id=(\d+)\n");
       Assert.True(saved.Count == 1, output);
       // and told to the tills (an update of the message, as any saved object)
-      Assert.NotEmpty(Query(program, "select id from updates where ObjType = 32 and ObjId = @id", ("@id", int.Parse(saved[0].Groups[1].Value))));
+      Assert.NotEmpty(program.Query("select id from updates where ObjType = 32 and ObjId = @id", ("@id", int.Parse(saved[0].Groups[1].Value))));
       // an item whose date has not come stays queued, its message not saved
       Assert.True(Queued(items.LaterMessage));
       Assert.DoesNotContain(items.LaterSubject, output);
-      Query(program, "delete from queue where id = @id", ("@id", items.LaterMessage));
+      program.Query("delete from queue where id = @id", ("@id", items.LaterMessage));
     }
 
     [Fact]
@@ -164,7 +106,7 @@ namespace Tests
 
       var next = items.QueuedAt.Date.AddHours(1);
       if (next < items.QueuedAt) next = next.AddDays(1);
-      var daily = Query(program, "select date from queue where name = 'DailyTask'");
+      var daily = program.Query("select date from queue where name = 'DailyTask'");
       Assert.Equal(new[] { next }, daily.Select(r => (DateTime)r[0]));
     }
 
@@ -172,7 +114,7 @@ namespace Tests
     public async Task AddingAProductToTheCartOfACustomerQueuesItsAbandonedCartItem()
     {
       var email = Unique("cart") + "@example.test";
-      var output = RunOnProgramClasses(program,
+      var output = program.RunOnProgramClasses(
         $"var c = new Pos.Shared.Customer {{ Email = \"{email}\", Name = \"Lucie Cart\" }};\nc.SetPassword(\"cart-pw\");\nc.Save();\n" +
         "var p = new Pos.Shared.Product();\np.Save();\nConsole.WriteLine(\"product=\" + p.Id);\n");
       var idProduct = Regex.Match(output, @"product=(\d+)").Groups[1].Value;
@@ -188,7 +130,7 @@ namespace Tests
 
       var idOrder = cookies.GetCookies(client.BaseAddress)["ido"]?.Value;
       Assert.NotNull(idOrder);
-      var items = Query(program, "select date from queue where name = 'SendEmailCartAbandon' and data = @id", ("@id", idOrder));
+      var items = program.Query("select date from queue where name = 'SendEmailCartAbandon' and data = @id", ("@id", idOrder));
       var date = Assert.Single(items.Select(r => (DateTime)r[0]));
       // due once the cart has waited the setting's hours (24 unless set)
       Assert.InRange(date, before.AddHours(24).AddSeconds(-2), DateTime.Now.AddHours(24).AddSeconds(2));
@@ -199,7 +141,7 @@ namespace Tests
       await visitor.GetStringAsync("api/add-to-cart?idProduct=" + idProduct);
       var visitorOrder = visitorCookies.GetCookies(visitor.BaseAddress)["ido"]?.Value;
       Assert.NotNull(visitorOrder);
-      Assert.Empty(Query(program, "select id from queue where data = @id", ("@id", visitorOrder)));
+      Assert.Empty(program.Query("select id from queue where data = @id", ("@id", visitorOrder)));
     }
 
     // ---- the modules ----
@@ -216,7 +158,7 @@ namespace Tests
       File.Move(written, dropped);
 
       Assert.True(await WaitFor(() => !File.Exists(dropped), 20), "the dropped file is still there");
-      var saved = Query(program, "select note, type from [order] where IdCommit = @commit", ("@commit", idCommit));
+      var saved = program.Query("select note, type from [order] where IdCommit = @commit", ("@commit", idCommit));
       Assert.Equal(new object[] { note, 1 }, Assert.Single(saved));
     }
 
@@ -234,15 +176,15 @@ namespace Tests
         return JObject.Parse(await response.Content.ReadAsStringAsync());
       }
       decimal CustomerCredit(int id) =>
-        decimal.Parse(Regex.Match(RunOnProgramClasses(program, $"Console.WriteLine(\"credit=\" + db.Customers.Get({id}).Credit.ToString(System.Globalization.CultureInfo.InvariantCulture));"),
+        decimal.Parse(Regex.Match(program.RunOnProgramClasses($"Console.WriteLine(\"credit=\" + db.Customers.Get({id}).Credit.ToString(System.Globalization.CultureInfo.InvariantCulture));"),
           @"credit=([-\d.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
 
       Assert.Equal(1, (int)(await Import("0,00"))["Objs"]["Client"]["NbCreated"]);
-      var id = (int)Assert.Single(Query(program, "select id from customer where name = @name", ("@name", name)))[0];
+      var id = (int)Assert.Single(program.Query("select id from customer where name = @name", ("@name", name)))[0];
       Assert.Equal(0m, CustomerCredit(id));
 
       // the credit table changes beside the customer (a till's credit note)...
-      Query(program, "insert into credit (IdCustomer, IdTransaction, Employee, Amount) values (@id, 0, 'caisse 2', 15)", ("@id", id));
+      program.Query("insert into credit (IdCustomer, IdTransaction, Employee, Amount) values (@id, 0, 'caisse 2', 15)", ("@id", id));
       Assert.Equal(0m, CustomerCredit(id));
       // ...and the next save of the customer, here the import of the same balance (no credit entry written), takes it
       var stats = await Import("-15,00");

@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -10,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.TestHelpers;
 
 namespace Tests
 {
@@ -21,25 +20,12 @@ namespace Tests
     readonly ProgramFixture program;
     public SessionTests(ProgramFixture program) { this.program = program; }
 
-    static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
-
-    static async Task<string> Post(HttpClient client, string path, object body)
-    {
-      var response = await client.PostAsync(path, new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json"));
-      return await response.Content.ReadAsStringAsync();
-    }
-
-    static async Task<string> Get(HttpClient client, string path) => await (await client.GetAsync(path)).Content.ReadAsStringAsync();
-
     static string ErrorCode(string json) => (string)JObject.Parse(json)["ErrorMessageCode"];
 
-    async Task<HttpClient> LoggedInEmployee(string permissions = null)
+    Task<HttpClient> LoggedInEmployee(string permissions = null)
     {
       var username = Unique("emp");
-      program.CreateEmployee(username, "pw-" + username, permissions);
-      var client = program.NewClient();
-      Assert.Equal("true", await Post(client, "admin-login", new { Username = username, Password = "pw-" + username }));
-      return client;
+      return program.NewEmployeeClient(username, "pw-" + username, permissions);
     }
 
     /// <summary>admin-login posted from another loopback address (the rate limiter counts per address), over HTTP/1.0.</summary>
@@ -58,35 +44,12 @@ namespace Tests
       }
     }
 
-    /// <summary>Runs C# with Mono's csharp on the program's classes, as tools/create-employee.sh does; returns its output.</summary>
-    string RunOnProgramClasses(string code)
-    {
-      var bin = Path.Combine(program.RunDir, "app", "bin");
-      var config = File.ReadAllText(Path.Combine(program.RunDir, "app", "Web.config"));
-      var connection = Regex.Match(config, "connectionString=\"([^\"]*)\"").Groups[1].Value;
-      var script = Path.Combine(Path.GetTempPath(), Unique("session-") + ".cs");
-      File.WriteAllText(script, $"var db = new Oblelor.Database.SqlServer.SqlServerDatabase(@\"{connection}\");\nOblelor.GlobalDb.Default = db;\n" + code);
-      try
-      {
-        var info = new ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"") {
-          WorkingDirectory = bin, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        using (var process = Process.Start(info))
-        {
-          var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-          process.WaitForExit();
-          return output;
-        }
-      }
-      finally { File.Delete(script); }
-    }
-
     /// <summary>A customer with an account (password set through Customer.SetPassword, saved by Customer.Save) and a
     /// product, made by another process than the program, as a script of the README makes the first employee.</summary>
     (string email, int idProduct) CreateCustomerAndProduct(string name, string password)
     {
       var email = Unique("c") + "@example.test";
-      var output = RunOnProgramClasses(
+      var output = program.RunOnProgramClasses(
         $"var c = new Pos.Shared.Customer {{ Email = \"{email}\", Name = \"{name}\" }};\nc.SetPassword(\"{password}\");\nc.Save();\n" +
         "var p = new Pos.Shared.Product();\np.Save();\nConsole.WriteLine(\"product=\" + p.Id);\n");
       var match = Regex.Match(output, @"product=(\d+)");

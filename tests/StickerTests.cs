@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
@@ -10,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.TestHelpers;
 using ZXing;
 
 namespace Tests
@@ -36,8 +36,6 @@ namespace Tests
 
     const string LongText = "Un texte assez long pour passer sur plusieurs lignes dans la case de l'étiquette, et même plus encore.";
 
-    static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
-
     static string UniqueDigits() => ((uint)Guid.NewGuid().GetHashCode() % 1000000000u + 1000000000u).ToString() + "12";
 
     async Task<Products> TheProducts()
@@ -47,7 +45,7 @@ namespace Tests
       {
         if (_products != null) return _products;
         var products = new Products { Coffee = Unique("CAFE"), CoffeeBarcode = UniqueDigits(), Tea = Unique("THE"), Nuts = Unique("NOIX"), NutsBarcode = UniqueDigits() };
-        var output = RunOnProgramClasses(
+        var output = program.RunOnProgramClasses(
           $"var coffee = new Pos.Shared.Product {{ Code = \"{products.Coffee}\", TitleFr = \"Café moulu\", TitleEn = \"Ground coffee\", Type = Pos.Shared.ProductType.NonInventoryProduct, Price = 12.99m }};\n" +
           $"coffee.BarcodeAdd(\"{products.CoffeeBarcode}\");\ncoffee.Save();\n" +
           $"new Pos.Shared.Product {{ Code = \"{products.Tea}\", TitleFr = \"Thé\", Type = Pos.Shared.ProductType.NonInventoryProduct, Price = 12.99m, PriceLiquidation = 9.99m }}.Save();\n" +
@@ -58,29 +56,6 @@ namespace Tests
         return _products = products;
       }
       finally { ProductsLock.Release(); }
-    }
-
-    /// <summary>Runs C# with Mono's csharp on the program's classes, as tools/create-employee.sh does; returns its output.</summary>
-    string RunOnProgramClasses(string code)
-    {
-      var config = File.ReadAllText(Path.Combine(program.RunDir, "app", "Web.config"));
-      var connection = Regex.Match(config, "connectionString=\"([^\"]*)\"").Groups[1].Value;
-      var script = Path.Combine(Path.GetTempPath(), Unique("sticker-") + ".cs");
-      File.WriteAllText(script, $"var db = new Oblelor.Database.SqlServer.SqlServerDatabase(@\"{connection}\");\nOblelor.GlobalDb.Default = db;\n" + code);
-      try
-      {
-        var info = new ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"") {
-          WorkingDirectory = Path.Combine(program.RunDir, "app", "bin"), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        using (var process = Process.Start(info))
-        {
-          var stderr = process.StandardError.ReadToEndAsync();
-          var output = process.StandardOutput.ReadToEnd() + stderr.Result;
-          process.WaitForExit();
-          return output;
-        }
-      }
-      finally { File.Delete(script); }
     }
 
     /// <summary>Saves a layout as the admin editor does (JSON body); returns its id.</summary>

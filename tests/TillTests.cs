@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Runtime.Serialization;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -99,10 +96,7 @@ namespace Tests
         }
       }
       finally { AdminLock.Release(); }
-      var client = program.NewClient();
-      var login = await client.PostAsync("admin-login", new StringContent(JsonConvert.SerializeObject(new { Username = _admin.username, Password = _admin.password }), Encoding.UTF8, "application/json"));
-      Assert.True(login.IsSuccessStatusCode, await login.Content.ReadAsStringAsync());
-      return client;
+      return await program.LoggedInClient(_admin.username, _admin.password);
     }
 
     /// <summary>An employee made in the back office (admin/employe/create); returns its id.</summary>
@@ -195,30 +189,6 @@ namespace Tests
       return (response.StatusCode, JToken.Parse(text));
     }
 
-    /// <summary>Reads the program's database (the SQL Server stand-in) the way the program connects to it.</summary>
-    List<object[]> Query(string sql, params (string name, object value)[] parameters)
-    {
-      var config = File.ReadAllText(Path.Combine(program.RunDir, "app", "Web.config"));
-      var connectionString = WebUtility.HtmlDecode(Regex.Match(config, "connectionString=\"([^\"]*)\"").Groups[1].Value);
-      var rows = new List<object[]>();
-      using (var connection = new SqlConnection(connectionString + ";Pooling=false"))
-      {
-        connection.Open();
-        using (var command = new SqlCommand(sql, connection))
-        {
-          foreach (var p in parameters) command.Parameters.AddWithValue(p.name, p.value);
-          using (var reader = command.ExecuteReader())
-            while (reader.Read())
-            {
-              var row = new object[reader.FieldCount];
-              reader.GetValues(row);
-              rows.Add(row);
-            }
-        }
-      }
-      return rows;
-    }
-
     // ---- websocket "/" ----
 
     [Fact]
@@ -297,7 +267,7 @@ namespace Tests
         // without an employee, the one logged in on the till
         Assert.Null(till.Request(ObjectType.Credit, new Credit { IdCustomer = idCustomer, Amount = -2m }).Error);
       }
-      var rows = Query("select Amount, Employee from credit where IdCustomer = @p order by id", ("@p", idCustomer));
+      var rows = program.Query("select Amount, Employee from credit where IdCustomer = @p order by id", ("@p", idCustomer));
       Assert.Equal(2, rows.Count);
       Assert.Equal(12.5m, Convert.ToDecimal(rows[0][0]));
       Assert.Equal("boss", rows[0][1]);
@@ -400,33 +370,6 @@ namespace Tests
       }
     }
 
-    /// <summary>Runs C# with the program's own classes on its database, as tools/create-employee.sh does (what a
-    /// till's code does, or what has no page in the program).</summary>
-    string RunScript(string code)
-    {
-      var config = File.ReadAllText(Path.Combine(program.RunDir, "app", "Web.config"));
-      var connectionString = WebUtility.HtmlDecode(Regex.Match(config, "connectionString=\"([^\"]*)\"").Groups[1].Value);
-      var script = Path.GetTempFileName() + ".cs";
-      File.WriteAllText(script, $"var db = new Oblelor.Database.SqlServer.SqlServerDatabase(@\"{connectionString}\");\nOblelor.GlobalDb.Default = db;\n{code}\n");
-      try
-      {
-        var info = new ProcessStartInfo("csharp", $"-r:System.Data -r:System.Web -r:WebSite.dll -r:protobuf-net.dll -r:Newtonsoft.Json.dll \"{script}\"")
-        {
-          UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
-          WorkingDirectory = Path.Combine(program.RunDir, "app", "bin")
-        };
-        using (var process = Process.Start(info))
-        {
-          var stdout = process.StandardOutput.ReadToEndAsync();
-          var stderr = process.StandardError.ReadToEndAsync();
-          process.WaitForExit();
-          Assert.True(process.ExitCode == 0, stdout.Result + stderr.Result);
-          return stdout.Result;
-        }
-      }
-      finally { File.Delete(script); }
-    }
-
     [Fact]
     public void AdminSocketAnswersPingWithPong()
     {
@@ -441,7 +384,7 @@ namespace Tests
     public void CounterSocketSendsTheValueOfASubscribedCounter()
     {
       // the program has no page that makes a counter: it is saved with its class, and read when the program starts
-      RunScript("new WebSite.Counter.CounterNbBulkItem { Title = \"Vrac\", HistoricalValue = 1000 }.Save();");
+      program.RunOnProgramClasses("new WebSite.Counter.CounterNbBulkItem { Title = \"Vrac\", HistoricalValue = 1000 }.Save();", mustSucceed: true);
       program.Restart();
       using (var ws = new TextSocket(program.WebSocketPort, "/counter"))
       {
@@ -500,7 +443,7 @@ namespace Tests
       var name = Unique("PC");
       var (status, json) = await Rpc("rpc/computer-login", null, JsonConvert.SerializeObject(new { ComputerName = name, FingerPrint = name + "-fp", IdPos = 3, IdStore = 0, Version = "2.1" }));
       Assert.Equal(HttpStatusCode.OK, status);
-      var row = Query("select ComputerName, IdPos, Version, LastIp from computers where FingerPrint = @f", ("@f", name + "-fp")).Single();
+      var row = program.Query("select ComputerName, IdPos, Version, LastIp from computers where FingerPrint = @f", ("@f", name + "-fp")).Single();
       Assert.Equal(new object[] { name, 3, "2.1", "127.0.0.1" }, row);
 
       var admin = await Admin();
@@ -511,7 +454,7 @@ namespace Tests
         (status, json) = await Rpc("rpc/computer-login", null, JsonConvert.SerializeObject(new { ComputerName = unknown, FingerPrint = unknown + "-fp", Version = "2.1" }));
         Assert.Equal("ComputerNotAllowed", (string)json["ErrorMessageCode"]);
         // registered all the same, for someone to authorize it
-        Assert.Single(Query("select id from computers where FingerPrint = @f", ("@f", unknown + "-fp")));
+        Assert.Single(program.Query("select id from computers where FingerPrint = @f", ("@f", unknown + "-fp")));
         // and its other calls are refused too
         var password = await EmployeeWith(Permission.PointOfSale);
         (status, json) = await Rpc("rpc/punch-in", Header(password, unknown, unknown + "-fp"), "true");
@@ -550,7 +493,7 @@ namespace Tests
       var idStore = UniqueNumber();
       var cashier = Unique("marie");
       // a count as a till saves it (its CashierCounts class)
-      RunScript($"new Pos.Shared.CashierCounts {{ IdStore = {idStore}, IdPos = 1, Name = \"{cashier}\", Employe = \"{cashier}\", Note = \"fin de journee\" }}.Save();");
+      program.RunOnProgramClasses($"new Pos.Shared.CashierCounts {{ IdStore = {idStore}, IdPos = 1, Name = \"{cashier}\", Employe = \"{cashier}\", Note = \"fin de journee\" }}.Save();", mustSucceed: true);
       Thread.Sleep(1100);
       DropSale(Sale(idStore, 1, cashier, 15m));
       DropSale(Sale(idStore, 1, "someone else", 7m));
@@ -584,7 +527,7 @@ namespace Tests
     public async Task InventoryHistoryAnswersProtobuf()
     {
       var code = (await ImportProducts(Unique("Gant"))).Single();
-      var idProduct = Convert.ToInt32(Query("select id from products where code = @c", ("@c", code)).Single()[0]);
+      var idProduct = Convert.ToInt32(program.Query("select id from products where code = @c", ("@c", code)).Single()[0]);
       DropSale(Sale(0, UniqueNumber(), "luc", 10m, idProduct));
       var response = await program.NewClient().PostAsync("rpc/inventory-history", new ByteArrayContent(new byte[0]));
       Assert.Equal("application/octet-stream", response.Content.Headers.ContentType.MediaType);
@@ -597,15 +540,15 @@ namespace Tests
     {
       var idPos = UniqueNumber();
       DropSale(Sale(0, idPos, "luc", 8.5m));
-      var id = Convert.ToInt32(Query("select id from [order] where IdPOS = @p", ("@p", idPos)).Single()[0]);
+      var id = Convert.ToInt32(program.Query("select id from [order] where IdPOS = @p", ("@p", idPos)).Single()[0]);
 
       var (status, json) = await Rpc("rpc/transaction/delete", Header(await EmployeeWith(Permission.PointOfSale)), id.ToString());
       Assert.Equal("PermissionDenied", (string)json["ErrorMessageCode"]);
-      Assert.Single(Query("select id from [order] where id = @i", ("@i", id)));
+      Assert.Single(program.Query("select id from [order] where id = @i", ("@i", id)));
 
       (status, json) = await Rpc("rpc/transaction/delete", Header(await EmployeeWith(Permission.TransactionDelete)), id.ToString());
       Assert.True((bool)json["Success"], json.ToString());
-      Assert.Empty(Query("select id from [order] where id = @i", ("@i", id)));
+      Assert.Empty(program.Query("select id from [order] where id = @i", ("@i", id)));
       var copy = Directory.GetFiles(Path.Combine(AppData, "DeletedTransactions"), $"* - {id} - *.txt", SearchOption.AllDirectories).Single();
       Assert.Equal(8.5m, (decimal)JObject.Parse(File.ReadAllText(copy))["Total"]);
     }
