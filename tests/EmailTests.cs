@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -88,11 +87,7 @@ namespace Tests
       var admin = await Admin();
       Assert.Equal("true", await (await admin.PostAsync("admin/api/communication/save", Json(new { Id = 12, Enable = true }))).Content.ReadAsStringAsync());
       var email = Unique("panier") + "@example.test";
-      var output = program.RunOnProgramClasses(
-        $"var c = new Pos.Shared.Customer {{ Email = \"{email}\", Name = \"Noé Panier\" }};\nc.SetPassword(\"panier-pw\");\nc.Save();\n" +
-        "var p = new Pos.Shared.Product();\np.Save();\nConsole.WriteLine(\"product=\" + p.Id);\n");
-      var idProduct = Regex.Match(output, @"product=(\d+)").Groups[1].Value;
-      Assert.True(idProduct.Length > 0, output);
+      var idProduct = program.CreateCustomerAndProduct(email, "Noé Panier", "panier-pw");
       var client = program.NewClient();
       Assert.Contains("\"IsLogged\":true", await (await client.PostAsync("api/login", Json(new { Email = email, Password = "panier-pw" }))).Content.ReadAsStringAsync());
 

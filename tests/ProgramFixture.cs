@@ -130,6 +130,18 @@ namespace Tests
       finally { File.Delete(script); }
     }
 
+    /// <summary>A customer with an account (password set through Customer.SetPassword, saved by Customer.Save) and a bare
+    /// product, made by the program's classes in another process (the shop has no sign-up call); gives the product's id.</summary>
+    public int CreateCustomerAndProduct(string email, string name, string password)
+    {
+      var output = RunOnProgramClasses(
+        $"var c = new Pos.Shared.Customer {{ Email = \"{email}\", Name = \"{name}\" }};\nc.SetPassword(\"{password}\");\nc.Save();\n" +
+        "var p = new Pos.Shared.Product();\np.Save();\nConsole.WriteLine(\"product=\" + p.Id);\n");
+      var match = Regex.Match(output, @"product=(\d+)");
+      Assert.True(match.Success, output);
+      return int.Parse(match.Groups[1].Value);
+    }
+
     string Run(string verb) => Run("run.sh", verb);
 
     string Run(string script, string arguments)

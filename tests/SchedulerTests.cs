@@ -114,15 +114,11 @@ namespace Tests
     public async Task AddingAProductToTheCartOfACustomerQueuesItsAbandonedCartItem()
     {
       var email = Unique("cart") + "@example.test";
-      var output = program.RunOnProgramClasses(
-        $"var c = new Pos.Shared.Customer {{ Email = \"{email}\", Name = \"Lucie Cart\" }};\nc.SetPassword(\"cart-pw\");\nc.Save();\n" +
-        "var p = new Pos.Shared.Product();\np.Save();\nConsole.WriteLine(\"product=\" + p.Id);\n");
-      var idProduct = Regex.Match(output, @"product=(\d+)").Groups[1].Value;
-      Assert.True(idProduct.Length > 0, output);
+      var idProduct = program.CreateCustomerAndProduct(email, "Lucie Cart", "cart-pw");
 
       var cookies = new CookieContainer();
       var client = program.NewClient(cookies);
-      var login = await client.PostAsync("api/login", new StringContent(JsonConvert.SerializeObject(new { Email = email, Password = "cart-pw" }), Encoding.UTF8, "application/json"));
+      var login = await client.PostAsync("api/login", Json(new { Email = email, Password = "cart-pw" }));
       Assert.True((bool)JObject.Parse(await login.Content.ReadAsStringAsync())["IsLogged"]);
       var before = DateTime.Now;
       var added = await client.GetStringAsync("api/add-to-cart?qty=2&idProduct=" + idProduct);

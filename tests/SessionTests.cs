@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -42,19 +41,6 @@ namespace Tests
         var answer = await new StreamReader(stream).ReadToEndAsync();
         return answer.Substring(answer.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4);
       }
-    }
-
-    /// <summary>A customer with an account (password set through Customer.SetPassword, saved by Customer.Save) and a
-    /// product, made by another process than the program, as a script of the README makes the first employee.</summary>
-    (string email, int idProduct) CreateCustomerAndProduct(string name, string password)
-    {
-      var email = Unique("c") + "@example.test";
-      var output = program.RunOnProgramClasses(
-        $"var c = new Pos.Shared.Customer {{ Email = \"{email}\", Name = \"{name}\" }};\nc.SetPassword(\"{password}\");\nc.Save();\n" +
-        "var p = new Pos.Shared.Product();\np.Save();\nConsole.WriteLine(\"product=\" + p.Id);\n");
-      var match = Regex.Match(output, @"product=(\d+)");
-      Assert.True(match.Success, output);
-      return (email, int.Parse(match.Groups[1].Value));
     }
 
     [Fact]
@@ -136,7 +122,8 @@ namespace Tests
     [Fact]
     public async Task CustomerLogsInAndTheSessionShowsHimHisCartAndWishlist()
     {
-      var (email, idProduct) = CreateCustomerAndProduct("Jeanne Tremblay", "jeanne-pw");
+      var email = Unique("c") + "@example.test";
+      var idProduct = program.CreateCustomerAndProduct(email, "Jeanne Tremblay", "jeanne-pw");
       var client = program.NewClient();
       Assert.Null(JObject.Parse(await Get(client, "api/cart-info"))["IsLogged"]);
       Assert.Equal("Vous devez être connecté", await Get(client, "api/wishlist-add?idProduct=" + idProduct));
@@ -160,7 +147,8 @@ namespace Tests
     [Fact]
     public async Task CustomerLoginRefusesAWrongPasswordAndAnUnknownAddress()
     {
-      var (email, _) = CreateCustomerAndProduct("Marc Roy", "marc-pw");
+      var email = Unique("c") + "@example.test";
+      program.CreateCustomerAndProduct(email, "Marc Roy", "marc-pw");
       var client = program.NewClient();
       var refusal = JObject.Parse(await Post(client, "api/login", new { Email = email, Password = "not-marc-pw" }));
       Assert.False((bool)refusal["Success"]);
@@ -172,7 +160,8 @@ namespace Tests
     [Fact]
     public async Task EmailInUseTellsAnAccountFromAnUnknownAddressOrASubscriberWithoutAccount()
     {
-      var (email, _) = CreateCustomerAndProduct("Lise Roy", "lise-pw");
+      var email = Unique("c") + "@example.test";
+      program.CreateCustomerAndProduct(email, "Lise Roy", "lise-pw");
       var client = program.NewClient();
       Assert.True((bool)JObject.Parse(await Get(client, "Api/EmailInUse?email=" + email))["IsInUse"]);
       Assert.Null(JObject.Parse(await Get(client, "Api/EmailInUse?email=" + Unique("u") + "@example.test"))["IsInUse"]);

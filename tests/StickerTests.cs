@@ -2,8 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.Net.Http;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -61,7 +59,7 @@ namespace Tests
     /// <summary>Saves a layout as the admin editor does (JSON body); returns its id.</summary>
     async Task<int> SaveSticker(object layout)
     {
-      var response = await program.Http.PostAsync("admin/api/sticker/save", new StringContent(JToken.FromObject(layout).ToString(), Encoding.UTF8, "application/json"));
+      var response = await program.Http.PostAsync("admin/api/sticker/save", Json(layout));
       var answer = JObject.Parse(await response.Content.ReadAsStringAsync());
       Assert.True(answer["Id"] != null && (int)answer["Id"] > 0, answer.ToString());
       return (int)answer["Id"];

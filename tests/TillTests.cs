@@ -14,6 +14,7 @@ using Pos.Shared;
 using Pos.Shared.Rpc;
 using WebSocketSharp;
 using Xunit;
+using static Tests.TestHelpers;
 
 namespace Tests
 {
@@ -103,7 +104,7 @@ namespace Tests
     async Task<int> NewEmployee(string username, string password, Permission permissions)
     {
       var response = await (await Admin()).PostAsync("admin/employe/create",
-        new StringContent(JsonConvert.SerializeObject(new { Username = username, Password = password, Permissions = (int)permissions }), Encoding.UTF8, "application/json"));
+        Json(new { Username = username, Password = password, Permissions = (int)permissions }));
       var text = await response.Content.ReadAsStringAsync();
       Assert.True(response.IsSuccessStatusCode, text);
       return JToken.Parse(text).Value<int>();
@@ -220,7 +221,7 @@ namespace Tests
         var disabledPassword = Unique("pin");
         var idDisabled = await NewEmployee(Unique("former"), disabledPassword, Permission.PointOfSale);
         var disable = await (await Admin()).PostAsync("admin/employe/enable",
-          new StringContent(JsonConvert.SerializeObject(new { IdEmployee = idDisabled, IsEnable = false }), Encoding.UTF8, "application/json"));
+          Json(new { IdEmployee = idDisabled, IsEnable = false }));
         Assert.True(disable.IsSuccessStatusCode, await disable.Content.ReadAsStringAsync());
         Assert.NotNull(till.Request(ObjectType.PosAuthentication, new Authentication { Password = disabledPassword }).Error);
         // not logged in: no broadcast reaches it
