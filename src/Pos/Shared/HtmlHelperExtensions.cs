@@ -433,7 +433,7 @@ namespace Pos.Shared
         /// <summary>
         /// Creates the list on the first use of key. A null key throws.
         /// </summary>
-        public static void AddToList<T>(Dictionary<string, List<T>> lookup, string key, T value)
+        public static void AddToList<T>(this Dictionary<string, List<T>> lookup, string key, T value)
         {
             List<T> list;
             if (!lookup.TryGetValue(key, out list))

@@ -69,19 +69,6 @@ namespace Pos.Shared
     }
 
     /// <summary>
-    /// Adds value to the list of key, creating the list on the first use.
-    /// </summary>
-    public static void AddToList<TKey, TValue>(this Dictionary<TKey, List<TValue>> lookup, TKey key, TValue value)
-    {
-      if (!lookup.TryGetValue(key, out List<TValue> list))
-      {
-        list = new List<TValue>();
-        lookup[key] = list;
-      }
-      list.Add(value);
-    }
-
-    /// <summary>
     /// The value of key, or the default of TValue when the key is missing or the dictionary null.
     /// </summary>
     public static TValue GetValueOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key)
