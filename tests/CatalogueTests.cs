@@ -188,6 +188,9 @@ Console.WriteLine(""done"");");
       var star = Ids(await Get(client, "Api/StarProducts?Nb=1000"));
       Assert.Contains(c.IdRed, star);
       Assert.DoesNotContain(c.IdBlue, star);
+      // the favourites are the star products, priced for a visitor (the handler has no session)
+      var favorite = JObject.Parse(await Get(client, "api/favorites"))["Products"].Single(p => (int)p["Id"] == c.IdRed);
+      Assert.Equal(19.99m, (decimal)favorite["Price"]);
 
       var events = JArray.Parse(await Get(client, "api/events?Nb=1000"));
       var workshop = events.Single(p => (int)p["Id"] == c.IdEvent);

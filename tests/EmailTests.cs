@@ -44,7 +44,7 @@ namespace Tests
     public async Task LostPasswordMailsAKnownCustomerTheLinkToANewPassword()
     {
       await Admin();
-      var email = await Customer("Rose Dubé");
+      var email = await Customer(null); // a customer known by his e-mail alone
 
       var answer = JObject.Parse(await program.Http.GetStringAsync("Api/LostPassword?email=" + email));
       Assert.True((bool)answer["EmailSent"], answer.ToString());

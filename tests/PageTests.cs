@@ -153,6 +153,21 @@ Console.WriteLine(""flyer "" + flyer.Id);
       Assert.Equal("en", Lang(en.Html));
       Assert.Contains($"Boot {s.Token}", en.Html);
       Assert.Contains("A warm boot.", en.Html);
+
+      // the short address of the stickers' QR codes (Product.GetUrlShort)
+      var qr = await Get($"/fr/Product.aspx?id={s.IdBoot}");
+      Assert.Equal(HttpStatusCode.OK, qr.Status);
+      Assert.Contains($"<h1 class=\"product-title\">Botte {s.Token}</h1>", qr.Html);
+    }
+
+    [Fact]
+    public async Task GiftCardPrintLayoutIsAPageEvenWithoutItsTemplate()
+    {
+      var page = await Get("/api/gift-card/print-layout");
+      Assert.Equal(HttpStatusCode.OK, page.Status);
+      Assert.StartsWith("<html>", page.Html);
+      Assert.Contains("<div id=appGiftCard>", page.Html);
+      Assert.EndsWith("</html>", page.Html.TrimEnd());
     }
 
     [Fact]
@@ -245,6 +260,7 @@ Console.WriteLine(""flyer "" + flyer.Id);
       };
       var saved = JArray.Parse(await (await SavePage(admin, page)).Content.ReadAsStringAsync()).Single(p => (string)p["Title"]["En"] == "About " + token);
       Assert.Equal("/a-propos-" + token, (string)saved["Path"]["Fr"]);
+      Assert.Equal("/a-propos-" + token, program.Query("select path from GenericPages where id = @id", ("@id", (int)saved["Id"])).Single()[0]);
 
       var fr = await Get("/a-propos-" + token);
       Assert.Equal(HttpStatusCode.OK, fr.Status);

@@ -203,11 +203,41 @@ namespace Tests
     }
 
     [Fact]
+    public async Task AVisitorWhoFillsHisCartThenLogsInPaysTheCartAsTheCustomer()
+    {
+      var shop = await TheShop();
+      var client = program.NewClient();
+      Assert.Equal(1, (int)(await GetJson(client, $"api/add-to-cart?idProduct={shop.IdProduct}"))["NbItems"]);
+      Assert.True((bool)(await PostJson(client, "api/login", new { Email = shop.NextCustomer(), Password = "pw" }))["IsLogged"]);
+      var page = await GetJson(client, "api/payment/get");
+      Assert.True(page["RedirectUrl"] == null, page.ToString());
+      Assert.Equal(1, (int)(await GetJson(client, "api/cart-info"))["NbItems"]);
+    }
+
+    [Fact]
+    public async Task ANoteATillAddsWithAnEmailReachesTheCustomerInHisOrdersEmail()
+    {
+      var shop = await TheShop();
+      var (_, email, page) = await CustomerWithCart(1);
+      var pin = Unique("pin");
+      await Post(shop.Admin, "admin/employe/create", new { Username = Unique("caisse"), Password = pin, Permissions = (int)Pos.Shared.Permission.PointOfSale });
+      var note = Unique("prete");
+      using (var till = new TillTests.Till(program.WebSocketPort))
+      {
+        till.LogIn(pin);
+        Assert.Null(till.Request(Pos.Shared.ObjectType.MessageOrNoteAdd, new Pos.Shared.MessageOrNoteAdd {
+          IdInternetOrder = (int)page["Order"]["Id"], Text = note, Employee = "Caisse", IsVisibleToCustomer = true, SendEmail = true }).Error);
+      }
+      Assert.NotNull(await shop.Mail.WaitFor(email, m => m.Body.Contains(note)));
+    }
+
+    [Fact]
     public async Task PayPalReturnsTheRedirectToPayPalForTheOrder()
     {
       var (client, _, page) = await CustomerWithCart();
       var url = (string)(await PostJson(client, "api/payment/complete", new { PaymentMethod = "PayPal" }))["RedirectUrl"];
-      Assert.StartsWith("https://www.paypal.com/cgi-bin/webscr?cmd=_xclick&business=" + PayPalMerchant + "&amount=", url);
+      Assert.StartsWith("https://www.paypal.com/cgi-bin/webscr?cmd=_xclick&business=" + PayPalMerchant + "&amount=" +
+        ((decimal)page["TotalToPaid"]).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + "&", url);
       Assert.Contains("&invoice=" + (int)page["Order"]["Id"] + "&currency_code=CAD", url);
       Assert.EndsWith($"&return=http://127.0.0.1:{program.Port}/fr/Confirmation.aspx", url);
     }

@@ -262,9 +262,10 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
 
       var csv = Encoding.Unicode.GetString(Download("admin/api/customers/download?" + data.Range, out var type)).Split('\n').Select(l => l.TrimEnd('\r')).ToList();
       Assert.Equal("text/csv", type);
-      var alice = csv.IndexOf($"Alice {data.U},,,,,40,0000");
+      // amounts with a decimal point, whatever the language (the separator is a comma)
+      var alice = csv.IndexOf($"Alice {data.U},,,,,40.00");
       Assert.True(alice > 0, string.Join("\n", csv));
-      Assert.Equal($",4,0000,Marque {data.U} - Chaise {data.U},10,00,40,00", csv[alice + 1]);
+      Assert.Equal($",4.0000,Marque {data.U} - Chaise {data.U},10.00,40.00", csv[alice + 1]);
       var empty = Encoding.Unicode.GetString(Download("admin/api/customers/download?" + ReportData.EmptyRange, out _));
       Assert.Contains($"Alice {data.U},,,,,0", empty);
       Assert.DoesNotContain("Chaise " + data.U, empty);
@@ -349,6 +350,15 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
       Assert.Equal("Marque " + data.U, (string)chair.Element(g + "brand"));
       // the table has no picture: not shown online, not in the feed
       Assert.DoesNotContain(items, i => (string)i.Element(g + "id") == data.Table.ToString());
+    }
+
+    [Fact]
+    public void EcommercePublicGivesTheExportedProductsAndTheirCategoriesWithoutASession()
+    {
+      var shop = JObject.Parse(Get("api/ecommerce/public"));
+      var chair = shop["Products"].Single(p => (int)p["Id"] == data.Chair);
+      Assert.Equal((10m, "Chaise " + data.U), ((decimal)chair["Price"], (string)chair["Title"]));
+      Assert.Contains(shop["Categories"], c => (string)c["Title"] == "Meubles " + data.U);
     }
 
     [Fact]

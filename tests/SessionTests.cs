@@ -77,6 +77,9 @@ namespace Tests
       var username = Unique("new");
       var id = int.Parse(await Post(client, "admin/employe/create", new { Username = username, Password = "pw-" + username, Permissions = 1 }));
       Assert.Contains(JArray.Parse(await Get(client, "admin/api/employees")), e => (int)e["Id"] == id && (string)e["Username"] == username);
+      // its creation date is in the saved row, as the next start reads it
+      Assert.Contains("created=" + DateTime.UtcNow.ToString("yyyy-MM-dd"),
+        program.RunOnProgramClasses($"Console.WriteLine(\"created=\" + db.Employees.Get({id}).DateCreated.ToString(\"yyyy-MM-dd\"));"));
       Assert.Equal("EmployeeAlreadyExistWithTheUsername", ErrorCode(await Post(client, "admin/employe/create", new { Username = username, Password = "other", Permissions = 1 })));
 
       Assert.Equal("false", await Post(client, "admin/employe/enable", new { IdEmployee = id, IsEnable = true })); // already enabled

@@ -33,7 +33,7 @@ namespace Tests
     static int UniqueNumber() => 100000 + Interlocked.Increment(ref _unique) * 7 % 800000;
 
     /// <summary>A till on the websocket "/": every message is one protobuf Update.</summary>
-    sealed class Till : IDisposable
+    internal sealed class Till : IDisposable
     {
       readonly WebSocket _ws;
       readonly List<Update> _received = new List<Update>();
@@ -78,6 +78,15 @@ namespace Tests
 
       public List<Update> Received { get { lock (_received) return _received.ToList(); } }
 
+      /// <summary>Identifies the till, then logs in with an employee's till password; gives the authentication's answer.</summary>
+      public Update LogIn(string password)
+      {
+        Assert.Null(Request(ObjectType.PosIdentification, new Identification { Version = "1.0", ComputerMachineName = "TILL", ComputerUsername = "till", ComputerHash = Unique("hash") }).Error);
+        var authentication = Request(ObjectType.PosAuthentication, new Authentication { Password = password });
+        Assert.Null(authentication.Error);
+        return authentication;
+      }
+
       public void Dispose() => _ws.Close();
     }
 
@@ -116,10 +125,7 @@ namespace Tests
       var password = Unique("pin");
       await NewEmployee(Unique("cashier"), password, Permission.PointOfSale);
       var till = new Till(program.WebSocketPort);
-      Assert.Null(till.Request(ObjectType.PosIdentification, new Identification { Version = "1.0", ComputerMachineName = "TILL", ComputerUsername = "till", ComputerHash = Unique("hash") }).Error);
-      var authentication = till.Request(ObjectType.PosAuthentication, new Authentication { Password = password });
-      Assert.Null(authentication.Error);
-      return (till, authentication);
+      return (till, till.LogIn(password));
     }
 
     /// <summary>What a till reads of a product sent to it (the fields of Pos.Shared.Product it shows).</summary>

@@ -187,7 +187,7 @@ namespace Newsletter {
       using (var cn = Sql.GetConnection()){
         var insertCmd = new SqlCommand("insert into campaignRecipients (email, name, iduser, idCampaign, IdUnique) values (@pEmail, @pName, @pIdUser, @pIdCampaign, @pIdUnique); select @@identity", cn);
         insertCmd.Parameters.Add("@pEmail", SqlDbType.VarChar).Value = customer.Email;
-        insertCmd.Parameters.Add("@pName", SqlDbType.NVarChar).Value = customer.Name;
+        insertCmd.Parameters.Add("@pName", SqlDbType.NVarChar).Value = Sql.ToDbNull(customer.Name);
         insertCmd.Parameters.Add("@pIdUser", SqlDbType.Int).Value = customer.Id;
         insertCmd.Parameters.Add("@pIdCampaign", SqlDbType.Int).Value = this.Id;
         insertCmd.Parameters.Add("@pIdUnique", SqlDbType.UniqueIdentifier).Value = idUnique;

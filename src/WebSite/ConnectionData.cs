@@ -204,9 +204,9 @@ namespace WebSite
                         SendEmail = add.SendEmail
                     };
                     order.AddNote(note);
+                    order.Save("Note added by " + add.Employee, false, true, null, null);
                     if (add.SendEmail)
                         order.SendEmailToCustomer(note);
-                    order.Save("Note added by " + add.Employee, false, true, null, null);
                     answer.ObjectId = order.Id;
                     break;
                 }

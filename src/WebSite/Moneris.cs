@@ -18,7 +18,7 @@ namespace WebSite
             // when the same order is retried.
             txn.SetOrderId(string.Format("{0:N}-{1}", Guid.NewGuid(), order.Id));
             // Amount is sent with two decimals, e.g. 12.5 becomes "12.50".
-            txn.SetAmount(string.Format("{0:n2}", amount));
+            txn.SetAmount(Util.AmountToString(amount));
             txn.SetPan(creditCard.NumberNoSpaces);
             // Expiry is year followed by month, e.g. year "27" and month "04" give "2704".
             txn.SetExpDate(creditCard.YearNormalized + creditCard.MonthNormalized);

@@ -117,6 +117,9 @@ namespace WebSite
             if (order != null && order.Status == InternetOrderStatus.CurrentCart)
             {
                 order.IdCustomer = customer.Id;
+                // a saved cart is read back from the database (CurrentOrderReload): it keeps its customer there too
+                if (order.Id != 0)
+                    order.Save("Customer login", false);
             }
 
             CurrentWishlist = WishList.GetWishListDictionnary(customer.Id);
@@ -134,13 +137,14 @@ namespace WebSite
 
         /// <summary>
         /// The cart of the session. A new one is started (or the one of the "ido" cookie taken
-        /// back) when the session has none. Null only outside of a session.
+        /// back) when the session has none. Outside of a session, the order of an anonymous visitor
+        /// (prices as a visitor sees them).
         /// </summary>
         public static InternetOrder CurrentOrder
         {
             get
             {
-                if (Session == null) return null;
+                if (Session == null) return InternetOrder.AnonymousInternetOrder;
 
                 if (Get(KeyCurrentOrder) is InternetOrder order)
                     return order;

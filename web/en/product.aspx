@@ -2,7 +2,8 @@
 <%@ Import Namespace="System.Linq" %>
 <%@ Import Namespace="System.Collections.Generic" %>
 <script runat="server">
-  // The product of the route (RoutingOblelor): RouteData "Id" for /fr/Produit-<id>-... and the friendly URLs,
+  // The product of the route (RoutingOblelor): RouteData "Id" for /fr/Produit-<id>-... and the friendly URLs, else the
+  // "id" of the query string (Product.aspx?id=, the short address);
   // "ProductKey" for a product group (/fr/T-<key>); the group shows each of its products.
   protected Pos.Shared.Product Product;
   protected IList<Pos.Shared.Product> Products = new List<Pos.Shared.Product>();
@@ -35,7 +36,7 @@
     }
     else
     {
-      var id = Pos.Shared.Util.StrToInt(Convert.ToString(values["Id"]), 0);
+      var id = Pos.Shared.Util.StrToInt(Convert.ToString(values["Id"] ?? Request.QueryString["id"]), 0);
       var product = Pos.Shared.Product.Cache(id);
       if (product != null && !product.IsDeleted)
         Products = new List<Pos.Shared.Product> { product };

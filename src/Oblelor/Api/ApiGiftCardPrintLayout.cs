@@ -75,6 +75,7 @@ namespace Oblelor.Api
 		private void WriteString(string value)
 		{
 			byte[] bytes = Encoding.UTF8.GetBytes(value);
+			if (bytes.Length == 0) return; // Mono's response stream refuses an empty write
 			this.OutputStream.Write(bytes, 0, bytes.Length);
 		}
 

@@ -12,6 +12,7 @@ namespace Oblelor.Database
 
         public event Action<T> OnUpserting;
         public event Action<T> OnUpserted;
+        public event Action<T> OnInserting;
         public event Action<T> OnInserted;
         public event Action<T, T> OnUpdatedWithPrevious;
         public event Action<T> OnDeleted;
@@ -24,6 +25,7 @@ namespace Oblelor.Database
             {
                 notify.OnUpserting += e => OnUpserting?.Invoke(e);
                 notify.OnUpserted += e => OnUpserted?.Invoke(e);
+                notify.OnInserting += e => OnInserting?.Invoke(e);
                 notify.OnInserted += e => OnInserted?.Invoke(e);
                 notify.OnUpdatedWithPrevious += (e, previous) => OnUpdatedWithPrevious?.Invoke(e, previous);
                 notify.OnDeleted += e => OnDeleted?.Invoke(e);

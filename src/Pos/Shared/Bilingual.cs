@@ -50,6 +50,8 @@ namespace Pos.Shared
       }
     }
 
+    public override string ToString() => Text ?? string.Empty;
+
     /// <summary>
     /// Reads {"Fr": ..., "En": ...}; null or empty gives an empty Bilingual, and text that is not JSON is taken as the same
     /// text in both languages.

@@ -33,7 +33,6 @@ namespace WebSite.Models
 
         public CartInformation(Product lastItemAdded = null, InternetOrder order = null, bool extraDataCompleteOrder = false)
         {
-            // With no order in the session, order stays null and the next line throws.
             if (order == null) 
                 order = SessionVariable.CurrentOrder;
 

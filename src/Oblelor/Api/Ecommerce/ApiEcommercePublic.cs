@@ -70,7 +70,7 @@ namespace Oblelor.Api.Ecommerce
                     Level = 5 
                 });
 
-            result.Categories = categories.ToList();
+            result.Categories = categories?.ToList() ?? new List<CategoryData>();
 
 
             RemoveCategoryNotUsed(result.Categories, _idCategoriesUsed);

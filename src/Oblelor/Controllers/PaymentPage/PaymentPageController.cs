@@ -427,9 +427,9 @@ namespace Oblelor.Controllers.PaymentPage
 
 			//Url to be redirected is the PayPal with item details as Query string
 			return String.Format(
-					"https://www.paypal.com/cgi-bin/webscr?cmd=_xclick&business={0}&amount={1:n2}&invoice={2}" +
+					"https://www.paypal.com/cgi-bin/webscr?cmd=_xclick&business={0}&amount={1}&invoice={2}" +
 					"&currency_code=CAD&item_name=Total-Panier&item_number=1&return={3}",
-					paypalMerchantId, totalToPaid, this._order.Id, UtilUrl.UrlWithDomain(OnlineCart.GetConfirmationUrl()));
+					paypalMerchantId, Util.AmountToString(totalToPaid), this._order.Id, UtilUrl.UrlWithDomain(OnlineCart.GetConfirmationUrl()));
 		}
 
 		private string PaymentWithMoneris(decimal totalToPaid, CreditCard card)

@@ -44,12 +44,10 @@ namespace Oblelor.Database.SqlServer
         public const string SqlTable = "employees";
         public SqlServerEmployee(IBroadcaster broadcaster, IDatabase db) : base(new SqlServerEmployeeDatabaseBase(SqlTable, db), broadcaster)
         {
-            // DateCreated is set after the row data was already written by InternalUpdate, so it
-            // persists only if the employee is saved again.
-            OnInserted += SqlServerEmployee_OnInserted;
+            OnInserting += SqlServerEmployee_OnInserting;
         }
 
-        private void SqlServerEmployee_OnInserted(Employee employee)
+        private void SqlServerEmployee_OnInserting(Employee employee)
         {
             employee.DateCreated = DateTime.UtcNow;
         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -45,7 +46,7 @@ namespace Oblelor.Admin.Api.Customers
                     // Five commas push the customer total into the sixth column, "Total", leaving
                     // the product columns empty on the customer row.
                     streamWriter.Write(",,,,,");
-                    streamWriter.WriteLine(c.AmountPurchase);
+                    streamWriter.WriteLine(Util.AmountToString(c.AmountPurchase));
 
                     if (c.Transactions != null)
                     {
@@ -64,7 +65,7 @@ namespace Oblelor.Admin.Api.Customers
                             if (p is object && (p.IsGiftCard || p.Code == "DepotSecurite")) continue;
 
                             // Falls back to the product id when the product is not in the cache.
-                            streamWriter.WriteLine(",{0},{1},{2:n2},{3:n2}", line.Sum(g => g.Qty), p != null ? p.TitleFull : line.First().IdProduct.ToString(), line.First().UnitPrice, line.Sum(g => g.SubTotal));
+                            streamWriter.WriteLine(string.Format(CultureInfo.InvariantCulture, ",{0},{1},{2:0.00},{3:0.00}", line.Sum(g => g.Qty), p != null ? p.TitleFull : line.First().IdProduct.ToString(), line.First().UnitPrice, line.Sum(g => g.SubTotal)));
                         }
                     }
                 }
