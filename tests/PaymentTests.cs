@@ -203,6 +203,19 @@ namespace Tests
     }
 
     [Fact]
+    public async Task InteracInstructionGivesTheAddressTheAmountAndTheOrderAndTheMailSubjectReadsAsWords()
+    {
+      var (client, email, page) = await CustomerWithCart();
+      var order = "C" + (int)page["Order"]["Id"];
+      var interac = page["PaymentMethods"].Single(m => (string)m["PaymentMethod"] == "InteracTransfer");
+      Assert.Equal("Virement Interac", (string)interac["Label"]);
+      Assert.Equal($"Envoyez un virement Interac à paiement@example.test au montant de 45,99 $, avec le numéro de commande {order} en message.",
+        (string)interac["MoreInformation"]);
+      await PostJson(client, "api/payment/complete", new { PaymentMethod = "InteracTransfer" });
+      Assert.Equal($"Commande {order} Reçue", (await _shop.Mail.WaitFor(email, seconds: 60))?.Subject);
+    }
+
+    [Fact]
     public async Task PayPalReturnsTheRedirectToPayPalForTheOrder()
     {
       var (client, _, page) = await CustomerWithCart();
@@ -245,7 +258,7 @@ namespace Tests
       var (client, _, page) = await CustomerWithCart(cookies: cookies);
       var address = OtherAddress();
       for (int i = 0; i < 5; i++)
-        Assert.Equal("PaymentError : DECLINED", (string)(await CallFrom(address, "api/payment/complete", new { PaymentMethod = "MonerisOnline", Card = CreditCard }, cookies))["Message"]);
+        Assert.Equal("Erreur de paiement : DECLINED", (string)(await CallFrom(address, "api/payment/complete", new { PaymentMethod = "MonerisOnline", Card = CreditCard }, cookies))["Message"]);
       Assert.Equal("Blocked", (string)(await CallFrom(address, "api/payment/complete", new { PaymentMethod = "InteracTransfer" }, cookies))["ErrorMessageCode"]);
       // the order and the customer are blocked from any address
       Assert.Equal("Blocked", (string)(await PostJson(client, "api/payment/complete", new { PaymentMethod = "InteracTransfer" }))["ErrorMessageCode"]);

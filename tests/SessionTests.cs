@@ -152,7 +152,7 @@ namespace Tests
       var client = program.NewClient();
       var refusal = JObject.Parse(await Post(client, "api/login", new { Email = email, Password = "not-marc-pw" }));
       Assert.False((bool)refusal["Success"]);
-      Assert.Equal("LogginWrongPassword", (string)refusal["Message"]);
+      Assert.Equal("Mot de passe incorrect.", (string)refusal["Message"]);
       Assert.False((bool)JObject.Parse(await Post(client, "api/login", new { Email = Unique("n") + "@example.test", Password = "marc-pw" }))["Success"]);
       Assert.Null(JObject.Parse(await Get(client, "api/cart-info"))["IsLogged"]);
     }

@@ -205,7 +205,7 @@ namespace Pos.Shared
 				CacheRemove();
                 
                 // Keys that feed derived caches outside this class invalidate those caches:
-                // new-product lists and the attribute version counter.
+                // new-product lists, the attribute version counter and the texts (Translation.Current).
                 if (key == NewProductNbWeeksTag)
 				{
 					Product.FlushNewProduct();
@@ -213,6 +213,10 @@ namespace Pos.Shared
 				else if (key == "SortingDefaultAttrib" || key == "SortingDefaultAttrib2" || key == "SortingDefaultAttrib3")
 				{
 					DatabaseInterface.AttributsVersion++;
+				}
+				else if (key == "CustomTexts" || key == "_CustomTextsServer")
+				{
+					Translation.FlushCache();
 				}
 
 				// Keys starting with "_" are server-only and are never broadcast to clients. This
