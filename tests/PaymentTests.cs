@@ -276,6 +276,52 @@ namespace Tests
     }
 
     [Fact]
+    public async Task Bambora3DSecureGivesTheChallengePageToGoToAndTheDeclineMessageOfTheService()
+    {
+      // a local server that answers as Bambora does: the card's token; a 3-D Secure challenge (302, the page in the JSON
+      // body) for 10 $, a decline (402) for any other amount
+      var port = ProgramFixture.FreePort();
+      var bambora = new HttpListener();
+      bambora.Prefixes.Add($"http://127.0.0.1:{port}/");
+      bambora.Start();
+      _ = Task.Run(async () =>
+      {
+        while (bambora.IsListening)
+        {
+          var context = await bambora.GetContextAsync();
+          var request = JObject.Parse(new StreamReader(context.Request.InputStream).ReadToEnd());
+          var (status, answer) = context.Request.Url.AbsolutePath.EndsWith("/tokens") ? (200, (object)new { token = "tok-1" })
+            : (decimal)request["amount"] == 10m ? (302, (object)new { contents = Uri.EscapeDataString("<html>3-D Secure challenge</html>"), links = new[] { new { rel = "continue", href = "https://bank.example/continue", method = "post" } } })
+            : (402, (object)new { code = 7, category = 1, message = "DECLINE", reference = "1" });
+          var body = Encoding.UTF8.GetBytes(JToken.FromObject(answer).ToString());
+          context.Response.StatusCode = status;
+          context.Response.ContentType = "application/json";
+          context.Response.OutputStream.Write(body, 0, body.Length);
+          context.Response.Close();
+        }
+      });
+      try
+      {
+        var output = program.RunOnProgramClasses(
+          // the program's classes keep their files in the application's App_Data: the run's, not csharp's
+          $"((AppDomainSetup)typeof(AppDomain).GetProperty(\"SetupInformationNoCopy\", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(AppDomain.CurrentDomain)).ApplicationBase = @\"{Path.Combine(program.RunDir, "app")}/\";\n" +
+          $"class LocalBambora : Oblelor.IHttpPost {{ public T Post<T>(string url, object request, System.Collections.Specialized.NameValueCollection headers = null) => new Oblelor.WebPostHelper(\"http://127.0.0.1:{port}\").Post<T>(new Uri(url).PathAndQuery, request, headers); }}\n" +
+          $"var customer = new Pos.Shared.Customer {{ Email = \"{Unique("carte")}@example.test\", Name = \"Client Paiement\" }};\ncustomer.Save();\n" +
+          "var order = new Pos.Shared.InternetOrder { IdCustomer = customer.Id };\n" +
+          "var card = new WebSite.Gateway.CreditCard(\"Client Paiement\", \"" + Card + "\", \"2031\", \"12\", \"123\");\n" +
+          "var gateway = new WebSite.Gateway.Bambora.Bambora3dSecure(new WebSite.Gateway.Bambora.BamboraSettings { Enable = true, MerchantId = 300200100, " +
+          "PaymentsApiKey = \"0123456789abcdef0123456789abcdef\", Secure3D = true, UrlRedirectAfterPayment = \"http://127.0.0.1/gateway/bambora\" }) { HttpPost = new LocalBambora() };\n" +
+          "Console.WriteLine(\"redirect=\" + gateway.Payment(order, card, 10m).RedirectUrl);\n" +
+          "try { gateway.Payment(order, card, 20m); } catch (Exception e) { Console.WriteLine(\"declined=\" + e.Message); }\n");
+        var redirect = Regex.Match(output, @"redirect=(/api/bambora/3dsecure\?tag=\w+)");
+        Assert.True(redirect.Success, output);
+        Assert.Equal("<html>3-D Secure challenge</html>", await Get(program.Http, redirect.Groups[1].Value.TrimStart('/')));
+        Assert.Contains("declined=DECLINE\n", output);
+      }
+      finally { bambora.Stop(); }
+    }
+
+    [Fact]
     public async Task SquareCallbackWithAReferenceThatDoesNotMatchIsRefused()
     {
       var (client, _, page) = await CustomerWithCart();

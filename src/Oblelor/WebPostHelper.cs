@@ -16,8 +16,8 @@ namespace Oblelor
   }
 
   /// <summary>
-  /// IHttpPost over HTTP. A relative url is taken under the base url given to the constructor. An answer with an error
-  /// status throws the WebException (its Response holds the body).
+  /// IHttpPost over HTTP. A relative url is taken under the base url given to the constructor. No redirect is followed: an
+  /// answer that is not a success throws a WebException whose Message is the answer's body.
   /// </summary>
   public class WebPostHelper : IHttpPost
   {
@@ -38,6 +38,7 @@ namespace Oblelor
       webRequest.Method = "POST";
       webRequest.ContentType = "application/json";
       webRequest.Accept = "application/json";
+      webRequest.AllowAutoRedirect = false;
       if (headers != null)
       {
         foreach (string key in headers)
@@ -53,10 +54,22 @@ namespace Oblelor
         stream.Write(body, 0, body.Length);
       }
 
-      using (var response = (HttpWebResponse)webRequest.GetResponse())
+      HttpWebResponse response;
+      try
+      {
+        response = (HttpWebResponse)webRequest.GetResponse();
+      }
+      catch (WebException ex) when (ex.Response is HttpWebResponse)
+      {
+        response = (HttpWebResponse)ex.Response;
+      }
+
+      using (response)
       using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
       {
         var json = reader.ReadToEnd();
+        if ((int)response.StatusCode >= 300)
+          throw new WebException(json, null, WebExceptionStatus.ProtocolError, response);
         return JsonConvert.DeserializeObject<T>(json);
       }
     }
