@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Runtime.Serialization;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -100,6 +101,17 @@ namespace Tests
       return await program.LoggedInClient(_admin.username, _admin.password);
     }
 
+    static readonly SmtpCatcher Mail = new SmtpCatcher();
+
+    /// <summary>The back office, with the site's e-mails sent to the catcher from the shop's address.</summary>
+    async Task<HttpClient> AdminWithMail()
+    {
+      var admin = await Admin();
+      await SetSetting(admin, "_SMTP", new { Server = "127.0.0.1", Port = Mail.Port });
+      await SetSetting(admin, "Email", "boutique@example.test");
+      return admin;
+    }
+
     /// <summary>An employee made in the back office (admin/employe/create); returns its id.</summary>
     async Task<int> NewEmployee(string username, string password, Permission permissions)
     {
@@ -168,9 +180,9 @@ namespace Tests
       Assert.False(File.Exists(file), "the dropped sale was not imported");
     }
 
-    static object Sale(int idStore, int idPos, string cashier, decimal cash, int idProduct = 0, string giftCard = null) => new
+    static object Sale(int idStore, int idPos, string cashier, decimal cash, int idProduct = 0, string giftCard = null, int idCustomer = 0) => new
     {
-      IdStore = idStore, IdPOS = idPos, TypeInt = (int)TransactionType.Sales, IdCommit = Guid.NewGuid(), DateCreated = DateTime.Now,
+      IdStore = idStore, IdPOS = idPos, IdCustomer = idCustomer, TypeInt = (int)TransactionType.Sales, IdCommit = Guid.NewGuid(), DateCreated = DateTime.Now,
       Employee = cashier, CashierName = cashier, Total = cash,
       Lines = idProduct == 0 ? new object[0] : new object[] { new { IdProduct = idProduct, Qty = 1, UnitPrice = cash, Employee = cashier } },
       Payment = new
@@ -537,11 +549,20 @@ namespace Tests
     }
 
     [Fact]
-    public async Task TransactionDeleteKeepsAJsonCopyAndNeedsItsPermission()
+    public async Task TransactionDeleteMailsTheStoreAdminItsPageKeepsAJsonCopyAndNeedsItsPermission()
     {
+      var manager = Unique("gerant") + "@example.test";
+      var idStore = (int)(await PostJson(await AdminWithMail(), "admin/api/store/save", new { Name = Unique("Magasin"), EmailAdmin = manager }))["Id"];
+      var title = Unique("Tuque");
+      var code = (await ImportProducts(title)).Single();
+      var idProduct = Convert.ToInt32(program.Query("select id from products where code = @c", ("@c", code)).Single()[0]);
       var idPos = UniqueNumber();
-      DropSale(Sale(0, idPos, "luc", 8.5m));
+      DropSale(Sale(idStore, idPos, "luc", 8.5m, idProduct));
       var id = Convert.ToInt32(program.Query("select id from [order] where IdPOS = @p", ("@p", idPos)).Single()[0]);
+      var page = await Get(program.Http, "transaction?id=" + id);
+      Assert.Contains("Transaction #" + id, page);
+      Assert.Contains($"<td>1</td><td>{title}</td>", page);
+      Assert.Contains("8,50 $", page);
 
       var (status, json) = await Rpc("rpc/transaction/delete", Header(await EmployeeWith(Permission.PointOfSale)), id.ToString());
       Assert.Equal("PermissionDenied", (string)json["ErrorMessageCode"]);
@@ -552,6 +573,31 @@ namespace Tests
       Assert.Empty(program.Query("select id from [order] where id = @i", ("@i", id)));
       var copy = Directory.GetFiles(Path.Combine(AppData, "DeletedTransactions"), $"* - {id} - *.txt", SearchOption.AllDirectories).Single();
       Assert.Equal(8.5m, (decimal)JObject.Parse(File.ReadAllText(copy))["Total"]);
+      // the store's admin gets the page of the transaction, taken before it was deleted
+      var mail = await Mail.WaitFor(manager);
+      Assert.NotNull(mail);
+      Assert.Contains($"<td>1</td><td>{title}</td>", mail.Body);
+    }
+
+    [Fact]
+    public async Task GiftCardSoldAtATillIsMailedToTheCustomerWithItsPdf()
+    {
+      var admin = await AdminWithMail();
+      Assert.Equal("true", await (await admin.PostAsync("admin/api/communication/save", Json(new { Id = 13, Enable = true }))).Content.ReadAsStringAsync());
+      await SetSetting(admin, "_GiftCardEmailIfSendInStore", "True");
+      var email = Unique("cadeau") + "@example.test";
+      program.CreateCustomerAndProduct(email, "Julie Cadeau", "pw");
+      var idCustomer = Convert.ToInt32(program.Query("select id from customer where email = @e", ("@e", email)).Single()[0]);
+      DropSale(Sale(0, UniqueNumber(), "luc", 25m, giftCard: Unique("GC"), idCustomer: idCustomer));
+
+      var mail = await Mail.WaitFor(email);
+      Assert.NotNull(mail);
+      Assert.Equal("Carte cadeau virtuelle", mail.Subject);
+      // the PDF maker's answer for the page's address (on a loopback address, the address itself)
+      var pdf = Regex.Match(mail.Data, "content-type: application/pdf; name=\"Carte cadeau virtuelle.pdf\"\r\n(?:.+\r\n)*\r\n([A-Za-z0-9+/=\r\n]+)",
+        RegexOptions.IgnoreCase);
+      Assert.True(pdf.Success, mail.Data);
+      Assert.StartsWith($"http://127.0.0.1:{program.Port}/fr/emails/?idCustomer={idCustomer}&idCommunication=13", Encoding.UTF8.GetString(Convert.FromBase64String(pdf.Groups[1].Value.Replace("\r\n", ""))));
     }
   }
 }

@@ -172,6 +172,11 @@ namespace WebSite
 
                     using (var message = MessageFromUrl(url, subject))
                     {
+                        // The page's address asks for a PDF of itself (pdf=true, the gift card): named after the
+                        // communication (the page's title).
+                        if (Regex.IsMatch(url, @"[?&]pdf=true(&|$)"))
+                            message.Attachments.Add(new Attachment(new MemoryStream(new Oblelor.Server.Reports.Pdf.PdfGeneratorFromMicroService().FromUri(new Uri(FullUrl(url)))),
+                                message.Subject + ".pdf", "application/pdf"));
                         foreach (var address in to)
                             message.To.Add(address);
                         if (bcc != null)
