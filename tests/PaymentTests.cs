@@ -60,7 +60,7 @@ namespace Tests
         await SetSetting(shop.Admin, "_PayPalPro", "{\"IsEnable\":true}");
         await SetSetting(shop.Admin, "_SMTP", $"{{\"Server\":\"127.0.0.1\",\"Port\":{shop.Mail.Port},\"From\":\"boutique@example.test\"}}");
 
-        var emails = Enumerable.Range(0, 20).Select(_ => Unique("payer") + "@example.test").ToArray();
+        var emails = Enumerable.Range(0, 30).Select(_ => Unique("payer") + "@example.test").ToArray();
         var output = program.RunOnProgramClasses(
           $"var product = new Pos.Shared.Product {{ Code = \"{Unique("MUG")}\", TitleFr = \"Tasse\", TitleEn = \"Mug\", Type = Pos.Shared.ProductType.NonInventoryProduct, Price = 20m }};\n" +
           "product.Save();\nConsole.WriteLine(\"product=\" + product.Id);\n" +

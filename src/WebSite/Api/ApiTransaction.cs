@@ -38,8 +38,7 @@ namespace WebSite.Api {
 <tr><th>Qté</th><th>Article</th><th style=""{StyleAmount}"">Prix</th><th style=""{StyleAmount}"">Sous-total</th></tr>");
 
 			foreach (TransactionLine line in transaction.Lines) {
-				string title = line.Product?.TitleWithBrand ?? line.ProductCode;
-				if (!string.IsNullOrWhiteSpace(line.Desc)) title += " " + line.Desc;
+				string title = string.IsNullOrWhiteSpace(line.Desc) ? line.Product?.TitleWithBrand ?? line.ProductCode : line.Desc;
 				response.Write($@"
 <tr><td>{Util.DecimalToString(line.Qty, false)}</td><td>{HttpUtility.HtmlEncode(title)}</td><td style=""{StyleAmount}"">{Util.AmountToCurrency(line.UnitPrice)}</td><td style=""{StyleAmount}"">{Util.AmountToCurrency(line.SubTotal)}</td></tr>");
 			}
