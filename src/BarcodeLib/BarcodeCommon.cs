@@ -70,7 +70,7 @@ namespace BarcodeLib
             try
             {
                 int test = 0;
-                if (!Int32.TryParse(input, out test))
+                if (input.Length > 0 || !Int32.TryParse(input, out test))
                 {
                     foreach (Char c in input)
                     {
@@ -78,7 +78,7 @@ namespace BarcodeLib
                             return false;
                     }
                 }
-                return true;
+                return input.Length > 0;
             }
             catch
             {
