@@ -128,9 +128,9 @@ namespace Newsletter {
     /// <param name="communicationType"></param>
     public static Campaign Select(CommunicationType communicationType) {
       using (SqlConnection cn = Sql.GetConnection()) {
-        // No order by, so with several campaigns of one type, the row returned is whichever the
-        // server yields first.
-        SqlCommand cmd = new SqlCommand("select top 1 data from Campaigns (nolock) where CommunicationType = @pType", cn);
+        // Ordered by id, so with several campaigns of one type, the most recently created row is
+        // returned.
+        SqlCommand cmd = new SqlCommand("select top 1 data from Campaigns (nolock) where CommunicationType = @pType order by id desc", cn);
         cmd.Parameters.Add("@pType", SqlDbType.Int).Value = (int)communicationType;
         using (SqlDataReader dr = cmd.ExecuteReader()) {
           if (dr.Read()) {
