@@ -50,7 +50,7 @@ namespace Tests
       program.CreateEmployee(username, "right-pw");
       var client = program.NewClient();
       Assert.Equal("PasswordMissMatch", ErrorCode(await Post(client, "admin-login", new { Username = username, Password = "wrong-pw" })));
-      Assert.Equal("EmployeeNotFound", ErrorCode(await Post(client, "admin-login", new { Username = Unique("nobody"), Password = "right-pw" })));
+      Assert.Equal("PasswordMissMatch", ErrorCode(await Post(client, "admin-login", new { Username = Unique("nobody"), Password = "right-pw" })));
       Assert.Equal("EmployeeNotConnected", ErrorCode(await Get(client, "admin/api/employees")));
       Assert.Equal("true", await Post(client, "admin-login", new { Username = username, Password = "right-pw" }));
       Assert.Contains(JArray.Parse(await Get(client, "admin/api/employees")), e => (string)e["Username"] == username);

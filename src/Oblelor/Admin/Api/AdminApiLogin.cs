@@ -51,13 +51,13 @@ namespace Oblelor.Admin.Api
             if(employee == null)
             {
                 PaymentRateLimiter.Punch(IpAddress);
-                throw new OblelorException("EmployeeNotFound", $"The employee with username {input.Username} do not exist");
+                throw new OblelorException("PasswordMissMatch", "The username or password is incorrect");
             }
 
             if(!employee.HasPassword(input.Password))
             {
                 PaymentRateLimiter.Punch(IpAddress);
-                throw new OblelorException("PasswordMissMatch", $"The employee with username {input.Username} doesn't have this password");
+                throw new OblelorException("PasswordMissMatch", "The username or password is incorrect");
             }
 
             HttpContext.Current.User = new EmployeePrincipal(employee);
