@@ -17,6 +17,12 @@ namespace Oblelor.Admin.Api
 
   public string HandlerPath => "api/upload-image";
 
+  // Files that the web server would run or read as its configuration are refused: the folder is served.
+  private static readonly HashSet<string> ServerExtensions = new HashSet<string>
+  {
+   ".aspx", ".ashx", ".asmx", ".asax", ".ascx", ".axd", ".master", ".config", ".cshtml", ".vbhtml", ".svc", ".soap", ".rem", ".asp", ".cs", ".vb"
+  };
+
   public void ProcessRequest(HttpContext context)
   {
    context.Response.ContentType = "text/json";
@@ -26,7 +32,7 @@ namespace Oblelor.Admin.Api
    foreach (string file in context.Request.Files)
    {
     var hpf = context.Request.Files[file];
-    if (hpf != null)
+    if (hpf != null && !ServerExtensions.Contains((Path.GetExtension(hpf.FileName) ?? string.Empty).ToLowerInvariant()))
     {
      var url = "/upload/files/";
      var filter = Util.StripInvalideCaracter(context.Request.QueryString["context"], 50);
