@@ -273,6 +273,14 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
     }
 
     [Fact]
+    public void CustomerReportFilteredByAProductListsOnlyTheCustomersWhoBoughtIt()
+    {
+      foreach (var filter in new[] { "idProduct=" + data.Table, "product=TA" + data.U })
+        Assert.Equal(new[] { "Bob " + data.U },
+          JArray.Parse(Get($"Api/Customers?{filter}&{data.Range}")).Select(c => (string)c["Name"]).Where(n => n.EndsWith(data.U)));
+    }
+
+    [Fact]
     public void CustomersSummaryCountsCustomersAndSalesPerStoreAndNothingInAnEmptyRange()
     {
       var perStore = JObject.Parse(Get("admin/api/customers/summary?" + data.Range))["PerStores"].ToDictionary(s => (int)s["IdStore"]);

@@ -222,9 +222,9 @@ namespace Oblelor.Admin.Api.Customers
             var result = dictionary.Values.ToList();
             // A minAmount of 0 or less keeps every customer, including those with no purchases.
             if (filter.minAmount > 0) result.RemoveAll(s => s.AmountPurchase < filter.minAmount);
-            // A brand or product list keeps only customers with at least one matching sale;
+            // A brand or product filter keeps only customers with at least one matching sale;
             // without one, customers with no sales stay in the report.
-            if (filter.brands != null || filter.idProducts != null) result.RemoveAll(s => s.Transactions == null);
+            if (filter.brands != null || filter.idProducts != null || idsProducts.Count > 0) result.RemoveAll(s => s.Transactions == null);
 
             AddRegionInformation(result);
             return result;
