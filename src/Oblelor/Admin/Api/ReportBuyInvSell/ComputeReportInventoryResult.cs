@@ -90,6 +90,10 @@ namespace Oblelor.Admin.Api.ReportBuyInvSell
             // Must run first: the sales and order passes look up buckets and costs filled here.
             this.ComputeProductLookups(result);
             this.GetSalesAndRestockStats();
+            if (this.lookupByIdentifier.TryGetValue(this.UndefinedIdenfitier, out var undefinedItem) && !result.Groups.Contains(undefinedItem))
+            {
+                result.Groups.Add(undefinedItem);
+            }
             this.GetCurrentSupplierOrderStats();
             result.GroupByTitle = this.ComputeGroupByText(this._groupedBy1);
             result.SubGroupTitle = this.ComputeGroupByText(this._groupedBy2);
