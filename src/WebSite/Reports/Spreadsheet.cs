@@ -18,7 +18,7 @@ namespace WebSite.Reports
         public Spreadsheet(string folder, string name) : base(folder, name)
         {
             _xlWorkbook = new XLWorkbook();
-            _worksheet = _xlWorkbook.Worksheets.Add(name);
+            _worksheet = _xlWorkbook.Worksheets.Add(Oblelor.Admin.Api.Reports.SalesByDay.SalesByDaySpreadSheetGenerator.SheetName(_xlWorkbook, name));
         }
 
         public void WriteLine(params object[] items)
