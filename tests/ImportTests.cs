@@ -224,6 +224,17 @@ namespace Tests
       Assert.True(Count(credit, "CreditAccount", "NbSkipped") == 1 && Count(credit, "CreditAccount", "NbUpdated") == 1, credit.ToString());
     }
 
+    [Fact]
+    public async Task SelletroRowWithoutANameKeepsTheNameOfTheCustomerItFinds()
+    {
+      var phone = "514" + Digits(7);
+      var email = Unique("noname") + "@example.test";
+      await Upload("admin/api/import/selletro/customer", "clients.txt", $"2026-12-01 123 {phone} Jean Tremblay\n      Courriel : {email}\n");
+      var again = await Upload("admin/api/import/selletro/customer", "clients.txt", $"2026-12-01 123 {phone}\n      Courriel : {email}\n");
+      Assert.True(Count(again, "Client", "NbUpdated") == 1, again.ToString());
+      Assert.Equal("Jean Tremblay", (string)(await Get("Api/Customers")).Single(c => (string)c["Email"] == email)["Name"]);
+    }
+
     [Theory]
     [InlineData("admin/api/import/selletro/customer", "2026-12-01 123 5145550000 Jean Tremblay\n   Téléphone seulement\n", "Email not found")]
     [InlineData("admin/api/import/selletro/customer", "Clients\n2026-12-01 123 5145550000 Jean Tremblay\n", "Expecting lines in pairs")]

@@ -99,7 +99,7 @@ public class CustomerGenericImporter : GenericImporterBase
         // Counts the row as created, updated or skipped; a skipped row also leaves its credit
         // untouched.
         if (SkipIfNeeded(customer.Id == 0, ImportOptions)) return;
-        customer.Name = fields.Name;
+        if (!string.IsNullOrWhiteSpace(fields.Name)) customer.Name = fields.Name;
         if (fields.Notes != null) customer.Notes = fields.Notes;
         if (!ImportOptions.IsPreview) customer.Save();
         // Added even in preview, so later rows with the same email or phone match this customer
