@@ -75,6 +75,17 @@ namespace Tests
     }
 
     [Fact]
+    public async Task ConcurrentRequestsToOneHandlerEachGetTheirOwnAnswerAndLogLine()
+    {
+      var emails = Enumerable.Range(0, 20).Select(i => Unique("c" + i) + "@example.test").ToArray();
+      var answers = await Task.WhenAll(emails.Select(e => Call(program.NewClient(), "Api/EmailInUse?email=" + e)));
+      Assert.Equal(emails, answers.Select(a => (string)a.Json["Email"]));
+      // and each request's own line in the handler's log
+      var log = Directory.GetFiles(Path.Combine(program.RunDir, "app", "App_Data", "logs", "api"), "api-emailinuse*").SelectMany(File.ReadAllLines);
+      Assert.All(emails, e => Assert.Single(log, l => l.Contains("email=" + e)));
+    }
+
+    [Fact]
     public async Task VersionIsRefusedWithoutTheLicenceServer()
     {
       var (status, json) = await Call(program.Http, "api/version");

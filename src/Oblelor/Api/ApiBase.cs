@@ -134,12 +134,9 @@ namespace Oblelor.Api
 
     public IHttpHandler GetHttpHandler(RequestContext requestContext)
     {
-      if (this.IsReusable)
-      {
-        return this;
-      }
-
-      return (IHttpHandler)Activator.CreateInstance(this.GetType());
+      // The request's context, log and information are kept in fields, so each request gets its
+      // own instance.
+      return (IHttpHandler)Activator.CreateInstance(this.GetType(), true);
     }
 
     protected abstract void _PreProcessRequest(HttpContext context);
