@@ -255,6 +255,35 @@ namespace Tests
       Assert.EndsWith($"&return=http://127.0.0.1:{program.Port}/fr/Confirmation.aspx", url);
     }
 
+    [Fact]
+    public async Task PayPalRedirectsAlsoWhenTheApiPasswordIsSet()
+    {
+      await TheShop();
+      await SetSetting(_shop.Admin, "_PayPalApiPassword", "api-secret");
+      try
+      {
+        var (client, _, _) = await CustomerWithCart();
+        var url = (string)(await PostJson(client, "api/payment/complete", new { PaymentMethod = "PayPal" }))["RedirectUrl"];
+        Assert.StartsWith("https://www.paypal.com/cgi-bin/webscr?cmd=_xclick&business=" + PayPalMerchant, url);
+      }
+      finally { await SetSetting(_shop.Admin, "_PayPalApiPassword", ""); }
+    }
+
+    [Fact]
+    public async Task Net30DaysTurnedOffIsRefusedAndTheOrderStaysUnpaid()
+    {
+      await TheShop();
+      await SetSetting(_shop.Admin, "_AcceptPaymentNet30Days", "False");
+      try
+      {
+        var (client, _, page) = await CustomerWithCart();
+        var answer = await PostJson(client, "api/payment/complete", new { PaymentMethod = "Net30Days" });
+        Assert.False((bool)answer["Success"], answer.ToString());
+        await AssertStillToPay(client, page);
+      }
+      finally { await SetSetting(_shop.Admin, "_AcceptPaymentNet30Days", "True"); }
+    }
+
     [Theory]
     [InlineData("BamboraOnline", "PaymentDeclined")]
     [InlineData("MonerisOnline", null)]

@@ -337,6 +337,8 @@ namespace Oblelor.Controllers.PaymentPage
 			switch (paymentMethod)
 			{
 				case PaymentMethod.Sezzle:
+					if (!this._settingsServer.SezzelEnable)
+						throw new OblelorException("Payment method Sezzle is not enable");
 					var session = SezzleSession.CreateSezzleSession(this._order, totalToPaid);
 					view.RedirectUrl = session.Order.CheckoutUrl;
 					break;
@@ -379,6 +381,10 @@ namespace Oblelor.Controllers.PaymentPage
 				case PaymentMethod.InteracTransfer:
 				case PaymentMethod.Net30Days:
 				{
+					if (paymentMethod == PaymentMethod.InteracTransfer && !this._settingsServer.AcceptPaymentInteractEmail)
+						throw new OblelorException("Payment method Interac transfer is not enable");
+					if (paymentMethod == PaymentMethod.Net30Days && !this._settingsServer.AcceptPaymentNet30Days)
+						throw new OblelorException("Payment method Net 30 days is not enable");
 					this._order.SetAsConfirmed(paymentMethod);
 					view.RedirectUrl = OnlineCart.GetConfirmationUrl();
 					break;
@@ -412,11 +418,6 @@ namespace Oblelor.Controllers.PaymentPage
 		
 		private string ProcessPayPal(PaymentMethod paymentMethod, decimal totalToPaid)
 		{
-			if (!string.IsNullOrWhiteSpace(this._settingsServer.PayPalApiPassword))
-			{
-				throw new OblelorException("Configuration error: missing PayPal API information");
-			}
-
 			string paypalMerchantId = this._settingsServer.PayPal;
 			if (String.IsNullOrWhiteSpace(paypalMerchantId))
 			{
