@@ -155,7 +155,7 @@ namespace Oblelor.Controllers {
                 // removed above.
                 var firstIdCat = product.IdCategories.FirstOrDefault(idCat => {
                     var cat = Db.Categories.Get(idCat);
-                    return !cat.SecondaryCategoryOnly;
+                    return !cat.SecondaryCategoryOnly && !cat.WithoutProduct;
                 });
                 if( firstIdCat != 0) {
                     product.IdCategoryDefault = firstIdCat;
