@@ -120,8 +120,8 @@ namespace Oblelor.Database.SqlServer
                 try
                 {
                     // If writing the data fails, the half-created row is removed so no empty
-                    // "data" row is left behind. element.Id still holds the discarded id when the
-                    // exception is rethrown.
+                    // "data" row is left behind. element.Id is reset to 0 before the exception is
+                    // rethrown.
                     InternalUpdate(element);
                     timeTracker.Mark("InternalUpdate");
                 }
@@ -129,6 +129,7 @@ namespace Oblelor.Database.SqlServer
                 {
                     // Delete element from database directly, so that we don't re-cache Id
                     DeleteInDatabase(element.Id);
+                    element.Id = 0;
                     timeTracker.Mark("DeleteInDatabase");
                     throw;
                 }
