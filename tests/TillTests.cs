@@ -486,6 +486,16 @@ namespace Tests
     }
 
     [Fact]
+    public async Task ComputerLoggingInAgainUnderANewNameUpdatesItsRow()
+    {
+      var name = Unique("PC");
+      foreach (var (computer, version) in new[] { (name, "2.1"), (name + "-new", "2.2") })
+        Assert.Equal(HttpStatusCode.OK, (await Rpc("rpc/computer-login", null, JsonConvert.SerializeObject(new { ComputerName = computer, FingerPrint = name + "-fp", Version = version }))).status);
+      var row = program.Query("select ComputerName, Version from computers where FingerPrint = @f", ("@f", name + "-fp")).Single();
+      Assert.Equal(new object[] { name + "-new", "2.2" }, row);
+    }
+
+    [Fact]
     public async Task PunchInAndOutRecordTheEmployeeOnItsComputers()
     {
       var password = await EmployeeWith(Permission.PointOfSale);

@@ -67,8 +67,8 @@ namespace Oblelor.Database.SqlServer
         }
 
         /// <summary>
-        /// Requires an Id read from the database; the where clause matches on computer name, not
-        /// Id, so every row with that name is updated.
+        /// Requires an Id read from the database; the where clause matches on Id, so only that
+        /// row is updated.
         /// </summary>
         private void Update(Computer computer)
         {
@@ -78,8 +78,9 @@ namespace Oblelor.Database.SqlServer
             }
             using (SqlConnection conn = WebSite.Sql.GetConnection())
             {
-                using (IDbCommand cm = Sql.CreateCommand(conn, "update Computers set \r\nDateLastUpdate = getdate(), \r\nLastIP = @pIp, \r\nPOS = @pPOS, \r\nFingerPrint = @pFingerPrint,\r\nIdStore = @pIdStore,\r\nIdPos = @pIdPos,\r\n[Version] = @pVersion\r\nwhere ComputerName = @pComputerName"))
+                using (IDbCommand cm = Sql.CreateCommand(conn, "update Computers set \r\nDateLastUpdate = getdate(), \r\nComputerName = @pComputerName, \r\nLastIP = @pIp, \r\nPOS = @pPOS, \r\nFingerPrint = @pFingerPrint,\r\nIdStore = @pIdStore,\r\nIdPos = @pIdPos,\r\n[Version] = @pVersion\r\nwhere Id = @pId"))
                 {
+                    Sql.AddParameter(cm, "@pId", computer.Id);
                     Sql.AddParameter(cm, "@pComputerName", computer.ComputerName);
                     Sql.AddParameter(cm, "@pIp", computer.LastIp);
                     // The Pos text is recomputed from IdPos here rather than taken from the
