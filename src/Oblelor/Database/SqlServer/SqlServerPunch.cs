@@ -89,9 +89,12 @@ namespace Oblelor.Database.SqlServer
                 }
                 if (idStores != null)
                 {
-                    // An empty idStores produces "idstore in ()", which SQL Server rejects. A null
+                    // An empty idStores matches no store, so an empty list is returned. A null
                     // idStores applies no store filter.
-                    whereClauses.Add("idstore in (" + string.Join(",", idStores.Select(i=>i.ToString())) +")");
+                    var storeIds = idStores.Select(i=>i.ToString()).ToList();
+                    if (storeIds.Count == 0)
+                        return list;
+                    whereClauses.Add("idstore in (" + string.Join(",", storeIds) +")");
                 }
 
                 // {0} receives the joined where clauses and {1} the table name.

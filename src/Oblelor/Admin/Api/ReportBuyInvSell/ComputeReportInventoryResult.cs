@@ -241,9 +241,9 @@ namespace Oblelor.Admin.Api.ReportBuyInvSell
             {
                 undefined.SubGroup = UndefinedIdenfitier;
             }
-            // A filter that matched no products would make an empty IN list, so the query is
-            // skipped.
-            if (this._filterResult.FilterApplied && this.idProductsToIdentifier.Count == 0)
+            // A filter that matched no products, or no store, would make an empty IN list, so the
+            // query is skipped.
+            if (this._filterResult.FilterApplied && this.idProductsToIdentifier.Count == 0 || this._filter.StoresFilter.Count == 0)
             {
                 return;
             }
