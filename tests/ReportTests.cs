@@ -386,6 +386,36 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
     }
 
     [Fact]
+    public void ADropFileThatDoesNotParseLeavesTheNextFilesToBeImported()
+    {
+      // the folder is read in the file system's order: the file that does not parse gets the name listed first
+      var probe = Directory.CreateDirectory(Path.Combine(data.Program.RunDir, "probe" + data.U));
+      foreach (var name in new[] { "a", "b" }) File.WriteAllText(Path.Combine(probe.FullName, name + data.U + ".json"), "");
+      var files = probe.EnumerateFiles().Select(f => f.FullName).ToList();
+      var commit = Guid.NewGuid();
+      File.WriteAllText(files[0], "{");
+      File.WriteAllText(files[1], JToken.FromObject(new { IdCommit = commit, IdStore = data.Store1, TypeInt = 1, Total = 12m,
+        Lines = new[] { new { IdProduct = 0, Desc = "Frais", Qty = 1m, UnitPrice = 12m, TaxCode = "S" } },
+        Payment = new { Amounts = new Dictionary<string, decimal> { ["Cash"] = 12m } } }).ToString());
+      var folder = Path.Combine(data.Program.RunDir, "app", "App_Data", "Transactions", "drop");
+      var (bad, sale) = (Path.Combine(folder, Path.GetFileName(files[0])), Path.Combine(folder, Path.GetFileName(files[1])));
+      try
+      {
+        File.Move(files[0], bad);
+        File.Move(files[1], sale);
+        for (int i = 0; i < 300 && File.Exists(sale); i++)
+          Thread.Sleep(100);
+        Assert.Single(data.Program.Query("select Id from [order] where IdCommit = @c", ("@c", commit)));
+      }
+      finally
+      {
+        File.Delete(bad);
+        File.Delete(sale);
+        probe.Delete(true);
+      }
+    }
+
+    [Fact]
     public void ReportsNeedAnEmployeeWithTheirPermission()
     {
       var anonymous = data.Program.NewClient();

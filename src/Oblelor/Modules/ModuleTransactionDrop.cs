@@ -56,8 +56,8 @@ namespace Oblelor.Modules
             {
                 foreach (var file in Directory.EnumerateFiles(_folder))
                 {
-                    // An exception from one file ends the scan and leaves the remaining files for
-                    // the next event.
+                    // A file that fails to read or parse is logged and left for the next scan; the
+                    // remaining files are still processed.
                     ProcessFile(file);
                 }
             }
@@ -69,8 +69,17 @@ namespace Oblelor.Modules
 
         private void ProcessFile(string file)
         {
-            var json = File.ReadAllText(file);
-            var transaction = JsonConvert.DeserializeObject<Transaction>(json);
+            Transaction transaction;
+            try
+            {
+                var json = File.ReadAllText(file);
+                transaction = JsonConvert.DeserializeObject<Transaction>(json);
+            }
+            catch (Exception ex)
+            {
+                ExceptionLog.Log(nameof(ModuleTransactionDrop), ex);
+                return;
+            }
             // A file that deserializes to null stays in the folder and is read again on every
             // scan.
             if (transaction == null) return;
