@@ -24,6 +24,7 @@ namespace Oblelor.Modules.Probance
             try
             {
                 var result = new ProbanceTaskResult();
+                var exportStart = DateTime.Now;
 
                 var export = new ProbanceExportArticle(_db, Product.AllWebSite().ToList(), _settings);
                 var articleStream = new MemoryStream();
@@ -46,7 +47,7 @@ namespace Oblelor.Modules.Probance
 
                 // Set only once all uploads succeed; any failure leaves it unchanged so the next
                 // run covers the same period again.
-                _settings.LastExport = DateTime.UtcNow;
+                _settings.LastExport = exportStart;
                 return result;
             }
             catch (Exception ex)
@@ -79,7 +80,7 @@ namespace Oblelor.Modules.Probance
         {
             // The first export sends every customer; later ones only those modified since the last
             // export.
-            var customers = _settings.LastExport == DateTime.MinValue ? _db.Customers.Find() : _db.Customers.FindModifiedSince(_settings.LastExport);
+            var customers = _settings.LastExport == DateTime.MinValue ? _db.Customers.Find() : _db.Customers.FindModifiedSince(_settings.LastExport.ToUniversalTime());
             Log($"Found {customers.Count} customers. LastExport: {_settings.LastExport:G}");
             return customers;
         }
