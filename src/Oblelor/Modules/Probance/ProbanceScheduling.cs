@@ -75,17 +75,26 @@ namespace Oblelor.Modules.Probance
         private void CallbackHourlyTask(ScheduleItem obj)
         {
             // When disabled, the chain keeps running and only the work is skipped.
-            if (_probanceSettings.Enable)
+            try
             {
-                _probanceSettings.Log = true;
-                _probanceSettings.Lang = Settings.Current.LangDefault;
-                var task = new ProbanceHourlyTask(GlobalDb.DefaultNotNull, _probanceSettings, new ProbanceFtp(_probanceSettings));
-                // An exception here skips the rescheduling below, as this callback has no catch or
-                // finally.
-                task.Run();
-                _probanceSettings.Save();
+                if (_probanceSettings.Enable)
+                {
+                    _probanceSettings.Log = true;
+                    _probanceSettings.Lang = Settings.Current.LangDefault;
+                    var task = new ProbanceHourlyTask(GlobalDb.DefaultNotNull, _probanceSettings, new ProbanceFtp(_probanceSettings));
+                    // An exception here is logged and the rescheduling below still runs in finally.
+                    task.Run();
+                    _probanceSettings.Save();
+                }
             }
-            ScheduleHourlyTask();
+            catch (Exception ex)
+            {
+                ExceptionLog.Log(TaskNameHourly, ex);
+            }
+            finally
+            {
+                ScheduleHourlyTask();
+            }
         }
 
         private const string TaskNameDaily = "ProbanceDailyTask";
