@@ -35,11 +35,11 @@ namespace Oblelor.Modules
             res.customerAddress = address.ToSingleLine();
             // The address phone wins, and the customer phone or cell is the fallback.
             res.customerPhoneNumber = address.Phone ?? customer.GetPhoneOrCell();
-            // The whole cart is sent as a single line: quantity is the item count and unitPrice is
-            // the item subtotal. For 3 items totalling 30, that reads as quantity 3 at 30 each.
+            // The whole cart is sent as a single line: quantity is 1 and unitPrice is
+            // the item subtotal. For 3 items totalling 30, that reads as quantity 1 at 30.
             res.orderItems.Add(new ShipDayOrderItem()
             {
-                quantity = transaction.NbItems,
+                quantity = 1,
                 name = "articles",
                 unitPrice = transaction.SubTotalItem
             });
