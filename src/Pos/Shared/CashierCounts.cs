@@ -125,7 +125,10 @@ namespace Pos.Shared
 			"where Id = @pId", connection))
 			{
 				command.Parameters.Add("@pTotal", System.Data.SqlDbType.Money).Value = Stash.Total;
+				var date = Date;
+				Date = Date.ToUniversalTime();
 				command.Parameters.Add("@pData", System.Data.SqlDbType.VarBinary).Value = Serialized();
+				Date = date;
 				command.Parameters.Add("@pIsOtherPaymentsReconcile", System.Data.SqlDbType.Bit).Value = IsOtherPaymentsReconcile;
 				command.Parameters.Add("@pIsCashReconcile", System.Data.SqlDbType.Bit).Value = !SkipCashCounting;
 				command.Parameters.Add("@pId", System.Data.SqlDbType.Int).Value = Id;
