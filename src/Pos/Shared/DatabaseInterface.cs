@@ -43,8 +43,8 @@ namespace Pos.Shared
 
         public static IEnumerable<Store> StoresThatCanDelivery(InternetOrder order, DeliveryOption delivery)
         {
-            // The order argument is not used, so visibility to the order is not checked here.
-            return GlobalDb.DefaultNotNull.Stores.ActiveStores.Where(s => s.VisibleOnline && s.Can(delivery));
+            // Only stores visible to the order are returned.
+            return GlobalDb.DefaultNotNull.Stores.ActiveStores.Where(s => s.VisibleOnline && s.IsVisibleTo(order) && s.Can(delivery));
         }
 
         public static IEnumerable<Store> StoresWithAccess
