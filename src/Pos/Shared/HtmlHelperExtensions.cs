@@ -63,7 +63,7 @@ namespace Pos.Shared
                 jsData = JsonConvert.SerializeObject(data, includeJsonDefault ? Util.JsonSettings : Util.JsonSettingsNoDefault);
             }
 
-            jsData = jsData.Replace("</script>", @"<\/script>"); // prevent breaking out of our script tag
+            jsData = Regex.Replace(jsData, "</(script)", @"<\/$1", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant); // prevent breaking out of our script tag
 
             // variableName is inserted as is, so it must be a valid JS identifier.
             string line = "var " + variableName + " = " + jsData + ";";

@@ -41,14 +41,15 @@ namespace WebSite.Models.LdJson
         }
 
         /// <summary>
-        /// Emits a script element for inline markup; the JSON is not escaped, so a title containing
-        /// a closing script tag would end it early.
+        /// Emits a script element for inline markup; a closing script tag in a title is escaped so
+        /// it cannot end the element early.
         /// </summary>
         public string GetJavascript()
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("<script type=\"application/ld+json\">");
-            sb.Append(Newtonsoft.Json.JsonConvert.SerializeObject(this, Util.JsonSettings));
+            sb.Append(System.Text.RegularExpressions.Regex.Replace(Newtonsoft.Json.JsonConvert.SerializeObject(this, Util.JsonSettings),
+                "</(script)", @"<\/$1", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant));
             sb.Append("</script>");
             return sb.ToString();
         }
