@@ -886,12 +886,15 @@ namespace Pos.Shared
                 }
             }
 
-            if (_priceCachingVersion != GetCurrentPromotionCacheVersion())
+            lock (this)
             {
-                _promotionsCaching = null;
-                _bestPromotionCachingById?.Clear();
-                _bestPromotionCachingByKey?.Clear();
-                _priceCachingVersion = GetCurrentPromotionCacheVersion();
+                if (_priceCachingVersion != GetCurrentPromotionCacheVersion())
+                {
+                    _promotionsCaching = null;
+                    _bestPromotionCachingById?.Clear();
+                    _bestPromotionCachingByKey?.Clear();
+                    _priceCachingVersion = GetCurrentPromotionCacheVersion();
+                }
             }
 
             PromotionPercentage re = default (PromotionPercentage);
@@ -1393,7 +1396,7 @@ namespace Pos.Shared
                     // Default case ... 
                     if (allValid.Count() > 1)
                     {
-                        transportSchedule = allValid.Last();
+                        transportSchedule = Util.Clone(allValid.Last());
                     }
                 }
                 shippingFree = TransportSchedule.All.Any(s => s.ShippedCanBe);
@@ -2399,7 +2402,7 @@ namespace Pos.Shared
                         var customer = Db.Customers.Get(line.IdCustomerWishlist);
                         if (customer != null)
                         {
-                            sb.AppendFormat("<div class='cartExtraInfo wishlist'><a href='POS_VoirListeCadeaux.aspx?code={1}'>pour {0}</a></div>", customer.FirstName, customer.WishListCode);
+                            sb.AppendFormat("<div class='cartExtraInfo wishlist'><a href='POS_VoirListeCadeaux.aspx?code={1}'>pour {0}</a></div>", WebUtility.HtmlEncode(customer.FirstName), customer.WishListCode);
                         }
                     }
 
@@ -2931,6 +2934,7 @@ namespace Pos.Shared
                     if (Id == 0)
                     {
                         var cnb = new SqlCommand("select top 1 guid from internetorder (nolock) where guid = @pGuid", cn);
+                        cnb.Transaction = trans;
                         cnb.Parameters.Add("@pGuid", SqlDbType.UniqueIdentifier).Value = IdTemporary;
 
                         if (WebSite.Sql.DbNullToGuid(cnb.ExecuteScalar()) == IdTemporary)
