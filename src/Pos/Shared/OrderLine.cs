@@ -253,7 +253,7 @@ namespace Pos.Shared
             {
                 return this.Quantity > 0 &&
                     UnitPrice > 0 &&
-                    (!this.UnitPriceOverrided.HasValue || this.Product.IsBarcodePrefix) &&
+                    (!this.UnitPriceOverrided.HasValue || (this.Product?.IsBarcodePrefix ?? false)) &&
                     !this.DiscountManual.HasValue &&
                     this.Product.CanHaveRebate;
             }
