@@ -914,10 +914,15 @@ namespace Pos.Shared {
                 lang = Culture.Lang;
             }
             lock (_syncCaching) {
+                var attributsVersion = DatabaseInterface.AttributsVersion;
+                if (_titleExtraCachingAttributeVersion != attributsVersion) {
+                    _titleExtraCachingFr = _titleExtraCachingEn = null;
+                    _titleExtraCachingAttributeVersion = attributsVersion;
+                }
                 var cache = lang == "fr" ? _titleExtraCachingFr : _titleExtraCachingEn;
                 // The cache holds an empty string for "no extra" and is dropped whenever the
                 // global attribute version changes.
-                if (cache != null && _titleExtraCachingAttributeVersion == DatabaseInterface.AttributsVersion) {
+                if (cache != null && _titleExtraCachingAttributeVersion == attributsVersion) {
                     if (cache.Length == 0) {
                         return null;
                     }
@@ -930,7 +935,7 @@ namespace Pos.Shared {
                 } else {
                     _titleExtraCachingFr = cache;
                 }
-                _titleExtraCachingAttributeVersion = DatabaseInterface.AttributsVersion;
+                _titleExtraCachingAttributeVersion = attributsVersion;
                 if (cache.Length == 0) {
                     return null;
                 }
