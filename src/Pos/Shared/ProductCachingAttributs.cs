@@ -23,6 +23,14 @@ namespace Pos.Shared
             return IdAttribut == other.IdAttribut && Value == other.Value;
         }
 
+        public override bool Equals(object obj)
+        {
+            if (ReferenceEquals(null, obj)) return false;
+            if (ReferenceEquals(this, obj)) return true;
+            if (obj.GetType() != GetType()) return false;
+            return Equals((IdAttributValue)obj);
+        }
+
         public override int GetHashCode()
         {
             unchecked
