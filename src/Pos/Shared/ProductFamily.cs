@@ -155,7 +155,7 @@ namespace Pos.Shared
                 {
                     // A row still holding the null placeholder from a save that never finished
                     // yields null here.
-                    res.Add(Deserialize(reader[0] as byte[]));
+                    res.Add(reader[0] is byte[] data ? Deserialize(data) : null);
                 }
             }
 
@@ -171,7 +171,7 @@ namespace Pos.Shared
             using (SqlDataReader reader = cmd.ExecuteReader())
             {
                 // Returns null when no row has this id.
-                return reader.Read() ? Deserialize(reader[0] as byte[]) : null;
+                return reader.Read() && reader[0] is byte[] data ? Deserialize(data) : null;
             }
         }
         /// <summary>
