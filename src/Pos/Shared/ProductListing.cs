@@ -210,8 +210,9 @@ namespace Pos.Shared
 				if (Db.Settings.PreventAddToCartIfOutOfStock)
 				{
 					int idStore = order.IdStore;
+					products = products.ToList();
 					order.IdStore = FilterAvailableInStore;
-					products = products.Where(p => p.CanBeAddedToCart(order));
+					products = products.Where(p => p.CanBeAddedToCart(order)).ToList();
 					order.IdStore = idStore;
 				}
 			}
@@ -1580,6 +1581,7 @@ namespace Pos.Shared
 			clone.IsLiquidation = IsLiquidation;
 			clone.IsNew = IsNew;
 			clone.IsPromos = IsPromos;
+			clone.IsInStock = IsInStock;
 			clone.SearchQuery = SearchQuery;
 			if (PriceFilter.IsDefined)
 			{
