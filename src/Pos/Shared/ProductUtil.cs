@@ -84,11 +84,12 @@ namespace Pos.Shared
             if (productEffective.PicturesSecondary != null)
                 idPictures.UnionWith(productEffective.PicturesSecondary);
 
-            // Starts at 1 because index 0 is taken as already covered by the template, though the
-            // template is the sorted pick and not necessarily item 0.
-            for (int i = 1; i < multipleProducts.Count; i++)
+            // Skips the variant used as the template, since it is already covered by the clone.
+            for (int i = 0; i < multipleProducts.Count; i++)
             {
                 Product p = multipleProducts[i];
+                if (ReferenceEquals(p, pFirst))
+                    continue;
                 productEffective.AddPicture(p.PictureId);
                 if (p.IdPictureMatrix != 0 && p.IdPictureMatrix != productEffective.PictureId)
                 {
