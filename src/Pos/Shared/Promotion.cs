@@ -1710,7 +1710,7 @@ namespace Pos.Shared
                 // worked out right after loading.
                 if (_promotions == null)
                 {
-                    _promotions = new ConcurrentDictionary<int, Promotion>();
+                    var promotions = new ConcurrentDictionary<int, Promotion>();
 
                     using (var scn = WebSite.Sql.GetConnection())
                     {
@@ -1720,13 +1720,15 @@ namespace Pos.Shared
                             {
                                 while (reader.Read())
                                 {
-                                    var promo = Deserialize(reader[0] as byte[]);
-                                    _promotions[promo.Id] = promo;
+                                    if (!(reader[0] is byte[] data)) continue;
+                                    var promo = Deserialize(data);
+                                    promotions[promo.Id] = promo;
                                 }
                             }
                         }
                     }
 
+                    _promotions = promotions;
                     CalculateBasePromotionForShipping();
                 }
 
@@ -1739,7 +1741,7 @@ namespace Pos.Shared
             if (_promotions == null) return;
             FreeShipping =
                 _promotions.Values.FirstOrDefault(
-                    p => p.Template == TemplateType.Shipping && p.IsValid(null, false, true, DateTime.Today, null, Transaction.DefautTax, -1, -1))?.ConditionTotal ??
+                    p => p.Template == TemplateType.Shipping && p.IsValid(null, false, true, DateTime.Today, null, Transaction.DefautTax, decimal.MaxValue, decimal.MaxValue))?.ConditionTotal ??
                 0;
         }
 
