@@ -230,7 +230,7 @@ namespace Pos.Shared
                 startWeek = startWeek.AddDays(1);
             }
 
-            var nextWeek = startWeek.AddDays(7);
+            var nextWeek = startWeek == result.First().Date ? startWeek.AddDays(7) : startWeek;
             // Resets to the first day, so the first group may be shorter than 7 days. For example,
             // starting on a Wednesday with Monday as startWeekDay, the first group covers
             // Wednesday to Sunday.
