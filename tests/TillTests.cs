@@ -313,6 +313,23 @@ namespace Tests
     }
 
     [Fact]
+    public async Task SalesSummaryFilteredOnACustomerGroupCountsOnlyTheSalesOfItsCustomers()
+    {
+      var idGroup = UniqueNumber();
+      var output = program.RunOnProgramClasses($"var c = new Pos.Shared.Customer {{ Email = \"{Unique("vip")}@example.test\", IdGroups = new HashSet<int> {{ {idGroup} }} }};\nc.Save();\nConsole.WriteLine(\"customer=\" + c.Id);", mustSucceed: true);
+      var idPos = UniqueNumber();
+      DropSale(Sale(0, idPos, "anne", 20m, idCustomer: int.Parse(Regex.Match(output, @"customer=(\d+)").Groups[1].Value)));
+      DropSale(Sale(0, idPos, "anne", 5m));
+      using (var till = (await LoggedInTill()).till)
+      {
+        var summary = till.Request(ObjectType.SalesSummaryRequest, new SalesSummaryRequest {
+          IdPos = new[] { idPos }, IdCustomerGroupFilter = idGroup, DateFrom = DateTime.Today.AddDays(-1), DateTo = DateTime.Today.AddDays(2) }).GetResult<SalesSummary>();
+        Assert.Equal(1, summary.NbSales);
+        Assert.Equal(20m, summary.TotalCollected);
+      }
+    }
+
+    [Fact]
     public async Task AttributeValueMergeMovesTheProductsToTheKeptValue()
     {
       var attribute = Unique("Couleur");

@@ -207,7 +207,7 @@ namespace Pos.Shared
                         t.Hydrate(dr);
 
                         // With a group filter, orders without a customer and those whose customer
-                        // is missing or in the group are excluded from every total, including
+                        // is missing or not in the group are excluded from every total, including
                         // payments and employee stats.
                         if (request.IdCustomerGroupFilter != 0)
                         {
@@ -219,7 +219,7 @@ namespace Pos.Shared
 
                             var customer = t.Customer;
 
-                            if (customer == null || customer.IsPartOfGroup(request.IdCustomerGroupFilter))
+                            if (customer == null || !customer.IsPartOfGroup(request.IdCustomerGroupFilter))
                             {
                                 filterIds.Add(t.Id);
                                 continue;
