@@ -125,6 +125,7 @@ namespace Pos.Shared
 
         public string[] DropLocations;
         private static Settings _instance;
+        private static readonly object _instanceLock = new object();
         public const string IsSearchFuzzyEnableTag = "_IsSearchFuzzyEnable";
 
 
@@ -190,6 +191,9 @@ namespace Pos.Shared
                     _Bambora = null;
                 }
             }
+			// The cached Bambora object is also cleared when the value is emptied.
+			if (key == BamboraTag)
+				_Bambora = null;
 			// This comparison runs after normalization, so input that only normalizes back to the
 			// stored value causes no write, broadcast or log.
 			string oldValue = Get(key);
@@ -889,6 +893,8 @@ namespace Pos.Shared
 		{
 			get
 			{
+				lock (_instanceLock)
+				{
 				if (_instance == null)
 				{
 					if (Sql.SqlConnectionString == null)
@@ -933,6 +939,7 @@ namespace Pos.Shared
 				}
 
 				return _instance;
+				}
 			}
 		}
 
