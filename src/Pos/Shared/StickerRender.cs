@@ -495,7 +495,7 @@ namespace Pos.Shared
                 {
                     // The discounted price is converted to the same per-unit basis as the
                     // struck-out price, so the two amounts are comparable.
-                    if (changeUnit || element.PricePerUnitDisplay)
+                    if (changeUnit || (element.PricePerUnitDisplay && pricePerUnit != BulkUnit.None))
                         discountPriceDecimal = BulkUnitExt.Convert(discountPriceDecimal.Value, p.Volume, p.Unit, pricePerUnitQty, pricePerUnit);
 
                     presentation.Add(new StringWithFormat(priceStr)
