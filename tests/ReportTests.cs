@@ -329,6 +329,20 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
     }
 
     [Fact]
+    public void ADepositGivenBackAtTheTillIsCountedOnceWhenTheSaleIsReadAgain()
+    {
+      // a sale of today (out of the reported days) of 50: 20 paid by the deposit given back (its line), 30 in cash
+      var commit = Guid.NewGuid();
+      data.Drop(new { IdCommit = commit, IdStore = data.Store1, TypeInt = 1, Total = 50m, Ext = new { SecurityDepositUsed = 20m },
+        Lines = new[] { new { IdProduct = 0, ProductCode = (string)null, Qty = 1m, UnitPrice = 50m, TaxCode = "S" },
+          new { IdProduct = 0, ProductCode = "DepotSecurite", Qty = 1m, UnitPrice = -20m, TaxCode = "S" } },
+        Payment = new { Amounts = new Dictionary<string, decimal> { ["Cash"] = 30m } } });
+      var id = data.Program.Query("select Id from [order] where IdCommit = @c", ("@c", commit)).Single()[0];
+      var output = data.Program.RunOnProgramClasses($"Console.WriteLine(\"used=\" + (int)Pos.Shared.Transaction.Select({id}).Ext.SecurityDepositUsed);", true);
+      Assert.True(output.Contains("used=20\n"), output);
+    }
+
+    [Fact]
     public void WishlistListShowsWhatTheCustomerAdded()
     {
       Assert.Equal(new[] { data.Chair }, JArray.Parse(Get("admin/api/wishlist/list")).Where(w => (int)w["IdCustomer"] == data.Alice).Select(w => (int)w["IdProduct"]));

@@ -611,6 +611,9 @@ namespace Pos.Shared
 			}
 			using (SqlConnection cn = Sql.GetConnection())
 			{
+				// The stored Ext already holds the deposit amounts; they are recounted from the
+				// deposit lines when there are any.
+				bool depositUsedFromLines = false, depositSoldFromLines = false;
 				using (SqlCommand cmd = new SqlCommand($"select * from {TableNameOrderLine}(nolock) where idOrder = {Id}", cn))
 				using (SqlDataReader dr = cmd.ExecuteReader())
 				{
@@ -643,13 +646,18 @@ namespace Pos.Shared
 								if (line.SubTotal < 0)
 								{
 									// retournement
+									if (!depositUsedFromLines) Ext.SecurityDepositUsed = 0;
+									depositUsedFromLines = true;
 									Ext.SecurityDepositUsed += -line.SubTotal;
 									continue; // ne pas ajouter cette ligne
 								}
 								Ext.SecurityDepositSold = line.SubTotal;
+								depositSoldFromLines = true;
 							}
 							else
 							{
+								if (!depositSoldFromLines) Ext.SecurityDepositSold = 0;
+								depositSoldFromLines = true;
 								Ext.SecurityDepositSold += line.SubTotal;
 							}
 						}
@@ -1007,6 +1015,7 @@ namespace Pos.Shared
 				// pour liens between to the table [invoiceLines] and table [qty]
 				using (SqlTransaction trans = cn.BeginTransaction())
 				{
+					bool committed = false;
 					try
 					{
 						string identityInsert = null;
@@ -1170,8 +1179,9 @@ values (@pIdOrder, @pIdproduct, @pProductCode, @pDesc, @pQty, @pUnitPrice, @pTax
 
 						// Everything after Commit (the auto ReStock, supplier order updates,
 						// emails) runs outside the SQL transaction. If it fails, the catch below
-						// tries to roll back an already committed transaction.
+						// logs the error and keeps the committed transaction.
 						trans.Commit();
+						committed = true;
 
 						// With TransferNoReStock, the receiving store gets a separate ReStock
 						// transaction with the quantities negated. AdjustInventory then adds that
@@ -1248,7 +1258,7 @@ values (@pIdOrder, @pIdproduct, @pProductCode, @pDesc, @pQty, @pUnitPrice, @pTax
 										SupplierOrderToAdd.Items.Add(new SupplierOrderItem(ln.IdProduct, ln.Qty));
 										if (SupplierOrderToAdd.IdSupplier == 0)
 										{
-											SupplierOrderToAdd.IdSupplier = Product.Cache(ln.IdProduct).IdCategoryBrand;
+											SupplierOrderToAdd.IdSupplier = Product.Cache(ln.IdProduct)?.IdCategoryBrand ?? 0;
 										}
 									}
 								}
@@ -1283,6 +1293,11 @@ values (@pIdOrder, @pIdproduct, @pProductCode, @pDesc, @pQty, @pUnitPrice, @pTax
 					}
 					catch (Exception ex)
 					{
+						if (committed)
+						{
+							ExceptionLog.Log($"Error after saving order {IdCommit}.", ex);
+							return false;
+						}
 						// Errors that mention IX_IdCommit are expected when the same transaction
 						// is saved twice, so they are not logged here.
 						if (!ex.Message.Contains("IX_IdCommit"))
@@ -1393,12 +1408,12 @@ values (@pIdOrder, @pIdproduct, @pProductCode, @pDesc, @pQty, @pUnitPrice, @pTax
 			{
 				// cette méthode soustraite un montant à la commande fournisseur lorsqu'il y a réception des produits.
 				Dictionary<int, decimal> dicOfReceivedProduct = new Dictionary<int, decimal>();
-				// Dictionary.Add throws if two lines share a product, and that aborts the whole
-				// save.
+				// Lines that share a product are summed into one entry.
 				foreach (var ln in Lines)
 				{
 					// le produit reçus quantités positives par produits
-					dicOfReceivedProduct.Add(ln.IdProduct, -ln.Qty);
+					dicOfReceivedProduct.TryGetValue(ln.IdProduct, out decimal qtyPrev);
+					dicOfReceivedProduct[ln.IdProduct] = qtyPrev - ln.Qty;
 				}
 
 				foreach (var so in SupplierOrdersToUpdate.Select(SupplierOrder.Select))
