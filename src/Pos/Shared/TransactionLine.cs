@@ -7,6 +7,7 @@ namespace Pos.Shared {
 	public class TransactionLine {
 		[DataMember(Order = 1)]
 		public long Id;
+		[DataMember(Order = 2)]
 		public string NotePrint;
 		[DataMember(Order = 3)]
 		public int IdProduct { get; set; }
@@ -60,10 +61,10 @@ namespace Pos.Shared {
         /// </summary>
         public decimal GetCostTotal(Product product) => Cost != 0m ? Cost : (product?.CostTotal ?? 0) * Qty;
         /// <summary>
-        /// Cost is made positive before dividing by Qty, so a negative line still yields a positive
+        /// The quotient of Cost by Qty is made positive, so a negative line still yields a positive
         /// unit cost; Qty of zero goes through SafeDivision.
         /// </summary>
-        public decimal GetCostUnit(Product product) => Cost != 0m ? Util.SafeDivision(Math.Abs(Cost), Qty) : product?.CostTotal??0;
+        public decimal GetCostUnit(Product product) => Cost != 0m ? Math.Abs(Util.SafeDivision(Cost, Qty)) : product?.CostTotal??0;
 
         /// <summary>
         /// Looked up on each access from the product cache by IdProduct, not stored on the line.
