@@ -127,6 +127,55 @@ namespace Tests
       Assert.Equal("MonerisOnline", (string)page["PaymentMethods"][0]["PaymentMethod"]);
     }
 
+    /// <summary>Saves the transport schedules and a store that ships by mail, runs the test, then disables the store and
+    /// goes back to the default schedule.</summary>
+    async Task WithShippingSchedules(object[] schedules, Func<Task> test)
+    {
+      var shop = await TheShop();
+      var store = await PostJson(shop.Admin, "admin/api/store/save", new { Name = Unique("Envoi"), Enable = true, VisibleOnline = true, ShipByMail = true });
+      try
+      {
+        await Post(shop.Admin, "admin/api/transport-schedule/save", schedules);
+        await test();
+      }
+      finally
+      {
+        store["Enable"] = false;
+        await Post(shop.Admin, "admin/api/store/save", store);
+        await Post(shop.Admin, "admin/api/transport-schedule/save", new object[0]);
+      }
+    }
+
+    [Fact]
+    public Task APreparationFeeIsWaivedOverItsThresholdWhenTheOtherScheduleHasNone() => WithShippingSchedules(new object[] {
+      new { Id = 1, ShippedCanBe = true, ShippedPreparationFee = 5m, ShippedPreparationFree = 30m }, new { Id = 2, ShippedCanBe = true } }, async () =>
+    {
+      // 2 x 20 $ shipped, over the 30 $ of the preparation fee: no fee (5 $ and its taxes)
+      var (_, _, page) = await CustomerWithCart();
+      Assert.Equal(45.99m, (decimal)page["Total"]);
+    });
+
+    [Fact]
+    public async Task AShippingPromoCodeOfOneCustomerLeavesTheFreeShippingThresholdOfTheNextOne()
+    {
+      // free shipping from 30 $ with a code: no handler saves a promotion, so the program's classes do, then a restart
+      var code = Unique("port");
+      program.RunOnProgramClasses($"new Pos.Shared.Promotion {{ Template = Pos.Shared.Promotion.TemplateType.Shipping, ApplyToEveryone = true, " +
+        $"PromoCode = \"{code}\", ConditionTotal = 30m, InfoValidFrom = DateTime.Today.AddDays(-1) }}.Save();", mustSucceed: true);
+      // on a machine busy with other runs, a start now and then finds nothing answering: once more then
+      try { program.Restart(); } catch (Exception) { program.Restart(); }
+      // no option common to both schedules: the last one applies, 10 $ of shipping under 100 $
+      await WithShippingSchedules(new object[] { new { Id = 1, InStoreCanBePickup = true }, new { Id = 2, ShippedCanBe = true, ShippedFee = 10m, ShippedFree = 100m } }, async () =>
+      {
+        var (first, _, _) = await CustomerWithCart();
+        await Get(first, "ajax/CartUpdate.ashx?action=promo&value=" + code);
+        Assert.Equal(45.99m, (decimal)(await GetJson(first, "api/payment/get"))["Total"]);
+        // the next customer, without the code, pays the shipping and its taxes
+        var (_, _, page) = await CustomerWithCart();
+        Assert.Equal(57.49m, (decimal)page["Total"]);
+      });
+    }
+
     [Fact]
     public async Task GiftCardSoldAtATillIsAppliedOnceThenRemoved()
     {

@@ -117,7 +117,7 @@ namespace Pos.Shared {
 				if(schedules.All(t => t.ShippedFree > 0 || t.ShippedFee == 0))
                     merged.ShippedFree = schedules.Max(t => t.GetShippedFree(address));
                 merged.ShippedPreparationFee = schedules.Max(t => t.ShippedPreparationFee);
-				if(schedules.All(t => t.ShippedPreparationFree > 0)) {
+				if(schedules.All(t => t.ShippedPreparationFree > 0 || t.ShippedPreparationFee == 0)) {
                     merged.ShippedPreparationFree = schedules.Max(t => t.ShippedPreparationFree);
                 }
             }
@@ -128,7 +128,7 @@ namespace Pos.Shared {
                 if (schedules.All(t => t.ShippedLocalFree > 0 || t.ShippedLocalFee == 0))
                     merged.ShippedLocalFree = schedules.Max(t => t.ShippedLocalFree);
                 merged.ShippedLocalPreparationFee = schedules.Max(t => t.ShippedLocalPreparationFee);
-                if (schedules.All(t => t.ShippedLocalPreparationFree > 0))
+                if (schedules.All(t => t.ShippedLocalPreparationFree > 0 || t.ShippedLocalPreparationFee == 0))
                 {
                     merged.ShippedLocalPreparationFree = schedules.Max(t => t.ShippedLocalPreparationFree);
                 }
