@@ -50,26 +50,32 @@ namespace WebSite.Accounting.QuickbooksOnline
         /// </summary>
         public static Account FindAccount(DataService service, string name)
         {
-            if (_accountsCache == null)
+            var cache = _accountsCache;
+            if (cache == null)
             {
                 var sw = new Stopwatch();
                 sw.Start();
                 // The account list is loaded once, as a single page of up to 500, and shared by
                 // all callers.
-                _accountsCache = service.FindAll(new Account(), 1, 500);
+                cache = service.FindAll(new Account(), 1, 500);
+                _accountsCache = cache;
                 LogToFile($" *FindAccount '{name}' {sw.ElapsedMilliseconds}");
             }
 
-            if (AccountsLookup.TryGetValue(name, out var acct))
-                return acct;
-
-            if (_accountsCache.Count > 0)
+            lock (AccountsLookup)
             {
-                foreach (var account in _accountsCache)
+                if (AccountsLookup.TryGetValue(name, out var acct))
+                    return acct;
+            }
+
+            if (cache.Count > 0)
+            {
+                foreach (var account in cache)
                 {
                     if (account.AcctNum == name || account.Name.EndsWith(name, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        AccountsLookup[name] = account;
+                        lock (AccountsLookup)
+                            AccountsLookup[name] = account;
                         return account;
                     }
                 }
