@@ -41,6 +41,9 @@ namespace WebSite.Admin.Api
             {
                 _databaseName = context.Request.QueryString["database"];
 
+                if (string.IsNullOrEmpty(_databaseName))
+                    return new GenericError("Database source not found");
+
                 int idCat = Pos.Shared.Util.StrToInt(context.Request.QueryString["idCat"], 0);
 
                 if (idCat == 0)
@@ -48,7 +51,7 @@ namespace WebSite.Admin.Api
 
                 Sql.SqlConnectionString = null;
                 _connectionStringDestination = Sql.SqlConnectionString;
-                _connectionStringSource = _connectionStringDestination.Replace(Sql.DatabaseName, _databaseName);
+                _connectionStringSource = new SqlConnectionStringBuilder(_connectionStringDestination) { InitialCatalog = _databaseName }.ConnectionString;
 
                 Sql.SqlConnectionString = _connectionStringDestination.Replace(Sql.DatabaseName, "OblelorAdmin");
                 try
@@ -204,6 +207,7 @@ namespace WebSite.Admin.Api
             catch (Exception e)
             {
                 WebSocketServerAdmin.Broadcast("CopyImage", product.PictureId.ToString(), e.Message, true);
+                product.PictureId = 0;
             }
         }
 
