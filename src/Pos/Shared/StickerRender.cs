@@ -184,7 +184,7 @@ namespace Pos.Shared
             {
                 fnt = element.Font;
             }
-            var font = new Font(fnt, element.FontSize, element.Bold ? FontStyle.Bold : FontStyle.Regular);
+            using var font = new Font(fnt, element.FontSize, element.Bold ? FontStyle.Bold : FontStyle.Regular);
             // Only right alignment also pushes the text to the bottom of its box. A null format
             // means top-left alignment.
             if (element.Align == "Right")

@@ -45,6 +45,8 @@ namespace WebSite.Admin.Api
             int lastGoodHeight = sticker_render.Render(graphics);
             if (sticker.HasVariableHeight)
             {
+                graphics.Dispose();
+                bmp.Dispose();
                 bmp = new Bitmap(sticker.Width, lastGoodHeight);
                 graphics = Graphics.FromImage(bmp);
                 graphics.Clear(Color.White);
@@ -52,6 +54,8 @@ namespace WebSite.Admin.Api
             }
 
             WriteImageToStream(context, bmp);
+            graphics.Dispose();
+            bmp.Dispose();
         }
 
         private void SendError(HttpContext context, string error, Sticker sticker = null)
@@ -59,9 +63,12 @@ namespace WebSite.Admin.Api
             Bitmap bmp = new Bitmap(sticker?.Width ?? 300, sticker?.Height ?? 100);
             Graphics graphics = Graphics.FromImage(bmp);
             graphics.Clear(Color.White);
-            graphics.DrawString(error, new Font("Sergeo UI", 12.0f, FontStyle.Bold), Brushes.Black, 0, 0);
+            using (Font font = new Font("Sergeo UI", 12.0f, FontStyle.Bold))
+                graphics.DrawString(error, font, Brushes.Black, 0, 0);
 
             WriteImageToStream(context, bmp);
+            graphics.Dispose();
+            bmp.Dispose();
         }
 
         private void WriteImageToStream(HttpContext context, Bitmap bmp)
