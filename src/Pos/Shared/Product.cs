@@ -1820,7 +1820,7 @@ namespace Pos.Shared {
             }
 
             ProductInventory qty;
-            if (!Inventories.TryGetValue(idStore, out qty)) {
+            if (!Inventories.TryGetValue(idStore, out qty) || qty == null) {
                 qty = new ProductInventory();
                 Inventories[idStore] = qty;
             }
