@@ -223,7 +223,7 @@ namespace WebSite.Api {
 					                       "");
 				} else if (showMsgForm) {
 					context.Response.Write(
-						$@"<form method=post action=""{context.Request.Url}""><textarea id=msg name=msg rows=3 style=""width:100%; margin-bottom:20px"" autofocus=true></textarea>" +
+						$@"<form method=post action=""{HttpUtility.HtmlEncode(context.Request.Url.ToString())}""><textarea id=msg name=msg rows=3 style=""width:100%; margin-bottom:20px"" autofocus=true></textarea>" +
 						$"<button style=\"padding: 5px 10px\">{HttpUtility.HtmlEncode(Translation.GetText("Send"))}</button>");
 				}
 
