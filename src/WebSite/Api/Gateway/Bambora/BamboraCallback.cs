@@ -11,7 +11,7 @@ namespace WebSite.Api.Gateway.Bambora
     /// Handles the return from the card issuer's secure check, then either confirms the order or
     /// sends the customer back to the payment page with a message.
     /// </summary>
-    public class BamboraCallback : ApiBaseJson, System.Web.SessionState.IReadOnlySessionState
+    public class BamboraCallback : ApiBaseJson, System.Web.SessionState.IRequiresSessionState
     {
         public const string CallbackUrl = "/gateway/bambora";
 
