@@ -87,7 +87,7 @@ namespace WebSite
         {
             // Returns null when no inventory service was registered for that store, for example a
             // store not active when the server started.
-            return _server.WebSocketServices.Hosts.FirstOrDefault(h => h.Path == WebSocketInventoryMode.Path(idStore));
+            return _server?.WebSocketServices.Hosts.FirstOrDefault(h => h.Path == WebSocketInventoryMode.Path(idStore));
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace WebSite
         /// <returns></returns>
         public WebSocketServiceHost Gethost(string path)
         {
-            return _server.WebSocketServices.Hosts.FirstOrDefault(h => h.Path == path);
+            return _server?.WebSocketServices.Hosts.FirstOrDefault(h => h.Path == path);
         }
 
         /// <summary>

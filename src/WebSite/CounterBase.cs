@@ -67,6 +67,7 @@ namespace WebSite
             // Every session on /counter is scanned, and only sessions subscribed to this counter's
             // type name receive the update.
             WebSocketServiceHost host = CommunicationServer.Current.Gethost("/counter");
+            if (host == null) return;
 
             try
             {
