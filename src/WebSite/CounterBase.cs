@@ -160,7 +160,10 @@ namespace WebSite
                 lock (SqlTableValue)
                 {
                     if (Value == null)
+                    {
                         Recalculate();
+                        ValueLastModifyDate = DateTime.Today;
+                    }
                 }
             }
             else if (DateTime.Today != ValueLastModifyDate)
