@@ -47,7 +47,7 @@ namespace WebSite
                     {
                         // Fields containing quotes or the separator are quoted with inner quotes
                         // doubled. Example: a"b becomes "a""b".
-                        if (str.Contains("\"") || Util.Contains(str, Separator))
+                        if (str.Contains("\"") || Util.Contains(str, Separator) || str.Contains("\n") || str.Contains("\r"))
                         {
                             _sw.Write("\"");
                             _sw.Write(str.Replace("\"", "\"\""));
