@@ -112,10 +112,10 @@ namespace WebSite
         public static string RenderHtml()
         {
             StringBuilder   sb = new StringBuilder("<table class=tableSpaced>");
-            // Values are inserted into the HTML without encoding.
+            // Values are HTML-encoded before they are inserted into the HTML.
             foreach (CustomRedirect r in FindAll().OrderBy(r => r.Prefix, StringComparer.CurrentCultureIgnoreCase))
             {
-                sb.AppendFormat("<tr><td><img src=\"/images/pos/delete.png\" onclick='deleteRedirection({2})'></td><td>{0}</td><td>-></td><td>{1}</td></tr>", r.Prefix, r.Redirect, r.Id);
+                sb.AppendFormat("<tr><td><img src=\"/images/pos/delete.png\" onclick='deleteRedirection({2})'></td><td>{0}</td><td>-></td><td>{1}</td></tr>", HttpUtility.HtmlEncode(r.Prefix), HttpUtility.HtmlEncode(r.Redirect), r.Id);
             }
             sb.Append("</table>");
             return sb.ToString();
