@@ -76,7 +76,12 @@ namespace WebSite.Gateway.Bambora {
 
                 return response;
             } catch(WebException ex) {
-                json = JToken.Parse(ex.Message);
+                try {
+                    json = JToken.Parse(ex.Message);
+                } catch(JsonReaderException) {
+                    ExceptionLog.Log("Failed to get redirection link.", ex);
+                    throw BamboraException.Throw(ex);
+                }
                 Log(json);
                 var paymentResponse = json.ToObject<PaymentResponse>();
                 if(paymentResponse != null) {
@@ -174,7 +179,7 @@ namespace WebSite.Gateway.Bambora {
             public string expiry_month;
             [DataMember(Order = 3)]
             public string expiry_year;
-            [DataMember(Order = 4)]
+            [DataMember(Order = 4, Name = "cvd")]
             public string cdv;
             public BamboraCard(CreditCard card) {
                 number = card.NumberNoSpaces;
