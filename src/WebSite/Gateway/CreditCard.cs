@@ -29,7 +29,7 @@ namespace WebSite.Gateway {
             get {
                 var normal = NumberNoSpaces;
                 if (long.TryParse(Pos.Shared.Util.NumberOnly(NumberNoSpaces), out long l))
-                    normal = $"{l:0000 0000 0000 0000}";
+                    normal = normal.Length == 15 ? $"{l:0000 0000 0000 000}" : $"{l:0000 0000 0000 0000}";
                 return normal;
             }
         }
