@@ -278,6 +278,25 @@ Console.WriteLine(""flyer "" + flyer.Id);
     }
 
     [Fact]
+    public async Task CmsPageMovedToANewPathIsNoLongerServedAtTheOldOne()
+    {
+      var admin = await Employee("GestionPages");
+      var token = Guid.NewGuid().ToString("N").Substring(0, 6);
+      var page = new JObject {
+        ["Title"] = new JObject { ["Fr"] = "Horaire " + token, ["En"] = "Hours " + token },
+        ["Content"] = new JObject { ["Fr"] = "<p>Ouvert.</p>", ["En"] = "<p>Open.</p>" },
+        ["Path"] = new JObject { ["Fr"] = "/horaire-" + token, ["En"] = "/hours-" + token },
+        ["Visible"] = true
+      };
+      var saved = JArray.Parse(await (await SavePage(admin, page)).Content.ReadAsStringAsync()).Single(p => (string)p["Title"]["En"] == "Hours " + token);
+      saved["Path"] = new JObject { ["Fr"] = "/heures-" + token, ["En"] = "/opening-" + token };
+      await SavePage(admin, (JObject)saved);
+      Assert.Equal(HttpStatusCode.OK, (await Get("/heures-" + token)).Status);
+      Assert.Equal(HttpStatusCode.NotFound, (await Get("/horaire-" + token)).Status);
+      Assert.Equal(HttpStatusCode.NotFound, (await Get("/hours-" + token)).Status);
+    }
+
+    [Fact]
     public async Task CmsPageNeedsThePagesPermission()
     {
       var clerk = await Employee("PointOfSale");

@@ -90,8 +90,8 @@ namespace WebSite
 
         public void Save()
         {
-            // Routes for the current paths are removed before saving. A path that changed since
-            // load is not matched, so its route can stay registered.
+            // Routes registered for this page are removed before saving, including ones for a
+            // path that changed since load.
             RemovePreviousRouteRegistration();
 
             if (Id == 0)
@@ -144,9 +144,10 @@ namespace WebSite
                 if (route is Route)
                 {
                     var r = route as Route;
-                    // Only routes whose Url equals the raw path match. Routes are registered under
-                    // a different url, so these comparisons may find nothing.
-                    if (Path.Fr == r.Url || Path.En == r.Url)
+                    // Routes registered for this page id match, whatever path they were registered under.
+                    var handler = r.RouteHandler as PageRouteHandler;
+                    if (r.Defaults != null && r.Defaults["id"] is int && (int)r.Defaults["id"] == Id
+                        && handler != null && handler.VirtualPath != null && handler.VirtualPath.EndsWith("/" + PageFilename))
                         toRemove.Add(route);
                 }
             }
