@@ -50,18 +50,23 @@ namespace WebSite {
                 if (imageId != 0)
                     return imageId;
 
-                // The database row is created before the file is written, so the id exists even if
-                // the write then fails.
+                // The database row is created before the file is written; the row is removed again
+                // if the file cannot be written.
                 int id = GetImageId(imgType, md5);
 
-                string outputFilename = Product.PicturePath(id, null);
+                try {
+                    string outputFilename = Product.PicturePath(id, null);
 
-                Util.CreateFolderIfNeeded(outputFilename);
-                
-                if (resizeToSquare)
-                    bytes = ResizeToSquare(bytes);
+                    Util.CreateFolderIfNeeded(outputFilename);
 
-                File.WriteAllBytes(outputFilename, bytes);
+                    if (resizeToSquare)
+                        bytes = ResizeToSquare(bytes);
+
+                    File.WriteAllBytes(outputFilename, bytes);
+                } catch {
+                    DeleteImage(id);
+                    throw;
+                }
 
                 if (Settings.Current.ImagesExternal) {
                     UploadFile(id, md5);
@@ -103,6 +108,13 @@ namespace WebSite {
             cm.Parameters.Add("@pType", System.Data.SqlDbType.Int).Value = (int)imgType;
 
             return Sql.DbNullToInt(cm.ExecuteScalar());
+        }
+
+        private static void DeleteImage(int id) {
+            using var cn = Sql.GetConnection();
+            using var cm = new SqlCommand("delete from images where id = @pId", cn);
+            cm.Parameters.Add("@pId", System.Data.SqlDbType.Int).Value = id;
+            cm.ExecuteNonQuery();
         }
 
         public static void UploadFile(int idImage, string md5) {
