@@ -413,6 +413,11 @@ namespace WebSite
             CostLabor += rToAdd.CostLabor;
             TotalSupplierOrder += rToAdd.TotalSupplierOrder;
 
+            // Both reports build their category tables from their own per-product data before
+            // the per-product tables are merged.
+            ComputeSalesAndCostPerCategory();
+            rToAdd.ComputeSalesAndCostPerCategory();
+
             if (rToAdd.SalesPerProduct != null)
             {
                 if (SalesPerProduct == null)
@@ -427,9 +432,9 @@ namespace WebSite
                 Pos.Shared.Util.AddDictionnary(CostPerProduct, rToAdd.CostPerProduct);
             }
 
-            // Derived category tables are merged only if the source already built them. Once this
-            // report holds a non-null SalesPerCategory, the lazy build is skipped, so totals come
-            // only from what was merged.
+            // Derived category tables were built above for both reports, so merging them keeps
+            // totals complete. Once this report holds a non-null SalesPerCategory, the lazy build
+            // is skipped, so totals come from what was built and merged.
             if (rToAdd.SalesPerCategory != null)
             {
                 if (SalesPerCategory == null)
