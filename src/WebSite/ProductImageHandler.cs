@@ -61,7 +61,8 @@ namespace WebSite {
                 // A single segment is a picture id; size comes from the query string and full=true
                 // returns the original file.
                 if (p.Length == 1) {
-                    string size = context.Request.QueryString["size"];
+                    int sizeValue = (context.Request.QueryString["size"] ?? "").StrToInt();
+                    string size = sizeValue > 0 ? Math.Min(sizeValue, 1000).ToString() : null;
                     int picId = prefix.StrToInt();
                     context.Trace.Warn($"Send By Id: {picId} size:{size}");
 
@@ -138,7 +139,7 @@ namespace WebSite {
                         using var img = Image.FromFile(origFilename);
                         // The size follows the one-letter prefix, e.g. "t300" gives 300; a size
                         // that cannot be read falls back to the primary image size.
-                        int requestedSize = prefix.Substring(1).StrToInt(Settings.Current.DisplayProductPrimaryImageSize);
+                        int requestedSize = Math.Min(prefix.Substring(1).StrToInt(Settings.Current.DisplayProductPrimaryImageSize), 1000);
                         // A square original no larger than the requested size is copied as it is,
                         // so small images are never enlarged.
                         if (img.Width == img.Height && img.Width <= requestedSize) {
