@@ -338,7 +338,7 @@ namespace WebSite
                                 rps.NbItems += (int)Math.Ceiling(qtyTangible);
 
                                 var payments = t.Payment;
-                                if (payments.GiftCards != null)
+                                if (payments?.GiftCards != null)
                                     rps.GiftCardUsed += payments.GiftCards.Sum(p => p.Amount);
 
                                 string firstEmployee = t.ServedByEmployeeBy ?? Translation.GetText("NotDefined");
