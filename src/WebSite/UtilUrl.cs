@@ -32,17 +32,18 @@ namespace WebSite {
         }
 
         /// <summary>
-        /// Keys must be unique or ToDictionary throws; the text is split on '=' without decoding,
-        /// and only the part between the first and second '=' is kept as the value.
+        /// When a key repeats, the last value is kept; each pair is split on its first '=' and
+        /// the key and value are decoded separately.
         /// </summary>
         static Dictionary<string, string> ParseQueryString(string url) {
             return url.Substring(url.IndexOf('?') + 1)
                       .Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)
                       .Select(pair => {
-                           var split = pair.Split('=');
-                           return new KeyValuePair<string, string>(split[0], split.Length > 1 ? split[1] : null);
+                           var split = pair.Split(new[] { '=' }, 2);
+                           return new KeyValuePair<string, string>(HttpUtility.UrlDecode(split[0]), split.Length > 1 ? HttpUtility.UrlDecode(split[1]) : null);
                        })
-                      .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
+                      .GroupBy(kvp => kvp.Key)
+                      .ToDictionary(g => g.Key, g => g.Last().Value);
         }
 
         static string ToQueryString(Dictionary<string, string> dic) {
@@ -52,7 +53,7 @@ namespace WebSite {
                     builder.Append("&");
                 }
 
-                builder.Append(kvp.Key);
+                builder.Append(HttpUtility.UrlEncode(kvp.Key));
                 // A key with no value, or a blank one, is written as a bare key.
                 if (!string.IsNullOrWhiteSpace(kvp.Value)) {
                     builder.Append("=" + HttpUtility.UrlEncode(kvp.Value));
@@ -62,9 +63,9 @@ namespace WebSite {
         }
 
         public static string AppendQueryString(Uri uri, string key, string value, bool returnFullUrl = false) {
-            // The whole query is decoded before it is parsed, so an encoded '&' or '=' inside a
-            // value changes how the pairs split.
-            var queryDictionary = ParseQueryString(HttpUtility.UrlDecode(uri.Query));
+            // The query is split into pairs before each part is decoded, so an encoded '&' or '='
+            // inside a value stays part of that value.
+            var queryDictionary = ParseQueryString(uri.Query);
             // A null value removes the key; any other value adds it or replaces it.
             if (value == null) {
                 queryDictionary.Remove(key);
