@@ -273,6 +273,14 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
     }
 
     [Fact]
+    public void CustomerReportFilteredByAProductListsOnlyTheCustomersWhoBoughtIt()
+    {
+      foreach (var filter in new[] { "idProduct=" + data.Table, "product=TA" + data.U })
+        Assert.Equal(new[] { "Bob " + data.U },
+          JArray.Parse(Get($"Api/Customers?{filter}&{data.Range}")).Select(c => (string)c["Name"]).Where(n => n.EndsWith(data.U)));
+    }
+
+    [Fact]
     public void CustomersSummaryCountsCustomersAndSalesPerStoreAndNothingInAnEmptyRange()
     {
       var perStore = JObject.Parse(Get("admin/api/customers/summary?" + data.Range))["PerStores"].ToDictionary(s => (int)s["IdStore"]);
@@ -318,6 +326,20 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
       Assert.Equal((data.Order, "Alice " + data.U, 2m, 8m), ((int)row[0], (string)row[3], (decimal)row[4], (decimal)row[5]));
       Assert.Contains(JObject.Parse(Get("admin/api/reservations/details"))["aaData"], r => (int)r[0] == data.Order);
       Assert.Empty(JObject.Parse(Get("admin/api/reservations/details?idProduct=" + data.Lamp))["aaData"]);
+    }
+
+    [Fact]
+    public void ADepositGivenBackAtTheTillIsCountedOnceWhenTheSaleIsReadAgain()
+    {
+      // a sale of today (out of the reported days) of 50: 20 paid by the deposit given back (its line), 30 in cash
+      var commit = Guid.NewGuid();
+      data.Drop(new { IdCommit = commit, IdStore = data.Store1, TypeInt = 1, Total = 50m, Ext = new { SecurityDepositUsed = 20m },
+        Lines = new[] { new { IdProduct = 0, ProductCode = (string)null, Qty = 1m, UnitPrice = 50m, TaxCode = "S" },
+          new { IdProduct = 0, ProductCode = "DepotSecurite", Qty = 1m, UnitPrice = -20m, TaxCode = "S" } },
+        Payment = new { Amounts = new Dictionary<string, decimal> { ["Cash"] = 30m } } });
+      var id = data.Program.Query("select Id from [order] where IdCommit = @c", ("@c", commit)).Single()[0];
+      var output = data.Program.RunOnProgramClasses($"Console.WriteLine(\"used=\" + (int)Pos.Shared.Transaction.Select({id}).Ext.SecurityDepositUsed);", true);
+      Assert.True(output.Contains("used=20\n"), output);
     }
 
     [Fact]
@@ -375,6 +397,36 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
         Payment = new { Amounts = new Dictionary<string, decimal> { ["Cash"] = 12m } } });
       var sales = JArray.Parse(Get("admin/api/sales-by-day")).Single(s => (int)s["IdStore"] == store)["Sales"].Single();
       Assert.Equal((day, 1, 12m), ((DateTime)sales["Date"], (int)sales["NbSales"], (decimal)sales["TotalSales"]));
+    }
+
+    [Fact]
+    public void ADropFileThatDoesNotParseLeavesTheNextFilesToBeImported()
+    {
+      // the folder is read in the file system's order: the file that does not parse gets the name listed first
+      var probe = Directory.CreateDirectory(Path.Combine(data.Program.RunDir, "probe" + data.U));
+      foreach (var name in new[] { "a", "b" }) File.WriteAllText(Path.Combine(probe.FullName, name + data.U + ".json"), "");
+      var files = probe.EnumerateFiles().Select(f => f.FullName).ToList();
+      var commit = Guid.NewGuid();
+      File.WriteAllText(files[0], "{");
+      File.WriteAllText(files[1], JToken.FromObject(new { IdCommit = commit, IdStore = data.Store1, TypeInt = 1, Total = 12m,
+        Lines = new[] { new { IdProduct = 0, Desc = "Frais", Qty = 1m, UnitPrice = 12m, TaxCode = "S" } },
+        Payment = new { Amounts = new Dictionary<string, decimal> { ["Cash"] = 12m } } }).ToString());
+      var folder = Path.Combine(data.Program.RunDir, "app", "App_Data", "Transactions", "drop");
+      var (bad, sale) = (Path.Combine(folder, Path.GetFileName(files[0])), Path.Combine(folder, Path.GetFileName(files[1])));
+      try
+      {
+        File.Move(files[0], bad);
+        File.Move(files[1], sale);
+        for (int i = 0; i < 300 && File.Exists(sale); i++)
+          Thread.Sleep(100);
+        Assert.Single(data.Program.Query("select Id from [order] where IdCommit = @c", ("@c", commit)));
+      }
+      finally
+      {
+        File.Delete(bad);
+        File.Delete(sale);
+        probe.Delete(true);
+      }
     }
 
     [Fact]

@@ -313,6 +313,23 @@ namespace Tests
     }
 
     [Fact]
+    public async Task SalesSummaryFilteredOnACustomerGroupCountsOnlyTheSalesOfItsCustomers()
+    {
+      var idGroup = UniqueNumber();
+      var output = program.RunOnProgramClasses($"var c = new Pos.Shared.Customer {{ Email = \"{Unique("vip")}@example.test\", IdGroups = new HashSet<int> {{ {idGroup} }} }};\nc.Save();\nConsole.WriteLine(\"customer=\" + c.Id);", mustSucceed: true);
+      var idPos = UniqueNumber();
+      DropSale(Sale(0, idPos, "anne", 20m, idCustomer: int.Parse(Regex.Match(output, @"customer=(\d+)").Groups[1].Value)));
+      DropSale(Sale(0, idPos, "anne", 5m));
+      using (var till = (await LoggedInTill()).till)
+      {
+        var summary = till.Request(ObjectType.SalesSummaryRequest, new SalesSummaryRequest {
+          IdPos = new[] { idPos }, IdCustomerGroupFilter = idGroup, DateFrom = DateTime.Today.AddDays(-1), DateTo = DateTime.Today.AddDays(2) }).GetResult<SalesSummary>();
+        Assert.Equal(1, summary.NbSales);
+        Assert.Equal(20m, summary.TotalCollected);
+      }
+    }
+
+    [Fact]
     public async Task AttributeValueMergeMovesTheProductsToTheKeptValue()
     {
       var attribute = Unique("Couleur");
@@ -483,6 +500,16 @@ namespace Tests
       {
         Assert.True((await admin.GetAsync("admin/api/setting?key=_AuthorizedInstallation&value=false")).IsSuccessStatusCode);
       }
+    }
+
+    [Fact]
+    public async Task ComputerLoggingInAgainUnderANewNameUpdatesItsRow()
+    {
+      var name = Unique("PC");
+      foreach (var (computer, version) in new[] { (name, "2.1"), (name + "-new", "2.2") })
+        Assert.Equal(HttpStatusCode.OK, (await Rpc("rpc/computer-login", null, JsonConvert.SerializeObject(new { ComputerName = computer, FingerPrint = name + "-fp", Version = version }))).status);
+      var row = program.Query("select ComputerName, Version from computers where FingerPrint = @f", ("@f", name + "-fp")).Single();
+      Assert.Equal(new object[] { name + "-new", "2.2" }, row);
     }
 
     [Fact]

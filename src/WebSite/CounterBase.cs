@@ -67,6 +67,7 @@ namespace WebSite
             // Every session on /counter is scanned, and only sessions subscribed to this counter's
             // type name receive the update.
             WebSocketServiceHost host = CommunicationServer.Current.Gethost("/counter");
+            if (host == null) return;
 
             try
             {
@@ -159,7 +160,10 @@ namespace WebSite
                 lock (SqlTableValue)
                 {
                     if (Value == null)
+                    {
                         Recalculate();
+                        ValueLastModifyDate = DateTime.Today;
+                    }
                 }
             }
             else if (DateTime.Today != ValueLastModifyDate)

@@ -184,7 +184,7 @@ namespace Pos.Shared
             {
                 fnt = element.Font;
             }
-            var font = new Font(fnt, element.FontSize, element.Bold ? FontStyle.Bold : FontStyle.Regular);
+            using var font = new Font(fnt, element.FontSize, element.Bold ? FontStyle.Bold : FontStyle.Regular);
             // Only right alignment also pushes the text to the bottom of its box. A null format
             // means top-left alignment.
             if (element.Align == "Right")
@@ -495,7 +495,7 @@ namespace Pos.Shared
                 {
                     // The discounted price is converted to the same per-unit basis as the
                     // struck-out price, so the two amounts are comparable.
-                    if (changeUnit || element.PricePerUnitDisplay)
+                    if (changeUnit || (element.PricePerUnitDisplay && pricePerUnit != BulkUnit.None))
                         discountPriceDecimal = BulkUnitExt.Convert(discountPriceDecimal.Value, p.Volume, p.Unit, pricePerUnitQty, pricePerUnit);
 
                     presentation.Add(new StringWithFormat(priceStr)
