@@ -27,14 +27,12 @@ namespace Oblelor.Modules.Probance
                 var exportStart = DateTime.Now;
 
                 var export = new ProbanceExportArticle(_db, Product.AllWebSite().ToList(), _settings);
-                var articleStream = new MemoryStream();
                 var productStream = new MemoryStream();
+                var articleStream = new MemoryStream();
                 Log("Generating product/articles...");
-                export.GenerateFiles(articleStream, productStream);
-                // Product and article streams are uploaded under swapped names; keep this pairing
-                // unless the receiving side changes too.
-                result.Files.Add(UploadStream(articleStream, GetFileName("product_catalog")));
-                result.Files.Add(UploadStream(productStream, GetFileName("article_catalog")));
+                export.GenerateFiles(productStream, articleStream);
+                result.Files.Add(UploadStream(productStream, GetFileName("product_catalog")));
+                result.Files.Add(UploadStream(articleStream, GetFileName("article_catalog")));
 
                 Log("Generating customers...");
                 result.Files.Add(UploadStream(ExportCustomers(), GetFileName("customer")));
