@@ -21,7 +21,7 @@ namespace Oblelor.Admin.Api
 
         }
 
-        private static readonly RateLimiter PaymentRateLimiter = new RateLimiter(10, TimeSpan.FromHours(1))
+        private static readonly RateLimiter LoginRateLimiter = new RateLimiter(10, TimeSpan.FromHours(1))
         {
             LogName = "admin-login-api"
         };
@@ -42,21 +42,21 @@ namespace Oblelor.Admin.Api
                 throw new OblelorException("PasswordMissing", $"The password is not specified");
             }
 
-            if (PaymentRateLimiter.IsBlocked(IpAddress))
+            if (LoginRateLimiter.IsBlocked(IpAddress))
             {
-                throw new OblelorException("BlockedTooManyTried", $"You device has been temporary blocked because of too many failure. Try again in {PaymentRateLimiter.PerTimeSpan.TotalHours} hour(s)");
+                throw new OblelorException("BlockedTooManyTried", $"You device has been temporary blocked because of too many failure. Try again in {LoginRateLimiter.PerTimeSpan.TotalHours} hour(s)");
             }
 
             var employee = Db.Employees.GetByUserName(input.Username);
             if(employee == null)
             {
-                PaymentRateLimiter.Punch(IpAddress);
+                LoginRateLimiter.Punch(IpAddress);
                 throw new OblelorException("PasswordMissMatch", "The username or password is incorrect");
             }
 
             if(!employee.HasPassword(input.Password))
             {
-                PaymentRateLimiter.Punch(IpAddress);
+                LoginRateLimiter.Punch(IpAddress);
                 throw new OblelorException("PasswordMissMatch", "The username or password is incorrect");
             }
 
