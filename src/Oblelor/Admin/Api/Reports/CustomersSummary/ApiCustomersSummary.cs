@@ -21,9 +21,9 @@ public class ApiCustomersSummary : AdminApiBaseJson<ApiCustomersSummaryRequest, 
 
     public const int IdStoreWeb = -1;
 
-    private readonly HashSet<int> _newCustomerAlwaysReported = new HashSet<int>();
+    private readonly HashSet<int> _newCustomersAlreadyCounted = new HashSet<int>();
 
-    private readonly HashSet<int> _customerAlwaysReported = new HashSet<int>();
+    private readonly HashSet<int> _customersAlreadyCounted = new HashSet<int>();
 
     private readonly Dictionary<int, StoreNameAndId> _stores = new Dictionary<int, StoreNameAndId>();
 
@@ -52,16 +52,16 @@ public class ApiCustomersSummary : AdminApiBaseJson<ApiCustomersSummaryRequest, 
         {
             if (item.IdCustomer != 0)
             {
-                int num = item.IdStore;
+                int idStore = item.IdStore;
                 if (item.IsWeb)
                 {
-                    num = -1;
+                    idStore = -1;
                 }
-                if (!_stores.ContainsKey(num))
+                if (!_stores.ContainsKey(idStore))
                 {
-                    _stores.Add(num, new StoreNameAndId(num, (num == -1) ? "Web" : _storeSubDb.GetStoreName(num)));
+                    _stores.Add(idStore, new StoreNameAndId(idStore, (idStore == -1) ? "Web" : _storeSubDb.GetStoreName(idStore)));
                 }
-                StatsPerStore perStore = _response.GetPerStore(num);
+                StatsPerStore perStore = _response.GetPerStore(idStore);
                 perStore.NbSales++;
                 perStore.TotalSales += item.NetSales;
                 Customer customer = item.Customer;
@@ -69,7 +69,7 @@ public class ApiCustomersSummary : AdminApiBaseJson<ApiCustomersSummaryRequest, 
                 {
                     continue;
                 }
-                if (_customerAlwaysReported.Add(item.IdCustomer))
+                if (_customersAlreadyCounted.Add(item.IdCustomer))
                 {
                     perStore.NbCustomers++;
                     _response.NbCustomers++;
@@ -80,7 +80,7 @@ public class ApiCustomersSummary : AdminApiBaseJson<ApiCustomersSummaryRequest, 
                 }
                 perStore.NbSalesNew++;
                 perStore.SalesNewCustomers += item.NetSales;
-                if (!_newCustomerAlwaysReported.Add(customer.Id))
+                if (!_newCustomersAlreadyCounted.Add(customer.Id))
                 {
                     continue;
                 }
@@ -94,9 +94,9 @@ public class ApiCustomersSummary : AdminApiBaseJson<ApiCustomersSummaryRequest, 
                 }
                 if (customer.BirthDay.Year != DateTime.MinValue.Year)
                 {
-                    int num2 = DateTime.Today.Year - customer.BirthDay.Year;
-                    num2 -= num2 % 5;
-                    Pos.Shared.Util.AddToDictionary(perStore.NbCustomerPerAge ?? (perStore.NbCustomerPerAge = new Dictionary<int, int>()), num2, 1);
+                    int ageGroup = DateTime.Today.Year - customer.BirthDay.Year;
+                    ageGroup -= ageGroup % 5;
+                    Pos.Shared.Util.AddToDictionary(perStore.NbCustomerPerAge ?? (perStore.NbCustomerPerAge = new Dictionary<int, int>()), ageGroup, 1);
                 }
             }
         }
