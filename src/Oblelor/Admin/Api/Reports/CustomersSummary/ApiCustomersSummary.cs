@@ -55,11 +55,11 @@ public class ApiCustomersSummary : AdminApiBaseJson<ApiCustomersSummaryRequest, 
                 int idStore = item.IdStore;
                 if (item.IsWeb)
                 {
-                    idStore = -1;
+                    idStore = IdStoreWeb;
                 }
                 if (!_stores.ContainsKey(idStore))
                 {
-                    _stores.Add(idStore, new StoreNameAndId(idStore, (idStore == -1) ? "Web" : _storeSubDb.GetStoreName(idStore)));
+                    _stores.Add(idStore, new StoreNameAndId(idStore, (idStore == IdStoreWeb) ? "Web" : _storeSubDb.GetStoreName(idStore)));
                 }
                 StatsPerStore perStore = _response.GetPerStore(idStore);
                 perStore.NbSales++;
@@ -102,7 +102,7 @@ public class ApiCustomersSummary : AdminApiBaseJson<ApiCustomersSummaryRequest, 
         }
         _response.NbCustomersTotal = Db.Customers.Find().Count;
         _response.Stores = from s in _stores.Values
-                           orderby s.IdStore == -1 descending, s.StoreName
+                           orderby s.IdStore == IdStoreWeb descending, s.StoreName
                            select s;
         return _response;
     }
