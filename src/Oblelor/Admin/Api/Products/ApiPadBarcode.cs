@@ -6,9 +6,9 @@ using Pos.Shared;
 
 namespace Oblelor.Admin.Api.Products;
 
-public class ApiBarBarcodeTo12 : ApiPadBarcode
+public class ApiPadBarcodeTo12 : ApiPadBarcode
 {
-    public ApiBarBarcodeTo12()
+    public ApiPadBarcodeTo12()
         : base("api/pad/barcode12", 12)
     {
     }
