@@ -32,55 +32,53 @@ public abstract class ApiPadBarcode : AdminApiBaseJson<Nothing, List<string>>
 
     public override List<string> Process(Nothing input)
     {
-        List<string> list = new List<string>();
-        foreach (Product item in Product.FindAll())
+        List<string> paddedBarcodes = new List<string>();
+        foreach (Product product in Product.FindAll())
         {
-            string text = PadBarcodeTo(item, _length);
-            if (text != null)
+            string paddedBarcode = PadBarcodeTo(product, _length);
+            if (paddedBarcode != null)
             {
-                list.Add(text);
+                paddedBarcodes.Add(paddedBarcode);
             }
         }
-        LogFile.LogJson("scripts/ApiPadBarcode", new { fixedCodeBar = list }, bAppendTimestampToFilename: true, bAppendDot: true);
-        return list;
+        LogFile.LogJson("scripts/ApiPadBarcode", new { fixedCodeBar = paddedBarcodes }, bAppendTimestampToFilename: true, bAppendDot: true);
+        return paddedBarcodes;
     }
 
     public static string PadBarcodeTo(Product product, int length)
     {
-        bool flag = false;
-        string text = null;
+        bool changed = false;
+        string paddedBarcode = null;
         product.ResetCaching();
-        List<string> list = new List<string>();
-        foreach (string item in product.BarcodesParsed.ToArray())
+        List<string> uniqueBarcodes = new List<string>();
+        foreach (string barcode in product.BarcodesParsed.ToArray())
         {
-            if (!list.Contains(item))
+            if (!uniqueBarcodes.Contains(barcode))
             {
-                list.Add(item);
+                uniqueBarcodes.Add(barcode);
             }
         }
-        if (list.Count != product.BarcodesParsed.Count)
+        if (uniqueBarcodes.Count != product.BarcodesParsed.Count)
         {
-            product.Barcodes = string.Join(",", list);
-            flag = true;
+            product.Barcodes = string.Join(",", uniqueBarcodes);
+            changed = true;
         }
         if (!string.IsNullOrWhiteSpace(product.Code) && Regex.IsMatch(product.Code, "^[0-9]{10,14}$"))
         {
             product.BarcodeAdd(product.Code);
             product.Code = null;
-            flag = true;
+            changed = true;
         }
-        int? length2 = product.Barcodes?.Length;
-        int num2 = length;
-        if (length2 == num2 - 1)
+        if (product.Barcodes?.Length == length - 1)
         {
-            text = "0" + product.Barcodes;
-            product.BarcodeAdd(text);
-            flag = true;
+            paddedBarcode = "0" + product.Barcodes;
+            product.BarcodeAdd(paddedBarcode);
+            changed = true;
         }
-        if (flag)
+        if (changed)
         {
             product.Save(null);
         }
-        return text;
+        return paddedBarcode;
     }
 }
