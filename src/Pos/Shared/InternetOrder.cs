@@ -3692,8 +3692,8 @@ where status = @pStatus " + where, cn))
                     {
                         try
                         {
-                            var jers = JArray.Parse(lines);
-                            foreach (JToken token in jers)
+                            var invoiceCopyRecipients = JArray.Parse(lines);
+                            foreach (JToken token in invoiceCopyRecipients)
                             {
                                 var idgroup = token.Value<int>("IdGroup");
                                 if (idgroup == 0 || c.IsPartOfGroup(idgroup))
@@ -3738,17 +3738,17 @@ where status = @pStatus " + where, cn))
 
         public void ReduceGiftCardAmountToTotal()
         {
-            var tslideTotal = Total;
-            if (tslideTotal <= 0)
+            var total = Total;
+            if (total <= 0)
             {
                 GiftCards = null;
             }
             else
             {
-                while (GiftCardsTotal > tslideTotal)
+                while (GiftCardsTotal > total)
                 {
                     var last = GiftCards.Last();
-                    var mentantATrouver = GiftCardsTotal - tslideTotal;
+                    var mentantATrouver = GiftCardsTotal - total;
                     last.Amount -= mentantATrouver;
 
                     if (last.Amount <= 0)

@@ -2206,12 +2206,12 @@ namespace Pos.Shared {
             }
 
             // The promotion with id -1 stands for liquidation pricing.
-            var prolicidation = promotions.FirstOrDefault(p => p.Id == -1);
-            if (prolicidation != null) {
+            var liquidationPromotion = promotions.FirstOrDefault(p => p.Id == -1);
+            if (liquidationPromotion != null) {
                 if (PriceLiquidation > 0 && PriceLiquidation < Price) {
                     rebate = new PromotionPercentage();
                     rebate.SinglePercentage = ((Price - PriceLiquidation) / Price);
-                    rebate.SinglePromo = prolicidation;
+                    rebate.SinglePromo = liquidationPromotion;
                     rebate.SinglePrice = PriceLiquidation;
                 }
             }

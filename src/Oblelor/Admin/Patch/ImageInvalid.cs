@@ -26,8 +26,8 @@ public class ImageInvalid : ApiObject<ImageInvalid.Operation, List<int>>
 
         foreach (var imageId in Images.GetImagesToSync())
         {
-            var imageIdId = imageId.Id;
-            var path = Product.PicturePath(imageIdId);
+            var idImage = imageId.Id;
+            var path = Product.PicturePath(idImage);
 
             var fileInfo = new FileInfo(path);
             if (!fileInfo.Exists || fileInfo.Length < 100 || !IsValidImage(path))
@@ -36,7 +36,7 @@ public class ImageInvalid : ApiObject<ImageInvalid.Operation, List<int>>
                 {
                     if (products == null) products = Product.FindAll(false);
                     foreach (var product in products)
-                        if (product.PictureId == imageIdId)
+                        if (product.PictureId == idImage)
                         {
                             // Product references are cleared before the image row and file go, so
                             // no saved product keeps pointing at a removed id.
@@ -44,13 +44,13 @@ public class ImageInvalid : ApiObject<ImageInvalid.Operation, List<int>>
                             product.Save();
                         }
 
-                    WebSite.Sql.ExectSql($"delete from images where id = {imageIdId}");
+                    WebSite.Sql.ExectSql($"delete from images where id = {idImage}");
                     fileInfo.Delete();
                 }
 
                 // Ids are returned whether or not they were deleted, so a dry run reports the same
                 // list.
-                imgToFix.Add(imageIdId);
+                imgToFix.Add(idImage);
             }
         }
 

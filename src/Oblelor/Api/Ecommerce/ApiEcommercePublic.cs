@@ -179,10 +179,10 @@ namespace Oblelor.Api.Ecommerce
                 
                 if (result.Stores != null)
                 {
-                    var dics = productPublic.InStockPerStore =
+                    var inStockPerStore = productPublic.InStockPerStore =
                         new Dictionary<int, int>();
                     foreach(var s in result.Stores)
-                        dics[s.Id] = (int)product.QtyAvailableOnlineWithNegative(s.Id);
+                        inStockPerStore[s.Id] = (int)product.QtyAvailableOnlineWithNegative(s.Id);
                 }
 
             }

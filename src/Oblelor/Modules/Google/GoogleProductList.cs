@@ -48,13 +48,13 @@ namespace Oblelor.Modules.Google
         public static List<GoogleProduct> GetGoogleProducts(this InternetOrder order, DatabaseCategory categorySudDb, string lang)
         {
             List<GoogleProduct> models = new List<GoogleProduct>();
-            foreach (var product in order.Lines)
+            foreach (var line in order.Lines)
             {
-                models.Add(new GoogleProduct(product.Product, categorySudDb, lang)
+                models.Add(new GoogleProduct(line.Product, categorySudDb, lang)
                 {
-                    Quantity = (int)product.Quantity,
-                    Price = product.UnitPrice,
-                    Discount = Util.SafeDivision(product.Discount, product.Quantity)
+                    Quantity = (int)line.Quantity,
+                    Price = line.UnitPrice,
+                    Discount = Util.SafeDivision(line.Discount, line.Quantity)
                 });
             }
             return models;

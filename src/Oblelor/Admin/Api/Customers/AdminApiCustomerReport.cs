@@ -179,10 +179,10 @@ namespace Oblelor.Admin.Api.Customers
             // idProducts, when given, overrides both idProduct and the code.
             if (filter.idProducts != null) idsProducts = Util.ParseHash(filter.idProducts);
 
-            Dictionary<int, CustomerReport> dictionary = new Dictionary<int, CustomerReport>();
+            Dictionary<int, CustomerReport> reportsByIdCustomer = new Dictionary<int, CustomerReport>();
             foreach (Customer customer in customers)
             {
-                dictionary.Add(customer.Id, new CustomerReport(customer));
+                reportsByIdCustomer.Add(customer.Id, new CustomerReport(customer));
             }
 
             if (filter.stores != null)
@@ -203,7 +203,7 @@ namespace Oblelor.Admin.Api.Customers
                 if (filter.online && !transaction.IsWeb) continue;
 
                 var idCustomer = transaction.IdCustomer;
-                if (idCustomer != 0 && dictionary.TryGetValue(idCustomer, out var data))
+                if (idCustomer != 0 && reportsByIdCustomer.TryGetValue(idCustomer, out var data))
                 {
                     // A null employee list means no employee filter; otherwise only sales by those
                     // usernames are counted.
@@ -219,7 +219,7 @@ namespace Oblelor.Admin.Api.Customers
                 }
             }
 
-            var result = dictionary.Values.ToList();
+            var result = reportsByIdCustomer.Values.ToList();
             // A minAmount of 0 or less keeps every customer, including those with no purchases.
             if (filter.minAmount > 0) result.RemoveAll(s => s.AmountPurchase < filter.minAmount);
             // A brand or product filter keeps only customers with at least one matching sale;
@@ -259,11 +259,11 @@ namespace Oblelor.Admin.Api.Customers
             {
                 foreach (var idEmployee in filter.employees)
                 {
-                    var employee = Db.Employees.Get(idEmployee)?.Username;
-                    if (employee != null)
+                    var username = Db.Employees.Get(idEmployee)?.Username;
+                    if (username != null)
                     {
                         if (result == null) result = new HashSet<string>();
-                        result.Add(employee);
+                        result.Add(username);
                     }
                 }
             }

@@ -14,27 +14,27 @@ public class ApiProductRemoveMinQty : AdminApiBaseJson<Nothing, int>
 
     public override int Process(Nothing input)
     {
-        int num = 0;
-        foreach (Product item in Product.FindAll())
+        int nbProductsChanged = 0;
+        foreach (Product product in Product.FindAll())
         {
-            bool flag = false;
-            if (item.Inventories != null)
+            bool changed = false;
+            if (product.Inventories != null)
             {
-                foreach (ProductInventory value in item.Inventories.Values)
+                foreach (ProductInventory value in product.Inventories.Values)
                 {
                     if (value.QtyMin != decimal.Zero)
                     {
                         value.QtyMin = decimal.Zero;
-                        flag = true;
+                        changed = true;
                     }
                 }
             }
-            if (flag)
+            if (changed)
             {
-                item.Save(null);
-                num++;
+                product.Save(null);
+                nbProductsChanged++;
             }
         }
-        return num;
+        return nbProductsChanged;
     }
 }

@@ -15,25 +15,25 @@ public class ApiAdjustmentReport : AdminApiBaseJson<ApiAdjustmentReportRequest, 
 	public override ApiAdjustmentReportResult Process(ApiAdjustmentReportRequest request)
 	{
 		ApiAdjustmentReportResult apiAdjustmentReportResult = new ApiAdjustmentReportResult();
-		List<Transaction> list = Transaction.FindByDate(request.From, request.To.AddDays(1.0), TransactionType.Adjustement, request.IdStores);
-		Dictionary<string, ApiAdjustmentReportResultItem> dictionary = new Dictionary<string, ApiAdjustmentReportResultItem>();
-		foreach (Transaction item in list)
+		List<Transaction> transactions = Transaction.FindByDate(request.From, request.To.AddDays(1.0), TransactionType.Adjustement, request.IdStores);
+		Dictionary<string, ApiAdjustmentReportResultItem> itemsByKey = new Dictionary<string, ApiAdjustmentReportResultItem>();
+		foreach (Transaction transaction in transactions)
 		{
-			item.LoadLines();
-			foreach (TransactionLine line in item.Lines)
+			transaction.LoadLines();
+			foreach (TransactionLine line in transaction.Lines)
 			{
 				Product product = line.Product;
-				string text = GetIdentifier(item, line, request.GroupBy1) ?? request.UndefinedIdentifier;
-				string text2 = null;
+				string group = GetIdentifier(transaction, line, request.GroupBy1) ?? request.UndefinedIdentifier;
+				string subGroup = null;
 				if (request.GroupBy2 != null)
 				{
-					text2 = GetIdentifier(item, line, request.GroupBy2) ?? request.UndefinedIdentifier;
+					subGroup = GetIdentifier(transaction, line, request.GroupBy2) ?? request.UndefinedIdentifier;
 				}
-				string key = text + text2;
-				if (!dictionary.TryGetValue(key, out var value))
+				string key = group + subGroup;
+				if (!itemsByKey.TryGetValue(key, out var value))
 				{
-					value = new ApiAdjustmentReportResultItem(key, text, text2);
-					dictionary[key] = value;
+					value = new ApiAdjustmentReportResultItem(key, group, subGroup);
+					itemsByKey[key] = value;
 				}
 				value.Nb++;
 				value.Qty += line.Qty;
@@ -41,7 +41,7 @@ public class ApiAdjustmentReport : AdminApiBaseJson<ApiAdjustmentReportRequest, 
 				value.Price += (line.Qty * product?.Price).GetValueOrDefault();
 			}
 		}
-		apiAdjustmentReportResult.Items = dictionary.Values.ToList();
+		apiAdjustmentReportResult.Items = itemsByKey.Values.ToList();
 		return apiAdjustmentReportResult;
 	}
 

@@ -16,8 +16,8 @@ public class ApiCustomersSummaryRequest
     {
         if (!string.IsNullOrWhiteSpace(from) || !string.IsNullOrWhiteSpace(to))
         {
-            AdminReportUtil.GetDateFromTo(from, to, out var dateTime, out var dateTime2, AdminReportDefaultTimeFrame.Month, true);
-            TimeRange = new TimeRange(dateTime, dateTime2);
+            AdminReportUtil.GetDateFromTo(from, to, out var dateFrom, out var dateTo, AdminReportDefaultTimeFrame.Month, true);
+            TimeRange = new TimeRange(dateFrom, dateTo);
         }
     }
 }

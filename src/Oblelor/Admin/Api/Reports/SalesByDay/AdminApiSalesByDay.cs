@@ -15,11 +15,11 @@ public class AdminApiSalesByDay : AdminApiBaseJson<Nothing, IEnumerable<SalesByS
 
     public override IEnumerable<SalesByStores> Process(Nothing input)
     {
-        Dictionary<int, SalesByStores> dictionary = new Dictionary<int, SalesByStores>();
+        Dictionary<int, SalesByStores> salesByIdStore = new Dictionary<int, SalesByStores>();
         Transaction transaction = Transaction.FindOldest(TransactionType.Sales);
         if (transaction == null || transaction.DateCreated == DateTime.MinValue)
         {
-            return dictionary.Values;
+            return salesByIdStore.Values;
         }
         for (DateTime dateTime = transaction.DateCreated.Date; dateTime < DateTime.Today; dateTime = dateTime.AddDays(1.0))
         {
@@ -28,10 +28,10 @@ public class AdminApiSalesByDay : AdminApiBaseJson<Nothing, IEnumerable<SalesByS
             {
                 continue;
             }
-            foreach (KeyValuePair<int, ReportForOneStore> item in report.ReportPerStore)
+            foreach (KeyValuePair<int, ReportForOneStore> reportPerStore in report.ReportPerStore)
             {
-                int key = item.Key;
-                if (!dictionary.TryGetValue(key, out var value))
+                int key = reportPerStore.Key;
+                if (!salesByIdStore.TryGetValue(key, out var value))
                 {
                     Store store = Db.Stores.Get(key);
                     if (store == null)
@@ -39,17 +39,17 @@ public class AdminApiSalesByDay : AdminApiBaseJson<Nothing, IEnumerable<SalesByS
                         continue;
                     }
                     value = new SalesByStores(store);
-                    dictionary[key] = value;
+                    salesByIdStore[key] = value;
                 }
-                ReportForOneStore value2 = item.Value;
+                ReportForOneStore storeReport = reportPerStore.Value;
                 value.Sales.Add(new Sales
                 {
                     Date = dateTime,
-                    NbSales = value2.NbSales,
-                    TotalSales = value2.Sales
+                    NbSales = storeReport.NbSales,
+                    TotalSales = storeReport.Sales
                 });
             }
         }
-        return dictionary.Values.OrderBy((SalesByStores s) => s.StoreName);
+        return salesByIdStore.Values.OrderBy((SalesByStores s) => s.StoreName);
     }
 }

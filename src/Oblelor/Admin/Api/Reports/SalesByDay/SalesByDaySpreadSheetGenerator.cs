@@ -11,23 +11,23 @@ public class SalesByDaySpreadSheetGenerator
 {
 	public void GenerateFile(Stream stream)
 	{
-		IEnumerable<SalesByStores> enumerable = new AdminApiSalesByDay().Process(new Nothing());
-		XLWorkbook xLWorkbook = new XLWorkbook();
-		foreach (SalesByStores item in enumerable)
+		IEnumerable<SalesByStores> salesByStores = new AdminApiSalesByDay().Process(new Nothing());
+		XLWorkbook workbook = new XLWorkbook();
+		foreach (SalesByStores storeSales in salesByStores)
 		{
-			IXLWorksheet iXLWorksheet = xLWorkbook.AddWorksheet(SheetName(xLWorkbook, item.StoreName));
-			iXLWorksheet.Columns("A,B,C").Width = 17.0;
-			iXLWorksheet.Columns("C").Style.NumberFormat.NumberFormatId = 2;
-			iXLWorksheet.Row(1).Style.Font.Bold = true;
+			IXLWorksheet worksheet = workbook.AddWorksheet(SheetName(workbook, storeSales.StoreName));
+			worksheet.Columns("A,B,C").Width = 17.0;
+			worksheet.Columns("C").Style.NumberFormat.NumberFormatId = 2;
+			worksheet.Row(1).Style.Font.Bold = true;
 			int row = 1;
-			iXLWorksheet.Write(row++, "Date", "Nombre de factures", "Vente total");
-			item.Sales.Reverse();
-			foreach (Sales sale in item.Sales)
+			worksheet.Write(row++, "Date", "Nombre de factures", "Vente total");
+			storeSales.Sales.Reverse();
+			foreach (Sales sale in storeSales.Sales)
 			{
-				iXLWorksheet.Write(row++, sale.Date, sale.NbSales, sale.TotalSales);
+				worksheet.Write(row++, sale.Date, sale.NbSales, sale.TotalSales);
 			}
 		}
-		xLWorkbook.SaveAs(stream);
+		workbook.SaveAs(stream);
 	}
 
 	internal static string SheetName(XLWorkbook workbook, string storeName)
