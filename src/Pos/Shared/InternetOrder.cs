@@ -1003,7 +1003,7 @@ namespace Pos.Shared
                 if (oProduct.PriceLiquidation < re.Price)
                 {
                     re.Price = oProduct.PriceLiquidation;
-                    re.Promotion = DatabaseInterface.GetPromotion(-1); // Liquidation ...
+                    re.Promotion = DatabaseInterface.GetPromotion(Promotion.IdPromotionLiquidation); // Liquidation ...
                 }
             }
 
@@ -1196,7 +1196,7 @@ namespace Pos.Shared
             }
 
             // Find promotion "Liquidation" !
-            var promotionLiquidation = promotionIndividualProduct.FirstOrDefault(p => p.Id == -1);
+            var promotionLiquidation = promotionIndividualProduct.FirstOrDefault(p => p.Id == Promotion.IdPromotionLiquidation);
             if (promotionLiquidation != null)
             {
                 if (line.Product.PriceLiquidation > 0 && line.Product.PriceLiquidation < line.GetUnitPrice())
@@ -1291,7 +1291,7 @@ namespace Pos.Shared
 
                 if (Customer == null)
                 {
-                    return Db.Groups.Get(1)?.Stamp ?? false;
+                    return Db.Groups.Get(Group.IdDefault)?.Stamp ?? false;
                 }
                 if (!Pos.Shared.Settings.Current.PointsIfAllGroupsGivePoints)
                 {
@@ -1376,7 +1376,7 @@ namespace Pos.Shared
 
             // Composite de conditiona client. Si le client n'est pas éligble, pas besoin d'exclure une ligne dont le prix n'est pas payé en utilisant ShippingCost = -1
             var subTotalItemThatGiveFreeShipping = order.SubTotalItemThatGiveFreeShipping;
-            var disableTransportSchedule = order.Lines.All(l => l.Product != null && l.Product.ShippingCost == -1);
+            var disableTransportSchedule = order.Lines.All(l => l.Product != null && l.Product.ShippingCost == Product.ShippingFree);
             var shippingFree = false;
             if (TransportSchedule.All != null)
             {
@@ -2386,7 +2386,7 @@ namespace Pos.Shared
                         sb.Append($"<div class='cartExtraInfo no points'><i class='fa fa-times-circle'></i> {Translation.GetText("CartNoPoints")}</div>");
                     }
 
-                    if (product.ShippingCost == -1)
+                    if (product.ShippingCost == Product.ShippingFree)
                     {
                         sb.AppendFormat("<div class='cartExtraInfo freeshipping' id=CartFreeShipping><img src=\"../images/pos/freeshipping.png\" />{0}</div>", Translation.GetText("CartFreeShipping"));
                     }

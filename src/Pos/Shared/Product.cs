@@ -2206,7 +2206,7 @@ namespace Pos.Shared {
             }
 
             // The promotion with id -1 stands for liquidation pricing.
-            var liquidationPromotion = promotions.FirstOrDefault(p => p.Id == -1);
+            var liquidationPromotion = promotions.FirstOrDefault(p => p.Id == Promotion.IdPromotionLiquidation);
             if (liquidationPromotion != null) {
                 if (PriceLiquidation > 0 && PriceLiquidation < Price) {
                     rebate = new PromotionPercentage();

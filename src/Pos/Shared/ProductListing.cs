@@ -519,7 +519,7 @@ namespace Pos.Shared
 				{
 					if (part.EndsWith("-s-1"))
 					{
-						IdPromotion = -1;
+						IdPromotion = Promotion.IdPromotionLiquidation;
 					}
 					char what = part[lastDash + 1];
 					if (what == 'c')

@@ -686,7 +686,7 @@ namespace Pos.Shared
 		{
 			if (IdStore == 0) IdStore = Settings.IdStore; // for import from old data
 			// A cost total outside ±1,000,000,000 is stored as 0 to stay within the money column.
-			if (CostTotal > 1000000000m || CostTotal < -1000000000m) CostTotal = 0; // fix buggy value
+			if (CostTotal > MaxValueAccepted || CostTotal < -MaxValueAccepted) CostTotal = 0; // fix buggy value
 			isNewTransaction = false;
 			// A transaction that already has an Id is returned as is, without another insert.
 			// SaveInsert passes insertId = true so it can insert with a preset Id.
@@ -1106,7 +1106,7 @@ values (@pIdOrder, @pIdproduct, @pProductCode, @pDesc, @pQty, @pUnitPrice, @pTax
 							cmd.Parameters.Add("@pDesc", SqlDbType.VarChar).Value = l.Desc.ToDbNull(200);
 
 							// limit to maximal value accepted by DB money
-							if (l.Qty > 1000000000 || l.Qty < -1000000000)
+							if (l.Qty > MaxValueAccepted || l.Qty < -MaxValueAccepted)
 							{
 								l.Qty = l.Tax1 = l.Tax2 = 0;
 							}
@@ -2189,7 +2189,7 @@ values (@pIdOrder, @pIdproduct,@pDesc, @pQty, @pUnitPrice, @pTaxCode, @pTax1, @p
 							cmd.Parameters.Add("@pIdOrder", SqlDbType.Int).Value = Id;
 							cmd.Parameters.Add("@pIdProduct", SqlDbType.Int).Value = l.IdProduct;
 							cmd.Parameters.Add("@pDesc", SqlDbType.VarChar).Value = l.Desc.ToDbNull(200);
-							if (l.Qty > 1000000000 || l.Qty < -1000000000)
+							if (l.Qty > MaxValueAccepted || l.Qty < -MaxValueAccepted)
 							{
 								l.Qty = l.Tax1 = l.Tax2 = 0;
 							}
@@ -2232,7 +2232,7 @@ values (@pIdOrder, @pIdproduct,@pDesc, @pQty, @pUnitPrice, @pTaxCode, @pTax1, @p
 		{
 			// Version 3 marks report fields already computed. Older rows are recomputed once from
 			// the lines and written back.
-			if (Ext.Version != 3)
+			if (Ext.Version != ExtVersionCurrent)
 			{
 				// cette propriété est utilisée pour des rapport, il ne faut l'utilser dans "Save()" car il peut y avoir des modifications
 				// la propriété Ext serait obsolete si on se sert de la méthode "Save"
@@ -2269,7 +2269,7 @@ values (@pIdOrder, @pIdproduct,@pDesc, @pQty, @pUnitPrice, @pTaxCode, @pTax1, @p
 					}
 				}
 				
-				Ext.Version = 3;
+				Ext.Version = ExtVersionCurrent;
 				using (var cn = Sql.GetConnection())
 				using (var cmd = Sql.CreateCommand(cn, $"update [order] set ext = @pExt where id = {Id}"))
 				{
