@@ -2397,7 +2397,7 @@ namespace Pos.Shared {
 
             if (HideIfOutOfStock && Status != ProductStatus.SpecialOrder) {
                 reason = "DisplayIfOutOfStock";
-                bool result = QtyAvailableOnline((InternetOrder)null) > decimal.Zero;
+                bool result = QtyAvailableOnline(null) > decimal.Zero;
                 if (!result && (Inventories?.Values?.Any((ProductInventory inv) => inv.HideOnline) ?? false)) {
                     reason = "VisibleOnline";
                 }
@@ -3569,7 +3569,7 @@ namespace Pos.Shared {
                 sb.AppendFormat("<span itemprop=\"price\" content=\"{0}\">{0:c} {1}</span>", Price, CurrencyTag);
             }
             if (ShippingCost > 0) {
-                sb.AppendFormat(" <span class=\"PExtraShipping\" title=\"{1}\">+{0:c} {2}</span>", ShippingCost, string.Format(Translation.GetText("CartExtraShippingFees", (string)null), ShippingCost), CurrencyTag);
+                sb.AppendFormat(" <span class=\"PExtraShipping\" title=\"{1}\">+{0:c} {2}</span>", ShippingCost, string.Format(Translation.GetText("CartExtraShippingFees"), ShippingCost), CurrencyTag);
             }
             sb.Append("</div>");
             return sb.ToString();
@@ -4340,7 +4340,7 @@ namespace Pos.Shared {
                     string error;
                     var creation = TryCreateCreation(idStore, -qtyToBuild, out error);
                     if (creation != null) {
-                        creation.Notes = string.Format(Translation.GetText("CreationRefillAutomatic0", (string)null), Title);
+                        creation.Notes = string.Format(Translation.GetText("CreationRefillAutomatic0"), Title);
                         creation.Save();
                         foreach (int idSubItem in SubItems.Keys) {
                             Cache(idSubItem)?.CheckForReInventoring(idStore, recursiveSafetyIdProducts);

@@ -22,7 +22,7 @@ namespace Oblelor.Modules.Probance
             var probanceSettings = new ProbanceSettings(Settings);
             // Without upload, files go to a temporary "probance" folder for download instead of
             // SFTP.
-            IUploadStream uploadStream = upload ? new ProbanceFtp(probanceSettings): (IUploadStream)new StreamToFile(new WebSite.TemporaryStorage("probance", WebSite.TemporaryStorage.FileType.Txt, 30).GetFolder(true));
+            IUploadStream uploadStream = upload ? new ProbanceFtp(probanceSettings): new StreamToFile(new WebSite.TemporaryStorage("probance", WebSite.TemporaryStorage.FileType.Txt, 30).GetFolder(true));
             var task = new ProbanceDailyTask(GlobalDb.DefaultNotNull, probanceSettings, uploadStream);
             var files = task.Run().Files;
             // Names are returned only for local files; after an upload the answer is null.
