@@ -2266,7 +2266,7 @@ namespace Pos.Shared
                     sb.Append(UserMessage.Write());
                 }
 
-                // Ticket #9571 Unecessary spacing between Product Image and Title in the cart
+                // Unecessary spacing between Product Image and Title in the cart
                 sb.Append($@"
 <div class='cart-row cart-row-header'>
 <div class=colImgAndProduct>{Translation.GetText("GlobalProduct")}</div>
@@ -2583,7 +2583,7 @@ namespace Pos.Shared
                 // TOTAL
                 sb.Append("<div class=\"cartSummary cartTotal\">");
 
-                // Ticket #9720 Possibilité d'utiliser ses points sur le site web
+                // Possibilité d'utiliser ses points sur le site web
                 if (settingsWeb.PointsCanBeUseOnline)
                 {
                     var c = Customer;
@@ -3459,7 +3459,7 @@ where status = @pStatus " + where, cn))
                         }
                         taSaleOnline.IdPOS = 0;
 
-                        // Fixing ticket #8328: Faire de la gestion de dépôt un mode de paiement comme les autres
+                        // Faire de la gestion de dépôt un mode de paiement comme les autres
                         // Actual value ...
                         taSaleOnline.Total = paiementMade + amountPaiementByPoints + GiftCardsTotal;
 
