@@ -245,7 +245,7 @@ namespace WebSite.Gateway.Bambora {
             public string merchant_data;
 
             // Only present when the continue link is required
-            public string contents; // HTML content as URL encoded string. Need to do HttpUtilty.UrlDecode(contents)
+            public string contents; // HTML content as URL encoded string. Need to do HttpUtility.UrlDecode(contents)
             public List<PaymentResponseLink> links; // List of links the customer can use. For 3ds just grab the first one
 
             public SaleResponse ToSaleResponse() {
