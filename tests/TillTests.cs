@@ -556,18 +556,9 @@ namespace Tests
     {
       var number = Unique("GC");
       DropSale(Sale(0, UniqueNumber(), "luc", 25m, giftCard: number));
-      // two scans of the drop folder can take the same file: the second finds the sale saved and removes the file while
-      // the first still writes the gift card, so the card is waited for
-      var header = Header(await EmployeeWith(Permission.EjournalList));
-      var (status, json) = (HttpStatusCode.OK, (JToken)null);
-      JToken card = null;
-      for (var deadline = DateTime.UtcNow.AddSeconds(10); card == null && DateTime.UtcNow < deadline; Thread.Sleep(100))
-      {
-        (status, json) = await Rpc("rpc/GiftCardListing", header, "{}");
-        Assert.Equal(HttpStatusCode.OK, status);
-        card = json["Cards"].SingleOrDefault(c => (string)c["Number"] == number);
-      }
-      Assert.NotNull(card);
+      var (status, json) = await Rpc("rpc/GiftCardListing", Header(await EmployeeWith(Permission.EjournalList)), "{}");
+      Assert.Equal(HttpStatusCode.OK, status);
+      var card = json["Cards"].Single(c => (string)c["Number"] == number);
       Assert.Equal(25m, (decimal)card["Balance"]);
 
       (status, json) = await Rpc("rpc/GiftCardListing", Header(await EmployeeWith(Permission.PointOfSale)), "{}");
