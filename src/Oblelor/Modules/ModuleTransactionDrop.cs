@@ -13,6 +13,9 @@ namespace Oblelor.Modules
     public class ModuleTransactionDrop : IOblelorModule
     {
         private readonly string _folder;
+        // Each created file starts a scan of the whole folder, so scans run one at a time: two at once would take the
+        // same file, and the second would remove it while the first still saves the sale.
+        private readonly object _scanLock = new object();
 
         public void Dispose()
         {
@@ -52,6 +55,7 @@ namespace Oblelor.Modules
 
         private void ProcessFilesInFolder()
         {
+            lock (_scanLock)
             try
             {
                 foreach (var file in Directory.EnumerateFiles(_folder))
