@@ -69,14 +69,10 @@ namespace BarcodeLib
         {
             try
             {
-                int test = 0;
-                if (input.Length > 0 || !Int32.TryParse(input, out test))
+                foreach (Char c in input)
                 {
-                    foreach (Char c in input)
-                    {
-                        if (!Char.IsDigit(c))
-                            return false;
-                    }
+                    if (!Char.IsDigit(c))
+                        return false;
                 }
                 return input.Length > 0;
             }

@@ -922,7 +922,7 @@ namespace Pos.Shared {
                 var cache = lang == "fr" ? _titleExtraCachingFr : _titleExtraCachingEn;
                 // The cache holds an empty string for "no extra" and is dropped whenever the
                 // global attribute version changes.
-                if (cache != null && _titleExtraCachingAttributeVersion == attributsVersion) {
+                if (cache != null) {
                     if (cache.Length == 0) {
                         return null;
                     }
@@ -935,7 +935,6 @@ namespace Pos.Shared {
                 } else {
                     _titleExtraCachingFr = cache;
                 }
-                _titleExtraCachingAttributeVersion = attributsVersion;
                 if (cache.Length == 0) {
                     return null;
                 }

@@ -184,14 +184,9 @@ namespace Pos.Shared
                         throw new Exception("Le nom de domaine (la partie située après le @ dans l'adresse courriel) doit être le même pour votre adresse courriel d'entreprise et votre adresse courriel de commandes fournisseur. '" + domain + "' vs '" + domain2 + "'");
                     }
                 }
-                else if(key == BamboraTag)
-                {
-                    // Clears the cached Bambora object so the next read of Bambora deserializes
-                    // the new value.
-                    _Bambora = null;
-                }
             }
-			// The cached Bambora object is also cleared when the value is emptied.
+			// Clears the cached Bambora object, also when the value is emptied, so the next read
+			// of Bambora deserializes the new value.
 			if (key == BamboraTag)
 				_Bambora = null;
 			// This comparison runs after normalization, so input that only normalizes back to the
