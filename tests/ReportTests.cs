@@ -437,7 +437,7 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
         Assert.Equal("EmployeeNotConnected", (string)JObject.Parse(ReportData.Call(anonymous.GetAsync(path)))["ErrorMessageCode"]);
       var clerk = "clerk" + data.U;
       var client = data.Program.NewEmployeeClient(clerk, "pw-" + clerk, "PointOfSale").Result;
-      foreach (var path in new[] { "admin/api/sales-by-day", "admin/api/download-report-sales-by-day", "admin/api/giftcards" })
+      foreach (var path in new[] { "admin/api/sales-by-day", "admin/api/download-report-sales-by-day", "admin/api/giftcards", "admin/api/report/product-not-sold" })
       {
         var response = client.GetAsync(path).Result;
         Assert.NotEqual(200, (int)response.StatusCode);

@@ -20,6 +20,11 @@ namespace Oblelor.Admin.Api.Reports
 
         public override List<ProductNotSoldElement> Process(ProductNotSoldQuery query)
         {
+            if (!WebSite.SessionVariable.HasPermission(Permission.Report))
+            {
+                throw new OblelorErrorException("PermissionDenied", "The current employee connected", "Permission", Permission.Report.ToString());
+            }
+
             // Store 0 also passes through this access check before it is read as all stores.
             if (!WebSite.SessionVariable.HasAccess(query.IdStore))
             {
