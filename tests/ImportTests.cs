@@ -411,6 +411,9 @@ namespace Tests
       Assert.Equal("Tout les catégories", (string)list.First()["Title"]);
       Assert.Contains(list, c => (string)c["Title"] == category);
       Assert.DoesNotContain(list, c => (string)c["Title"] == "Bois"); // the first level only
+      // a database's categories, and their copy, only for the product editing right
+      Assert.Equal("Permission AdminApiCategoryList", (string)(await GetJson(shop.Program.NewClient(), "admin/api/category/list/?database=Oblelor"))["Error"]);
+      Assert.Equal("Permission AdminApiCategoryCopy", (string)(await GetJson(shop.Program.NewClient(), "admin/api/category/copy?database=Oblelor&idCat=1"))["Error"]);
     }
 
     // ---------------------------------------------------------------- Images

@@ -35,6 +35,11 @@ namespace WebSite.Admin.Api
 
         public override object _ProcessRequest(HttpContext context)
         {
+            if (!SessionVariable.HasPermission(Permission.ProductEdit))
+            {
+                return new GenericError("Permission AdminApiCategoryCopy");
+            }
+
             BroadcastWebsocket("Copy of category");
 
             try

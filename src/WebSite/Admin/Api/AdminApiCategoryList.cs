@@ -16,6 +16,12 @@ namespace WebSite.Admin.Api
         public void ProcessRequest(HttpContext context)
         {
             context.Response.ContentType = "text/json";
+            if (!SessionVariable.HasPermission(Pos.Shared.Permission.ProductEdit))
+            {
+                context.Response.StatusCode = 400;
+                context.Response.Write(JsonConvert.SerializeObject(new GenericError("Permission AdminApiCategoryList")));
+                return;
+            }
 
             var categories = new List<ApiCategories.CategoryData>();
             categories.Add(new ApiCategories.CategoryData {Id = 1, Title = "Tout les catégories"});
