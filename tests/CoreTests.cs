@@ -145,9 +145,12 @@ namespace Tests
       Assert.Equal(HttpStatusCode.InternalServerError, status);
       Assert.Equal("EmployeeNotConnected", (string)json["ErrorMessageCode"]);
 
-      (status, json) = await Call(await Login("PointOfSale"), "admin/api/store/add");
+      var clerk = await Login("PointOfSale");
+      (status, json) = await Call(clerk, "admin/api/store/add");
       Assert.Equal(HttpStatusCode.BadRequest, status);
       Assert.Equal("Permission AdminApiStoreAdd", (string)json["Error"]);
+      (status, json) = await Call(clerk, "admin/api/store/save", new { Name = Unique("Store"), IsDefault = true });
+      Assert.Equal("Permission AdminApiStore", (string)json["Error"]);
     }
 
     // ---- Stickers

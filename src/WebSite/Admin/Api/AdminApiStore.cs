@@ -16,6 +16,11 @@ namespace WebSite.Admin.Api
 
         public override object _ProcessRequest(HttpContext context)
         {
+            if (!SessionVariable.HasPermission(Permission.Edit_Store))
+            {
+                return new GenericError("Permission AdminApiStore");
+            }
+
             if (context.Request.HttpMethod == "POST")
             {
                 // Get JSON data from Body
