@@ -222,6 +222,14 @@ namespace Tests
       Assert.Equal(2, Count(credit, "CreditAccount", "NbCreated"));
       credit = await Upload("admin/api/import/selletro/customer-credit", "soldes.txt", Balances("40,50", "20,00"));
       Assert.True(Count(credit, "CreditAccount", "NbSkipped") == 1 && Count(credit, "CreditAccount", "NbUpdated") == 1, credit.ToString());
+
+      // a preview counts without writing: the balance is still to change after it, the new customer still to create
+      var preview = new { IsPreview = true };
+      Assert.Equal(1, Count(await Upload("admin/api/import/selletro/customer-credit", "soldes.txt", Balances("40,50", "30,00"), preview), "CreditAccount", "NbUpdated"));
+      Assert.Equal(1, Count(await Upload("admin/api/import/selletro/customer-credit", "soldes.txt", Balances("40,50", "30,00")), "CreditAccount", "NbUpdated"));
+      var newcomer = $"2026-12-03 {"450" + Digits(7)} Luc Roy\n      Courriel : {Unique("apercu")}@example.test\n";
+      Assert.Equal(1, Count(await Upload("admin/api/import/selletro/customer", "clients.txt", newcomer, preview), "Client", "NbCreated"));
+      Assert.Equal(1, Count(await Upload("admin/api/import/selletro/customer", "clients.txt", newcomer), "Client", "NbCreated"));
     }
 
     [Fact]

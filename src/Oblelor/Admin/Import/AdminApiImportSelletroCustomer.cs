@@ -16,7 +16,7 @@ public class AdminApiImportSelletroCustomer : ApiBaseFileUpload<ImportOptionsCus
     public override ImportStats Process(ImportOptionsCustomer importOptionsCustomer, Stream? file, string filename,
         int length)
     {
-        var import = new ImportSelletroCustom(Db);
+        var import = new ImportSelletroCustom(Db, importOptionsCustomer ?? new ImportOptionsCustomer());
 
         return import.ImportStream(new StreamReader(file, Encoding.UTF8));
     }

@@ -11,9 +11,9 @@ namespace Oblelor.Admin.Import
         private readonly CustomerGenericImporter _importer;
         private CustomerFields _fields = new CustomerFields();
 
-        public ImportSelletroCustom(IDatabase db)
+        public ImportSelletroCustom(IDatabase db, ImportOptionsCustomer options)
         {
-            _importer = new CustomerGenericImporter(db);
+            _importer = new CustomerGenericImporter(db) { ImportOptions = options };
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ public class AdminApiImportSelletroCustomerCredit : ApiBaseFileUpload<ImportOpti
     public override ImportStats Process(ImportOptionsCustomer importOptionsCustomer, Stream? file, string filename,
         int length)
     {
-        var import = new ImportSelletroCustomerCredit(Db);
+        var import = new ImportSelletroCustomerCredit(Db, importOptionsCustomer ?? new ImportOptionsCustomer());
 
         return import.ImportStream(new StreamReader(file, Encoding.UTF8));
     }
@@ -33,9 +33,9 @@ public class ImportSelletroCustomerCredit
 
     private ImportStats _stats = new();
 
-    public ImportSelletroCustomerCredit(IDatabase db)
+    public ImportSelletroCustomerCredit(IDatabase db, ImportOptionsCustomer options)
     {
-        _importer = new CustomerGenericImporter(db);
+        _importer = new CustomerGenericImporter(db) { ImportOptions = options };
     }
 
     public ImportStats ImportStream(StreamReader reader)
