@@ -1313,9 +1313,10 @@ namespace Pos.Shared
                     }
                     else
                     {
-                        // With no fixed amount, P15 becomes the percentage of the Y value, not the
-                        // value minus it. Example: a Y value of 40 at 25% gives 40 − 10 = 30. rate
-                        // is then P15 divided by the whole X+Y value.
+                        // As in BuyAmtXandGetX, the amount or the percentage is what the Y items
+                        // still cost, so neither set makes them free. Example: a Y value of 40 at
+                        // 25% gives a discount of 40 − 10 = 30. rate is then P15 divided by the
+                        // whole X+Y value.
                         P15 -= PromoRebatePercentage / 100 * P15;
                     }
                     // On cherche le pourcentage
