@@ -63,6 +63,7 @@ var alice = new Pos.Shared.Customer {{ Email = ""alice{U}@example.test"", Name =
 alice.SetPassword(""pw-alice""); alice.Save();
 var bob = new Pos.Shared.Customer {{ Email = ""bob{U}@example.test"", Name = ""Bob {U}"", Phone = ""5145550102"" }};
 bob.Save();
+new Pos.Shared.Customer {{ Email = ""roy{U}@example.test"", Name = ""Roy, {U} Marie"" }}.Save();
 new Pos.Shared.CashierCounts {{ IdStore = {Store2}, IdPos = 1, Name = ""Caisse {U}"", Employe = ""{username}"", Depot = 123.45m }}.Save();
 var order = new Pos.Shared.InternetOrder {{ IdCustomer = alice.Id, IdStore = {Store1}, Status = Pos.Shared.InternetOrderStatus.Completed, SecurityDepositMade = 20m }};
 order.Lines.Add(new Pos.Shared.OrderLine {{ IdProduct = table.Id, Quantity = 2, Reserved = true }});
@@ -266,6 +267,7 @@ Console.WriteLine($""made {{chair.Id}} {{table.Id}} {{lamp.Id}} {{alice.Id}} {{b
       var alice = csv.IndexOf($"Alice {data.U},,,,,40.00");
       Assert.True(alice > 0, string.Join("\n", csv));
       Assert.Equal($",4.0000,Marque {data.U} - Chaise {data.U},10.00,40.00", csv[alice + 1]);
+      Assert.Contains($"\"Roy, {data.U} Marie\",,,,,0.00", csv); // a comma in a name stays in its column
       var empty = Encoding.Unicode.GetString(Download("admin/api/customers/download?" + ReportData.EmptyRange, out _));
       Assert.Contains($"Alice {data.U},,,,,0", empty);
       Assert.DoesNotContain("Chaise " + data.U, empty);
