@@ -237,7 +237,7 @@ namespace WebSite
         /// tables. SalesPerCategory being non-null marks the work done, so the tables are built at
         /// most once per instance. Nothing is built while SalesPerProduct is null.
         /// </summary>
-        private void ComputeSalesAndCostPerCategory()
+        internal void ComputeSalesAndCostPerCategory()
         {
             // Lock guards the lazy build against concurrent readers of a shared report.
             lock (this)

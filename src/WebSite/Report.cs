@@ -691,16 +691,18 @@ namespace WebSite
                         rps.CostLabor = GetMedian(datas.Select(r => r.GetReportForStore(store.Id).CostLabor));
                         rps.TotalInventory = datas.First().GetReportForStore(store.Id).TotalInventory;
 
+                        // The categories are those sold in the compared periods.
+                        var idCats = datas.Select(r => r.GetReportForStore(store.Id)).SelectMany(r => { r.ComputeSalesAndCostPerCategory(); return r.SalesPerCategory?.Keys ?? Enumerable.Empty<int>(); }).Distinct().ToList();
                         rps.SalesPerCategory = new Dictionary<int, decimal>();
-                        foreach (var idCat in rps.SalesPerCategory.Keys)
+                        foreach (var idCat in idCats)
                             rps.SalesPerCategory.Add(idCat, GetMedian(datas.Select(r => r.GetReportForStore(store.Id).GetSalesByCategory(idCat))));
 
                         rps.CostPerCategory = new Dictionary<int, decimal>();
-                        foreach (var idCat in rps.CostPerCategory.Keys)
+                        foreach (var idCat in idCats)
                             rps.CostPerCategory.Add(idCat, GetMedian(datas.Select(r => r.GetReportForStore(store.Id).GetCostByCategory(idCat))));
 
                         rps.QtyPerCategory = new Dictionary<int, decimal>();
-                        foreach (var idCat in rps.QtyPerCategory.Keys)
+                        foreach (var idCat in idCats)
                             rps.QtyPerCategory.Add(idCat, GetMedian(datas.Select(r => r.GetReportForStore(store.Id).GetQtyByCategory(idCat))));
                     }
 
