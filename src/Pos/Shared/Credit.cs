@@ -31,11 +31,11 @@ namespace Pos.Shared
         /// Always inserts a new entry, then refreshes the customer's cached balance. Employee is
         /// cut to 50 characters to fit the column; Date is left to the database.
         /// </summary>
-        public void Save()
+        public void Save(SqlConnection cn = null, SqlTransaction trans = null)
         {
-	        using (SqlConnection connection = Sql.GetConnection())
+	        using (SqlConnection connection = cn == null ? Sql.GetConnection() : null)
 	        using (SqlCommand command = new SqlCommand("insert into credit (IdCustomer, IdTransaction, Employee, Amount) values\r\n" +
-			"(@pIdCustomer, @pIdTransaction, @pEmployee, @pAmount)", connection))
+			"(@pIdCustomer, @pIdTransaction, @pEmployee, @pAmount)", connection ?? cn, trans))
 			{
 				command.Parameters.Add("@pIdCustomer", System.Data.SqlDbType.Int).Value = IdCustomer;
 				command.Parameters.Add("@pIdTransaction", System.Data.SqlDbType.Int).Value = IdTransaction;
@@ -136,10 +136,10 @@ namespace Pos.Shared
 		/// <summary>
 		/// The cached balance is refreshed only when rows were actually deleted.
 		/// </summary>
-		public static void DeleteByTransaction(int id, int idCustomer)
+		public static void DeleteByTransaction(int id, int idCustomer, SqlConnection cn = null, SqlTransaction trans = null)
         {
-	        using (SqlConnection connection = Sql.GetConnection())
-	        using (SqlCommand command = new SqlCommand($"delete from {TableName} where {nameof(IdTransaction)} = {id}", connection))
+	        using (SqlConnection connection = cn == null ? Sql.GetConnection() : null)
+	        using (SqlCommand command = new SqlCommand($"delete from {TableName} where {nameof(IdTransaction)} = {id}", connection ?? cn, trans))
 			{
 				if (command.ExecuteNonQuery() > 0)
 					UpdateCustomerObject(idCustomer);

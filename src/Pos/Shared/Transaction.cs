@@ -1694,7 +1694,7 @@ values (@pIdOrder, @pIdproduct, @pProductCode, @pDesc, @pQty, @pUnitPrice, @pTax
 		{
 			// Existing credits for this transaction are deleted first, so a repeated call does not
 			// add a second store-credit row.
-			Credit.DeleteByTransaction(Id, IdCustomer);
+			Credit.DeleteByTransaction(Id, IdCustomer, cnTransaction, trans);
 			SqlConnection cn = cnTransaction;
             if(cnTransaction == null)
             {
@@ -1732,7 +1732,7 @@ values (@pIdOrder, @pIdproduct, @pProductCode, @pDesc, @pQty, @pUnitPrice, @pTax
 				credit.IdCustomer = IdCustomer;
 				credit.IdTransaction = Id;
 				credit.Employee = Employee;
-				credit.Save();
+				credit.Save(cnTransaction, trans);
 			}
 			// Saving into a past day makes that day's cached report stale.
 			if (DateCreated.Date < DateTime.Today)
