@@ -45,18 +45,7 @@ namespace WebSite
                     string str = element as string;
                     if (str != null && str.Length > 0)
                     {
-                        // Fields containing quotes or the separator are quoted with inner quotes
-                        // doubled. Example: a"b becomes "a""b".
-                        if (str.Contains("\"") || Util.Contains(str, Separator) || str.Contains("\n") || str.Contains("\r"))
-                        {
-                            _sw.Write("\"");
-                            _sw.Write(str.Replace("\"", "\"\""));
-                            _sw.Write("\"");
-                        }
-                        else
-                        {
-                            _sw.Write(str);
-                        }
+                        _sw.Write(Escape(str, Separator));
                     }
                     else
                     {
@@ -69,6 +58,17 @@ namespace WebSite
                 isFirst = false;
             }
             _sw.Write(LineSeparator);
+        }
+
+        /// <summary>
+        /// A field containing a quote, the separator or a line break is quoted with inner quotes
+        /// doubled. Example: a"b becomes "a""b". Null stays null.
+        /// </summary>
+        public static string Escape(string str, char separator = ',')
+        {
+            if (str != null && (str.Contains("\"") || Util.Contains(str, separator) || str.Contains("\n") || str.Contains("\r")))
+                return "\"" + str.Replace("\"", "\"\"") + "\"";
+            return str;
         }
 
         public void Flush()

@@ -42,7 +42,7 @@ namespace Oblelor.Admin.Api.Customers
                 streamWriter.WriteLine("Client,Quantity,Produit,Prix Unitaire,Sous Total,Total");
                 foreach (var c in result)
                 {
-                    streamWriter.Write(Quote(c.Name));
+                    streamWriter.Write(CsvWriter.Escape(c.Name));
                     // Five commas push the customer total into the sixth column, "Total", leaving
                     // the product columns empty on the customer row.
                     streamWriter.Write(",,,,,");
@@ -65,19 +65,11 @@ namespace Oblelor.Admin.Api.Customers
                             if (p is object && (p.IsGiftCard || p.Code == "DepotSecurite")) continue;
 
                             // Falls back to the product id when the product is not in the cache.
-                            streamWriter.WriteLine(string.Format(CultureInfo.InvariantCulture, ",{0},{1},{2:0.00},{3:0.00}", line.Sum(g => g.Qty), p != null ? Quote(p.TitleFull) : line.First().IdProduct.ToString(), line.First().UnitPrice, line.Sum(g => g.SubTotal)));
+                            streamWriter.WriteLine(string.Format(CultureInfo.InvariantCulture, ",{0},{1},{2:0.00},{3:0.00}", line.Sum(g => g.Qty), p != null ? CsvWriter.Escape(p.TitleFull) : line.First().IdProduct.ToString(), line.First().UnitPrice, line.Sum(g => g.SubTotal)));
                         }
                     }
                 }
             }
-        }
-
-        /// <summary>
-        /// A name holding a comma, a quote or a line break is quoted, its quotes doubled, as CsvWriter does.
-        /// </summary>
-        static string Quote(string text)
-        {
-            return text != null && text.IndexOfAny(new[] { ',', '"', '\n', '\r' }) >= 0 ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
         }
     }
 }
